@@ -63,6 +63,55 @@ public sealed record SettingDefinition(
     public static JsonElement ToJson(object value)
         => JsonSerializer.SerializeToElement(value, value.GetType(), AppSettings.JsonOptions);
 
+    /// <summary>Reads one value as the definition's type (boxed double, int, bool, string or Quantity).</summary>
+    /// <returns>The error, or null; sets <paramref name="value"/> when the value is valid.</returns>
+    public string? Parse(JsonElement raw, out object? value)
+    {
+        value = null;
+        switch (Type)
+        {
+            case SettingType.Double:
+                if (!TryNumber(raw, out var d)) return "a number is required";
+                if (Range(d) is { } dError) return dError;
+                value = d;
+                return null;
+            case SettingType.Int:
+                if (!TryNumber(raw, out var i) || i != Math.Floor(i)) return "a whole number is required";
+                if (Range(i) is { } iError) return iError;
+                value = (int)i;
+                return null;
+            case SettingType.Bool:
+                if (raw.ValueKind is not (JsonValueKind.True or JsonValueKind.False)) return "true or false is required";
+                value = raw.GetBoolean();
+                return null;
+            case SettingType.Enum:
+                var choice = raw.ValueKind == JsonValueKind.String ? raw.GetString() : null;
+                var match = Allowed?.FirstOrDefault(a => string.Equals(a, choice, StringComparison.OrdinalIgnoreCase));
+                if (match is null) return "one of " + string.Join(", ", Allowed ?? []);
+                value = match;
+                return null;
+            case SettingType.String:
+                if (raw.ValueKind != JsonValueKind.String) return "a text is required";
+                var text = raw.GetString()!.Trim();
+                if (text.Length > MaxLength) return $"at most {MaxLength} characters";
+                value = text;
+                return null;
+            case SettingType.Quantity:
+                if (raw.ValueKind != JsonValueKind.Object
+                    || !raw.TryGetProperty("value", out var qv) || !TryNumber(qv, out var q)
+                    || !raw.TryGetProperty("unit", out var qu) || qu.ValueKind != JsonValueKind.String)
+                    return "a value with a unit is required";
+                var unit = Units?.FirstOrDefault(u => string.Equals(u.Unit, qu.GetString(), StringComparison.OrdinalIgnoreCase));
+                if (unit is null) return "the unit is one of " + string.Join(", ", (Units ?? []).Select(u => u.Unit));
+                if (double.IsNaN(q) || double.IsInfinity(q)) return "a number is required";
+                if (q < unit.Min || q > unit.Max) return $"between {Fmt(unit.Min)} and {Fmt(unit.Max)} {unit.Unit}";
+                value = new Quantity(q, unit.Unit);
+                return null;
+            default:
+                return "unsupported setting type";
+        }
+    }
+
     string? Range(double d)
     {
         // NaN has to be caught here: every comparison with NaN is false, so it would slip through

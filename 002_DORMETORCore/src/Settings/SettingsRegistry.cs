@@ -100,7 +100,7 @@ public sealed class SettingsRegistry : ISettingsView
         if (!values.TryGetValue(key, out var e)) return def.Default;
         // NormalizeTarget returns null on success. A target override applies only to non-global
         // settings; otherwise the base value, then the default, is used.
-        if (target is not null && def.Scope != SettingsScope.Global
+        if (target is not null && def.Scope != SettingScope.Global
             && def.NormalizeTarget(target, out var norm) is null && e.Overrides.TryGetValue(norm, out var o))
             return o;
         // An entry holding only overrides has a null Value, so untargeted reads get the default.
@@ -271,7 +271,7 @@ public sealed class SettingsRegistry : ISettingsView
 
                         var overrides = new Dictionary<string, object?>(StringComparer.OrdinalIgnoreCase);
                         if (prop.Value.TryGetProperty("overrides", out var over) && over.ValueKind == JsonValueKind.Object
-                            && def.Scope != SettingsScope.Global)
+                            && def.Scope != SettingScope.Global)
                         {
                             foreach (var o in over.EnumerateObject())
                             {

@@ -1,0 +1,197 @@
+using System.Diagnostics;
+using System.Net;
+using System.Net.NetworkInformation;
+using System.Net.Sockets;
+using System.Reflection;
+using DORMETOR.Core.Security;
+using DORMETOR.Core.Settings;
+using DORMETOR.Core.Updates;
+using Microsoft.AspNetCore.Builder;
+using Microsoft.AspNetCore.Hosting;
+using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Extensions.Hosting;
+using Microsoft.Extensions.Logging;
+
+namespace DORMETOR.App.Hosting;
+
+/// <summary>
+/// The composition root: builds the services from the settings, then serves the page, the API and the
+/// WebSocket over Kestrel (HTTP on ListenPort, HTTPS with the local CA on EffectiveHttpsPort).
+/// </summary>
+public sealed class DormetorServer : IDisposable
+{
+    private readonly StartOptions _options;
+    private readonly FileLoggerProvider _fileLog;
+    private readonly CancellationTokenSource _stop = new();
+    private WebApplication? _app;
+
+    public DormetorServer(AppSettings settings, StartOptions options)
+    {
+        Settings = settings;
+        _options = options;
+        SettingsPath = options.SettingsPath;
+        DataFolder = options.DataFolder ?? AppSettings.DefaultDataFolder;
+        Directory.CreateDirectory(DataFolder);
+        LogFile = Path.Combine(DataFolder, "logs", "dormetor.log");
+        _fileLog = new FileLoggerProvider(LogFile);
+        LoggerFactory = Microsoft.Extensions.Logging.LoggerFactory.Create(b =>
+        {
+            b.SetMinimumLevel(options.LogLevel);
+            b.AddProvider(_fileLog);
+            if (options.Headless) b.AddSimpleConsole(c => c.SingleLine = true);
+        });
+        Log = LoggerFactory.CreateLogger("DORMETOR");
+
+        Updates = new UpdateChecker(settings.UpdateUrl, Version, LoggerFactory.CreateLogger<UpdateChecker>());
+        Updater = new Updater(ExeFolder, Path.Combine(DataFolder, "updates"), LoggerFactory.CreateLogger<Updater>());
+    }
+
+    /// <summary>The informational version of an assembly, without the source revision suffix.</summary>
+    public static string VersionOf(Assembly assembly)
+    {
+        var text = assembly.GetCustomAttribute<AssemblyInformationalVersionAttribute>()?.InformationalVersion
+            ?? assembly.GetName().Version?.ToString(3) ?? "0.0.0";
+        var plus = text.IndexOf('+');
+        return plus < 0 ? text : text[..plus];
+    }
+
+    public string Version => VersionOf(Assembly.GetEntryAssembly() ?? typeof(DormetorServer).Assembly);
+    public AppSettings Settings { get; }
+    public string SettingsPath { get; }
+    public string DataFolder { get; }
+    /// <summary>The install folder; holds wwwroot\ and data\.</summary>
+    public string ExeFolder => AppContext.BaseDirectory;
+    public string ShippedDataFolder => Path.Combine(ExeFolder, "data");
+    public string LogFile { get; }
+    public ILoggerFactory LoggerFactory { get; }
+    public ILogger Log { get; }
+    public int HttpsPort => Settings.EffectiveHttpsPort;
+    public bool IsWeb => Settings.IsWeb;
+    public UpdateChecker Updates { get; }
+    public Updater Updater { get; }
+
+    /// <summary>Raised (from any thread) when the process must end, e.g. after an update started the new exe.</summary>
+    public Action? ExitRequested { get; set; }
+
+    /// <summary>Builds the web host and starts listening; throws when a port cannot be bound.</summary>
+    public void Start()
+    {
+        var builder = WebApplication.CreateSlimBuilder(new WebApplicationOptions
+        {
+            ContentRootPath = ExeFolder,
+            WebRootPath = Path.Combine(ExeFolder, "wwwroot"),
+        });
+        builder.Logging.ClearProviders();
+        builder.Logging.SetMinimumLevel(_options.LogLevel);
+        builder.Logging.AddProvider(_fileLog);
+        if (_options.Headless) builder.Logging.AddSimpleConsole(c => c.SingleLine = true);
+        builder.WebHost.ConfigureKestrel(k =>
+        {
+            k.ListenAnyIP(Settings.ListenPort);
+            if (HttpsPort > 0)
+            {
+                var certificates = LocalCertificates.LoadOrCreate(Path.Combine(DataFolder, "certificates"),
+                    [Dns.GetHostName(), "localhost"], LocalAddresses().Append(IPAddress.Loopback), Log);
+                k.ListenAnyIP(HttpsPort, o => o.UseHttps(certificates.ServerCertificate));
+            }
+        });
+        builder.Services.AddSingleton(this);
+        builder.Services.AddSingleton(Settings);
+
+        var app = builder.Build();
+        SecurityHeaders.Use(app, IsWeb);
+        app.UseWebSockets();
+        app.UseDefaultFiles();
+        app.UseStaticFiles();
+        UpdateEndpoints.Map(app);
+
+        app.Start();
+        _app = app;
+        Log.LogInformation("DORMETOR {Version} listening on {Urls}", Version, string.Join(", ", Urls()));
+
+        if (Settings.CheckUpdates) Updates.Start(_stop.Token);
+        if (_options.OpenBrowser) OpenInBrowser();
+    }
+
+    /// <summary>Blocks until Ctrl+C or until the host is stopped.</summary>
+    public void WaitForShutdown() => _app?.WaitForShutdown();
+
+    /// <summary>The page addresses of this PC, the one for the iPad first; at least one.</summary>
+    public IReadOnlyList<string> Urls()
+    {
+        var urls = LocalAddresses().Select(a => $"http://{a}:{Settings.ListenPort}/").ToList();
+        urls.Add($"http://127.0.0.1:{Settings.ListenPort}/");
+        return urls;
+    }
+
+    static IEnumerable<IPAddress> LocalAddresses()
+    {
+        try
+        {
+            return NetworkInterface.GetAllNetworkInterfaces()
+                .Where(n => n.OperationalStatus == OperationalStatus.Up && n.NetworkInterfaceType != NetworkInterfaceType.Loopback)
+                .SelectMany(n => n.GetIPProperties().UnicastAddresses)
+                .Select(u => u.Address)
+                .Where(a => a.AddressFamily == AddressFamily.InterNetwork && !IPAddress.IsLoopback(a))
+                .Distinct().ToList();
+        }
+        catch (NetworkInformationException) { return []; }
+    }
+
+    public object UpdateStatus() => new
+    {
+        current = Updates.CurrentText,
+        available = Updates.Available?.VersionText,
+        notes = Updates.Available?.Notes,
+        notesUrl = Updates.Available?.NotesUrl,
+        size = Updates.Available?.SizeText,
+        inPlace = Updates.Available?.InPlaceFrom(Updates.Current),
+        lastChecked = Updates.LastChecked,
+        lastError = Updates.LastError,
+        busy = Updater.IsBusy,
+        progress = Updater.Status,
+    };
+
+    public object UpdateSummary() => new { current = Updates.CurrentText, available = Updates.Available?.VersionText };
+
+    /// <summary>Downloads and applies the known update, then starts the new exe (it waits for this process to
+    /// exit) and asks this one to end.</summary>
+    public async Task<Updater.ApplyResult> ApplyUpdateAsync(CancellationToken ct)
+    {
+        var info = Updates.Available ?? throw new InvalidOperationException("no update is known");
+        var result = await Updater.DownloadAndApplyAsync(info, Version, ct);
+        var start = new ProcessStartInfo(result.Exe) { UseShellExecute = false, WorkingDirectory = Updater.InstallFolder };
+        start.ArgumentList.Add("--wait-pid");
+        start.ArgumentList.Add(Environment.ProcessId.ToString());
+        foreach (var arg in StartOptions.ArgumentsForRestart()) start.ArgumentList.Add(arg);
+        Process.Start(start);
+        Log.LogInformation("update {Version} applied, restarting {Exe}", result.Version, result.Exe);
+        if (ExitRequested is { } exit) exit();
+        else _app?.Lifetime.StopApplication();
+        return result;
+    }
+
+    public void OpenInBrowser() => Open($"http://127.0.0.1:{Settings.ListenPort}/");
+
+    /// <summary>The page that explains how an iPad trusts the local CA (HTTPS).</summary>
+    public void OpenTrustPage() => Open($"http://127.0.0.1:{Settings.ListenPort}/trust.html");
+
+    void Open(string url)
+    {
+        try { Process.Start(new ProcessStartInfo(url) { UseShellExecute = true }); }
+        catch (Exception ex) { Log.LogWarning("could not open {Url}: {Message}", url, ex.Message); }
+    }
+
+    public void Dispose()
+    {
+        _stop.Cancel();
+        if (_app is { } app)
+        {
+            app.StopAsync().GetAwaiter().GetResult();
+            ((IDisposable)app).Dispose();
+        }
+        Updates.Dispose();
+        LoggerFactory.Dispose();
+        _stop.Dispose();
+    }
+}

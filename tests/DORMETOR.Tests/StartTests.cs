@@ -1,0 +1,54 @@
+using System.Diagnostics;
+using System.Text.Json;
+using DORMETOR.App;
+using DORMETOR.App.Hosting;
+using DORMETOR.Core.Settings;
+
+namespace DORMETOR.Tests;
+
+public class StartTests
+{
+    [Fact]
+    public async Task Start_CreatesDefaultSettings_AndServesUpdateStatusOverHttpAndHttps()
+    {
+        var https = TestServer.FreePort();
+        using var s = new TestServer(st => st.HttpsPort = https);
+        Assert.Contains("\"listenPort\"", File.ReadAllText(Path.Combine(s.Folder, "settings.json")));
+
+        using var status = JsonDocument.Parse(await s.Http.GetStringAsync("api/update"));
+        Assert.Equal(s.Server.Version, status.RootElement.GetProperty("current").GetString());
+
+        using var handler = new HttpClientHandler { ServerCertificateCustomValidationCallback = (_, cert, _, _) => cert!.Subject.Length > 0 };
+        using var tls = new HttpClient(handler);
+        var page = await tls.GetAsync($"https://127.0.0.1:{https}/api/update");
+        Assert.True(page.IsSuccessStatusCode);
+        Assert.True(File.Exists(Path.Combine(s.Folder, "certificates", "ca.crt")));
+    }
+
+    [Fact]
+    public void Start_WithBrokenSettingsFile_ExitsWith2()
+    {
+        var folder = Directory.CreateTempSubdirectory("dormetor-").FullName;
+        var settings = Path.Combine(folder, "settings.json");
+        File.WriteAllText(settings, "{ \"listenPort\": ");
+        var start = new ProcessStartInfo("dotnet") { RedirectStandardError = true, RedirectStandardOutput = true };
+        start.ArgumentList.Add(Path.Combine(AppContext.BaseDirectory, "dormetor-server.dll"));
+        start.ArgumentList.Add("--settings");
+        start.ArgumentList.Add(settings);
+        using var p = Process.Start(start)!;
+        var error = p.StandardError.ReadToEnd();
+        Assert.True(p.WaitForExit(60_000));
+        Assert.Equal(2, p.ExitCode);
+        Assert.Contains("not valid", error);
+    }
+
+    [Fact]
+    public void Start_OnATakenPort_Throws()
+    {
+        using var s = new TestServer();
+        var options = StartOptions.Parse(["--headless"]);
+        options.DataFolder = s.Folder;
+        using var second = new DormetorServer(new AppSettings { ListenPort = s.Settings.ListenPort, HttpsPort = -1 }, options);
+        Assert.ThrowsAny<IOException>(second.Start);
+    }
+}
