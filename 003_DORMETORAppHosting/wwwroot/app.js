@@ -1,0 +1,233 @@
+'use strict';
+// The pilot and controller page: a session, the /ws state feed, and the REST commands.
+const $ = DM.$;
+const q = new URLSearchParams(location.search);
+let ws, retry, role = q.get('role') === 'atc' ? 'atc' : 'pilot', flightId = null, selId = null, layer = null, last = null;
+
+function say(text, ok) { const m = $('msg'); m.textContent = text || ''; m.className = ok ? 'ok' : 'err'; }
+async function call(method, path, body) {
+  try { const r = await DM.api(method, path, body); say('ok', true); return r; } catch (e) { say(e.message); return null; }
+}
+function bind(id, fn) { $(id).addEventListener('click', e => { e.preventDefault(); fn(); }); }
+function onForm(f, fn) { f.addEventListener('submit', e => { e.preventDefault(); fn(DM.form(f)); }); }
+const flightPath = (id, verb) => '/api/flights/' + encodeURIComponent(id) + '/' + verb;
+
+// ---- the socket ---------------------------------------------------------------------------
+function connect() {
+  clearTimeout(retry);
+  if (ws) { ws.onclose = null; ws.close(); }
+  $('pilot').hidden = role !== 'pilot'; $('atc').hidden = role !== 'atc';
+  const url = (location.protocol === 'https:' ? 'wss://' : 'ws://') + location.host + '/ws?session=' +
+    encodeURIComponent(DM.session) + '&role=' + role + '&name=' + encodeURIComponent($('name').value.trim());
+  ws = new WebSocket(url);
+  ws.onopen = () => {
+    $('conn').textContent = 'live as ' + (role === 'atc' ? 'controller' : 'pilot');
+    ws.send(JSON.stringify({ type: 'ui', viewport: [innerWidth, innerHeight, devicePixelRatio || 1] }));
+  };
+  ws.onmessage = e => {
+    const m = JSON.parse(e.data);
+    if (m.type === 'session') DM.session = m.id;
+    else if (m.type === 'state') showPilot(m);
+    else if (m.type === 'atc') showAtc(m);
+    else if (m.type === 'voice') say('voice: ' + (m.text || m.reason));
+  };
+  ws.onclose = e => {
+    $('conn').textContent = 'offline';
+    const why = { 4003: 'controller seat refused: enter the controller id', 4004: 'join a session first', 4005: 'the session closed', 4008: 'connection too slow' }[e.code];
+    if (why) say(why);
+    if (e.code !== 4003 && e.code !== 4004) retry = setTimeout(connect, 3000);
+  };
+}
+setInterval(() => { if (ws && ws.readyState === 1) ws.send('{"type":"ping"}'); }, 20000);
+
+// ---- what the messages carry --------------------------------------------------------------
+function unitOptions(sel, hits, units) {
+  const keep = sel.value, seen = new Set();
+  sel.textContent = '';
+  for (const h of hits) if (h.unitKey && !seen.has(h.unitKey)) { seen.add(h.unitKey); const o = DM.el('option', h.name + ' (' + h.type + ')'); o.value = h.unitKey; sel.append(o); }
+  for (const u of units || []) if (u.key && !seen.has(u.key)) { seen.add(u.key); const o = DM.el('option', u.name); o.value = u.key; sel.append(o); }
+  if (seen.has(keep)) sel.value = keep;
+}
+const hitsOf = a => a ? [].concat(a.inside || [], a.ahead || [], a.vertical || []) : [];
+
+function ownText(f, st, extra) {
+  if (!f) return 'no flight';
+  const p = st ? DM.fmt(st.latitude, 5) + ' ' + DM.fmt(st.longitude, 5) : 'no position';
+  return [f.callsign + (f.code ? ' · code ' + f.code : '') + ' · ' + (f.simulator || f.kind || '') + ' · ' + (f.departure || '') + ' → ' + (f.destination || ''),
+    'position ' + p + (st ? ' · ' + DM.fmt(st.altitudeMslFt) + ' ft · GS ' + DM.fmt(st.groundSpeedKt) + ' kt · HDG ' + DM.fmt(st.headingTrueDeg) + ' · VS ' + DM.fmt(st.verticalSpeedFpm) + ' fpm' : ''),
+    'squawk ' + f.squawk + (f.assignedSquawk ? ' (assigned ' + f.assignedSquawk + ')' : '') + ' · COM1 ' + DM.fmt(f.com1Mhz, 3) + ' / ' + DM.fmt(f.com1StandbyMhz, 3) +
+      (f.onFrequency ? ' · on ' + f.onFrequency : '') + ' · mode ' + (f.mode || '') + ' · ×' + f.timeFactor + (f.nextWaypoint ? ' · next ' + f.nextWaypoint : ''),
+    extra || ''].join('\n');
+}
+
+function showRadio(f, ai, voice) {
+  const r = $('radio'); r.textContent = '';
+  const line = t => r.append(DM.el('div', t));
+  if (f) line('COM1 ' + DM.fmt(f.com1Mhz, 3) + (f.onFrequency ? ' · ' + f.onFrequency : ' · no unit on frequency'));
+  if (ai && ai.unitOnCom1) line('AI unit on COM1: ' + ai.unitOnCom1);
+  if (ai && ai.last) line(DM.time(ai.last.utc) + ' ' + ai.last.unitName + ': ' + ai.last.spoken);
+  if (ai && ai.heard) line('heard: ' + ai.heard.transcript);
+  if (ai && ai.feedback) line('feedback: ' + ai.feedback);
+  if (ai && (ai.readback || ai.sayAgain)) line((ai.readback ? 'readback due ' : '') + (ai.sayAgain ? 'say again possible' : ''));
+  for (const t of (voice && voice.tx) || []) line('on air: ' + (t.label || t.identity || '') + ' ' + DM.fmt(t.freq, 3));
+  const ev = $('events'); ev.textContent = '';
+  if (!f) return;
+  for (const c of (f.clearances || []).slice(-5)) ev.append(DM.el('li', DM.time(c.utc) + ' ' + c.unitName + ' ' + c.kind + ': ' + c.text, 'clr'));
+  for (const e of (f.events || []).slice(-15).reverse()) ev.append(DM.el('li', DM.time(e.utc) + ' ' + e.kind + ' ' + e.text));
+}
+
+function showMap(st, traffic) {
+  const img = $('tile'), dot = $('dot');
+  if (!st || !layer) { img.hidden = dot.hidden = true; }
+  else {
+    const z = 11, n = 1 << z, lat = st.latitude * Math.PI / 180;
+    const x = (st.longitude + 180) / 360 * n, y = (1 - Math.log(Math.tan(lat) + 1 / Math.cos(lat)) / Math.PI) / 2 * n;
+    const src = '/api/tiles/' + layer + '/' + z + '/' + Math.floor(x) + '/' + Math.floor(y) + '.png';
+    if (img.getAttribute('src') !== src) img.src = src;
+    img.hidden = dot.hidden = false;
+    dot.style.left = ((x % 1) * 256 - 4) + 'px'; dot.style.top = ((y % 1) * 256 - 4) + 'px';
+  }
+  $('traffic').textContent = (traffic || []).map(t => t.callsign + ' ' + DM.fmt(t.altFt) + ' ft ' + (t.frame || '')).join(' · ');
+}
+
+function showRoom(room) {
+  if (!room) return;
+  $('roomInfo').textContent = 'session ' + room.codeText + (room.controllerCodeText ? ' · controller id ' + room.controllerCodeText : '') +
+    ' · ' + room.flights + '/' + room.maxFlights + ' aircraft · ' + room.pilots + ' pilots · ' + room.controllers + ' controllers · ' + room.joinUrl;
+}
+
+function showPilot(m) {
+  last = m;
+  const f = m.flight, st = m.state;
+  flightId = f ? f.id : null;
+  $('own').textContent = ownText(f, st, (m.source ? m.source.name + ': ' + m.source.status : '') +
+    (m.roomPaused ? ' · PAUSED' : '') + (m.ended ? ' · ended: ' + m.ended.callsign + ' ' + m.ended.reason : ''));
+  $('own').className = 'box';
+  $('own').dataset.pos = st ? DM.fmt(st.latitude, 5) + ' ' + DM.fmt(st.longitude, 5) : '';
+  unitOptions($('fCall').unit, hitsOf(m.airspace), m.ai && m.ai.units);
+  showRadio(f, m.ai, m.voice);
+  showMap(st, m.traffic);
+  showRoom(m.room);
+}
+
+function showAtc(m) {
+  last = m;
+  const tb = $('flights').tBodies[0]; tb.textContent = '';
+  let sel = null;
+  for (const f of m.flights) {
+    const st = f.state || {}, tr = document.createElement('tr');
+    if (f.id === selId) { tr.className = 'sel'; sel = f; }
+    const lastEv = (f.events || []).slice(-1)[0];
+    for (const t of [f.callsign, DM.fmt(st.latitude, 4) + ' ' + DM.fmt(st.longitude, 4), DM.fmt(st.altitudeMslFt), DM.fmt(st.groundSpeedKt),
+      f.squawk, DM.fmt(f.com1Mhz, 3), f.onFrequency || '', lastEv ? lastEv.text : '']) tr.append(DM.el('td', t));
+    tr.addEventListener('click', () => { selId = f.id; showAtc(last); });
+    tb.append(tr);
+  }
+  $('sel').textContent = sel ? sel.callsign + (sel.pilotOnline ? '' : ' (pilot offline)') : '(click a row)';
+  unitOptions($('fClr').unit, hitsOf(sel && sel.airspace), m.units);
+  const g = sel && sel.ground;
+  const fill = (id, list) => { const d = $(id); d.textContent = ''; for (const v of list || []) { const o = document.createElement('option'); o.value = v; d.append(o); } };
+  fill('hps', g && g.taxiOptions.map(o => o.holdingPoint)); fill('vacs', g && g.vacateOptions); fill('parks', g && g.parkingOptions);
+  $('gText').textContent = g ? g.text + (g.hint ? ' · ' + g.hint : '') : '';
+  const u = $('units'); u.textContent = '';
+  for (const x of m.units) {
+    const l = DM.el('label', null, 'unit'), c = document.createElement('input');
+    c.type = 'checkbox'; c.checked = x.active;
+    c.addEventListener('change', () => call('PUT', '/api/units/' + encodeURIComponent(x.key) + '/active', { active: c.checked }));
+    l.append(c, ' ' + x.name + ' ' + (x.frequency || ''));
+    u.append(l);
+  }
+  $('roomState').textContent = (m.roomPaused ? 'PAUSED' : 'running') + (m.timeFactor ? ' · ×' + m.timeFactor : '') +
+    ' · ' + m.pilots + ' pilots' + (m.exam && m.exam.id ? ' · exam ' + m.exam.id : '') + (m.observer ? ' · observer' : '');
+  showRadio(sel, sel && sel.ai, m.voice);
+  showMap(sel && sel.state, m.flights.filter(f => f !== sel).map(f => ({ callsign: f.callsign, altFt: f.state && f.state.altitudeMslFt })));
+  showRoom(m.room);
+}
+
+// ---- pilot commands -----------------------------------------------------------------------
+onForm($('fStart'), async v => {
+  const via = v.via ? v.via.split(',').map(s => s.trim()).filter(Boolean)
+    .map(s => /^[A-Za-z]{4}$/.test(s) ? { icao: s.toUpperCase() } : { name: s }) : [];
+  const r = await call('POST', '/api/session/sim', { from: v.from || null, to: v.to || null, via, cruiseAltFt: DM.num(v.cruise), callsign: v.callsign || null });
+  if (r) say('flight ' + r.callsign + ' started' + (r.room ? ' in session ' + r.room : ''), true);
+});
+onForm($('fSeat'), v => call('POST', '/api/session/xplane', { callsign: v.callsign || null, simulator: v.simulator }));
+onForm($('fRejoin'), v => call('POST', '/api/session/rejoin', { code: v.code, room: v.room || null }));
+for (const f of document.querySelectorAll('#steer form')) onForm(f, v => {
+  if (!flightId) return say('no flight');
+  const cmd = f.dataset.cmd, n = DM.num;
+  const body = { direct: { name: v.name || null, lat: n(v.lat), lon: n(v.lon) }, altitude: { altFt: n(v.altFt), now: v.now },
+    heading: { deg: n(v.deg) }, hold: { name: v.name || null, right: v.right }, time: { factor: n(v.factor) },
+    squawk: { code: parseInt(v.code, 10), mode: v.mode }, com1: { activeMhz: n(v.activeMhz), standbyMhz: n(v.standbyMhz), swap: v.swap } }[cmd];
+  call('POST', flightPath(flightId, cmd), body);
+});
+const own = verb => () => flightId ? call('POST', flightPath(flightId, verb), {}) : say('no flight');
+bind('bContinue', own('continue'));
+bind('bReadback', own('readback'));
+bind('bSayAgain', own('sayagain'));
+onForm($('fCall'), v => flightId ? call('POST', flightPath(flightId, 'call'), { unit: v.unit, text: v.text }) : say('no flight'));
+bind('bEnd', () => call('POST', '/api/session/end'));
+
+// ---- controller commands ------------------------------------------------------------------
+const mine = (verb, body) => selId ? call('POST', flightPath(selId, verb), body) : say('select a flight');
+onForm($('fCode'), async v => { if (await call('POST', '/api/atc/code', { code: v.code })) connect(); });
+onForm($('fClr'), v => mine('clearance', { unit: v.unit, kind: v.kind, via: v.via || null, altFt: DM.num(v.altFt), report: v.report || null, text: v.text || null }));
+onForm($('fAck'), v => mine('ack', { designator: v.designator, name: v.name }));
+onForm($('fSqk'), v => mine('assign-squawk', { code: parseInt(v.code, 10) }));
+onForm($('fTaxi'), v => mine('taxi', { holdingPoint: v.holdingPoint || null, via: v.via ? v.via.split(/[ ,]+/) : null, holdShort: v.holdShort || null }));
+onForm($('fVacate'), v => mine('vacate', { taxiway: v.taxiway }));
+onForm($('fPark'), v => mine('taxitoparking', { parking: v.parking }));
+for (const b of document.querySelectorAll('[data-g]')) b.addEventListener('click', () => mine(b.dataset.g, {}));
+bind('bEndAtc', () => mine('end'));
+bind('bPause', () => call('PUT', '/api/room/pause', { paused: true }));
+bind('bResume', () => call('PUT', '/api/room/pause', { paused: false }));
+bind('bExams', async () => {
+  const d = await call('GET', '/api/exams'), ul = $('exams'); ul.textContent = '';
+  for (const x of (d && d.exams) || []) {
+    const li = DM.el('li', x.id + ' · ' + x.participants.map(p => p.label).join(', ') + ' · render ' + x.renderState + ' ');
+    for (const p of x.participants.filter(p => p.flightId)) {
+      const a = DM.el('a', 'replay ' + p.label + ' '); a.target = '_blank';
+      a.href = 'replay.html?exam=' + encodeURIComponent(x.id) + '&p=' + encodeURIComponent(p.session) + '&session=' + encodeURIComponent(DM.session);
+      li.append(a);
+    }
+    const b = DM.el('button', 'Render MP4');
+    b.onclick = () => call('POST', '/api/exams/' + encodeURIComponent(x.id) + '/render', {});
+    li.append(b); ul.append(li);
+  }
+});
+bind('bTf', () => call('PUT', '/api/room/time-factor', { factor: DM.num($('tf').value) }));
+
+// ---- rooms, charts and the start ----------------------------------------------------------
+onForm($('fJoin'), async v => {
+  const r = await call('POST', '/api/rooms/join', { code: v.code, controllerCode: v.controllerCode || null });
+  if (r) { role = r.role; document.querySelector('[name=role][value=' + role + ']').checked = true; showRoom(r.room); connect(); }
+});
+onForm($('fChart'), async v => {
+  const a = await call('GET', '/api/aerodromes/' + encodeURIComponent(v.icao));
+  const ul = $('docs'); ul.textContent = '';
+  for (const d of (a && a.documents) || []) {
+    const li = DM.el('li'), base = '/api/aerodromes/' + encodeURIComponent(a.icao) + '/docs/' + encodeURIComponent(d.id);
+    const pdf = DM.el('a', d.title || d.id); pdf.href = base; pdf.target = '_blank'; li.append(pdf);
+    for (let p = 1; p <= Math.min(d.pages || 1, 8); p++) { const l = DM.el('a', ' p' + p); l.href = base + '/' + p + '.png'; l.target = '_blank'; li.append(l); }
+    ul.append(li);
+  }
+});
+for (const r of document.querySelectorAll('[name=role]')) {
+  r.checked = r.value === role;
+  r.addEventListener('change', () => { role = r.value; connect(); });
+}
+$('name').addEventListener('change', connect);
+
+(async () => {
+  try {
+    await DM.hello();
+    const s = await DM.api('GET', '/api/state');
+    const layers = s.tiles || s.layers || [];
+    layer = layers.length ? layers[0].id : null;
+    if (s.edition === 'web') {
+      $('room').hidden = false;
+      if (q.get('join')) $('fJoin').code.value = q.get('join');
+    }
+  } catch (e) { say(e.message); }
+  connect();
+})();

@@ -1,0 +1,75 @@
+'use strict';
+// Admin settings: every row with its value, edit, reset, and the audit trail.
+const $ = DM.$;
+const say = (t, ok) => { $('msg').textContent = t || ''; $('msg').className = ok ? 'ok' : 'err'; };
+const key = k => '/api/admin/settings/' + encodeURIComponent(k);
+
+async function guarded(fn) {
+  try { await fn(); } catch (e) {
+    if (/40[13]|login|admin/i.test(e.message)) { $('login').hidden = false; $('page').hidden = true; }
+    say(e.message);
+  }
+}
+
+/** The editor of one setting: a switch, a list, a number or JSON text, as its type asks. */
+function editor(s) {
+  const t = String(s.type).toLowerCase();
+  let e;
+  if (t === 'bool') { e = document.createElement('input'); e.type = 'checkbox'; e.checked = s.value === true; e.read = () => e.checked; }
+  else if (s.allowed && s.allowed.length) {
+    e = document.createElement('select');
+    for (const a of s.allowed) { const o = DM.el('option', a); o.value = a; e.append(o); }
+    e.value = s.value; e.read = () => e.value;
+  } else {
+    e = document.createElement('input');
+    const num = t === 'double' || t === 'int';
+    e.size = 16; e.value = typeof s.value === 'string' ? s.value : JSON.stringify(s.value);
+    if (num) { e.type = 'number'; e.step = s.step || 'any'; if (s.min != null) e.min = s.min; if (s.max != null) e.max = s.max; }
+    e.read = () => num ? Number(e.value) : t === 'string' || t === 'enum' ? e.value : JSON.parse(e.value);
+  }
+  return e;
+}
+
+async function load() {
+  const v = await DM.api('GET', '/api/admin/settings');
+  $('login').hidden = true; $('page').hidden = false;
+  $('file').textContent = v.file || '';
+  const il = $('issues'); il.textContent = '';
+  for (const i of v.issues || []) il.append(DM.el('li', i.severity + ': ' + i.message));
+  const tb = $('rows'); tb.textContent = '';
+  for (const g of v.groups) {
+    const h = document.createElement('tr'), th = DM.el('th', g.name); th.colSpan = 5; h.append(th); tb.append(h);
+    for (const s of g.settings) {
+      const tr = document.createElement('tr'), ed = editor(s), target = document.createElement('input');
+      const name = DM.el('td', s.label + (s.unit ? ' (' + s.unit + ')' : '')); name.title = s.key + (s.help ? '\n' + s.help : '');
+      if (!s.isDefault) name.className = 'clr';
+      target.size = 6; target.placeholder = s.scope === 'global' || s.scope === 'Global' ? '' : String(s.scope).toLowerCase();
+      target.disabled = !target.placeholder;
+      const save = DM.el('button', 'Save'), reset = DM.el('button', 'Reset');
+      save.onclick = () => guarded(async () => {
+        await DM.api('PUT', key(s.key), { value: ed.read(), target: target.value.trim() || null });
+        say(s.key + ' saved', true); await load();
+      });
+      reset.onclick = () => guarded(async () => {
+        await DM.api('POST', key(s.key) + '/reset', { target: target.value.trim() || null });
+        say(s.key + ' reset', true); await load();
+      });
+      const overrides = Object.entries(s.overrides || {}).map(([k, x]) => k + '=' + JSON.stringify(x)).join(' ');
+      const val = DM.el('td'); val.append(ed, overrides ? DM.el('div', overrides, 'muted') : '');
+      const tgt = DM.el('td'); tgt.append(target);
+      const act = DM.el('td'); act.append(save, ' ', reset);
+      tr.append(name, val, tgt, act, DM.el('td', s.changedUtc ? DM.time(s.changedUtc) + ' ' + (s.changedBy || '') : 'default ' + JSON.stringify(s.default), 'muted'));
+      tb.append(tr);
+    }
+  }
+  const a = await DM.api('GET', '/api/admin/settings/audit?limit=50');
+  const ol = $('audit'); ol.textContent = '';
+  for (const x of a.entries) ol.append(DM.el('li', x.utc + ' ' + x.by + ' ' + x.action + ' ' + x.key + (x.target ? ' [' + x.target + ']' : '') +
+    ': ' + JSON.stringify(x.old) + ' → ' + JSON.stringify(x.new)));
+}
+
+$('fLogin').onsubmit = e => {
+  e.preventDefault();
+  guarded(async () => { await DM.api('POST', '/api/admin/login', { password: e.target.password.value }); say('logged in', true); await load(); });
+};
+guarded(load);
