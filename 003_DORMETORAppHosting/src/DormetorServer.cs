@@ -3,8 +3,13 @@ using System.Net;
 using System.Net.NetworkInformation;
 using System.Net.Sockets;
 using System.Reflection;
+using DORMETOR.Core.Aerodromes;
+using DORMETOR.Core.Airspaces;
+using DORMETOR.Core.Exams;
+using DORMETOR.Core.Geo;
 using DORMETOR.Core.Security;
 using DORMETOR.Core.Settings;
+using DORMETOR.Core.Tiles;
 using DORMETOR.Core.Updates;
 using Microsoft.AspNetCore.Builder;
 using Microsoft.AspNetCore.Hosting;
@@ -44,6 +49,21 @@ public sealed class DormetorServer : IDisposable
 
         Updates = new UpdateChecker(settings.UpdateUrl, Version, LoggerFactory.CreateLogger<UpdateChecker>());
         Updater = new Updater(ExeFolder, Path.Combine(DataFolder, "updates"), LoggerFactory.CreateLogger<Updater>());
+
+        Airspaces = new AirspaceStore(Path.Combine(DataFolder, "airspaces.geojson"), Http, LoggerFactory.CreateLogger<AirspaceStore>())
+            { IdentifyUrl = settings.AirspacesUrl };
+        Tiles = new TileService(Path.Combine(DataFolder, "tiles"), Http, LoggerFactory.CreateLogger<TileService>())
+            { MaxCacheBytes = settings.TileCacheMaxBytes };
+        Terrain = new TerrainService(Tiles, LoggerFactory.CreateLogger<TerrainService>());
+        Charts = new PdfPageRenderer(Path.Combine(DataFolder, "chart-cache"));
+        Aerodromes = new AerodromeIndex(settings.ResolveAerodromesFolder(ExeFolder), LoggerFactory.CreateLogger<AerodromeIndex>());
+        ExamKit = new ExamKit(settings.ExamKitFolder, ExeFolder, DataFolder, settings.ToolsFolder, ExamKit.LegacyToolsFolder,
+            () => Exams?.Active == true, LoggerFactory.CreateLogger<ExamKit>());
+        Tools = new RecordingTools(() => ExamKit.ToolsFolder, LoggerFactory.CreateLogger<RecordingTools>());
+        Exams = new ExamManager(settings.RecordingsFolder, FlightCodes, LoggerFactory.CreateLogger<ExamManager>(),
+            defaultFolder: () => ExamKit.RecordingsFolder);
+        Recorder = new ExamRecorder(Exams, LoggerFactory.CreateLogger<ExamRecorder>());
+        Audio = new AudioStore(Exams, LoggerFactory.CreateLogger<AudioStore>());
     }
 
     /// <summary>The informational version of an assembly, without the source revision suffix.</summary>
@@ -63,12 +83,50 @@ public sealed class DormetorServer : IDisposable
     public string ExeFolder => AppContext.BaseDirectory;
     public string ShippedDataFolder => Path.Combine(ExeFolder, "data");
     public string LogFile { get; }
+    string CertificatesFolder => Path.Combine(DataFolder, "certificates");
     public ILoggerFactory LoggerFactory { get; }
     public ILogger Log { get; }
     public int HttpsPort => Settings.EffectiveHttpsPort;
     public bool IsWeb => Settings.IsWeb;
     public UpdateChecker Updates { get; }
     public Updater Updater { get; }
+    public AirspaceStore Airspaces { get; }
+    public TileService Tiles { get; }
+    public TerrainService Terrain { get; }
+    public PdfPageRenderer Charts { get; }
+    public AerodromeIndex Aerodromes { get; }
+    public ExamKit ExamKit { get; }
+    public RecordingTools Tools { get; }
+    public ExamManager Exams { get; }
+    public ExamRecorder Recorder { get; }
+    public AudioStore Audio { get; }
+    /// <summary>The client of the outside services (airspaces, tiles).</summary>
+    static readonly HttpClient Http = new() { Timeout = TimeSpan.FromSeconds(30) };
+
+    /// <summary>The codes of the flights an exam can take in.</summary>
+    IEnumerable<string> FlightCodes() => [];
+
+    /// <summary>The folder the Skybriefing download writes to when none is chosen.</summary>
+    public string AerodromesDownloadFolder => Settings.ResolveAerodromesFolder(ExeFolder) ?? Path.Combine(DataFolder, "aerodromes");
+
+    /// <summary>Rebuilds the aerodrome index from the aerodromes folder (any thread).</summary>
+    public void ReloadAerodromes() => Aerodromes.Load(Settings.ResolveAerodromesFolder(ExeFolder));
+
+    public void SetAerodromesFolder(string folder)
+    {
+        Settings.AerodromesFolder = folder;
+        Settings.Save(SettingsPath);
+        ReloadAerodromes();
+    }
+
+    /// <summary>Saves the recordings folder; false when it applies only after the running exam ends.</summary>
+    public bool SetRecordingsFolder(string folder)
+    {
+        var now = Exams.SetFolder(folder);
+        Settings.RecordingsFolder = folder;
+        Settings.Save(SettingsPath);
+        return now;
+    }
 
     /// <summary>Raised (from any thread) when the process must end, e.g. after an update started the new exe.</summary>
     public Action? ExitRequested { get; set; }
@@ -90,26 +148,49 @@ public sealed class DormetorServer : IDisposable
             k.ListenAnyIP(Settings.ListenPort);
             if (HttpsPort > 0)
             {
-                var certificates = LocalCertificates.LoadOrCreate(Path.Combine(DataFolder, "certificates"),
+                var certificates = LocalCertificates.LoadOrCreate(CertificatesFolder,
                     [Dns.GetHostName(), "localhost"], LocalAddresses().Append(IPAddress.Loopback), Log);
                 k.ListenAnyIP(HttpsPort, o => o.UseHttps(certificates.ServerCertificate));
             }
         });
         builder.Services.AddSingleton(this);
         builder.Services.AddSingleton(Settings);
+        builder.Services.AddSingleton(Airspaces);
+        builder.Services.AddSingleton(Tiles);
+        builder.Services.AddSingleton(Charts);
+        builder.Services.AddSingleton(Aerodromes);
+        builder.Services.AddSingleton(Tools);
+        builder.Services.AddSingleton(Exams);
+        builder.Services.AddSingleton(Audio);
 
         var app = builder.Build();
         SecurityHeaders.Use(app, IsWeb);
         app.UseWebSockets();
+        // Exam pages and routes exist only where the exam kit is installed.
+        app.Use(async (ctx, next) =>
+        {
+            if (ExamKit.IsExamPath(ctx.Request.Path.Value) && !ExamKit.Enabled)
+            {
+                ctx.Response.StatusCode = StatusCodes.Status404NotFound;
+                await ctx.Response.WriteAsJsonAsync(new { error = ExamKit.NotInstalledError });
+                return;
+            }
+            await next();
+        });
         app.UseDefaultFiles();
         app.UseStaticFiles();
         UpdateEndpoints.Map(app);
+        // The local CA for the trust page: a device that installs it trusts the HTTPS address.
+        app.MapGet("/ca.crt", () => File.Exists(Path.Combine(CertificatesFolder, "ca.crt"))
+            ? Results.File(Path.Combine(CertificatesFolder, "ca.crt"), "application/x-x509-ca-cert", "DORMETOR-CA.crt")
+            : Results.NotFound());
 
         app.Start();
         _app = app;
         Log.LogInformation("DORMETOR {Version} listening on {Urls}", Version, string.Join(", ", Urls()));
 
         if (Settings.CheckUpdates) Updates.Start(_stop.Token);
+        _ = Airspaces.LoadAsync(TimeSpan.FromDays(7), _stop.Token);
         if (_options.OpenBrowser) OpenInBrowser();
     }
 

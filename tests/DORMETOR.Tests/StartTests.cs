@@ -22,7 +22,8 @@ public class StartTests
         using var tls = new HttpClient(handler);
         var page = await tls.GetAsync($"https://127.0.0.1:{https}/api/update");
         Assert.True(page.IsSuccessStatusCode);
-        Assert.True(File.Exists(Path.Combine(s.Folder, "certificates", "ca.crt")));
+        var ca = await s.Http.GetByteArrayAsync("ca.crt");
+        Assert.Equal("DORMETOR local CA", System.Security.Cryptography.X509Certificates.X509CertificateLoader.LoadCertificate(ca).GetNameInfo(System.Security.Cryptography.X509Certificates.X509NameType.SimpleName, false));
     }
 
     [Fact]

@@ -110,14 +110,14 @@ public static partial class EvfrUiListing
                 // Href is an empty string, not null, when the element has none. A guessed name
                 // ends in .zip unless a ".pdf" was seen, so it counts as an archive.
                 files.Add(new EvfrFile(
-                    Href: e.Href ?? "",
-                    Filename: name,
-                    Label: e.Text.Length > 0 ? e.Text : e.Title ?? name,
-                    Set: setLabel,
+                    Url: e.Href ?? "",
+                    FileName: name,
+                    Text: e.Text.Length > 0 ? e.Text : e.Title ?? name,
+                    Section: setLabel,
                     Date: date,
-                    IsArchive: name.EndsWith(".zip", StringComparison.OrdinalIgnoreCase),
-                    UiPath: e.Path,
-                    UiTab: e.Tab));
+                    IsZip: name.EndsWith(".zip", StringComparison.OrdinalIgnoreCase),
+                    Selector: e.Path,
+                    Tab: e.Tab));
             }
             else if (e.Visible && IsEditionMarker(e))
                 // A label of this shape is an edition *heading* the download buttons hang
@@ -204,19 +204,19 @@ public static partial class EvfrUiListing
             // The group's single download is the package href itself; the set's date comes
             // from the folder, so no UI-button label is needed here.
             var file = new EvfrFile(
-                Href: info.Href,
-                Filename: $"eVFRM_{ed}",
-                Label: info.Labels.FirstOrDefault() ?? ed,
-                Set: info.Labels.FirstOrDefault(),
+                Url: info.Href,
+                FileName: $"eVFRM_{ed}",
+                Text: info.Labels.FirstOrDefault() ?? ed,
+                Section: info.Labels.FirstOrDefault(),
                 Date: info.Date,
-                IsArchive: false,
-                UiPath: null,
-                UiTab: null);
+                IsZip: false,
+                Selector: null,
+                Tab: null);
             // Example description: "dd MMM yyyy · eAIP package · previous edition · A / B", with
             // at most two labels listed.
             result.Add(new EvfrSet(info.Date, state,
                 $"{date} · eAIP package · {label}" + (info.Labels.Count > 0 ? " · " + string.Join(" / ", info.Labels.Take(2)) : ""),
-                [file], Href: info.Href));
+                [file], PackageUrl: info.Href));
         }
         return result;
     }

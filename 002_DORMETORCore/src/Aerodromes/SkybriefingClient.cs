@@ -154,7 +154,7 @@ public sealed class SkybriefingClient : IAsyncDisposable
         // browser is found there.
         if (toolsFolder is not null)
         {
-            var tools = RecordingTools.FindChromium(toolsFolder);
+            var tools = RecordingTools.FindChromium(toolsFolder, false);
             if (tools is not null)
                 yield return tools;
         }

@@ -1,7 +1,7 @@
 using System.Text.RegularExpressions;
 using Microsoft.Extensions.Logging;
 using Microsoft.Extensions.Logging.Abstractions;
-using RecordingTools;
+using static DORMETOR.Core.Exams.RecordingTools;
 
 namespace DORMETOR.Core.Exams;
 

@@ -36,6 +36,8 @@ public sealed class AppSettings
 
     public bool CheckUpdates { get; set; } = true;
     public string UpdateUrl { get; set; } = "https://updates.example/update/manifest.xml";
+    /// <summary>The map server's identify service the airspaces are fetched from.</summary>
+    public string AirspacesUrl { get; set; } = "https://api3.geo.admin.ch/rest/services/api/MapServer/identify";
 
     public SimulatedFlightPlan Simulation { get; set; } = new();
 
