@@ -29,6 +29,8 @@ public sealed class DormetorServer : IDisposable
     private readonly FileLoggerProvider _fileLog;
     private readonly CancellationTokenSource _stop = new();
     private WebApplication? _app;
+    /// <summary>The client of the map data services (airspaces, tiles, terrain, aircraft register).</summary>
+    private readonly HttpClient _http;
 
     public DormetorServer(AppSettings settings, StartOptions options)
     {
@@ -50,9 +52,10 @@ public sealed class DormetorServer : IDisposable
         Updates = new UpdateChecker(settings.UpdateUrl, Version, LoggerFactory.CreateLogger<UpdateChecker>());
         Updater = new Updater(ExeFolder, Path.Combine(DataFolder, "updates"), LoggerFactory.CreateLogger<Updater>());
 
-        Airspaces = new AirspaceStore(Path.Combine(DataFolder, "airspaces.geojson"), Http, LoggerFactory.CreateLogger<AirspaceStore>())
-            { IdentifyUrl = settings.AirspacesUrl };
-        Tiles = new TileService(Path.Combine(DataFolder, "tiles"), Http, LoggerFactory.CreateLogger<TileService>())
+        _http = settings.MapDataUrl.Length > 0 ? new HttpClient(new MapDataRedirect(settings.MapDataUrl)) : new HttpClient();
+        _http.Timeout = TimeSpan.FromSeconds(30);
+        Airspaces = new AirspaceStore(Path.Combine(DataFolder, "airspaces.geojson"), _http, LoggerFactory.CreateLogger<AirspaceStore>());
+        Tiles = new TileService(Path.Combine(DataFolder, "tiles"), _http, LoggerFactory.CreateLogger<TileService>())
             { MaxCacheBytes = settings.TileCacheMaxBytes };
         Terrain = new TerrainService(Tiles, LoggerFactory.CreateLogger<TerrainService>());
         Charts = new PdfPageRenderer(Path.Combine(DataFolder, "chart-cache"));
@@ -100,8 +103,16 @@ public sealed class DormetorServer : IDisposable
     public ExamManager Exams { get; }
     public ExamRecorder Recorder { get; }
     public AudioStore Audio { get; }
-    /// <summary>The client of the outside services (airspaces, tiles).</summary>
-    static readonly HttpClient Http = new() { Timeout = TimeSpan.FromSeconds(30) };
+    /// <summary>Sends the map data requests to the server <see cref="AppSettings.MapDataUrl"/> names, at the same paths.</summary>
+    sealed class MapDataRedirect(string baseUrl) : DelegatingHandler(new HttpClientHandler())
+    {
+        protected override Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken ct)
+        {
+            var to = new Uri(baseUrl);
+            request.RequestUri = new UriBuilder(request.RequestUri!) { Scheme = to.Scheme, Host = to.Host, Port = to.Port }.Uri;
+            return base.SendAsync(request, ct);
+        }
+    }
 
     /// <summary>The codes of the flights an exam can take in.</summary>
     IEnumerable<string> FlightCodes() => [];

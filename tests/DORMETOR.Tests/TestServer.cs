@@ -18,7 +18,7 @@ public sealed class TestServer : IDisposable
         Settings.ListenPort = FreePort();
         Settings.HttpsPort = -1;
         Settings.CheckUpdates = false;
-        Settings.AirspacesUrl = "http://127.0.0.1:1/identify";
+        Settings.MapDataUrl = "http://127.0.0.1:1";
         configure?.Invoke(Settings);
         Server = new DormetorServer(Settings, options);
         Server.Start();

@@ -1,6 +1,5 @@
 using DORMETOR.App.Hosting;
 using DORMETOR.Core.Aerodromes;
-using DORMETOR.Core.Aerodromes.Plugins;
 using DORMETOR.Core.Settings;
 using Microsoft.Extensions.Logging;
 

@@ -90,9 +90,6 @@ public sealed class AirspaceStore
         _log = log ?? NullLogger.Instance;
     }
 
-    /// <summary>The map server's identify service the layers are fetched from (a local stand-in in tests).</summary>
-    public string IdentifyUrl { get; set; } = "https://api3.geo.admin.ch/rest/services/api/MapServer/identify";
-
     public IReadOnlyList<Airspace> All => _airspaces;
     public string GeoJson => _geoJson;
     public string Status { get; private set; } = "not loaded";
@@ -431,7 +428,7 @@ public sealed class AirspaceStore
         {
             // Envelope lon 5.5–11.0, lat 45.5–48.2 in WGS84 (sr=4326), at most 500 results per
             // layer.
-            string url = IdentifyUrl
+            string url = "https://api3.geo.admin.ch/rest/services/api/MapServer/identify"
                        + "?geometry=5.5,45.5,11.0,48.2&geometryType=esriGeometryEnvelope"
                        + $"&layers=all:{layer}&tolerance=0&sr=4326&geometryFormat=geojson&returnGeometry=true&limit=500";
             using HttpResponseMessage resp = await _http.GetAsync(url, ct).ConfigureAwait(false);

@@ -36,8 +36,6 @@ public sealed class AppSettings
 
     public bool CheckUpdates { get; set; } = true;
     public string UpdateUrl { get; set; } = "https://updates.example/update/manifest.xml";
-    /// <summary>The map server's identify service the airspaces are fetched from.</summary>
-    public string AirspacesUrl { get; set; } = "https://api3.geo.admin.ch/rest/services/api/MapServer/identify";
 
     public SimulatedFlightPlan Simulation { get; set; } = new();
 
@@ -68,6 +66,11 @@ public sealed class AppSettings
     [JsonIgnore] public string VoiceSidecarUrl { get; set; } = "";
     /// <summary>Outbound STT key.</summary>
     [JsonIgnore] public string DeepgramKey { get; set; } = "";
+    /// <summary>Another server for the map data (tiles, terrain, airspaces, aircraft register) at the same paths; empty = the real ones.</summary>
+    [JsonIgnore] public string MapDataUrl { get; set; } = "";
+    /// <summary>Another address of the model API (Messages) and of the speech-to-text API; empty = the real ones.</summary>
+    [JsonIgnore] public string AnthropicUrl { get; set; } = "";
+    [JsonIgnore] public string DeepgramUrl { get; set; } = "";
     /// <summary>Outbound model key.</summary>
     [JsonIgnore] public string AnthropicKey { get; set; } = "";
     /// <summary>Refuse new Atlas use once the month's spend reaches this, USD. The ceiling, not an estimate.</summary>
