@@ -4,13 +4,8 @@ using DORMETOR.Core.Model;
 
 namespace DORMETOR.Core.Ai;
 
-public sealed class AiController
+public sealed partial class AiController
 {
-    private readonly FlightManager _fm;
-    private readonly AiServices _s;
-    private readonly AerodromeIndex _aerodromes;
-    public Room Room { get; }
-
     /// <summary>
     /// Builds what one decision for one flight is checked against, from its radio state and the
     /// handling unit.
@@ -59,7 +54,7 @@ public sealed class AiController
             _s.Procedures.Fis?.Squawks,
             // Once identified, a ground unit that hands the aircraft over
             // takes the place of the handover on file.
-            life.State is RadioState.IdentAssigned or RadioState.Identified
+            life.State is RadioState.Taxiing or RadioState.HoldingPoint
                 ? GroundHandoverFor(f, life, agent.Key) ?? life.Handover
                 : life.Handover,
             agent.Information && !InformationClearsHere(life, agent))

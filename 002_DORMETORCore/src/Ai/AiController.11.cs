@@ -88,8 +88,8 @@ public sealed partial class AiController
                 AiContact nextTower = ContactOf(GroundUnitAt(icao) ?? $"TWR|{icao}");
                 return Build(f, life, agent, "DEL.startup",
                     new Dictionary<string, string> { ["qnh"] = $"{v.Qnh}", ["nextUnit"] = nextTower.Name, ["nextFreq"] = nextTower.Freq },
-                    "request", v.Qnh, nextContact: nextTower,
-                    sampa: "~");
+                    "request", v.Qnh, contact: nextTower,
+                    clearanceUnit: "~");
             }
 
             case RadioState.TaxiRequest:
@@ -107,9 +107,9 @@ public sealed partial class AiController
                 if (rwy != null && WrongHoldingPoint(f, life, agent, rwy, v) is { } wrong) return wrong;   // refus + pas Effect
                 var dep = Build(f, life, agent, "TWR.departure.ready",
                     new Dictionary<string, string> { ["rwy"] = rwy!, ["wind"] = v.Wind, ["route"] = life.DepartureRoute!, ["atis"] = v.Atis },
-                    "ready_departure", null, null, rwy, life.DepartureRoute, sampa: "~");
+                    "ready_departure", null, null, rwy, life.DepartureRoute, clearanceUnit: "~");
                 // The runway is attached to the decision through Effect rather than set now.
-                if (rwy != null) Effect(dep, () => life.AssignedRunway = rwy);
+                if (rwy != null) Effect(dep, () => life.DepartureRunway = rwy);
                 return dep;
             }
 
@@ -118,7 +118,7 @@ public sealed partial class AiController
                 // A handover already set takes priority over the information unit.
                 AiContact then = life.Handover ?? InformationContact(f, life);
                 return Build(f, life, agent, "TWR.departure.exit", new Dictionary<string, string> { ["nextUnit"] = then.Name, ["nextFreq"] = then.Freq },
-                    "report_leaving", nextContact: then, sampa: "~");
+                    "report_leaving", contact: then, clearanceUnit: "~");
             }
 
             case RadioState.AfisDeparture:
@@ -130,10 +130,10 @@ public sealed partial class AiController
                 {
                     AiContact then = life.Handover ?? InformationContact(f, life);
                     return Build(f, life, agent, "AFIS.departure.exit", new Dictionary<string, string> { ["nextUnit"] = then.Name, ["nextFreq"] = then.Freq },
-                        "report_leaving", nextContact: then, sampa: "~");
+                        "report_leaving", contact: then, clearanceUnit: "~");
                 }
                 return Build(f, life, agent, "AFIS.departure", new Dictionary<string, string> { ["rwy"] = v.Runway, ["wind"] = v.Wind },
-                    "ready_departure", null, null, v.Runway, sampa: "~");
+                    "ready_departure", null, null, v.Runway, clearanceUnit: "~");
             }
 
             case RadioState.FisInitial:
@@ -142,7 +142,7 @@ public sealed partial class AiController
                 int qnh = RegionalQnh(f);
                 string key = life.State == RadioState.FisChange ? "FIS.change.initial" : "FIS.initial";
                 return Build(f, life, agent, key, new Dictionary<string, string> { ["qnh"] = qnh.ToString() },
-                    "initial_call", qnh, 7000, sampa: "~");
+                    "initial_call", qnh, 7000, clearanceUnit: "~");
             }
 
             case RadioState.EnRoute:
@@ -155,7 +155,7 @@ public sealed partial class AiController
                 }
                 if (t.Contains("leaving your frequency", StringComparison.OrdinalIgnoreCase)
                     || t.Contains("touch and go", StringComparison.OrdinalIgnoreCase))
-                    return Build(f, life, agent, "BLIND.touchgo.leave", null, "report_leaving", sampa: "~");
+                    return Build(f, life, agent, "BLIND.touchgo.leave", null, "report_leaving", clearanceUnit: "~");
                 // ALPS : la décision relève de ses propres règles
                 if (agent.Role == "ALPS")
                     return AlpsDecision(f, life, agent, t, now);
@@ -163,7 +163,7 @@ public sealed partial class AiController
                 // default tuple gives a null point.
                 var cross = _aerodromes.NearestReportingPoints(f.State?.Latitude ?? 0, f.State?.Longitude ?? 0, 6.0, 1).FirstOrDefault().Item1;
                 return Build(f, life, agent, "FIS.position", new Dictionary<string, string> { ["point"] = cross == null ? null : PointName(cross) },
-                    "position_report", sampa: "~");
+                    "position_report", clearanceUnit: "~");
 
             case RadioState.Warning:
                 // Remaining clear drops the whole crossing, so a later request starts from
@@ -173,7 +173,7 @@ public sealed partial class AiController
                     ForgetAerodromeSiblings(f, life);
                     life.CrossingKey = null; life.CrossingAgent = null;
                     life.Transit = null;
-                    return Build(f, life, agent, "FIS.warning.clear", null, "remain_clear", sampa: "~");
+                    return Build(f, life, agent, "FIS.warning.clear", null, "remain_clear", clearanceUnit: "~");
                 }
                 AiContact? nextService = life.CrossingAgent == null ? null : ContactOf(life.CrossingAgent!);
                 // Without a crossing unit there is no one to hand over to, so the pilot is asked
@@ -190,14 +190,14 @@ public sealed partial class AiController
                 {
                     life.CrossingRequested = false;
                     return Build(f, life, agent, "FIS.handover", new Dictionary<string, string> { ["point"] = life.ReportPoint! },
-                        "position_report", nextContact: nextService, sampa: "~") with
+                        "position_report", contact: nextService, clearanceUnit: "~") with
                     { NextState = RadioLife.Name(RadioState.CrossingCall) };
                 }
                 string? ck = life.CrossingKey;
-                if (ck != null) WarnAerodrome(life, Regions.Split(ck).region);
+                if (ck != null) WarnAerodrome(life, Regions.Split(ck).Airport);
                 var d = Build(f, life, agent, "FIS.warning.request", new Dictionary<string, string> { ["point"] = life.ReportPoint!, ["nextUnit"] = nextService.Name, ["nextFreq"] = nextService.Freq },
                     "request", null, null, null, null, life.ReportPoint != null ? new[] { life.ReportPoint } : null, nextService,
-                    sampa: "~");
+                    clearanceUnit: "~");
                 // With no report point the second step is skipped and the flight goes straight to
                 // CrossingCall.
                 if (life.ReportPoint == null) return d with { NextState = RadioLife.Name(RadioState.CrossingCall) };
@@ -210,10 +210,10 @@ public sealed partial class AiController
             case RadioState.Inside:
             {
                 AiContact egress = life.Handover ?? InformationContact(f, life);
-                // Takes the first volume marked Elevee, looking at the volumes inside before those
+                // Takes the first active volume, looking at the volumes inside before those
                 // ahead. With none, the crossing key gives the type, and "TMA|" stands in when
                 // there is no key.
-                var h = f.Situation.Inside.Concat(f.Situation.Ahead).FirstOrDefault(x => x.Elevee == true);
+                var h = f.Situation.Inside.Concat(f.Situation.Ahead).FirstOrDefault(x => x.Active);
                 // Squawk 7000 is only asked for when a code was assigned, either on the flight or
                 // in the radio state.
                 bool squawked = f.AssignedSquawk != null || life.AssignedSquawk != null;
@@ -222,7 +222,7 @@ public sealed partial class AiController
                     ["volume"] = VolumeWord(h?.Type ?? Regions.Split(life.CrossingKey ?? "TMA|").Item1),
                     ["nextUnit"] = egress.Name, ["nextFreq"] = egress.Freq,
                     ["squawk7000"] = squawked ? "7000" : null
-                }, "report_leaving", null, squawked ? 7000 : null, nextContact: egress, sampa: "~");
+                }, "report_leaving", null, squawked ? 7000 : null, contact: egress, clearanceUnit: "~");
             }
 
             case RadioState.Alps:
@@ -241,13 +241,13 @@ public sealed partial class AiController
                 CardValues v = CardOf(arrIcao, life.ArrivalRunway);
                 if (t.Contains("final", StringComparison.OrdinalIgnoreCase))
                     return Build(f, life, agent, "AFIS.arrival.final", new Dictionary<string, string> { ["rwy"] = v.Runway, ["wind"] = v.Wind },
-                        "position_report", null, null, v.Runway, sampa: "~");
+                        "position_report", null, null, v.Runway, clearanceUnit: "~");
                 // Joining is given once the last inbound point is reached, or when a sector is
                 // reported after a route has been given.
                 if ((life.InboundPoints.Count > 0 && life.InboundIndex >= life.InboundPoints.Count - 1)
                     || (t.Contains("sector", StringComparison.OrdinalIgnoreCase) && life.ArrivalRoute != null))
                     return Build(f, life, agent, "AFIS.arrival.join", new Dictionary<string, string> { ["rwy"] = v.Runway, ["join"] = "downwind" },
-                        "position_report", null, null, v.Runway, sampa: "~");
+                        "position_report", null, null, v.Runway, clearanceUnit: "~");
                 // Route and runway are stored so that later calls reuse them. A stored route also
                 // lets a later sector report lead to the join.
                 var route = arrIcao == null ? null : ArrivalRouteOf(f, arrIcao, v.Runway);
@@ -260,7 +260,7 @@ public sealed partial class AiController
                 return Build(f, life, agent, "AFIS.arrival", new Dictionary<string, string>
                 {
                     ["rwy"] = v.Runway, ["qnh"] = $"{v.Qnh}", ["point"] = hi, ["route"] = hi
-                }, "initial_call", v.Qnh, null, v.Runway, sampa: "~");
+                }, "initial_call", v.Qnh, null, v.Runway, clearanceUnit: "~");
             }
 
             case RadioState.Inbound:
@@ -279,7 +279,7 @@ public sealed partial class AiController
                 if (life.InboundIndex < life.InboundPoints.Count)
                     return Build(f, life, agent, "TWR.arrival.inbound",
                         new Dictionary<string, string> { ["point"] = reportedPoint, ["nextPoint"] = life.InboundPoints[life.InboundIndex] },
-                        "position_report", null, null, null, null, new[] { life.InboundPoints[life.InboundIndex] }, sampa: "~");
+                        "position_report", null, null, null, null, new[] { life.InboundPoints[life.InboundIndex] }, clearanceUnit: "~");
                 return JoinDecision(f, life, agent, apIcao, rwy, reportedPoint);
             }
 
@@ -292,19 +292,19 @@ public sealed partial class AiController
                 if (!IsFinalReport(t))
                 {
                     return Build(f, life, agent, "TWR.arrival.downwind", new Dictionary<string, string> { ["rwy"] = ckey },
-                        "position_report", sampa: "~");
+                        "position_report", clearanceUnit: "~");
                 }
                 var field = Field(circIcao);
                 // Traffic departing this field comes first, then traffic for it on the runway.
                 // Either way the pilot is told the type of the aircraft ahead.
-                if (field != null && _fm.FlightsIn(Room.Id).Any(x => x != f && x.Departure == field))
+                if (field != null && _fm.FlightsIn(Room.Id).Any(x => x != f && x.Departure == field.Icao))
                     return Build(f, life, agent, "TWR.arrival.number",
-                        new Dictionary<string, string> { ["type"] = _fm.FlightsIn(Room.Id).First(x => x != f && x.Departure == field).AircraftType },
-                        "position_report", instructionKind: "INSTRUCTION", sampa: "~");
+                        new Dictionary<string, string> { ["type"] = _fm.FlightsIn(Room.Id).First(x => x != f && x.Departure == field.Icao).AircraftType },
+                        "position_report", kindOverride: "INSTRUCTION", clearanceUnit: "~");
                 if (RunwayOccupied(f, circIcao))    // derrière le trafic en finale
                     return Build(f, life, agent, "TWR.arrival.number",
                         new Dictionary<string, string> { ["type"] = _fm.FlightsIn(Room.Id).First(x => x != f && x.Destination == circIcao).AircraftType },
-                        "position_report", instructionKind: "INSTRUCTION", sampa: "~");
+                        "position_report", kindOverride: "INSTRUCTION", clearanceUnit: "~");
                 // With no stated intention, a planned touch-and-go that is not yet done counts as
                 // one.
                 string? intent = life.Intention ?? (life.TouchGoIcao != null && !life.TouchGoDone ? "touch and go" : null);
@@ -316,7 +316,7 @@ public sealed partial class AiController
                 life.LandingCleared = true;
                 life.FinalCallUtc = now;
                 return Build(f, life, agent, key, new Dictionary<string, string> { ["rwy"] = ckey, ["wind"] = v.Wind },
-                    "position_report", null, null, ckey, sampa: "~");
+                    "position_report", null, null, ckey, clearanceUnit: "~");
             }
 
             case RadioState.Vacate:
@@ -324,13 +324,11 @@ public sealed partial class AiController
                 string? exitIcao = IcaoOf(f.Destination);
                 // Parking is chosen in this order: the ground service, then the first parking with
                 // no kind or GA, then a fixed apron phrase.
-                string? parking = _s.Ground?.Arrival(f).spoken
+                string? parking = _s.Ground?.Arrival(f).Parking
                     ?? _s.Procedures.For(exitIcao ?? "")?.Parking?.FirstOrDefault(p => p.Kind is null or "GA")?.Spoken;
                 parking ??= "the GA apron";
                 var dec = Build(f, life, agent, "GND.taxi.parking",
-                    new Dictionary<string, string> { ["parking"] = parking }, "request", sampa: "~");
-                // The exit aerodrome is attached through Effect, like the departure runway.
-                Effect(dec, () => life.TowerExitIcao = exitIcao);
+                    new Dictionary<string, string> { ["parking"] = parking }, "request", clearanceUnit: "~");
                 return dec;
             }
 
@@ -341,7 +339,7 @@ public sealed partial class AiController
                 return Build(f, life, agent, "BLIND.touchgo.back", new Dictionary<string, string>
                 {
                     ["point"] = f.Route.FirstOrDefault(w => w.TouchGo)?.Name.Split(' ')[0]
-                }, "initial_call", null, 7000, sampa: "~");
+                }, "initial_call", null, 7000, clearanceUnit: "~");
 
             // States not listed give no decision.
             default:

@@ -26,7 +26,7 @@ public sealed partial class AiController
         var g = f.Model?.Ground;
         Log.Write(Room.Code, "ground", f.Id, f.Callsign, d.Unit,
             LifeOf(f.Id) is { } life ? RadioLife.Name(life.State) : null, d.Template,
-            extra: "effect applied" + (g is null ? "" : $": {g.Text()}"
+            note: "effect applied" + (g is null ? "" : $": {g.Text()}"
                 + (g.RunwayHint is null ? "" : $" ({g.RunwayHint})")));
     }
 
@@ -109,7 +109,7 @@ public sealed partial class AiController
             $"holding point {g.HoldingPointId} is the holding point of runway {right}; runway in use {rwy}: taxi to holding point {hp} [N.5]",
             "~");
         Log.Write(Room.Code, "ground", f.Id, f.Callsign, agent.Key, RadioLife.Name(life.State),
-            extra: $"ready at {g.HoldingPointId} (runway {right}), runway in use {rwy}: to {hp}");
+            note: $"ready at {g.HoldingPointId} (runway {right}), runway in use {rwy}: to {hp}");
         return plan is null ? d : Effect(d, () => _s.Ground?.Taxi(f, plan.Via, plan.HoldingPoint, plan.CrossRunway));
     }
 
@@ -138,24 +138,23 @@ public sealed partial class AiController
         var unitAtHa = g.AfterLanding ? GroundUnitAt(icao) : DepartureGroundUnit(icao, life);
         var role = RoleAt(icao);
         var kind = g.Limit()?.Kind;
-        var aheadHolding = kind == "holdShort" ? g.Limit()?.Icao : null;
+        var aheadHolding = kind == "holdShort" ? g.Limit()?.Runway : null;
         var loc = g.HoldingPointId
                   ?? (g.AfterLanding || g.Current?.Runway is not { } curRwy ? null : _s.Ground?.Plan(f, curRwy)?.HoldingPoint);
         return new GroundRuleContext(
-            FacilityRole: unitAtHa is null ? role : Regions.Split(unitAtHa).Item1,
-            ActualRole: role,
-            AerodromeIcao: icao,
+            GroundRole: unitAtHa is null ? role : Regions.Split(unitAtHa).Item1,
+            TowerRole: role,
             HoldingPoint: loc,
             Runway: g.Current?.Runway,
-            AheadHolding: g.HoldingShortOf ?? aheadHolding,
-            AheadHoldable: aheadHolding != null,
-            HoldShortReportDue: g.HoldShortAt ?? g.Limit()?.Spoken,
-            ParkingTarget: g.AfterLanding ? (g.WantedParking ?? g.ParkingTarget ?? g.Arrival?.Parking.Id)
+            CrossRunway: g.HoldingShortOf ?? aheadHolding,
+            PathCrosses: aheadHolding != null,
+            At: g.HoldShortAt ?? g.Limit()?.Name,
+            Parking: g.AfterLanding ? (g.WantedParking ?? g.ParkingTarget ?? g.Arrival?.Parking.Id)
                                           : g.Departure?.Parking.Id,
-            ClearanceCovers: g.HasClearance
+            Cleared: g.HasClearance
                 && g.ClearanceKind is "taxi" or "taxiIn",
             TakeOffCleared: g.TakeOffCleared,
-            null);
+            Stands: null);
     }
 
     /// <summary>
@@ -178,7 +177,7 @@ public sealed partial class AiController
         {
             r = GroundRules.Classify(text);
             if (r is null)
-                return Build(f, life, agent, "GND.taxi.position", requestKey: "position_report");
+                return Build(f, life, agent, "GND.taxi.position", null, "position_report");
         }
         r = g.AfterLanding ? GroundRules.ClassifyAfterLanding(text) : GroundRules.Classify(text);
         if (r is null or GroundRequest.None)
@@ -187,22 +186,22 @@ public sealed partial class AiController
         {
             var hs = HoldShortReport(f, life, agent, _grader.Normalizer.Normalize(text, ContextFor(f, agent)));
             if (hs != null) { Log.Write(Room.Code, "ground", f.Id, f.Callsign, agent.Key,
-                RadioLife.Name(life.State), text: text, extra: $"holding short report: {hs.Verdict}"); hs.Then?.Invoke(); return hs.Decision; }
+                RadioLife.Name(life.State), text: text, note: $"holding short report: {hs.Verdict}"); hs.Then?.Invoke(); return hs.Decision; }
         }
         var place = GroundRules.PlaceOf(g);
         var ctx = GroundContext(f, life, g);
         var v = GroundRules.Check(place, r.Value, agent.Role, ctx);
         var icao2 = g.Current?.Icao ?? IcaoOf(f.Departure);
         Log.Write(Room.Code, "ground", f.Id, f.Callsign, agent.Key, RadioLife.Name(life.State), text: text,
-            extra: $"{GroundRules.Name(r.Value)} at {place}: {v.Kind}{(v.Reason == null ? "" : " (" + v.Reason + ")")}");
+            note: $"{GroundRules.Name(r.Value)} at {place}: {v.Kind}{(v.Reason == null ? "" : " (" + v.Reason + ")")}");
         switch (v.Kind)
         {
             case GroundVerdictKind.Negative:
                 return Build(f, life, agent, "GND.negative", new() { ["reason"] = v.Reason },
-                    "wrong_place", explain: $"not possible here ({PlaceText(place)}): {v.Reason} [N.5]");
+                    "wrong_place", feedback: $"not possible here ({PlaceText(place)}): {v.Reason} [N.5]");
             case GroundVerdictKind.SayAgainPosition:
                 return Build(f, life, agent, "GND.sayagain.position", null,
-                    "wrong_place", explain: "your call does not match where the aircraft is (" + PlaceText(place)
+                    "wrong_place", feedback: "your call does not match where the aircraft is (" + PlaceText(place)
                         + (g.NodeName == null ? "" : " at " + g.NodeName) + ") [N.5]");
             case GroundVerdictKind.Contact:
             {
@@ -214,7 +213,7 @@ public sealed partial class AiController
                         contact: contact) with { NextState = RadioLife.Name(RadioState.HoldingPoint) };
                 }
                 return Build(f, life, agent, "MISC.wrongUnit", null, "wrong_unit",
-                    explain: $"{agent.Name} is not in charge of that here: contact {contact.Name} {contact.Freq}",
+                    feedback: $"{agent.Name} is not in charge of that here: contact {contact.Name} {contact.Freq}",
                     contact: contact);
             }
             default:
@@ -294,7 +293,7 @@ public sealed partial class AiController
         if (gsArr != null && gsArr.OnGroundPhase)
             d = d with { NextState = "stay" };
         Log.Write(Room.Code, "ground", f.Id, f.Callsign, agent.Key, RadioLife.Name(life.State),
-            extra: $"taxi to {parking}" + (plan is null ? " (no chart route)"
+            note: $"taxi to {parking}" + (plan is null ? " (no chart route)"
                 : " via " + string.Join(" ", plan.Via)
                   + (plan.CrossRunway is null ? "" : ", hold short of runway " + plan.CrossRunway
                                                      + " at " + holdAt)));
@@ -363,13 +362,13 @@ public sealed partial class AiController
         var text = $"{com1.Name} is not responsible for you now: contact {right.Name} {right.Freq} [{rule}]";
         var d = Build(f, life, com1, "MISC.wrongUnit",
             new() { ["nextUnit"] = right.Name, ["nextFreq"] = right.Freq }, "wrong_unit",
-            contact: right, explain: text);
+            contact: right, feedback: text);
         Queue(f, life, com1, d, now, 0);
         SetFeedback(life, text, now);
         RecordDebrief(f, life, "event", $"called {com1.Name} instead of {right.Name}", text,
             ["E-C8"], "MISC.wrongUnit", com1.Key);
         Log.Write(Room.Code, "wrongunit", f.Id, f.Callsign, com1.Key,
-            RadioLife.Name(life.State), extra: $"responsible: {right.Unit}");
+            RadioLife.Name(life.State), note: $"responsible: {right.Unit}");
         return d;
     }
 

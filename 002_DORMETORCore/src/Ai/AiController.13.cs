@@ -49,7 +49,7 @@ public sealed partial class AiController
         if (!hs.Reached)
         {
             var early = "you are not yet at the hold-short of " + where + " [N.5]";
-            return new HoldShortAnswer(Build(f, life, agent, "GND.sayagain.position", null, "wrong_place", hint: early),
+            return new HoldShortAnswer(Build(f, life, agent, "GND.sayagain.position", null, "wrong_place", feedback: early),
                 "wrong_place", early, null);
         }
 
@@ -71,7 +71,7 @@ public sealed partial class AiController
             var expected = ExpectedOfLocked(f)?.Text;
             var wrong = $"wrong place: you said {saidText}, you are holding short of runway {hs.Runway}{(hs.At == null ? "" : " at " + hs.At)} [E-R2]"
                 + (expected == null ? "" : " Say: \"" + expected + "\"");
-            return new HoldShortAnswer(Build(f, life, agent, "GND.holdshort.negative", fields, "wrong_place", hint: wrong),
+            return new HoldShortAnswer(Build(f, life, agent, "GND.holdshort.negative", fields, "wrong_place", feedback: wrong),
                 "fail", wrong, null);
         }
         // No runway said and no wrong point named: not a hold-short report, so nothing is
@@ -83,7 +83,7 @@ public sealed partial class AiController
         // A handover to a tower unit does not stop here; it falls through to the crossing
         // clearance.
         if (next is { } && !next.Unit.StartsWith("TWR|", StringComparison.Ordinal))
-            return new HoldShortAnswer(Build(f, life, agent, "GND.holdshort.handover", fields, "position_report", handover: next),
+            return new HoldShortAnswer(Build(f, life, agent, "GND.holdshort.handover", fields, "position_report", contact: next),
                 "pass", null, () =>
                 {
                     // Marking the Apron done stops the ground watch from also handing over an
@@ -129,7 +129,7 @@ public sealed partial class AiController
         var after = f.Model?.Ground;
         if (after is { AfterLanding: true })
         {
-            if (life.State == RadioState.Vacate && after.State is GroundState.Parking or GroundState.Parked)
+            if (life.State == RadioState.Vacate && after.State is GroundState.Shutdown or GroundState.Parked)
                 Move(f, life, RadioState.Parked, now, "at the stand " + after.ParkingTarget);
             // Arrivals return here, so nothing below ever acts on an aircraft after landing.
             return;
@@ -138,7 +138,7 @@ public sealed partial class AiController
         var g = f.Model?.Ground;
         if (g == null || !g.OnGroundPhase || g.AfterLanding) return;
         // A stand start: the departure is set up before the rest of the watch.
-        if (life.State is RadioState.Parked or RadioState.StartupExpected or RadioState.RequestPush)
+        if (life.State is RadioState.Parked or RadioState.Delivery or RadioState.TaxiRequest)
             EnsureDeparture(f, life);
         var here = IcaoOf(f.Departure);
         // He asked to taxi: once he has left the stand, he is taxiing.
@@ -284,7 +284,7 @@ public sealed partial class AiController
                 life.ExpectAtUtc = now + Scaled(TimeSpan.FromMinutes(2), f);
                 return Build(f, life, agent, "XING.hold",
                     new() { ["volume"] = VolumeWord(crossed), ["minutes"] = "two" },
-                    "request", interrupt: 2, expectZone: "HOLD");
+                    "request", expectMin: 2, kindOverride: "HOLD");
             }
         }
         // Cleared on every answer, so a later busy volume gives a fresh hold.
@@ -299,8 +299,8 @@ public sealed partial class AiController
         };
         // The level is rounded to the nearest 100 ft, e.g. 3460 ft gives 3500.
         return Build(f, life, agent, "XING.request", fields, "request",
-            squawk: squawk, traffic: viaNames ?? via?.Replace("via ", ""), reportPoints: [exit],
-            fl: st?.AltitudeMslFt is { } al ? Math.Round(al / 100) * 100 : null, levelVerb: "maintain");
+            squawk: squawk, via: viaNames ?? via?.Replace("via ", ""), report: [exit],
+            altFt: st?.AltitudeMslFt is { } al ? Math.Round(al / 100) * 100 : null, altLimit: "maintain");
     }
 
     /// <summary>The spoken side of the field he is on.</summary>

@@ -20,7 +20,7 @@ public sealed partial class AiController
     // when there is no path at all.
     private (double Lat, double Lon)? PathExitOf(Flight f, string airspaceKey)
     {
-        var chain = _s.Airspaces().Where(a => a.UnitKey.Equals(airspaceKey, StringComparison.OrdinalIgnoreCase)).ToList();
+        var chain = (_s.Airspaces?.Invoke() ?? []).Where(a => a.UnitKey.Equals(airspaceKey, StringComparison.OrdinalIgnoreCase)).ToList();
         var path = f.PathAhead();
         (double Lat, double Lon)? exit = null;
         if (chain.Count > 0 && path is { Count: > 0 })
@@ -172,7 +172,7 @@ public sealed partial class AiController
         // The handover is used as the contact only when no contact is given and the kind is
         // CONTACT.
         var action = new AiAction(kind, Via: via, AltFt: altFt, AltLimit: altLimit, Qnh: qnh, Squawk: squawk,
-            Report: report, ExpectMinutes: expectMin, Contact: contact ?? (kind == "CONTACT" ? life.Handover : null), Runway: runway,
+            Report: report, ExpectMin: expectMin, Contact: contact ?? (kind == "CONTACT" ? life.Handover : null), Runway: runway,
             Frequency: contact?.Freq ?? frequency);
         // Unless the caller names who owns the clearance now, it stays with whoever holds it, or else this agent.
         var clearedBy = clearanceUnit == "~" ? life.ClearanceKey ?? agent.Key : clearanceUnit;
@@ -188,9 +188,9 @@ public sealed partial class AiController
         var dest = ArrIcao(f, life);
         EnsureDeparture(f, life);   // chosen from the flight and stored, so a replay decides on it everywhere
         // The state test relies on the declared order of RadioState, with every value from Inbound
-        // to FinalApproach counted as arriving.
+        // to BlindArrival counted as arriving.
         var arriving = templateId.Contains("arrival", StringComparison.Ordinal)
-                       || life.State is >= RadioState.Inbound and <= RadioState.FinalApproach;
+                       || life.State is >= RadioState.Inbound and <= RadioState.BlindArrival;
         if (arriving) EnsureArrival(f, life);
         // Arrival calls and the taxi to parking speak for the destination; everything else for the departure.
         var airspace = templateId.StartsWith("TWR.arrival", StringComparison.Ordinal) ||

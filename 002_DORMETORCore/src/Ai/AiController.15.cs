@@ -121,7 +121,7 @@ public sealed partial class AiController
         // other transmission overwrites the flag.
         if (d.Intent != "say_again" || !ok) life.LastUnreadable = !ok;
         f.AddEvent("AI", agent.Name + ": " + d.Spoken + (ok ? "" : " (unreadable on board: out of range)"),
-            clearanceUnit: d.ClearanceUnit ?? life.ClearanceKey);
+            unit: d.ClearanceUnit ?? life.ClearanceKey);
         if (!ok)
         {
             Log.Write(Room.Code, "coverage", f.Id, f.Callsign, agent.Key, RadioLife.Name(life.State), d.Template,
@@ -474,7 +474,7 @@ public sealed partial class AiController
             // The information unit the order names wins; otherwise the one
             // ahead of the flight.
             life.FisKey = d.Action.Contact is { } c && Regions.Split(c.Unit).Item1 == "FIS"
-                ? c.Unit : InformationAhead(f).Item1;
+                ? c.Unit : InformationAhead(f, null).Item1;
             // HandedFisKey is set only when the order explicitly names an information unit.
             life.HandedFisKey = d.Action.Contact is { } h && Regions.Split(h.Unit).Item1 == "FIS"
                 ? h.Unit : null;

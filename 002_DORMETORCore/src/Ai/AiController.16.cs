@@ -87,8 +87,8 @@ public sealed partial class AiController
             // the call is not yet spoken.
             life.LandingCleared = true;
             Log.Write(Room.Code, "watchdog", f.Id, f.Callsign, agent.Key, RadioLife.Name(life.State), template,
-                why: "short final without a landing clearance after a final report: the Tower clears",
-                meta: null);
+                note: "short final without a landing clearance after a final report: the Tower clears",
+                llm: null);
             Unsolicited(f, life, agent, template, now,
                 extra: new Dictionary<string, string> { ["rwy"] = runway, ["wind"] = wind.Wind },
                 squawk: null, priority: 3);
@@ -96,7 +96,7 @@ public sealed partial class AiController
         else
         {
             Log.Write(Room.Code, "watchdog", f.Id, f.Callsign, agent.Key, RadioLife.Name(life.State),
-                "TWR.arrival.reportfinal", why: "short final, no final report heard: report final", meta: null);
+                "TWR.arrival.reportfinal", note: "short final, no final report heard: report final", llm: null);
             Unsolicited(f, life, agent, "TWR.arrival.reportfinal", now, priority: 3);
         }
     }
@@ -111,7 +111,7 @@ public sealed partial class AiController
         var fis = _s.Procedures.Fis;
         // No position or no FIS configuration falls back to the Geneva TMA. A position outside
         // every FIS gives an empty list, so only the plain warning horizon applies.
-        return st is null || fis is null ? new[] { "TMA|LSGG" } : fis.FisFor(st.Latitude, st.Longitude)?.WarnFor ?? Array.Empty<string>();
+        return st is null || fis is null ? new[] { "TMA|LSGG" } : fis.FisFor(st.Latitude, st.Longitude)?.WarnFor ?? [];
     }
 
     private Quantity WarnHorizon(Flight f, string airspaceKey) =>
@@ -197,7 +197,7 @@ public sealed partial class AiController
             // An entry less than 60 seconds ahead already counts as passed.
             if (f.Situation.Ahead.Any(h => h.UnitKey.Equals(ck, StringComparison.OrdinalIgnoreCase) && h.EtaSec < 60)) return true;
         }
-        var near = life.CrossingAgent is { } ca ? Regions.Split(ca).unit : null;
+        var near = life.CrossingAgent is { } ca ? Regions.Split(ca).Airport : null;
         // This is inclusive at 1.5 NM, whereas the short-final test is strict.
         return life.ReportPoint is { } rp && PlaceNamed(f, rp, near) is (var la, var lo) && GeoMath.DistanceNm(st.Latitude, st.Longitude, la, lo) <= 1.5;
     }
@@ -226,15 +226,15 @@ public sealed partial class AiController
             life.InboundIndex = 0;
         }
         var role = RoleAt(arr);
-        Log.Write(Room.Code, "handover", f.Id, f.Callsign, fisKey, RadioLife.Name(life.State), why: $"to {arr}: {why}");
+        Log.Write(Room.Code, "handover", f.Id, f.Callsign, fisKey, RadioLife.Name(life.State), note: $"to {arr}: {why}");
         // An aerodrome without a unit gets no handover call. The flight goes straight to blind
         // arrival.
         if (role == "AD") Move(f, life, RadioState.BlindArrival, now, why);
         else
         {
             FirstCallDue(f, life, now, AudioOf(PilotCall));
-            // A handover to an AFIS leads to Established, and one to a tower leads to Insequence.
-            Unsolicited(f, life, Agent(fisKey), "FIS.handover.arrival", now, ContactOf(role == "AFIS" ? "AFIS|" + arr : "TWR|" + arr), nextState: role == "AFIS" ? RadioState.Established : RadioState.Insequence);
+            // A handover to an AFIS leads to AfisArrival, and one to a tower leads to ArrivalCall.
+            Unsolicited(f, life, Agent(fisKey), "FIS.handover.arrival", now, ContactOf(role == "AFIS" ? "AFIS|" + arr : "TWR|" + arr), nextState: role == "AFIS" ? RadioState.AfisArrival : RadioState.ArrivalCall);
         }
     }
 
@@ -274,7 +274,7 @@ public sealed partial class AiController
         var st = f.State;
         (double, double)? best = null;
         var bd = double.MaxValue;
-        foreach (var unit in _s.Airspaces().Where(a => a.UnitKey.Equals(unitKey, StringComparison.OrdinalIgnoreCase) && a.ContainsPoint(st.Latitude, st.Longitude)))
+        foreach (var unit in (_s.Airspaces?.Invoke() ?? []).Where(a => a.UnitKey.Equals(unitKey, StringComparison.OrdinalIgnoreCase) && a.ContainsPoint(st.Latitude, st.Longitude)))
         {
             var (d, la, lo) = unit.NearestBoundary(st.Latitude, st.Longitude);
             // Strict comparison keeps the first of equally near boundaries. The result is null
@@ -304,7 +304,7 @@ public sealed partial class AiController
         // Emergency templates are still spoken after 7500.
         if (life.Silent && !templateId.StartsWith("EMERG.", StringComparison.Ordinal))
         {
-            Log.Write(Room.Code, "silent", f.Id, f.Callsign, agent.Key, RadioLife.Name(life.State), templateId, why: "7500: unsolicited call not made");
+            Log.Write(Room.Code, "silent", f.Id, f.Callsign, agent.Key, RadioLife.Name(life.State), templateId, note: "7500: unsolicited call not made");
             // The call is advanced even when not spoken, so the flight's state moves on as if it
             // had been said.
             Advance(f, life, d, now, $"{templateId} (silent after 7500)");
@@ -313,7 +313,7 @@ public sealed partial class AiController
         // Never speak where a human holds the unit: the call is advanced as though it was said.
         if (IsHuman(agent.Key))
         {
-            Log.Write(Room.Code, "human", f.Id, f.Callsign, agent.Key, RadioLife.Name(life.State), templateId, why: "unsolicited call left to the human controller", spoken: d.Spoken);
+            Log.Write(Room.Code, "human", f.Id, f.Callsign, agent.Key, RadioLife.Name(life.State), templateId, note: "unsolicited call left to the human controller", spoken: d.Spoken);
             Advance(f, life, d, now, $"{templateId} (human unit)");
             return null;
         }

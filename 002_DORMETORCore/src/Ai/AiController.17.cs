@@ -199,7 +199,7 @@ public sealed partial class AiController
         // Holding or ready: a departure clearance may still be owed its readback.
         Decision? departure = null;
         if (readbackPending is null && lateReadback is null
-            && life.State is RadioState.Holding or RadioState.Ready
+            && life.State is RadioState.HoldingPoint or RadioState.Departure
             && (life.LateReadback ?? life.LastSubstantive ?? life.LastDecision) is { Template: "TWR.departure.ready", MustReadBack: true } ready)
             departure = ready;
 
@@ -216,13 +216,13 @@ public sealed partial class AiController
         // These shortcuts apply only when no readback is owed on this frequency.
         if (subject is null && (readbackPending is null || !OnCom1(readbackPending)))
         {
-            if (IsFrequencyOnly(normalized, f) && HandedFrequency(life, now) is { } handed && handed.freq == normalized.Frequency)
+            if (IsFrequencyOnly(normalized, f) && HandedFrequency(life, now) is { } handed && handed.Mhz == normalized.Frequency)
             {
                 // He already holds the frequency handed to him by another unit: there is nothing to apply.
-                if (SameFrequency(com1.Freq, handed.freq) && (!handed.from.Equals(com1.Key,
-                        StringComparison.OrdinalIgnoreCase) && !SameAerodromeUnit(handed.from, com1.Key)))
+                if (SameFrequency(com1.Freq, handed.Mhz) && (!handed.Unit.Equals(com1.Key,
+                        StringComparison.OrdinalIgnoreCase) && !SameAerodromeUnit(handed.Unit, com1.Key)))
                     return new(UtterancePath.Establish, now, life, com1, ctx, normalized, call, bestTemplate, null, null);
-                return new(UtterancePath.Ack, now, life, com1, ctx, normalized, call, bestTemplate, handed.decision, null);
+                return new(UtterancePath.Ack, now, life, com1, ctx, normalized, call, bestTemplate, handed.Prior, null);
             }
             if (life.LastDecision is { Template: "WATCH.radioCheck" or "WATCH.callUp" } lastm
                 && life.LastDecisionUtc is { } lmu && now - lmu < TimeSpan.FromMinutes(2)

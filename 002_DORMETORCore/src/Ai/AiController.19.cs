@@ -116,14 +116,14 @@ public sealed partial class AiController
         {
             life.PendingSinceUtc = null;
             Log.Write(Room.Code, "watchdog", f.Id, f.Callsign, p.Unit, RadioLife.Name(life.State),
-                p.Template, ids: new[] { "E-R1" },
-                status: "no readback of a runway clearance: the clearance does not stand, the aircraft holds; the unit waits");
+                p.Template, problems: new[] { "E-R1" },
+                note: "no readback of a runway clearance: the clearance does not stand, the aircraft holds; the unit waits");
             return;
         }
         Log.Write(Room.Code, "watchdog", f.Id, f.Callsign, p.Unit, RadioLife.Name(life.State),
             p.Template,
-            ids: new[] { "E-R1" },
-            status: $"no readback of a runway clearance: the clearance does not stand, the aircraft holds; restated ({life.RunwayRestates}/{RunwayRestateMax})");
+            problems: new[] { "E-R1" },
+            note: $"no readback of a runway clearance: the clearance does not stand, the aircraft holds; restated ({life.RunwayRestates}/{RunwayRestateMax})");
         // The restate is unsolicited but carries the say_again intent, so IsAnswer still counts it
         // as an answer and a newer call from him drops it. It changes no state, hands to no FIS
         // and carries no feedback of its own.
@@ -173,7 +173,7 @@ public sealed partial class AiController
     {
         var intent = IntentionOf(request);
         return intent != null && c.Com1?.Role == "TWR" && c.Life.State
-            is RadioState.AtHoldingPoint or RadioState.Lineup or RadioState.Ready;
+            is RadioState.HoldingPoint;
     }
 
     /// <summary>Build the result of a read-back judgment, commit the decision,
@@ -192,12 +192,12 @@ public sealed partial class AiController
         var shown = Spoken.Display(t.Text);
         // Confidence is kept to two decimals.
         var heard = new HeardCall(shown, Math.Round(t.Confidence, 2), verdict,
-            feedback, now.ToString("HH:mm:ss"), template, transcriptUtterance: call.Text);
+            feedback, now.ToString("HH:mm:ss"), template, Normalized: call.Text);
         life.LastHeard = heard;
         Log.Write(Room.Code, "grade", f.Id, f.Callsign, com1?.Key, RadioLife.Name(life.State),
-            template, shown, status: $"{verdict} · confidence {t.Confidence:0.00} · severity {sev} · {t.Engine} · \"{call.Text}\"" +
+            template, shown, note: $"{verdict} · confidence {t.Confidence:0.00} · severity {sev} · {t.Engine} · \"{call.Text}\"" +
                       (note is null ? "" : " · " + note),
-            verdict: verdict, ids: ids is { Count: > 0 } ? ids : null, feedback: feedback,
+            action: verdict, problems: ids is { Count: > 0 } ? ids : null, feedback: feedback,
             ms: t.Ms);
         f.AddEvent("GRADE", verdict + ": \"" + shown + "\"" +
                    (feedback is null ? "" : " — " + feedback), life.ClearanceKey);
@@ -262,7 +262,7 @@ public sealed partial class AiController
             "human took " + name + " over" +
             (queued.Count > 0 ? "; the AI had queued: " + string.Join(" | ", queued) : "")), null, null);
         Log.Write(Room.Code, "correction", f?.Id, f?.Callsign, agentKey, null, null,
-            status: $"takeover logged as {correction.Id}: {queued.Count} queued transmission(s)");
+            note: $"takeover logged as {correction.Id}: {queued.Count} queued transmission(s)");
     }
 
     /// <summary>The flight has left: drop its radio life, its queued transmissions
@@ -389,8 +389,8 @@ public sealed partial class AiController
     /// aerodrome while departing, the crossed one while crossing.</summary>
     private string VolumeLeftBy(Flight f, RadioLife life) => life.State switch
     {
-        RadioState.Departing or RadioState.Departed => DepIcao(f, life),
-        RadioState.CrossingCall or RadioState.Crossing or RadioState.CrossingExit
+        RadioState.Departure or RadioState.AfisDeparture => DepIcao(f, life),
+        RadioState.CrossingCall or RadioState.Inside
             when life.CrossingKey is { } key => Regions.Split(key).Item2,
         _ => null,
     };
@@ -435,7 +435,7 @@ public sealed partial class AiController
                         Log.Write(Room.Code, "dropped", f.Id, f.Callsign, agent.Key,
                             life is null ? null : RadioLife.Name(life.State), dropped.Decision.Template,
                             null, dropped.Decision.Spoken,
-                            ms: (now - dropped.QueuedUtc).TotalMilliseconds, status: SupersededNote);
+                            ms: (now - dropped.QueuedUtc).TotalMilliseconds, note: SupersededNote);
                     }
                 }
             }
@@ -486,7 +486,7 @@ public sealed partial class AiController
                 : "the pilot called; the reminder was already on air";
         Log.Write(Room.Code, cancelled ? "dropped" : "watchdog", a.Flight.Id, a.Flight.Callsign, a.Agent.Key,
             life is null ? null : RadioLife.Name(life.State), a.Decision.Template, null, a.Decision.Spoken,
-            ms: (Clock() - a.SentUtc).TotalMilliseconds, status: status);
+            ms: (Clock() - a.SentUtc).TotalMilliseconds, note: status);
     }
 
     /// <summary>Stamp a transmission with the pilot call it answers and, when the
@@ -574,7 +574,7 @@ public sealed partial class AiController
         life.FirstCallTimer = rescaled;
         life.FirstCallDueUtc = rescaled.DueUtc;
         Log.Write(Room.Code, "timer", f.Id, f.Callsign, life.UnitKey, RadioLife.Name(life.State),
-            status: FormattableString.Invariant(
+            note: FormattableString.Invariant(
                 $"time factor x{timer.Scale:0.##} -> x{scale:0.##}: the first-call wait rescaled, due in {(rescaled.DueUtc - now).TotalSeconds:0} s"));
     }
 }

@@ -4,7 +4,6 @@ using DORMETOR.Core.Geo;
 using DORMETOR.Core.Model;
 using DORMETOR.Core.Settings;
 using DORMETOR.Core.Sources;
-using DORMETOR.Core.Traffic;
 
 namespace DORMETOR.Core.Ai;
 
@@ -40,7 +39,7 @@ public sealed partial class AiController
   // either low flight or a cleared descent.
   if((low||stay.DescentCleared)&&dest is not null&&RoleAt(dest)is"TWR"or"AFIS"&&ArrivalDueFor(f,life,dest))
   {var next=AlpsNext(f,life);stay.Next=next;AlpsToArrival(f,life,next,now);Log.Write(Room.Code,"handover",f.Id,f.Callsign,key,RadioLife.Name(life.State),null,null,null,null,null,null,null,null,$"to {next.Unit}: the arrival is due");
-   Unsolicited(f,life,a,"ALPS.handover",now,next,level:7000);return;}
+   Unsolicited(f,life,a,"ALPS.handover",now,next,altFt:7000);return;}
   // Only zones not yet entered and not of the destination count. They must lie within the entry
   // horizon, and the earliest by ETA is taken.
   var hit=f.Situation.Ahead.Where(h=>h.Severity=="alert"&&h.Type is "CTR"or"TMA"or"FIZ"&&!insideNow.Contains(h.UnitKey)&&Regions.Split(h.UnitKey).Item2!=dest&&EntryHorizon(f,h.UnitKey,dest).Covers(h.EtaSec,h.DistanceNm,15,FisStepNm)).OrderBy(h=>h.EtaSec).FirstOrDefault();
@@ -50,13 +49,13 @@ public sealed partial class AiController
    foreach(var h in f.Situation.Ahead.Where(h=>Regions.Split(h.UnitKey).Item2==unit))life.Warned.Add(h.UnitKey);
    life.CrossingKey=hit.UnitKey;life.CrossingAgent=to;CrossingPoints(f,life,to,hit);life.CrossingRequested=false;
    var next=ContactOf(to);stay.Next=next;Log.Write(Room.Code,"handover",f.Id,f.Callsign,key,RadioLife.Name(life.State),null,null,null,null,null,null,null,null,$"to {to}: the {AirspaceName(hit)} ahead");
-   Unsolicited(f,life,a,"ALPS.handover.crossing",now,next,new Dictionary<string,string>{["airspace"]=AirspaceName(hit),["minutes"]=WarnMinutesSpoken(f,hit)},phase:RadioState.CrossingCall);return;}
+   Unsolicited(f,life,a,"ALPS.handover.crossing",now,next,new Dictionary<string,string>{["airspace"]=AirspaceName(hit),["minutes"]=WarnMinutesSpoken(f,hit)},nextState:RadioState.CrossingCall);return;}
   // After a cleared descent the aircraft must stay low a scaled 60 s before it is handed over
   // without its report.
   if(stay.DescentCleared&&low)
   {stay.BelowSince??=now;if(now-stay.BelowSince.Value<Scaled(TimeSpan.FromSeconds(60),f))return;
    var next=AlpsNext(f,life);stay.Next=next;AlpsToArrival(f,life,next,now);Log.Write(Room.Code,"handover",f.Id,f.Callsign,key,RadioLife.Name(life.State),null,null,null,null,null,null,null,null,$"to {next.Unit}: below airspace C without the report");
-   Unsolicited(f,life,a,"ALPS.handover",now,next,level:7000);return;}
+   Unsolicited(f,life,a,"ALPS.handover",now,next,altFt:7000);return;}
   // Any moment above the floor, or without the cleared descent, restarts the 60 s.
   stay.BelowSince=null;}
 
@@ -64,7 +63,7 @@ public sealed partial class AiController
  private bool ArrivalGrace(Flight f,RadioLife life,DateTime now)
  {var w=life.Watch;var state=f.State;
   // Outside the arrival states the watch is emptied, so the next arrival starts its wait anew.
-  if(state is null||life.State is not(RadioState.Inbound or RadioState.CircuitEntry)){w.ArrivalFrom=null;w.ArrivalFromLatest=null;w.ArrivalSince=null;w.ArrivalRouteSeen=null;w.ArrivalEntryPassed=false;return false;}
+  if(state is null||life.State is not(RadioState.Inbound or RadioState.Circuit)){w.ArrivalFrom=null;w.ArrivalFromLatest=null;w.ArrivalSince=null;w.ArrivalRouteSeen=null;w.ArrivalEntryPassed=false;return false;}
   var route=$"{RadioLife.Name(life.State)}|{life.ArrivalRoute}";
   // The key includes the state, so passing from Inbound to CircuitEntry restarts the wait.
   // ArrivalFrom keeps the first start; ArrivalFromLatest follows each new route.
@@ -92,7 +91,7 @@ public sealed partial class AiController
  /// <summary>The way the aircraft is flying — every leg the dead reckoning covers. The entry and the
  /// field are one leg; each point of the flown route is another. Nothing is invented around them.</summary>
  private List<List<(double Lat,double Lon)>>? WayToEntry(Flight f,RadioLife life)
- {if(life.State is not(RadioState.Inbound or RadioState.CircuitEntry)||life.Watch.ArrivalEntryPassed)return null;
+ {if(life.State is not(RadioState.Inbound or RadioState.Circuit)||life.Watch.ArrivalEntryPassed)return null;
   var legs=new List<List<(double,double)>>();
   if(EntryOf(f,life) is (_,var lat,var lon))
   {var onto=ClearedLine(f,life).Item1;
@@ -125,7 +124,7 @@ public sealed partial class AiController
     break;
   case RadioState.Inside when life.ExitPoint is{} exit:
     return exit;
-  case RadioState.Inbound or RadioState.CircuitEntry:
+  case RadioState.Inbound or RadioState.Circuit:
     // The clamp keeps an index past either end on the first or last point.
     if(life.InboundPoints.Count>0)return life.InboundPoints[Math.Clamp(life.InboundIndex,0,life.InboundPoints.Count-1)];
     if(EntryOf(f,life) is{}entry)return entry.Point;break;}
@@ -151,7 +150,7 @@ public sealed partial class AiController
  {if(life.DepartureTmaCover is not{}key||f.State is not{}s)return;
   var icao=Regions.Split(key).Item2;
   switch(life.State)
-  {case RadioState.Parked or RadioState.TaxiOut or RadioState.Landed or RadioState.AtStand:
+  {case RadioState.Parked or RadioState.Taxiing or RadioState.Landed or RadioState.Vacate:
     EndDepartureCover(f,life,"on the ground");break;
    default:
     // Being inside any area of the aerodrome resets the anchor. The distance counts from where the
@@ -181,7 +180,7 @@ public sealed partial class AiController
  ///  neighbouring aerodrome never qualifies — it names another field, and the arrival releases it.
  /// </summary>
  private bool ArrivalCovers(Flight f,RadioLife life,string key)
- {if(life.State is not(RadioState.Inbound or RadioState.CircuitEntry or RadioState.Landed))return false;
+ {if(life.State is not(RadioState.Inbound or RadioState.Circuit or RadioState.Landed))return false;
   var (area,icao)=Regions.Split(key);var arrival=ArrIcao(f,life);
   if(area!="TMA"||arrival is null||!icao.Equals(arrival,StringComparison.OrdinalIgnoreCase))return false;
   // Only a full CLEARED of the destination CTR counts; an ACK does not.

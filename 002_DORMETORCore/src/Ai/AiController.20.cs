@@ -1,10 +1,8 @@
 using System.Collections.Concurrent;
 using DORMETOR.Core.Airspaces;
-using DORMETOR.Core.Data;
 using DORMETOR.Core.Flights;
 using DORMETOR.Core.Model;
 using DORMETOR.Core.Settings;
-using DORMETOR.Core.Sim;
 using DORMETOR.Core.Sources;
 
 namespace DORMETOR.Core.Ai;
@@ -366,8 +364,8 @@ public sealed partial class AiController
                 // If the departure aerodrome appears on either side of the crossing pair of any
                 // volume the aircraft is in, it is released with the exit point. Otherwise it is
                 // handed off.
-                if (inside.Any(k => Regions.CrossingPair(k).Item1 == dep)
-                    || inside.Any(k => Regions.CrossingPair(k).Item2 == dep))
+                if (inside.Any(k => Regions.Split(k).Item1 == dep)
+                    || inside.Any(k => Regions.Split(k).Item2 == dep))
                     return LeavingControl(ValuesFor(f, life, agent, life.State == RadioState.Departure ? "TWR.departure.exit" : "AFIS.departure.exit")
                         .GetValueOrDefault("point"));
                 return Handoff(life.Handover ?? entry, null, true, false);
@@ -419,7 +417,7 @@ public sealed partial class AiController
                 // Each unit is kept once, and the airspace reached soonest within the FIR horizon
                 // is chosen.
                 var airspace = HorizonsNeeded(f, life, leaveNext)
-                    .SelectMany(q => f.Situation.HorizonFor(q))
+                    .SelectMany(q => _fm.AheadWithin(f, q, 60, 1))
                     .GroupBy(h => h.UnitKey, StringComparer.OrdinalIgnoreCase).Select(g => g.First())
                     .Where(h => h.Type is "CTR" or "TMA" or "TIZ" or "FIZ" or "ATZ" && h.EtaSec <= FirHorizonSec)
                     .OrderBy(h => h.EtaSec)
@@ -462,6 +460,43 @@ public sealed partial class AiController
 
             default:
                 return null;
+        }
+
+        // Asks him to call the next unit: the leave request's answer with that contact, moving to
+        // the given state, with squawk 7000 when asked.
+        Decision Handoff(AiContact next, RadioState? state, bool toFis, bool squawk7000)
+        {
+            var d = Build(f, life, agent, "MISC.leave.request",
+                new Dictionary<string, string> { ["squawk7000"] = squawk7000 ? "7000" : null }, "request",
+                squawk: squawk7000 ? 7000 : null, contact: next);
+            return d with { NextState = state is { } s ? RadioLife.Name(s) : null, HandsToFis = toFis };
+        }
+
+        // He stays with this unit until he has left: report leaving at the point.
+        Decision LeavingControl(string point) =>
+            Build(f, life, agent, "MISC.leave.remain",
+                new Dictionary<string, string> { ["point"] = point ?? "leaving the zone" }, "request",
+                kindOverride: "INSTRUCTION");
+
+        // The next aerodrome's tower or AFIS takes him: its zone counts as announced, a field other
+        // than the destination is flown as a touch and go, and its first call falls due.
+        Decision HandoverToNextStation(string ad)
+        {
+            life.Warned.Add("DEST|" + ad);
+            foreach (var key in new[] { "CTR|" + ad, "TMA|" + ad }) life.Warned.Add(key);
+            if (ad != IcaoOf(f.Destination))
+            {
+                life.TouchGoIcao = ad;
+                life.TouchGoDone = false;
+                life.ArrivalRunway = null;
+                life.ArrivalRoute = null;
+                life.Intention = "touch and go";
+                life.InboundPoints.Clear();
+                life.InboundIndex = 0;
+            }
+            var afis = RoleAt(ad) == "AFIS";
+            FirstCallDue(f, life, now, AudioOf(PilotCall));
+            return Handoff(ContactOf((afis ? "AFIS|" : "TWR|") + ad), afis ? RadioState.AfisArrival : RadioState.ArrivalCall, false, false);
         }
     }
 

@@ -1,8 +1,6 @@
 using System.Text.RegularExpressions;
-using DORMETOR.Core.Agents;
 using DORMETOR.Core.Airspaces;
 using DORMETOR.Core.Flights;
-using DORMETOR.Core.Procedures;
 
 namespace DORMETOR.Core.Ai;
 
@@ -18,10 +16,10 @@ public sealed partial class AiController
     {
         if (!IsCrossingRequest(text) || com1.Blind || com1.Role is not ("TWR" or "APP"))
             return false;
-        // Relies on the declared order of RadioState: every state from InboundTerminal through
-        // Holding passes, plus FisChange, so reordering the enum changes which states may cross
+        // Relies on the declared order of RadioState: every state from FisInitial through
+        // Inside passes, plus FisChange, so reordering the enum changes which states may cross
         // directly.
-        if (life.State is not (>= RadioState.InboundTerminal and <= RadioState.Holding or RadioState.FisChange))
+        if (life.State is not (>= RadioState.FisInitial and <= RadioState.Inside or RadioState.FisChange))
             return false;
         string dest = IcaoOf(f.Destination);
         string? named = life.CrossingAgent;
@@ -50,6 +48,10 @@ public sealed partial class AiController
             null, "XING.request", com1.Key);
         Move(f, life, RadioState.CrossingCall, now, $"crossing requested directly from {com1.Name}");
         return true;
+
+        // A named crossing is usable when a crossing volume is set and the unit named is the one
+        // called, or of the same aerodrome.
+        bool FingerprintNames(string key) => life.CrossingKey != null && SameUnitOrAerodrome(key, com1.Key);
     }
 
     // a pilot with Information and no crossing arranged yet: take the nearest alert volume ahead
@@ -138,7 +140,7 @@ public sealed partial class AiController
         return units;
     }
 
-    // every controlled volume (CTR/TMA/FIS/FIR at the level) the path ahead crosses, up to
+    // every controlled volume (CTR/TMA at the level) the path ahead crosses, up to
     // FisSearchNm along it, or until it leaves the volume untilExitOf
     private IReadOnlyList<string> CrossedVolumes(Flight f, string? icao, double? altFt, string? untilExitOf = null)
     {
@@ -147,20 +149,20 @@ public sealed partial class AiController
         if (st is null || pts is not { Count: > 0 })
             return [];
         double alt = altFt ?? st.AltitudeMslFt, groundFt = st.AltitudeMslFt - st.AltitudeAglFt;
-        var volumes = _s.Airspaces().Where(a => a.Type is "CTR" or "TMA" or "FIS" or "FIR"
-            && a.Floor.ToFeet(a.CeilingUnit) <= alt + 200 && a.Ceiling.ToFeet(a.CeilingUnit) >= alt - 200).ToList();
+        var volumes = (_s.Airspaces?.Invoke() ?? []).Where(a => Regions.Split(a.UnitKey).Item1 is "CTR" or "TMA"
+            && (icao == null || Regions.Split(a.UnitKey).Item2.Equals(icao, StringComparison.OrdinalIgnoreCase))).ToList();
         var found = new List<string>();
         if (volumes.Count == 0)
             return found;
         var named = new PathPoint(st.Latitude, st.Longitude, st.AltitudeMslFt);
         double acc = 0;
-        var until = untilExitOf is null ? null : _s.Airspaces().Where(a => a.Key.Equals(untilExitOf, StringComparison.OrdinalIgnoreCase)).ToList();
+        var until = untilExitOf is null ? null : (_s.Airspaces?.Invoke() ?? []).Where(a => a.UnitKey.Equals(untilExitOf, StringComparison.OrdinalIgnoreCase)).ToList();
         bool inUntil = false, done = false;
         void Observe(double lat, double lon)
         {
             if (until is { Count: > 0 })
             {
-                var it = AirspaceEvents.PointIn(until.Cast<Airspace>(), lat, lon);
+                var it = until.FirstOrDefault(v => v.ContainsPoint(lat, lon));
                 // Done only after an inside sample is followed by an outside one; if the path
                 // never enters untilExitOf, this never stops the search.
                 if (inUntil && it is null)
@@ -169,7 +171,8 @@ public sealed partial class AiController
             }
             foreach (var vol in volumes)
             {
-                if (!vol.ContainsPoint(lat, lon) || found.Contains(vol.UnitKey))
+                if (!vol.ContainsPoint(lat, lon) || found.Contains(vol.UnitKey)
+                    || !vol.ContainsAltitude(alt, Math.Max(0, alt - groundFt), st.QnhHpa))
                     continue;
                 found.Add(vol.UnitKey);
             }
@@ -219,7 +222,7 @@ public sealed partial class AiController
         if (fs is null)
             return null;
         FisUnit? unit = null;
-        var hit = _s.Airspaces().FirstOrDefault(a => a.Type == "FIS" && !a.Name.Contains("RADAR", StringComparison.OrdinalIgnoreCase) && a.ContainsPoint(lat, lon));
+        var hit = (_s.Airspaces?.Invoke() ?? []).FirstOrDefault(a => a.Type == "FIS" && !a.Name.Contains("RADAR", StringComparison.OrdinalIgnoreCase) && a.ContainsPoint(lat, lon));
         if (hit is not null)
         {
             string des = Regions.Split(hit.UnitKey).Item2;
@@ -416,10 +419,10 @@ public sealed partial class AiController
         // Expected calls longer than 220 characters fall back to asking for one full call.
         var use = expected is { Length: > 0 } && expected.Length <= 220
             ? Build(f, life, agent, "MISC.sayagain.prompt", new() { ["call"] = expected.TrimEnd('.') }, "unintelligible",
-                intent: "SAY_AGAIN",
-                feedbackNote: $"two say-agains in a row: make the standard call, \"{expected}\"")
-            : Build(f, life, agent, "MISC.sayagain.full", null, "unintelligible", intent: "SAY_AGAIN",
-                feedbackNote: "two say-agains in a row: make one full call: the station, your call sign, position, level and request");
+                kindOverride: "SAY_AGAIN",
+                feedback: $"two say-agains in a row: make the standard call, \"{expected}\"")
+            : Build(f, life, agent, "MISC.sayagain.full", null, "unintelligible", kindOverride: "SAY_AGAIN",
+                feedback: "two say-agains in a row: make one full call: the station, your call sign, position, level and request");
         SetFeedback(life, use.Feedback, Clock.Invoke());
         Log.Write(Room.Code, "watchdog", f.Id, f.Callsign, agent.Key, RadioLife.Name(life.State),
             use.Template, spoken: use.Spoken,

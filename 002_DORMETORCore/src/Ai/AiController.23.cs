@@ -93,7 +93,7 @@ public sealed partial class AiController
             // ??= keeps the awaited readback captured when the record was first filed.
             ad.Awaited ??= f is null ? null : LifeOf(f.Id)?.Pending?.Readback.ToList();
             Save(ad);
-            Log.Write(Room.Code, "trainer", f?.Id, f?.Callsign, ad.Unit, ad.State, cmd: text,
+            Log.Write(Room.Code, "trainer", f?.Id, f?.Callsign, ad.Unit, ad.State, text: text,
                 feedback: $"note {ad.Id}");
             return new TrainerOutcome(200, null, ad, null, ad.Unit, ad.UnitName, 0);
         }
@@ -174,7 +174,7 @@ public sealed partial class AiController
                     life.ReadbackAttempts = 0;
                     life.CorrectedItems = null;
                     Log.Write(Room.Code, "readback", f!.Id, f.Callsign, unit?.Key, RadioLife.Name(life.State),
-                        cmd: life.LastHeard?.Transcript ?? life.LastCall, feedback: "trainer accepted the last call");
+                        text: life.LastHeard?.Transcript ?? life.LastCall, feedback: "trainer accepted the last call");
                 }
                 SetFeedback(life, "trainer: accepted", now);
                 f!.AddEvent("AI", "trainer: accepted" + (expected is not null ? " (" + string.Join(", ", expected.Readback) + ")" : ""),
@@ -198,8 +198,8 @@ public sealed partial class AiController
             case "repeat":
                 {
                     var repeat = RepeatOf(life)!;
-                    // The first repeat is slower; from the second on, spelled out.
-                    var speed = ++life.SayAgainCount >= 2 ? SpokenSpeed.Letters : SpokenSpeed.Slow;
+                    // The first repeat is slow; from the second on, slower still.
+                    var speed = ++life.SayAgainCount >= 2 ? SpokenSpeed.Slower : SpokenSpeed.Slow;
                     // The readback clock restarts after the repeat has been heard. Without this,
                     // the wait would run while the repeat is still being spoken. It only applies
                     // when a readback is pending.
@@ -233,7 +233,7 @@ public sealed partial class AiController
         if (spoken is not null) d.HumanSaid = [spoken];
         Save(d);
         Log.Write(Room.Code, "trainer", f!.Id, f.Callsign, unit?.Key, RadioLife.Name(life.State),
-            null, cmd: text, spoken,
+            null, text: text, spoken,
             feedback: $"{kind} {d.Id}{(queued.Count > 0 ? "; dropped the AI's queued: " + string.Join(" | ", queued) : "")}");
         return new TrainerOutcome(200, null, d, spoken, unit?.Key, unit?.Name, queued.Count);
     }
@@ -267,7 +267,7 @@ public sealed partial class AiController
     private void CrossingPoints(Flight f, RadioLife life, string agentKey, AirspaceHit ahead)
     {
         // The ICAO code in the unit's key, when it is a four-letter one.
-        var icao = Regions.Split(agentKey).Icao;
+        var icao = Regions.Split(agentKey).Airport;
         // A code that is not four letters finds no transit route. The report point then falls back
         // to the raw code.
         icao = icao is { Length: 4 } ? icao : null;
@@ -285,7 +285,7 @@ public sealed partial class AiController
                           (transit.EntryPassed ? " (entry passed)" : ""));
             return;
         }
-        life.ReportPoint = ReportPointFor(f, icao ?? Regions.Split(agentKey).Icao, ahead);
+        life.ReportPoint = ReportPointFor(f, icao ?? Regions.Split(agentKey).Airport, ahead);
         life.ExitPoint = ExitPointOf(f, ahead.UnitKey, icao);
     }
 
@@ -428,8 +428,8 @@ public sealed partial class AiController
     /// <summary>Book one item on the flight's debrief: its rule ids (blank ones and duplicates
     /// dropped), its severity (the given one, else the rules' own) and, for an item with rules,
     /// the waiver that applies.</summary>
-    private void RecordDebrief(Flight f, RadioLife? life, string kind, string text, string? feedback,
-        IReadOnlyList<string>? rules, string? template, string? unit, string? verdict = null, string? severity = null)
+    private void RecordDebrief(Flight f, RadioLife? life, string kind, string text, string? feedback = null,
+        IReadOnlyList<string>? rules = null, string? template = null, string? unit = null, string? verdict = null, string? severity = null)
     {
         // Duplicates are matched case-insensitively, and the first spelling is kept.
         var ids = (rules ?? Array.Empty<string>()).Where(r => !string.IsNullOrWhiteSpace(r)).Distinct(StringComparer.OrdinalIgnoreCase).ToList();
@@ -513,7 +513,7 @@ public sealed partial class AiController
     }
 
     /// <summary>Another known flight with an active emergency on this unit's frequency, or null.</summary>
-    private (Flight F, Ai.EmergencyState E)? DistressOn(UnitAgent agent, string exceptFlight)
+    private (Flight Flight, Ai.EmergencyState Emergency)? DistressOn(UnitAgent agent, string exceptFlight)
     {
         foreach (var (fid, other) in _lives)
         {

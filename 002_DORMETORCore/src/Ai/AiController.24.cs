@@ -55,8 +55,8 @@ public sealed partial class AiController
         // (AI-DESIGN.md G4, [E-X6]); the squawk already announces the emergency
         if (life.Unlawful && Has(t, @"\bsquawking\s+7500\b"))
         {
-            Log.Write(Room.Code, "emergency", f.Id, f.Callsign, agent.Key, RadioLife.Name(life.State), detail: t,
-                resolution: "7500 confirmed: silence");
+            Log.Write(Room.Code, "emergency", f.Id, f.Callsign, agent.Key, RadioLife.Name(life.State), text: t,
+                note: "7500 confirmed: silence");
             return SilenceDecision;
         }
 
@@ -72,7 +72,7 @@ public sealed partial class AiController
                 _fm.AssignSquawk(f.Id, null);
             }
             RecordDebrief(f, life, "emergency", "MAYDAY cancelled: distress traffic ended",
-                key: "EMERG.mayday.cancel", targetUnitKey: agent.Key);
+                template: "EMERG.mayday.cancel", unit: agent.Key);
             f.AddEvent("EMERG", "MAYDAY cancelled", life.ClearanceKey);
             return Build(f, life, agent, "EMERG.mayday.cancel",
                 null, "emergency", null, null, null, null, null, null, null, null,
@@ -89,7 +89,7 @@ public sealed partial class AiController
                 em.Kind = "PAN";
                 // [E-X10]
                 RecordDebrief(f, life, "emergency", "distress downgraded to urgency (PAN PAN)",
-                    key: "EMERG.pan.downgrade", targetUnitKey: agent.Key);
+                    template: "EMERG.pan.downgrade", unit: agent.Key);
                 return Build(f, life, agent, "EMERG.pan.downgrade",
                     null, "emergency", null, null, null, null, null, null, null, null,
                     null, null, null, null);
@@ -103,15 +103,15 @@ public sealed partial class AiController
             life.Emergency = new EmergencyState("MAYDAY", agent.Key, now);
             f.AddEvent("EMERG", wasPan ? "PAN PAN escalated to MAYDAY" : "MAYDAY declared", life.ClearanceKey);
             RecordDebrief(f, life, "emergency", wasPan ? "PAN PAN escalated to MAYDAY" : "MAYDAY declared",
-                key: "EMERG.mayday", targetUnitKey: agent.Key);
-            Log.Write(Room.Code, "emergency", f.Id, f.Callsign, agent.Key, RadioLife.Name(life.State), detail: t,
-                resolution: "MAYDAY: frequency quiet");
+                template: "EMERG.mayday", unit: agent.Key);
+            Log.Write(Room.Code, "emergency", f.Id, f.Callsign, agent.Key, RadioLife.Name(life.State), text: t,
+                note: "MAYDAY: frequency quiet");
             // The Tower rule is checked before the squawk rules, so a Tower never assigns 7700.
-            if (agent.Role == "TWR" && life.State is RadioState.TWR_INITIAL_CONTACT or RadioState.TWR_IN_CIRCUIT
-                or RadioState.TWR_FINAL)
+            if (agent.Role == "TWR" && life.State is RadioState.ArrivalCall or RadioState.Inbound
+                or RadioState.Circuit)
             {
                 // a Tower with the flight in its circuit answers without a squawk
-                return Build(f, life, agent, "EMERG.mayday.tower", null, "emergency", flags: "EMERGENCY");
+                return Build(f, life, agent, "EMERG.mayday.tower", null, "emergency", kindOverride: "EMERGENCY");
             }
             // The && binds tighter than the ||. No 7700 is assigned when the flight already
             // squawks 7700, or when it has a different assigned code, which it keeps. Only a
@@ -119,9 +119,9 @@ public sealed partial class AiController
             // squawk 7700.
             if (f.Squawk == 7700 || f.AssignedSquawk is { } assigned && assigned != 7700)
             {
-                return Build(f, life, agent, "EMERG.mayday.squawking", null, "emergency", flags: "EMERGENCY");
+                return Build(f, life, agent, "EMERG.mayday.squawking", null, "emergency", kindOverride: "EMERGENCY");
             }
-            return Build(f, life, agent, "EMERG.mayday", null, "emergency", assignSquawk: 7700, flags: "EMERGENCY");
+            return Build(f, life, agent, "EMERG.mayday", null, "emergency", squawk: 7700, kindOverride: "EMERGENCY");
         }
         if (panpan)
         {
@@ -134,8 +134,8 @@ public sealed partial class AiController
                 {
                     _fm.AssignSquawk(f.Id, null);
                 }
-                RecordDebrief(f, life, "emergency", "PAN PAN cancelled", key: "EMERG.pan.cancel",
-                    targetUnitKey: agent.Key);
+                RecordDebrief(f, life, "emergency", "PAN PAN cancelled", template: "EMERG.pan.cancel",
+                    unit: agent.Key);
                 f.AddEvent("EMERG", "PAN PAN cancelled", life.ClearanceKey);
                 return Build(f, life, agent, "EMERG.pan.cancel",
                     null, "emergency", null, null, null, null, null, null, null, null,
@@ -145,9 +145,9 @@ public sealed partial class AiController
             // state.
             life.Emergency = new EmergencyState("PAN", agent.Key, now);
             f.AddEvent("EMERG", "PAN PAN declared", life.ClearanceKey);
-            RecordDebrief(f, life, "emergency", "PAN PAN declared", key: "EMERG.pan", targetUnitKey: agent.Key);
-            Log.Write(Room.Code, "emergency", f.Id, f.Callsign, agent.Key, RadioLife.Name(life.State), detail: t,
-                resolution: "PAN PAN: frequency quiet");
+            RecordDebrief(f, life, "emergency", "PAN PAN declared", template: "EMERG.pan", unit: agent.Key);
+            Log.Write(Room.Code, "emergency", f.Id, f.Callsign, agent.Key, RadioLife.Name(life.State), text: t,
+                note: "PAN PAN: frequency quiet");
             return Build(f, life, agent, "EMERG.pan", null, "emergency");
         }
         // squawk 7700 announced in the call: the second entry point of the protocol
@@ -165,7 +165,7 @@ public sealed partial class AiController
             f.AddEvent("EMERG", "squawk 7700 announced", life.ClearanceKey);
             RecordDebrief(f, life, "emergency", "squawk 7700 announced",
                 "declare MAYDAY three times with the nature of the emergency [E-X2]", ["E-X2"],
-                key: "EMERG.7700.fis", targetUnitKey: agent.Key);
+                template: "EMERG.7700.fis", unit: agent.Key);
             return Build(f, life, agent, agent.Information ? "EMERG.7700.fis" : "EMERG.7700", null, "emergency");
         }
         // minimum fuel received (AI-DESIGN.md G5, [E-X1]): a deterministic ack that
@@ -189,12 +189,12 @@ public sealed partial class AiController
                 // This is a fixed 3-minute delay. Without an expect time and an occupied runway in
                 // the circuit or on final, it is 0 and a plain acknowledgement is sent.
                 delay = RunwayOccupied(f, IcaoOf(f.Destination))
-                        && life.State is RadioState.TWR_IN_CIRCUIT or RadioState.TWR_FINAL
+                        && life.State is RadioState.Inbound or RadioState.Circuit
                     ? 3
                     : 0;
             }
             RecordDebrief(f, life, "emergency", "minimum fuel declared (no priority)",
-                key: delay > 0 ? "EMERG.minfuel.expect" : "EMERG.minfuel", targetUnitKey: agent.Key);
+                template: delay > 0 ? "EMERG.minfuel.expect" : "EMERG.minfuel", unit: agent.Key);
             if (delay <= 0)
             {
                 return Build(f, life, agent, "EMERG.minfuel", null, "request");
@@ -215,8 +215,8 @@ public sealed partial class AiController
                 Has(t, @"\bclear of conflict\b")
                     ? "clear of conflict reported"
                     : "TCAS RA reported (the unit says roger only)",
-                key: "EMERG.tcas",
-                targetUnitKey: agent.Key);
+                template: "EMERG.tcas",
+                unit: agent.Key);
             return Build(f, life, agent, "EMERG.tcas", null, "emergency");
         }
         var em2 = life.Emergency;
@@ -243,8 +243,8 @@ public sealed partial class AiController
                     life,
                     "emergency",
                     "assistance: " + (nearest is { } n ? $"nearest suitable aerodrome {n.Icao}, {n.Distance} NM {n.Direction}" : "no aerodrome nearby") + ", emergency services alerted",
-                    key: "EMERG.assist",
-                    targetUnitKey: agent.Key);
+                    template: "EMERG.assist",
+                    unit: agent.Key);
                 return Build(f,
                     life,
                     agent,
@@ -324,7 +324,7 @@ public sealed partial class AiController
             now);
         RecordDebrief(f, life, "watchdog", $"transmitted during {src.Callsign}'s distress",
             "every other station stops transmitting during a MAYDAY [E-X5]", ["E-X5"],
-            key: "EMERG.stopTransmitting", targetUnitKey: agent.Key);
+            template: "EMERG.stopTransmitting", unit: agent.Key);
         // the corrective call is not repeated within StopTransmittingRepeat
         if (agent.LastStopUtc is { } last && now - last < Scaled(StopTransmittingRepeat, f))
         {
@@ -345,7 +345,7 @@ public sealed partial class AiController
             f.Callsign,
             agent.Key,
             RadioLife.Name(life.State),
-            resolution: $"all stations, stop transmitting: {src.Callsign} in distress");
+            note: $"all stations, stop transmitting: {src.Callsign} in distress");
         Queue(f, life, agent, d, now, 4);
         return true;
     }
@@ -370,7 +370,7 @@ public sealed partial class AiController
             }
             // [E-X2]
             RecordDebrief(f, life, "emergency", "endurance and persons on board asked",
-                key: "EMERG.endurance", targetUnitKey: unit.Key);
+                template: "EMERG.endurance", unit: unit.Key);
             Unsolicited(f, life, unit, "EMERG.endurance", now);
         }
     }
@@ -402,7 +402,7 @@ public sealed partial class AiController
             life.Light = null;
             f.AddEvent("AI", "radio failure over: squawk " + sq.ToString("D4"), life.ClearanceKey);
             Log.Write(Room.Code, "emergency", f.Id, f.Callsign, life.UnitKey, RadioLife.Name(life.State),
-                resolution: "7600 removed");
+                note: "7600 removed");
         }
         // a squawk change clears a confirmed unlawful interference
         if (prev == 7500 && sq != 7500)
@@ -427,9 +427,9 @@ public sealed partial class AiController
                     "emergency",
                     "radio failure (7600): transmit blind twice, continue VMC to the nearest suitable aerodrome"
                     + (visual is null ? "" : ", watch for the Tower's light signals"),
-                    key: visual is null ? "EMERG.7600" : "EMERG.7600.tower");
+                    template: visual is null ? "EMERG.7600" : "EMERG.7600.tower");
                 Log.Write(Room.Code, "emergency", f.Id, f.Callsign, life.UnitKey, RadioLife.Name(life.State),
-                    resolution: "7600: the calls of the aircraft are logged, never answered"
+                    note: "7600: the calls of the aircraft are logged, never answered"
                                 + (visual is null ? "" : "; light signals from " + visual));
                 SetFeedback(life,
                     "radio failure: transmit blind (twice, \"transmitting blind\"), squawk 7600, continue in VMC"
@@ -452,7 +452,7 @@ public sealed partial class AiController
                     // The runway the flight was given is preferred. The card's runway is used only
                     // when none was given.
                     Unsolicited(f, life, Agent("TWR|" + visual), "EMERG.7600.tower", now,
-                        vars: new Dictionary<string, string> { ["rwy"] = (visual == dest ? life.ArrivalRunway : life.DepartureRunway) ?? card.Runway });
+                        extra: new Dictionary<string, string> { ["rwy"] = (visual == dest ? life.ArrivalRunway : life.DepartureRunway) ?? card.Runway });
                 }
                 // the Tower's eye sees the code at once
                 LightSignals(f, life, now);
@@ -466,7 +466,7 @@ public sealed partial class AiController
                         life.Unlawful = true;
                         f.AddEvent("EMERG", "squawk 7500 (unlawful interference)", life.ClearanceKey);
                         RecordDebrief(f, life, "emergency", "squawk 7500: one discreet check, then silence",
-                            key: "EMERG.7500");
+                            template: "EMERG.7500");
                         // one discreet check, then silence (AI-DESIGN.md G4, [E-X6])
                         WatchCall(f, life, "EMERG.7500", now, "squawk 7500: confirm squawk");
                         life.Silent = true;
@@ -482,7 +482,7 @@ public sealed partial class AiController
                 f.AddEvent("EMERG", "squawk 7700 observed", life.ClearanceKey);
                 RecordDebrief(f, life, "emergency", "squawk 7700 observed without a call",
                     "declare the emergency on the frequency as well (MAYDAY ×3, the nature, the intentions) [E-X2]", ["E-X2"],
-                    key: "EMERG.7700", targetUnitKey: caller.Key);
+                    template: "EMERG.7700", unit: caller.Key);
                 Unsolicited(f, life, caller, "EMERG.7700", now, null, null, null, null, 4);
                 break;
             case 7700 when life.Emergency is null:
@@ -541,11 +541,11 @@ public sealed partial class AiController
                         : new LightSignal("green", false, "cleared to land", field, now)
                     : new LightSignal("green", true, "return for landing", field, now);
             }
-            else if (f.Landed || life.State is RadioState.TWR_LANDED or RadioState.TWR_VACATING)
+            else if (f.Landed || life.State is RadioState.Landed or RadioState.Vacate)
             {
                 light = new LightSignal("green", true, "cleared to taxi", field, now);
             }
-            else if (f.GroundState is GroundState.HoldingPoint or GroundState.LiningUp or GroundState.LinedUp)
+            else if (f.GroundState is GroundState.Holding or GroundState.LiningUp or GroundState.LinedUp)
             {
                 light = occupied
                     ? new LightSignal("red", false, "stop", field, now)
@@ -572,9 +572,9 @@ public sealed partial class AiController
         }
         f.AddEvent("AI", SpokenAerodrome(light.Aerodrome) + " Tower light signal: " + light.Text, "TWR|" + light.Aerodrome);
         Log.Write(Room.Code, "light", f.Id, f.Callsign, "TWR|" + light.Aerodrome, RadioLife.Name(life.State),
-            resolution: light.Text);
+            note: light.Text);
         // [E-X11]
         RecordDebrief(f, life, "event", "light signal " + light.Text,
-            targetUnitKey: "TWR|" + light.Aerodrome);
+            unit: "TWR|" + light.Aerodrome);
     }
 }

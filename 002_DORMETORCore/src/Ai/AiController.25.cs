@@ -185,9 +185,7 @@ public sealed partial class AiController
         // An exchange asking to report the point counts.
         var rx = new Regex(@"\breport\s+(?:the\s+)?" + Regex.Escape(point) + @"\b", RegexOptions.IgnoreCase);
         lock (life.Exchanges)
-            if (life.Exchanges.Any(e => !e.IsFeedback && (e.FromPilot
-                || e.Counted != null && e.Counted.Any(c => c.Template.StartsWith("REPORT_", StringComparison.OrdinalIgnoreCase))
-                || e.Lines.Any(l => rx.IsMatch(l))))) return true;
+            if (life.Exchanges.Any(e => e.Who == "ATC" && rx.IsMatch(e.Text))) return true;
         // A compulsory reporting point counts when the route point lies within 1.5 NM of it.
         var cross = f.Route.FirstOrDefault(w => string.Equals(w.Name, waypoint, StringComparison.Ordinal));
         var compulsory = _aerodromes.FindReportingPoint(waypoint,
@@ -230,13 +228,13 @@ public sealed partial class AiController
         // On departure and arrival the cleared line is the runway's.
         if (life.State == RadioState.Departure)
         {
-            var rwy = RunwayCentreline(from, life.DepartureRunway, life.DepartureRoute, true);
+            var rwy = RoutePoints(from, life.DepartureRunway, life.DepartureRoute, true);
             // A centreline with fewer than two points falls through to the filed route.
             if (rwy is { Count: >= 2 }) return (rwy, life.DepartureRoute);
         }
-        if (life.State is RadioState.Arrival or RadioState.CircuitJoin)
+        if (life.State is RadioState.ArrivalCall or RadioState.Inbound)
         {
-            var rwy = RunwayCentreline(to, life.ArrivalRunway, life.ArrivalRoute, false);
+            var rwy = RoutePoints(to, life.ArrivalRunway, life.ArrivalRoute, false);
             if (rwy is { Count: >= 2 }) return (rwy, life.ArrivalRoute);
         }
         var line = new List<(double Lat, double Lon)>();

@@ -27,7 +27,7 @@ public sealed partial class AiController
         }
         // Outside these states the limit is dropped rather than kept, so a clearance limit never
         // outlives the departure or en-route phase.
-        var serving = life.State is RadioState.Departure or RadioState.Departure2 or RadioState.Enroute
+        var serving = life.State is RadioState.Departure or RadioState.FisInitial or RadioState.EnRoute
             or RadioState.AfisDeparture or RadioState.BlindDeparture;
         if (!serving)
         {
@@ -53,7 +53,7 @@ public sealed partial class AiController
             // to even, so 3450 gives 3400.
             WatchCall(f, life, "WATCH.confirmAltitude", now,
                 $"altitude {a.AltitudeMslFt:0} ft outside the clearance ({lim.Limit.Replace('_', ' ')} {lim.AltFt:0} ft)",
-                new EventCode<string>("W-ALT"), null, null, null, null, 1,
+                new[] { "W-ALT" }, null, null, null, null, 1,
                 AgentOf(lim.Unit),
                 $"you are at {Math.Round(a.AltitudeMslFt / 100.0) * 100:0} ft: the clearance is {lim.Limit.Replace('_', ' ')} {lim.AltFt:0} ft [W-ALT]");
             return;
@@ -67,7 +67,7 @@ public sealed partial class AiController
             var climb = a.AltitudeMslFt < lim.AltFt;
             WatchCall(f, life, climb ? "WATCH.altitude.climb" : "WATCH.altitude.descend", now,
                 $"still outside the clearance: {(climb ? "climb" : "descend")} to {lim.AltFt:0} ft",
-                new EventCode<string>("W-ALT"),
+                new[] { "W-ALT" },
                 new Dictionary<string, string> { ["altitude"] = lim.AltFt.ToString("0", CultureInfo.InvariantCulture) },
                 lim.AltFt, lim.Limit, null, 1,
                 AgentOf(lim.Unit), null);
@@ -112,7 +112,7 @@ public sealed partial class AiController
         w.SquawkNaggedFor = f.AssignedSquawk;
         WatchCall(f, life, "WATCH.confirmSquawk", now,
             $"transponder {f.Squawk:D4}, assigned {f.AssignedSquawk.Value:D4}",
-            new EventCode<string>("W-SQK"), null, null, null,
+            new[] { "W-SQK" }, null, null, null,
             f.AssignedSquawk.Value, 1, null,
             $"set the assigned squawk {f.AssignedSquawk.Value:D4} (the transponder shows {f.Squawk:D4}) [W-SQK]");
     }
@@ -202,12 +202,12 @@ public sealed partial class AiController
             d = d with
             {
                 Spoken = RtfTemplates.Fill(_s.Templates.Get("XING.hold.again")?.Atc ?? d.Spoken,
-                    ValuesWith(f, life, Agent(key), "XING.hold.again", new Dictionary<string, string> { ["volume"] = VolumeWord(Regions.Split(life.CrossingKey ?? "TMA|").kind), ["minutes"] = "two" })),
+                    ValuesWith(f, life, Agent(key), "XING.hold.again", new Dictionary<string, string> { ["volume"] = VolumeWord(Regions.Split(life.CrossingKey ?? "TMA|").Unit), ["minutes"] = "two" })),
             };
         }
         Log.Write(Room.Code, "watchdog", f.Id, f.Callsign, key, RadioLife.Name(life.State),
-            template: d.Template, detail: "expect follow-up");
-        RecordDebrief(f, life, "watchdog", "expect follow-up: " + (d.Template == "XING.cleared" ? "the crossing clearance" : "a new expect"), templateId: d.Template, key: key);
+            template: d.Template, note: "expect follow-up");
+        RecordDebrief(f, life, "watchdog", "expect follow-up: " + (d.Template == "XING.cleared" ? "the crossing clearance" : "a new expect"), template: d.Template, unit: key);
         Queue(f, life, Agent(key), d, now, 0);
     }
 
@@ -268,19 +268,19 @@ public sealed partial class AiController
         var c1 = AgentOnCom1(f);
         // A radio call is made only when COM1 is tuned to the Information unit. The keys are
         // compared without regard to case.
-        if (c1 != null && c1.Key.Equals(fis.key, StringComparison.OrdinalIgnoreCase))
+        if (c1 != null && c1.Key.Equals(fis.Key, StringComparison.OrdinalIgnoreCase))
         {
             WatchCall(f, life, "WATCH.radioCheck", now, "no back-on-frequency call after the touch and go",
-                new EventCode<string>("E-E5"), null, null, null, null, 1, c1,
-                $"report back on {fis.freq} after the touch and go [E-E5]");
+                new[] { "E-E5" }, null, null, null, null, 1, c1,
+                $"report back on {fis.Frequency} after the touch and go [E-E5]");
         }
         else
         {
             // The pilot is not on the Information frequency: a side message, no pilot prompt.
-            SetFeedback(life, $"report back on {fis.freq} {fis.callsign} after the touch and go [E-E5]", now);
-            RecordDebrief(f, life, "watchdog", "no back-on-frequency call after the touch and go", code: new EventCode<string>("E-E5"), templateId: "WATCH.radioCheck", key: fis.key);
-            Log.Write(Room.Code, "watchdog", f.Id, f.Callsign, fis.key, RadioLife.Name(life.State),
-                detail: "touch and go done, not back on the Information (side message only: not on its frequency)");
+            SetFeedback(life, $"report back on {fis.Frequency} {fis.Name} after the touch and go [E-E5]", now);
+            RecordDebrief(f, life, "watchdog", "no back-on-frequency call after the touch and go", rules: ["E-E5"], template: "WATCH.radioCheck", unit: fis.Key);
+            Log.Write(Room.Code, "watchdog", f.Id, f.Callsign, fis.Key, RadioLife.Name(life.State),
+                note: "touch and go done, not back on the Information (side message only: not on its frequency)");
         }
     }
 
@@ -307,7 +307,7 @@ public sealed partial class AiController
             }
             // A stopped aircraft still counts while it is lined up, in the take-off roll or
             // rolling out.
-            return o2.GroundSpeedKt > 5 || o.GroundState is GroundState.LineUp or GroundState.TakeoffRoll or GroundState.RollOut;
+            return o2.GroundSpeedKt > 5 || o.GroundState is GroundState.LinedUp or GroundState.TakeOffRoll or GroundState.RollOut;
         });
     }
 
@@ -388,10 +388,10 @@ public sealed partial class AiController
             // The pending call is dropped so that a ground call is not spoken after departure.
             life.Pending = null;
             life.PendingSinceUtc = null;
-            RecordDebrief(f, life, "event", "departed without the ground procedure", detail: "the taxi and the take-off clearance were skipped (CLEAR FOR TAKEOFF)", key: life.UnitKey ?? "TWR|" + icao);
-            Log.Write(Room.Code, "state", f.Id, f.Callsign, life.UnitKey, RadioLife.Name(life.State), detail: "departed without the ground procedure");
+            RecordDebrief(f, life, "event", "departed without the ground procedure", feedback: "the taxi and the take-off clearance were skipped (CLEAR FOR TAKEOFF)", unit: life.UnitKey ?? "TWR|" + icao);
+            Log.Write(Room.Code, "state", f.Id, f.Callsign, life.UnitKey, RadioLife.Name(life.State), note: "departed without the ground procedure");
             f.AddEvent("AI", "departed without the ground procedure", "CTR|" + icao);
-            if (life.State is RadioState.AtGate or RadioState.Startup or RadioState.Taxiing or RadioState.Departure or RadioState.AfisDeparture)
+            if (life.State is RadioState.Parked or RadioState.Delivery or RadioState.Taxiing or RadioState.Departure or RadioState.AfisDeparture)
             {
                 // The departure state follows the aerodrome's role: AFIS, AD (blind) or any other
                 // role.
@@ -411,15 +411,15 @@ public sealed partial class AiController
             var life = LifeFor(f);
             var icao = IcaoOf(f.Destination);
             f.AddEvent("AI", byPilot ? "going around (pilot)" : "going around (Tower)", life.ClearanceKey);
-            Log.Write(Room.Code, "goaround", f.Id, f.Callsign, life.UnitKey, RadioLife.Name(life.State), detail: byPilot ? "pilot's go-around" : "the Tower's go-around");
+            Log.Write(Room.Code, "goaround", f.Id, f.Callsign, life.UnitKey, RadioLife.Name(life.State), note: byPilot ? "pilot's go-around" : "the Tower's go-around");
             // A Tower-induced go-around is only logged: there is no state change, debrief entry or
             // acknowledgment here.
             if (!byPilot)
             {
                 return;
             }
-            RecordDebrief(f, life, "event", "go-around flown", templateId: "TWR.arrival.goaround.ack", key: life.UnitKey);
-            if (life.State is RadioState.Final or RadioState.RunwayVacated or RadioState.Landed)
+            RecordDebrief(f, life, "event", "go-around flown", template: "TWR.arrival.goaround.ack", unit: life.UnitKey);
+            if (life.State is RadioState.Inbound or RadioState.Vacate or RadioState.Landed)
             {
                 Move(f, life, RadioState.Circuit, now, "go-around");
             }
@@ -429,7 +429,7 @@ public sealed partial class AiController
             {
                 var unit = Agent("TWR|" + icao);
                 Unsolicited(f, life, unit, "TWR.arrival.goaround.ack", now,
-                    values: new Dictionary<string, string> { ["number"] = CircuitNumber(f, icao).ToString(CultureInfo.InvariantCulture), ["rwy"] = life.ArrivalRunway });
+                    extra: new Dictionary<string, string> { ["number"] = CircuitNumber(f, icao).ToString(CultureInfo.InvariantCulture), ["rwy"] = life.ArrivalRunway });
             }
         }
     }

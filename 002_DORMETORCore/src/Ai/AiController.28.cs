@@ -1,6 +1,4 @@
-using DORMETOR.Core.Airports;
 using DORMETOR.Core.Flights;
-using DORMETOR.Core.InboundQueue;
 
 namespace DORMETOR.Core.Ai;
 

@@ -98,7 +98,7 @@ public sealed partial class AiController
     private Decision InformationClears(Flight f, RadioLife life, UnitAgent agent)
     {
         // Without a crossing key, the phrase uses the TMA wording.
-        var volume = life.CrossingKey is { } key ? Regions.Split(key).Volume : "TMA";
+        var volume = life.CrossingKey is { } key ? Regions.Split(key).Unit : "TMA";
         var lvl = f.State?.AltitudeMslFt ?? 0;
         // The pending request, report point, exit point and transit are dropped, so no later call
         // asks for or reports a crossing the Information has already cleared.
@@ -108,7 +108,7 @@ public sealed partial class AiController
         life.Transit = null;
         // Marks both CTR and TMA of the crossing aerodrome as warned, so its unit does not call
         // over the clearance just given.
-        if (life.CrossingKey is { } warned) WarnAerodrome(life, Regions.Split(warned).Icao);
+        if (life.CrossingKey is { } warned) WarnAerodrome(life, Regions.Split(warned).Airport);
         Log.Write(Room.Code, "crossing", f.Id, f.Callsign, agent.Key, RadioLife.Name(life.State),
             note: $"{life.CrossingKey}: the Information is the crossing unit: it clears and keeps the flight (rulebook §7.3)");
         // The level is rounded to the nearest 100 ft: 4 549 ft gives 4 500, 4 551 gives 4 600. A
@@ -134,7 +134,7 @@ public sealed partial class AiController
         // The path must cross that aerodrome's CTR at the current altitude; otherwise the TMA
         // request stands.
         if (!CrossedVolumes(f, icao, f.State?.AltitudeMslFt).Contains(control, StringComparer.OrdinalIgnoreCase)) return;
-        var controlAgent = CrossingUnitFor(f, control);
+        var controlAgent = CrossingUnitFor(f, control, null);
         life.CrossingKey = control;
         life.CrossingAgent = controlAgent;
         life.Transit = null;
@@ -147,8 +147,8 @@ public sealed partial class AiController
     /// <summary>True when the Information already asked for this crossing volume itself (UI-17): its
     /// Decision told the pilot to stand by, and the clearance is on its way whether the player speaks or not.</summary>
     private bool InformationClearsHere(RadioLife life, UnitAgent agent) =>
-        life.State is RadioState.LevelCap or RadioState.WaitingAt or RadioState.ControlHandoff
-        or RadioState.ClearanceSet && life.CrossingAgent is { } c && SameStation(agent, ContactOf(c));
+        life.State is RadioState.Warning
+        or RadioState.CrossingCall && life.CrossingAgent is { } c && SameStation(agent, ContactOf(c));
 
     /// <summary>
     /// A clearance out of the Information names the aerodrome, and naming it stops the aerodrome
@@ -173,7 +173,7 @@ public sealed partial class AiController
     {
         // With no recorded volume, nothing is cleared.
         if (!_warnedVolume.TryGetValue(f.Id, out var inside)) return;
-        var icao = Regions.Split(inside).Icao;
+        var icao = Regions.Split(inside).Airport;
         if (icao.Length != 4) return;
         foreach (var sibling in new[] { $"CTR|{icao}", $"TMA|{icao}" })
             if (!sibling.Equals(inside, StringComparison.OrdinalIgnoreCase)) life.Warned.Remove(sibling);
@@ -238,7 +238,7 @@ public sealed partial class AiController
             // 0.2 nm both rank as 0, and the distance to the exit breaks the tie; 0.3 nm ranks as
             // 0.5. A point with no cross-track result ranks as 99 nm, behind every measured one.
             if (line.Count >= 2)
-                return candidates.OrderBy(p => Math.Round((CrossTrack(p.Lat, p.Lon, line)?.NmLeft ?? 99) * 2) / 2)
+                return candidates.OrderBy(p => Math.Round((CrossTrack(p.Lat, p.Lon, line)?.Nm ?? 99) * 2) / 2)
                     .ThenBy(p => GeoMath.DistanceNm(p.Lat, p.Lon, exit.Lat, exit.Lon)).First();
         }
         // With no path or no state, take the candidate nearest the exit.
@@ -410,7 +410,7 @@ public sealed partial class AiController
     /// </summary>
     private bool ArrivalTooEarly(Flight f, AirspaceHit h, string dest)
     {
-        var icao = Regions.Split(h.UnitKey).Icao;
+        var icao = Regions.Split(h.UnitKey).Airport;
         // Only the destination or the next touch-and-go aerodrome can be too early; any other
         // volume is never held back.
         if (icao != dest && icao != NextTouchGo(f)) return false;
@@ -427,7 +427,7 @@ public sealed partial class AiController
     {
         if (life.State is not (RadioState.ArrivalCall or RadioState.AfisArrival)) return false;
         // Only a call from a unit of the arrival aerodrome itself is checked.
-        if (ArrIcao(f, life) is not { } icao || !string.Equals(Regions.Split(agent.Key).Icao, icao, StringComparison.OrdinalIgnoreCase)) return false;
+        if (ArrIcao(f, life) is not { } icao || !string.Equals(Regions.Split(agent.Key).Airport, icao, StringComparison.OrdinalIgnoreCase)) return false;
         // A first-call point takes over the timing, so the window never holds such a flight back.
         if (FirstCallPoint(f, life, icao) is not null) return false;
         return !InArrivalWindow(f, icao);

@@ -4,7 +4,6 @@ using System.Text.Json;
 using System.Text.RegularExpressions;
 using DORMETOR.Core.Airspaces;
 using DORMETOR.Core.Aerodromes;
-using DORMETOR.Core.Audit;
 using DORMETOR.Core.Flights;
 using DORMETOR.Core.Sources;
 using System.Globalization;
@@ -259,7 +258,7 @@ public sealed partial class AiController
             if (Room.ClosedUtc != null || _fm.Find(f.Id) == null || LifeOf(f.Id) != life)
             {
                 Log.Write(Room.Code, "llm", f.Id, f.Callsign, com1.Key, RadioLife.Name(life.State), "LLM", t.Text,
-                    detail: "the flight or the session ended during the brain call: nothing said",
+                    note: "the flight or the session ended during the brain call: nothing said",
                     llm: LlmLogOf("dropped", null, null, null));
                 return new UtteranceResult("dropped", null, null,
                     new HeardCall(t.Text, Math.Round(t.Confidence, 2), "dropped", null, now.ToString("HH:mm:ss"), null, null));
@@ -275,7 +274,7 @@ public sealed partial class AiController
                 var stale = reportFirst != null ? FirstThenRules(reportFirst)
                     : Apply(f, t, Classify(f, t));
                 Log.Write(Room.Code, "llm", f.Id, f.Callsign, com1.Key, RadioLife.Name(life.State), "LLM", t.Text,
-                    detail: $"the situation changed during the brain call ({agentNow?.Key ?? "nobody"} on COM1, {RadioLife.Name(stateBefore)} -> {RadioLife.Name(life.State)}): the rules answer as things are now",
+                    note: $"the situation changed during the brain call ({agentNow?.Key ?? "nobody"} on COM1, {RadioLife.Name(stateBefore)} -> {RadioLife.Name(life.State)}): the rules answer as things are now",
                     llm: LlmLogOf("stale", null, null, stale.Decision?.Spoken ?? "(nothing)"));
                 return stale;
             }
@@ -285,7 +284,7 @@ public sealed partial class AiController
                 // The fallback uses the time after the call, not the time of classification.
                 var fb = reportFirst != null ? FirstThenRules(reportFirst) : Apply(f, t, cls with { Now = now });
                 Log.Write(Room.Code, "llm", f.Id, f.Callsign, com1.Key, RadioLife.Name(life.State), "LLM", t.Text,
-                    detail: $"{Outcome(r.Outcome)}: rules answer",
+                    note: $"{Outcome(r.Outcome)}: rules answer",
                     llm: LlmLogOf("failed", null, null, fb.Decision?.Spoken ?? "(nothing)"));
                 Microsoft.Extensions.Logging.LoggerExtensions.LogInformation(_log, "AI brain {Model} for {Callsign} in {Room}: {Outcome} ({Error}), rules answer", model, f.Callsign, Room.Code, r.Outcome, r.Error);
                 return fb;
@@ -306,8 +305,8 @@ public sealed partial class AiController
                 var clear = reportFirst == null && RulesClearanceInstead(cls, d, errors);
                 var fb = reportFirst != null ? FirstThenRules(reportFirst) : Apply(f, t, cls with { Now = now, AnswerAnyway = clear });
                 Log.Write(Room.Code, "llm", f.Id, f.Callsign, com1.Key, RadioLife.Name(life.State), "LLM", t.Text,
-                    spoken: d.Spoken, intent: d.Intent, action: d.Action.Kind, rejected: errors,
-                    detail: clear
+                    spoken: d.Spoken, intent: d.Intent, action: d.Action.Kind, problems: errors,
+                    note: clear
                         ? "validator rejected the model's points: the rules' clearance instead"
                         : "validator rejected the model's decision: rules answer",
                     llm: LlmLogOf("rejected", d, errors, fb.Decision?.Spoken ?? "(nothing)"));
@@ -331,14 +330,13 @@ public sealed partial class AiController
                 AcceptReadback(f, life, due, now, "brain");
             d = GuardSayAgain(f, life, com1, d);
             if (d.Action.Kind == "TAXI" && d.Action.TaxiClearance is { } ownTx)
-                Effect(d, () => d.Spoken = Phraseology.AppendToTaxi(d.Spoken, ownTx));
+                Effect(d, () => _s.Ground?.Taxi(f, ownTx.Via ?? [], ownTx.HoldingPoint ?? "", ownTx.HoldShort));
             else if (d.Action.Kind == "TAXI" && d.Action.Parking is { } pk)
-                Effect(d, () => d.Spoken = Phraseology.AppendToTaxi(d.Spoken,
-                    TaxiEngine.InstructionFrom(life.LocationName, life.DepartureRunway, pk)));
+                Effect(d, () => _s.Ground?.TaxiTo(f, pk));
             if (d.Action.Kind == "CLEARED" && life.State == RadioState.HoldingPoint
                 && Regex.IsMatch(d.Spoken, @"\bcleared for take-?off\b", RegexOptions.IgnoreCase)
                 && (d.Action.Runway ?? life.DepartureRunway) is { } toRwy)
-                Effect(d, () => _s.Tower?.BeginLine(life.AerodromeIcao, toRwy));
+                Effect(d, () => _s.Ground?.ClearTakeOff(f, toRwy));
 
             var agent = com1;
             agent.Enqueue(new UnitAgent.Transmission(d, SpokenSpeed.Normal,
@@ -346,7 +344,7 @@ public sealed partial class AiController
                 f, d.Action.Kind == "EMERGENCY" ? 2 : 0, now, null, null, null, callAt));
             Log.Write(Room.Code, "llm", f.Id, f.Callsign, com1.Key, RadioLife.Name(life.State), "LLM", t.Text,
                 spoken: d.Spoken, intent: d.Intent, action: d.Action.Kind, feedback: d.Feedback, ms: r.Response.Ms,
-                detail: $"accepted · {Brain.AliasOf(model)} · {(u?.CacheHit == true ? "cache hit" : "cache miss")} · {r.CostUsd:0.000000} USD",
+                note: $"accepted · {Brain.AliasOf(model)} · {(u?.CacheHit == true ? "cache hit" : "cache miss")} · {r.CostUsd:0.000000} USD",
                 llm: LlmLogOf("accepted", d, null, null));
             // The report's result is kept, with the model's decision as what is said.
             if (reportFirst != null) return reportFirst with { Decision = d };
@@ -360,6 +358,24 @@ public sealed partial class AiController
             return Graded(f, t, life, com1, cls.Call,
                 reason.StartsWith("emergency", StringComparison.Ordinal) ? "emergency" : "understood",
                 d.Feedback, d, "LLM", missed, grade is { Pass: false } ? "m" : "-", now, $"brain {Brain.AliasOf(model)}");
+        }
+
+        // The brain's telemetry for the log line. Without usage, token counts are 0; Ms is rounded
+        // to whole units and the cost to 6 decimals. Action and spoken text prefer d over the model's.
+        AiLlmLog LlmLogOf(string verdict, Decision? d, IReadOnlyList<string>? problems, string? fallback)
+        {
+            var u = r.Response.Usage;
+            return new AiLlmLog(model, reason, Outcome(r.Outcome), r.Response.Status, r.Response.Attempts, Math.Round(r.Response.Ms),
+                u?.InputTokens ?? 0, u?.OutputTokens ?? 0, u?.CacheCreationTokens ?? 0, u?.CacheReadTokens ?? 0, u?.CacheHit ?? false,
+                Math.Round(r.CostUsd, 6), verdict, d?.Action.Kind ?? r.Decision?.Action.Kind, d?.Spoken ?? r.Decision?.Spoken,
+                r.Decision?.Intent, problems, fallback, r.Error, r.Decision?.Grade?.Pass);
+        }
+
+        // The report was answered by the rules; the request it carried is left to a call of its own.
+        UtteranceResult FirstThenRules(UtteranceResult first)
+        {
+            SetFeedback(cls.Life, (first.Feedback == null ? "" : first.Feedback + "; ") + "your request was not understood: make it a call of its own", Clock.Invoke());
+            return first;
         }
     }
 
@@ -380,15 +396,15 @@ public sealed partial class AiController
             // A handover to the destination's tower or AFIS moves the state only when the flight
             // is with FIS. Otherwise the flight is handed to FIS first.
             if ((pRole == "TWR" || pRole == "AFIS") && rest == dest
-                && life.State is RadioState.Enroute or RadioState.Inside or RadioState.Holding
-                    or RadioState.Transit or RadioState.Descent)
+                && life.State is RadioState.EnRoute or RadioState.Inside or RadioState.Warning
+                    or RadioState.CrossingCall or RadioState.FisChange)
                 return life.WithFis ? d with { NextState = RadioLife.Name(pRole == "AFIS" ? RadioState.AfisArrival : RadioState.ArrivalCall) } : d with { HandsToFis = true };
             if (life.CrossingAgent is { } crossTo && within.Equals(crossTo, StringComparison.OrdinalIgnoreCase)
-                && life.State is RadioState.Inside or RadioState.Holding)
+                && life.State is RadioState.Inside or RadioState.Warning)
                 return d with { NextState = RadioLife.Name(RadioState.CrossingCall) };
             // Handing over to the departure tower during pushback or taxi also ends the apron
             // phase.
-            if (pRole == "TWR" && rest == dep && life.State is RadioState.Pushback or RadioState.Taxiing)
+            if (pRole == "TWR" && rest == dep && life.State is RadioState.TaxiRequest or RadioState.Taxiing)
             {
                 life.TowerHandoverSaid = true;
                 life.ApronDone = true;

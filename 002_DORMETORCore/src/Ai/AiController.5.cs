@@ -13,7 +13,7 @@ public sealed partial class AiController
         // between two reasons reports each switch. "no key" is never reported.
         if (reason == "no key" || _llmOffSaid == reason) return;
         _llmOffSaid = reason;
-        Log.Write(Room.Code, "budget", f.Id, f.Callsign, agent.Key, RadioLife.Name(life.State), reason: "brain off: " + reason + ": rules path only");
+        Log.Write(Room.Code, "budget", f.Id, f.Callsign, agent.Key, RadioLife.Name(life.State), note: "brain off: " + reason + ": rules path only");
         _log.LogWarning("AI brain off in room {Room}: {Reason}", Room.Code, reason);
         // Reasons beginning with "server" go to the shared "server" scope instead of this room.
         _s.Brain?.NotifyStop(reason.StartsWith("server", StringComparison.Ordinal) ? "server" : Room.CodeText, reason + ": the rules answer alone");
@@ -78,7 +78,7 @@ public sealed partial class AiController
         var settles = AiAction.ClearanceKinds.Contains(act.Kind) ? (life.ClearanceKey ?? agent.Key) : null;
         // An intent outside the known set becomes "other", and confidence is clamped to 0 to 1.
         return new Decision(LlmDecision.Intents.Contains(m.Intent) ? m.Intent : "other", instruction, spoken, string.IsNullOrWhiteSpace(m.Feedback) ? null : m.Feedback.Trim(),
-            "LLM", agent.Key, settles, f.Id, f.Callsign, said, honest,
+            "LLM", agent.Key, settles, f.Id, f.Callsign, said, honest, NextState: null,
             Unsolicited: false, Confidence: Math.Clamp(m.Confidence, 0, 1), Source: "llm:" + Brain.AliasOf(model));
     }
 
@@ -117,17 +117,19 @@ public sealed partial class AiController
         };
         // C# % keeps the sign of the dividend, so the second + 360 and % 360 bring negative
         // results into 0 to 359. A track of 1 gives -2, then 358.
-        c.TrackMagDeg = st is not null ? ((st.TrackDeg - 3) % 360 + 360) % 360 : null;
-        c.AglFt = st?.AltitudeAglFt;
-        c.CurrentAltFt = st?.AltitudeMslFt;
-        c.KnownUnits = known;
-        // When the agent has no aerodrome, the departure aerodrome is used only while on the
-        // ground. In the air the result is null.
-        c.TaxiElements = TaxiElementsOf(agent.Icao ?? (life.OnGround ? IcaoOf(f.Departure) : null));
-        // Clearance points are computed only for CLEARED actions.
-        c.ClearancePoints = d.Action.Kind == "CLEARED" ? ClearancePointsFor(f, life, agent) : null;
-        c.Runways = RunwaysFor(f, agent);
-        return c;
+        return c with
+        {
+            TrackMagDeg = st is not null ? ((st.TrackDeg - 3) % 360 + 360) % 360 : null,
+            AglFt = st?.AltitudeAglFt,
+            CurrentAltFt = st?.AltitudeMslFt,
+            KnownUnits = known,
+            // When the agent has no aerodrome, the departure aerodrome is used only while on the
+            // ground. In the air the result is null.
+            TaxiElements = TaxiElementsOf(agent.Icao ?? (life.OnGround ? IcaoOf(f.Departure) : null)),
+            // Clearance points are computed only for CLEARED actions.
+            ClearancePoints = d.Action.Kind == "CLEARED" ? ClearancePointsFor(f, life, agent) : null,
+            Runways = RunwaysFor(f, agent)
+        };
     }
 
     /// <summary>
@@ -137,7 +139,7 @@ public sealed partial class AiController
     static bool? HoldShortDue(Flight f)
     {
         var g = f.Model?.Ground;
-        if (g is null || g.State == GroundState.InAir) return null;
+        if (g is null || g.State == GroundState.Airborne) return null;
         return g.State == GroundState.HoldPosition && g.HoldingShortOf is not null;
     }
 
@@ -208,7 +210,7 @@ public sealed partial class AiController
                     foreach (var p in tr.Points ?? []) { Ave(p.Name, ref set); Ave(p.FullName, ref set); Ave(TransitName(p), ref set); }
                 }
                 // First-call wordings and the aerodrome's AFIS sectors.
-                foreach (var v in pr.FirstCall?.Values ?? []) Ave(v, ref set);
+                foreach (var v in pr.FirstCall?.Values ?? Enumerable.Empty<string>()) Ave(v, ref set);
                 foreach (var sc in pr.AfisSectors ?? []) { Ave(sc.Name, ref set); Ave(sc.Spoken, ref set); }
             }
         }

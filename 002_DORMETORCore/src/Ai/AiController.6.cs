@@ -3,7 +3,6 @@ using System.Runtime.CompilerServices;
 using Microsoft.Extensions.Logging;
 using Microsoft.Extensions.Logging.Abstractions;
 using DORMETOR.Core.Aerodromes;
-using DORMETOR.Core.Ai.Harness;
 using DORMETOR.Core.Flights;
 using DORMETOR.Core.Model;
 using DORMETOR.Core.Sources;
@@ -135,7 +134,7 @@ public sealed partial class AiController
     public TimeSpan AudibleTail { get; set; } = TimeSpan.FromSeconds(3);
     private readonly ConcurrentDictionary<(string, string), Audible> _audible = new();
 
-    private readonly ConcurrentDictionary<string, System.Collections.Generic.List<(DateTime Utc, double Mhz)>> _com1History
+    private readonly ConcurrentDictionary<string, System.Collections.Generic.List<(DateTime AtUtc, double Com1)>> _com1History
         = new(StringComparer.OrdinalIgnoreCase);
 
     /// <summary>Per flight: a staged say-again run.</summary>

@@ -4,7 +4,6 @@ using System.Globalization;
 using System.Net.Http.Json;
 using System.Text.Json;
 using System.Text.RegularExpressions;
-using DORMETOR.Core.Ai.Speech;
 using DORMETOR.Core.Aerodromes;
 using DORMETOR.Core.Airspaces;
 using DORMETOR.Core.Flights;
@@ -109,7 +108,7 @@ public sealed partial class AiController
         return list;
 
         void Add(string key, string name, string freq, string icao = null) =>
-            list.Add(new AiUnitInfo { Key = key, Name = name, Freq = freq, Icao = icao, Role = Regions.Split(key).Unit.ToUpperInvariant() });
+            list.Add(new AiUnitInfo(key, name, freq, Regions.Split(key).Unit.ToUpperInvariant(), icao, IsHuman(key)));
     }
     /// <summary>
     /// One line naming the stations the controller works and the mode it runs in.
@@ -158,7 +157,7 @@ public sealed partial class AiController
             if (fis?.West is { } w && (w.Designator ?? "LSAG").Equals(designator, StringComparison.OrdinalIgnoreCase)) return w.Unit;
             // A CTA the dataset knows answers with its callsign, otherwise with the flight
             // manager's unit name, both title-cased.
-            return AirspaceStore.FisFromCta.TryGetValue(designator, out var dataset) ? TitleCase(dataset.Callsign) : TitleCase(_fm.UnitName(key));
+            return AirspaceStore.FisFromCta.TryGetValue(designator, out var dataset) ? TitleCase(dataset.Name) : TitleCase(_fm.UnitName(key));
         }
         var p = _s.Procedures.For(designator);
         if (p?.Unit(unit)?.Callsign is { Length: > 0 } callsign) return callsign;
@@ -196,7 +195,7 @@ public sealed partial class AiController
         {
             if (fis?.East is { } e && (e.Designator ?? "LSAZ").Equals(designator, StringComparison.OrdinalIgnoreCase)) return e.Freq;
             if (fis?.West is { } w && (w.Designator ?? "LSAG").Equals(designator, StringComparison.OrdinalIgnoreCase)) return w.Freq;
-            return AirspaceStore.FisFromCta.TryGetValue(designator, out var dataset) ? dataset.Freq : null;
+            return AirspaceStore.FisFromCta.TryGetValue(designator, out var dataset) ? dataset.Frequency : null;
         }
         // Scenario first (its frequency wins over the table), the field's own table as the fallback —
         // with the approach falling back to the tower's frequency.
@@ -498,7 +497,7 @@ public sealed partial class AiController
         var wasDeparture = life.DepartureRunway;
         // Before take-off is cleared, a changed runway in use is taken over — when a scenario card names it
         // or taxi has not been cleared yet — and the route is planned again.
-        if (wasDeparture is not null && life.State <= RadioState.EngineOn
+        if (wasDeparture is not null && life.State <= RadioState.HoldingPoint
             && life.Pending?.Template != "TWR.departure.ready" && f.Model?.Ground?.TakeOffGiven != true && !Airborne(f)
             && CardOf(icao).Runway is { } today && !today.Equals(wasDeparture, StringComparison.OrdinalIgnoreCase)
             && (Atis.CardFor(Room.Scenarios.Values, icao)?.Runway is { Length: > 0 } || !TaxiCleared(f, life)))

@@ -9,7 +9,6 @@ using DORMETOR.Core.Aerodromes;
 using DORMETOR.Core.Flights;
 using DORMETOR.Core.Geo;
 using DORMETOR.Core.Model;
-using DORMETOR.Core.Phraseology;
 using DORMETOR.Core.Settings;
 using DORMETOR.Core.Sources;
 
@@ -53,7 +52,7 @@ public sealed partial class AiController
         if (named.Count == 0) return null;
         var field = Field(icao);
         var wps = f.Route.Where(w => !w.Name.StartsWith("TOD", StringComparison.Ordinal)).ToList();
-        var seen = named.Select(r => (Route: r, Anchor: AnchorOf(r), Rp: AnchorOf(r) is { } a ? _aerodromes.FindReportingPoint(a, [icao]) : null)).ToList();
+        var seen = named.Select(r => (Route: r, Anchor: LastFix(r), Rp: LastFix(r) is { } a ? _aerodromes.FindReportingPoint(a, [icao]) : null)).ToList();
 
         // the first planned point within 20 nm of the field that names a route, its anchor or the anchor's reporting point
         foreach (var wp in wps.Where(w => !w.Land))
@@ -220,7 +219,7 @@ public sealed partial class AiController
             ["altitude"] = state is null ? null : (Math.Round(state.AltitudeMslFt / 100.0) * 100).ToString("0", System.Globalization.CultureInfo.InvariantCulture),
             ["level"] = LevelText(cruise),
             ["squawk"] = f.AssignedSquawk?.ToString("D4"),
-            ["minutes"] = WarnMinutesSpoken(f)
+            ["minutes"] = WarnMinutesSpoken(f, null)
         };
         return values;
     }
@@ -261,7 +260,7 @@ public sealed partial class AiController
         life.FisKey = FisAt(f).Item1;
         // The unit is set before logging so the log line carries the unit key.
         SetUnitForState(f, life);
-        Log.Write(Room.Code, "life", f.Id, f.Callsign, life.UnitKey, RadioLife.Name(life.State), detail: "radio life started");
+        Log.Write(Room.Code, "life", f.Id, f.Callsign, life.UnitKey, RadioLife.Name(life.State), note: "radio life started");
         return life;
     });
 
@@ -432,7 +431,7 @@ public sealed partial class AiController
         // The unit is set before logging so the log and event show the unit of the new state.
         SetUnitForState(f, life);
         Log.Write(Room.Code, "state", f.Id, f.Callsign, life.UnitKey, RadioLife.Name(state),
-            detail: $"{RadioLife.Name(previous)} -> {RadioLife.Name(state)}: {why}");
+            note: $"{RadioLife.Name(previous)} -> {RadioLife.Name(state)}: {why}");
         f.AddEvent("AI", $"radio: {RadioLife.Name(state)} ({why})", life.ClearanceKey);
     }
 }

@@ -4,7 +4,6 @@ using System.Linq;
 using System.Text.RegularExpressions;
 using DORMETOR.Core.Flights;
 using DORMETOR.Core.Geo;
-using DORMETOR.Core.Radio;
 using DORMETOR.Core.Sources;
 using Microsoft.Extensions.Logging;
 
@@ -259,7 +258,7 @@ public sealed partial class AiController
         {
             if (distressed.Emergency.Kind == "MAYDAY") { StopTransmitting(f, com1, now); return null; }
             var standby = Build(f, life, com1, "MISC.standby", null, "other",
-                why: distressed.Flight.Callsign + " has an urgency on this frequency: keep your calls to what is needed");
+                feedback: distressed.Flight.Callsign + " has an urgency on this frequency: keep your calls to what is needed");
             Queue(f, life, com1, standby, now);
             return standby;
         }
@@ -289,7 +288,7 @@ public sealed partial class AiController
                 var wrong = Build(f, life, com1, "MISC.wrongUnit", new() {
                     ["nextUnit"] = next.Name, ["nextFreq"] = next.Freq},
                     "wrong_unit", contact: ContactOf(next.Key),
-                    why: $"you called {Agent(key).Name} on {com1.Name}'s frequency: tune {next.Name} {next.Freq}");
+                    feedback: $"you called {Agent(key).Name} on {com1.Name}'s frequency: tune {next.Name} {next.Freq}");
                 Queue(f, life, com1, wrong, now);
                 return wrong;
             }

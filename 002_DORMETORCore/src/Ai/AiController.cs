@@ -2,14 +2,10 @@ using System.Globalization;
 using System.Text.RegularExpressions;
 using DORMETOR.Core.Aerodromes;
 using DORMETOR.Core.Airspaces;
-using DORMETOR.Core.Charts;
 using DORMETOR.Core.Flights;
 using DORMETOR.Core.Geo;
 using DORMETOR.Core.Model;
-using DORMETOR.Core.Procedures;
-using DORMETOR.Core.Services;
 using DORMETOR.Core.Sources;
-using DORMETOR.Core.Tts;
 using Microsoft.Extensions.Logging;
 
 namespace DORMETOR.Core.Ai;
@@ -201,8 +197,8 @@ public sealed partial class AiController
     {
         var f = _fm.FlightsIn(Room.Id).FirstOrDefault(x => x.Id == life.FlightId);
         if (f == null) return null;
-        if (com1.Role == "FIS" && life.WithFis && life.State is RadioState.FisAsk or RadioState.FisOffer
-            or RadioState.FisWait or RadioState.FisChange && IsAlpsRequest(f, text))
+        if (com1.Role == "FIS" && life.WithFis && life.State is RadioState.FisInitial or RadioState.EnRoute
+            or RadioState.Warning or RadioState.FisChange && IsAlpsRequest(f, text))
             return "FIS.alps";
         if (com1.Role == "ALPS" && life.WithFis && !StayOf(life).Cleared && AlpsRequestRx.IsMatch(text) && AlpsNamedRx.IsMatch(text))
             return "ALPS.enter";
@@ -213,7 +209,7 @@ public sealed partial class AiController
     private Decision AlpsRules(Flight f, RadioLife life, UnitAgent agent, string t, DateTime now)
     {
         var fisOffer = agent.Role == "FIS" && life.WithFis
-            && life.State is RadioState.FisAsk or RadioState.FisOffer or RadioState.FisWait or RadioState.FisChange;
+            && life.State is RadioState.FisInitial or RadioState.EnRoute or RadioState.Warning or RadioState.FisChange;
         if (fisOffer && IsAlpsRequest(f, t)) return AlpsDecision(f, life, agent, t, now);
         if (agent.Role == "ALPS" && (life.WithFis || life.State == RadioState.Alps))
             return AlpsDecision(f, life, agent, t, now);

@@ -69,6 +69,25 @@ public sealed class FlightDebrief
         }
     }
 
+    /// <summary>The tile: the header, the scored findings and the counted rules, under <paramref name="rules"/>.</summary>
+    public DebriefView View(RtfRules rules)
+    {
+        var items = Items;
+        var struck = StruckSeqs;
+        var r = DebriefScoring.Score(items, struck);
+        var counts = r.Items.Where(i => i.Counted).SelectMany(i => i.Rules)
+            .GroupBy(id => id, StringComparer.OrdinalIgnoreCase)
+            .Select(g => new DebriefRuleCount(g.Key, rules.SeverityOf(g.Key), rules.Get(g.Key)?.Text ?? "", g.Count()))
+            .OrderByDescending(c => SeverityRank(c.Severity)).ThenByDescending(c => c.Count).ThenBy(c => c.Id, StringComparer.Ordinal)
+            .ToList();
+        int Of(string kind) => items.Count(i => i.Kind == kind);
+        return new DebriefView(FlightId, Callsign, Type, Departure, Destination,
+            StartedUtc.ToString("o"), EndedUtc?.ToString("o"), EndedUtc is not null,
+            r.Critical, r.Major, r.Minor, r.Score, Of(DebriefItem.KindGrade), Of(DebriefItem.KindWatchdog),
+            Of(DebriefItem.KindClearance), Of(DebriefItem.KindEmergency),
+            counts, r.Items, r.Phases.Count > 0 ? r.Phases : null, DebriefScoring.ScoreRule, struck.Count);
+    }
+
     /// <summary>
     /// The severity roll-up: Critical over Major over Minor.
     /// </summary>

@@ -132,7 +132,7 @@ public sealed class AiGroundBridge : IAiGroundControl
                 path0.Value.Path.Edges.Skip(cross0.ExitIndex).ToList(), 0).ViaLetters;
         // Here the letters come from the chart path and are cut down to the spoken ones, unlike
         // the published route's letters above.
-        return new AiTaxiPlan(Spoken(chart, path0.Value.Path.ViaLetters), path0.Value.Holding.Name,
+        return new AiTaxiPlan(Spoken(chart, path0.Value.Path.ViaLetters), path0.Value.Node.Name,
             cross0 is null ? null : GroundChartAerodrome.Designator(cross0.Runway),
             cross0?.HoldName, cross0?.Taxiway, Spoken(chart, seen0), path0.Value.Path.LengthM)
         {
@@ -151,7 +151,7 @@ public sealed class AiGroundBridge : IAiGroundControl
             ? (IReadOnlyList<string>)System.Array.Empty<string>()
             : new GroundPathResult(taxiIn.Path.Nodes.Skip(cross.ExitIndex).ToList(),
                 taxiIn.Path.Edges.Skip(cross.ExitIndex).ToList(), 0).ViaLetters;
-        return new AiTaxiPlan(Spoken(chart, taxiIn.Path.ViaLetters), taxiIn.Parking,
+        return new AiTaxiPlan(Spoken(chart, taxiIn.Path.ViaLetters), taxiIn.Name,
             cross is null ? null : GroundChartAerodrome.Designator(cross.Runway),
             cross?.HoldName, cross?.Taxiway, Spoken(chart, seen), taxiIn.Path.LengthM)
         {

@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using DORMETOR.Core.Airspaces;
-using DORMETOR.Core.Data;
 using DORMETOR.Core.Flights;
 
 namespace DORMETOR.Core.Ai;

@@ -1,5 +1,4 @@
 using DORMETOR.Core.Airspaces;
-using DORMETOR.Core.Data;
 using DORMETOR.Core.Flights;
 using DORMETOR.Core.Geo;
 

@@ -52,8 +52,8 @@ public static class CostReport
             var filtered = snap.Where(b => b.Key.Provider == s.Provider && b.Key.Kind == s.Kind);
             var todayRows = filtered.Where(b => b.Key.Day == today).ToList();
             var monthRows = filtered.Where(b => b.Key.Day >= monthFirst && b.Key.Day <= monthLast).ToList();
-            var today_ = todayRows.Sum(b => b.Cost);
-            var month = monthRows.Sum(b => b.Cost);
+            var today_ = todayRows.Sum(b => b.Usd);
+            var month = monthRows.Sum(b => b.Usd);
             var monthCalls = monthRows.Sum(b => b.Calls);
 
             // Any series that is not matched by name, which is Piper today, reports its Extra
@@ -108,7 +108,7 @@ public static class CostReport
             var tts = Pick(bs, "deepgram", "tts");
 
             // Neutral-voice sessions never touch Deepgram, so their voice seconds are surfaced per day.
-            var piperSeconds = bs.Where(b => b.Key.Provider == "piper").Sum(b => { b.Extra.TryGetValue("seconds", out var s); return s; });
+            var piperSeconds = bs.Where(b => b.Key.Provider == "piper").Sum(b => { b.Quantity.TryGetValue("seconds", out var s); return s; });
 
             daysOut.Add(new CostDay(
                 d.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture),
@@ -116,7 +116,7 @@ public static class CostReport
                 Round(stt),
                 Round(tts),
                 Round(piperSeconds, 1),
-                Round(bs.Sum(b => b.Cost)),
+                Round(bs.Sum(b => b.Usd)),
                 new CostDailyCalls(
                     bs.Where(b => b.Key.Kind == "text").Sum(b => b.Calls),
                     bs.Where(b => b.Key.Kind == "stt").Sum(b => b.Calls),
@@ -129,14 +129,14 @@ public static class CostReport
             .Select(g => new CostRoom(
                 g.Key,
                 g.Key.Length == 0 ? "no room" : labelOf?.Invoke(g.Key) ?? ledger.LabelOf(g.Key) ?? "",
-                Round(g.Sum(b => b.Cost)),
-                Round(g.Where(b => b.Key.Day == today).Sum(b => b.Cost))))
+                Round(g.Sum(b => b.Usd)),
+                Round(g.Where(b => b.Key.Day == today).Sum(b => b.Usd))))
             .OrderByDescending(r => r.Month)
             .ThenBy(r => r.Room, StringComparer.Ordinal)
             .ToList();
 
         // ---------- roll-ups (this month across all providers)
-        var totalMonth = snap.Where(b => b.Key.Day >= monthFirst && b.Key.Day <= monthLast).Sum(b => b.Cost);
+        var totalMonth = snap.Where(b => b.Key.Day >= monthFirst && b.Key.Day <= monthLast).Sum(b => b.Usd);
         // Uses every series in the ledger, including Piper, not only the ones listed in All.
         var totalProjection = Projection(PerDay(snap), totalMonth, remainingDays, today);
 

@@ -94,7 +94,7 @@ public static class DebriefScoring
     /// counted, since the prompt's severity is self-assigned and the rest is the human's
     /// word.</summary>
     public static string? SeverityOf(RtfRules rules, IReadOnlyList<string> ids,
-                                     string? feedback, string? cap)
+                                     string? feedback, string? cap = null)
     {
         string? worst = null;
         foreach (var id in ids)

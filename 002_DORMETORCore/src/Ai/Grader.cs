@@ -115,9 +115,9 @@ public sealed class Grader
         var cs = Normalizer.Plain(callsign);
         var hadCallsign = call.Callsign != null && Normalizer.Plain(call.Callsign) == cs;
         if (call.Callsign != null && !hadCallsign)
-            problems.Add(new GradeProblem("callsign", callsign, call.Callsign, "E-C1", blocking: true));
+            problems.Add(new GradeProblem("callsign", callsign, call.Callsign, "E-C1", Blocking: true));
         if (hadCallsign && call.CallsignFragment)
-            problems.Add(new GradeProblem(CallsignFragment, callsign, call.Tokens[call.CallsignIndex], "RB-3", blocking: false));
+            problems.Add(new GradeProblem(CallsignFragment, callsign, call.Tokens[call.CallsignIndex], "RB-3", Blocking: false));
 
         // Low confidence adds only a rule id, not a problem. It fails the call through the
         // unintelligible flag.
@@ -185,9 +185,9 @@ public sealed class Grader
         {
             // Precondition: the expected and heard letters start with an uppercase A–Z, since they
             // index Spoken.Nato by offset from 'A'.
-            if (call.Atis is null) problems.Add(new GradeProblem("atis", $"information {Spoken.Nato[expectedAtis[0] - 'A']}", null, "E-C9", blocking: false));
+            if (call.Atis is null) problems.Add(new GradeProblem("atis", $"information {Spoken.Nato[expectedAtis[0] - 'A']}", null, "E-C9", Blocking: false));
             else if (expectedAtis != call.Atis)
-                problems.Add(new GradeProblem("atis", $"information {Spoken.Nato[expectedAtis[0] - 'A']}", $"information {Spoken.Nato[call.Atis[0] - 'A']}", "E-C9", blocking: false));
+                problems.Add(new GradeProblem("atis", $"information {Spoken.Nato[expectedAtis[0] - 'A']}", $"information {Spoken.Nato[call.Atis[0] - 'A']}", "E-C9", Blocking: false));
         }
 
         // type designator: omitted, or a different type ([CH-12.4]); a different type is minor,
@@ -203,9 +203,9 @@ public sealed class Grader
             if (!heardTypes.Contains(want) && !GluedType(call.Tokens, want))
             {
                 if (heardTypes.Count > 0)
-                    problems.Add(new GradeProblem(TypeMismatch, types.Named(want), types.Named(heardTypes[0]), TypeMismatchRule, blocking: false));
+                    problems.Add(new GradeProblem(TypeMismatch, types.Named(want), types.Named(heardTypes[0]), TypeMismatchRule, Blocking: false));
                 else if (required.Tokens.Contains(want))
-                    problems.Add(new GradeProblem(TypeMissing, types.Named(want), null, TypeMissingRule, blocking: typeRequired));
+                    problems.Add(new GradeProblem(TypeMissing, types.Named(want), null, TypeMissingRule, Blocking: typeRequired));
             }
         }
 
@@ -252,8 +252,8 @@ public sealed class Grader
         // cannot block its forgiveness. Index 0 puts the callsign notice first in the feedback.
         if (call.Callsign == null)
             problems.Insert(0, forgivenClip
-                ? new GradeProblem(CallsignClipped, callsign, null, "RB-3", blocking: false)
-                : new GradeProblem("callsign", callsign, null, "RB-3", blocking: true));
+                ? new GradeProblem(CallsignClipped, callsign, null, "RB-3", Blocking: false)
+                : new GradeProblem("callsign", callsign, null, "RB-3", Blocking: true));
 
         // An unforgiven missing callsign counts as unintelligible as well as blocking, so the call
         // cannot pass on other grounds.
@@ -289,7 +289,137 @@ public sealed class Grader
         // it is not marked down as missing words.
         return slot.Check.Fits(said)
             ? (target, null)
-            : (target, new GradeProblem(PositionRole, slot.Expected ?? "your position", said.Text, PositionRule, blocking: true));
+            : (target, new GradeProblem(PositionRole, slot.Expected ?? "your position", said.Text, PositionRule, Blocking: true));
+    }
+
+    /// <summary>
+    /// Judge a readback: every item the unit sent must come back with its value ([CH-14]); the
+    /// call sign ends it; a hold short is read back as "holding short" ([CH-5.2]); a report
+    /// instruction takes wilco; the items' order is a minor ([RB-2]) unless strict. The first
+    /// blocking problem names the correction the unit speaks.
+    /// </summary>
+    public ReadbackGrade GradeReadback(IReadOnlyList<string> items, NormalizedCall call, string callsign,
+        NormalizerContext ctx, bool strict)
+    {
+        var problems = new List<GradeProblem>();
+        var ids = new List<string>(call.Flags);
+        var heard = WithForms(call.Tokens);
+        var at = new List<int>();
+        int graded = 0, found = 0;
+        int Where(string? token) => token is null ? -1 : call.IndexOf(token);
+        foreach (var item in items)
+        {
+            var want = Normalizer.Normalize(item, ctx);
+            var lower = item.Trim().ToLowerInvariant();
+            GradeProblem? p = null;
+            int pos = -1;
+            if (lower == "wilco")
+            {
+                if (!call.Wilco) p = new GradeProblem("wilco", item, call.Roger ? "roger" : null, WilcoMinor, Blocking: strict && call.Roger);
+                else pos = Where("wilco");
+            }
+            else if (lower == "readability")
+            {
+                pos = call.Tokens.ToList().FindIndex(t => t is "1" or "2" or "3" or "4" or "5" or "loud" or "readability" or "reading");
+                if (pos < 0) p = new GradeProblem("readability", item, null, "E-R1", Blocking: false);
+            }
+            else
+            {
+                graded++;
+                if (lower.Contains("short"))
+                {
+                    pos = Normalizer.IndexOfSequence(call.Tokens, "holding", "short");
+                    if (pos < 0 && Normalizer.IndexOfSequence(call.Tokens, "hold", "short") is >= 0 and var hs)
+                        p = new GradeProblem("holdShort", item, "hold short", AiController.HoldShortWordingRule, Blocking: strict);
+                    else if (pos < 0) p = new GradeProblem("holdShort", item, null, "E-R1");
+                }
+                if (p is null && want.Frequency is { } f)
+                {
+                    pos = Where(f.TrimEnd('0').TrimEnd('.')) is >= 0 and var fi ? fi : call.Tokens.ToList().FindIndex(t => Normalizer.FrequencyOf(t) == f);
+                    if (call.Frequency is null) p = new GradeProblem("frequency", item, null, "E-R1");
+                    else if (call.Frequency != f) p = new GradeProblem("frequency", item, call.Frequency, "E-R2");
+                    else if (call.Flags.Contains("E-L10")) p = new GradeProblem("frequencyDigits", item, call.Frequency, FrequencyDigitsRule, Blocking: false);
+                }
+                else if (p is null && want.Squawk is int sq)
+                {
+                    pos = Where(sq.ToString("D4"));
+                    if (call.Squawk is null) p = new GradeProblem("squawk", item, null, "E-R1");
+                    else if (call.Squawk != sq) p = new GradeProblem("squawk", item, $"squawk {call.Squawk:D4}", "E-R2");
+                }
+                else if (p is null && want.Qnh is int q)
+                {
+                    pos = Where(q.ToString());
+                    if (call.Qnh is null) p = new GradeProblem("qnh", item, null, "E-R1");
+                    else if (call.Qnh != q) p = new GradeProblem("qnh", item, $"QNH {call.Qnh}", "E-R2");
+                }
+                else if (p is null && (want.AltitudeFt ?? want.FlightLevel * 100) is int wantFt)
+                {
+                    var heardFt = call.AltitudeFt ?? call.FlightLevel * 100;
+                    pos = heardFt is null ? -1 : Where((call.AltitudeFt ?? call.FlightLevel)!.Value.ToString());
+                    if (heardFt is null) p = new GradeProblem("level", item, null, "E-R1");
+                    else if (Math.Abs(heardFt.Value - wantFt) is > 0 and var diff)
+                        p = diff <= SameLevelFt && !strict
+                            ? new GradeProblem("levelSlip", item, call.AltitudeFt is { } a ? $"{a} feet" : $"flight level {call.FlightLevel}", "E-R2", Blocking: false)
+                            : new GradeProblem("level", item, call.AltitudeFt is { } a2 ? $"{a2} feet" : $"flight level {call.FlightLevel}", "E-R2");
+                }
+                else if (p is null && want.HoldingPoint is { } hp)
+                {
+                    pos = Where(hp.ToLowerInvariant());
+                    if (call.HoldingPoint is null) p = new GradeProblem("holdingPoint", item, null, "E-R1");
+                    else if (!Normalizer.Plain(hp).Equals(Normalizer.Plain(call.HoldingPoint), StringComparison.Ordinal))
+                        p = new GradeProblem("holdingPoint", item, $"holding point {call.HoldingPoint}", "E-R2");
+                }
+                if (p is null && want.Runway is { } rwy)
+                {
+                    pos = pos >= 0 ? pos : Where("runway");
+                    var said = call.RunwayRoles?.Select(r => r.Designator).Append(call.Runway).OfType<string>().ToList() ?? [];
+                    if (said.Count == 0) p = new GradeProblem("runway", item, null, "E-R1");
+                    else if (!said.Any(s => SameRunway(s, rwy))) p = new GradeProblem("runway", item, $"runway {said[0]}", "E-R2");
+                }
+                if (p is null && want.Frequency is null && want.Squawk is null && want.Qnh is null && want.Runway is null
+                    && want.AltitudeFt is null && want.FlightLevel is null && want.HoldingPoint is null && !lower.Contains("short"))
+                {
+                    // an instruction without a value: its significant words ([CH-13.1])
+                    var words = SignificantWords(want, keepLetters: true);
+                    var got = words.Where(heard.Contains).ToList();
+                    pos = got.Count > 0 ? Where(got[0]) : -1;
+                    if (words.Count > 0 && (double)got.Count / words.Count < WordThreshold)
+                        p = new GradeProblem("words", item, got.Count > 0 ? string.Join(" ", got) : null, "CH-13.1");
+                }
+                if (p is null || !p.Blocking) found++;
+            }
+            if (p is not null) problems.Add(p);
+            if (pos >= 0) at.Add(pos);
+        }
+
+        bool orderWrong = at.Zip(at.Skip(1)).Any(x => x.Second < x.First);
+        if (orderWrong)
+            problems.Add(new GradeProblem("order", string.Join(", ", items), string.Join(", ", items.Zip(at).OrderBy(x => x.Second).Select(x => x.First)),
+                "RB-2", Blocking: strict));
+
+        var cs = Normalizer.Plain(callsign);
+        if (call.Callsign is null) problems.Add(new GradeProblem("callsign", callsign, null, "RB-3"));
+        else if (Normalizer.Plain(call.Callsign) != cs) problems.Add(new GradeProblem("callsign", callsign, call.Callsign, "E-C1"));
+        else if (call.CallsignFragment) problems.Add(new GradeProblem(CallsignFragment, callsign, call.Tokens[call.CallsignIndex], "RB-3", Blocking: false));
+        else if (call.CallsignIndex == 0 && at.Count > 0) problems.Add(new GradeProblem("callsignPosition", callsign, callsign, "RB-3", Blocking: false));
+
+        ids.AddRange(problems.Select(x => x.RuleId));
+        var first = problems.FirstOrDefault(x => x.Blocking);
+        var correct = string.Join(", ", items);
+        var correction = first is null ? null : first.Role switch
+        {
+            "holdShort" => new ReadbackCorrection(ReadbackCorrection.HoldingShort, first.Item, correct),
+            "callsign" => new ReadbackCorrection(ReadbackCorrection.Callsign, first.Item, correct),
+            "order" => new ReadbackCorrection(ReadbackCorrection.Order, first.Item, correct),
+            _ when first.Heard is null => new ReadbackCorrection(ReadbackCorrection.Missing, first.Item, correct),
+            _ => new ReadbackCorrection(ReadbackCorrection.Negative, first.Item, correct),
+        };
+        var feedback = problems.Count == 0 && ids.Count == 0 ? null : ReadbackFeedback(items, problems, ids, callsign);
+        // a problem taken as read counts as a minor whatever its rule
+        var worst = Rules.Worst(call.Flags.Concat(problems.Where(x => x.Blocking).Select(x => x.RuleId)));
+        if (worst == "-" && problems.Count > 0) worst = "m";
+        return new ReadbackGrade(first is null, correction, problems, orderWrong, ids.Distinct().ToList(), feedback!,
+            worst, graded, found);
     }
 
     /// <summary>The words "feet", "flight" and "level" where they only stand beside a digit in the expected text; where the level is graded by value they are not counted again as words ([CH-13.7]).</summary>

@@ -1,6 +1,5 @@
 using System.Text.Json;
 using System.Text.RegularExpressions;
-using DORMETOR.Core.Airports;
 using DORMETOR.Core.Geo;
 
 namespace DORMETOR.Core.Ai;

@@ -49,7 +49,7 @@ public static class Keyterms
     /// </summary>
     public static string Spelled(string callsign)
         => string.Join(" ", callsign.Where(char.IsLetterOrDigit).Select(c =>
-            char.IsLetter(c) ? Spoken.Nato[char.ToUpperInvariant(c) - 'A'] : Capitalize(Spoken.Digit(c, cs: false))));
+            char.IsLetter(c) ? Spoken.Nato[char.ToUpperInvariant(c) - 'A'] : Capitalize(Spoken.Digit(c, icaoDigits: false))));
 
     private static string Capitalize(string w)
         => w.Length == 0 ? w : char.ToUpperInvariant(w[0]) + w[1..];
@@ -107,7 +107,7 @@ public static class Keyterms
         // Phrases with digits, or of three characters or fewer, are skipped. Reverse then Take(2)
         // keeps the last two matches in list order.
         foreach (var (_, phrase) in types.Aliases
-            .Where(a => a.Code == code && !a.Phrase.Any(char.IsDigit) && a.Phrase.Length > 3)
+            .Where(a => a.Designator == code && !a.Phrase.Any(char.IsDigit) && a.Phrase.Length > 3)
             .Reverse()
             .Take(2))
         {

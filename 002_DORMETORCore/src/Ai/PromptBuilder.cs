@@ -330,7 +330,7 @@ public sealed class PromptBuilder
         sb.Append($"emergency declared: {s.Emergency ?? "none"}\n");
         sb.Append("last exchanges of this flight on this unit (oldest first):\n");
         if (s.Exchanges.Count == 0) sb.Append("  none\n");
-        foreach (var x in s.Exchanges) sb.Append("  ").Append(x).Append('\n');
+        foreach (var e in s.Exchanges) sb.Append("  ").Append(e).Append('\n');
         sb.Append($"why you are asked: {s.Reason}{(s.GraderNote is { Length: > 0 } g ? " (" + g + ")" : "")}\n");
         if (s.GradingLevel is { Length: > 0 } level)
             sb.Append($"grading level: {level} ({level switch { "strict" => "a clearance exists only once its readback is right; correct every wrong or missing item", "basic" => "answer the call anyway; corrections go to feedback only, never on frequency", _ => "an unclear call gets say again; a wrong readback is corrected, the clearance stands after the second miss" }})\n");

@@ -7,4 +7,4 @@ namespace DORMETOR.Core.Ai;
 /// (<see cref="Locations.AiControllerName"/>). Built either on a live unit (delivery) or
 /// from registry metadata alone (the filter generator, which holds no live unit catalog).
 /// </summary>
-public sealed record ResolvedUnit(string Key, string? Name, string? Frequency, string? Icao);
+public sealed record ResolvedUnit(string Key, string? Name, string? Frequency, string? Icao = null);

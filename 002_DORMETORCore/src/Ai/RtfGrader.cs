@@ -5,7 +5,7 @@ public sealed record GradeProblem(
     string Item,
     string Heard,
     string RuleId,
-    bool Blocking)
+    bool Blocking = true)
 {
     /// <summary>
     /// Only null means missing; an empty string still counts as heard.

@@ -7,12 +7,6 @@ using System.Linq;
 using System.Text;
 using System.Text.RegularExpressions;
 
-/// <summary>Pronunciation options for spoken text.</summary>
-public sealed record SpokenOptions(SpokenSpeed Speed = SpokenSpeed.Normal, bool IcaoDigits = false)
-{
-    public static SpokenOptions Default { get; } = new();
-}
-
 /// <summary>
 /// Pronounceable English for synthesised speech. Letters are spelled with the NATO alphabet, numbers are spoken
 /// digit by digit, and every value is speakable in its own right — altitudes come out "three thousand five hundred",

@@ -17,7 +17,7 @@ public sealed class UnitAgent
     public UnitAgent(string key, string name, string freq, string icao)
     {
         Key = key; Name = name; Freq = freq; Icao = icao;
-        Role = Regions.Split(key).Role;
+        Role = Regions.Split(key).Unit;
     }
 
     public string Key { get; }

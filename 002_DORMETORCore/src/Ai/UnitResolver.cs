@@ -251,8 +251,8 @@ public sealed class UnitResolver
             // ordering.
             var planned = new[] { IcaoOf(departure), IcaoOf(destination) }
                 .Where(x => x != null).ToList();
-            near = near.OrderBy(c => planned.Contains(c.Ad.Icao, StringComparer.OrdinalIgnoreCase) ? 0 : 1)
-                       .ThenBy(c => c.Distance).ToList();
+            near = near.OrderBy(c => planned.Contains(c.Aerodrome.Icao, StringComparer.OrdinalIgnoreCase) ? 0 : 1)
+                       .ThenBy(c => c.DistanceNm).ToList();
         }
 
         foreach (var (ad, dist, _) in near)

@@ -27,14 +27,14 @@ public sealed record ValidationContext(
     /// </summary>
     public IReadOnlySet<string>? Towns { get; init; } = null;
     public IReadOnlySet<int>? AllowedQnh { get; init; } = null;
-    public double? TrackMagDeg { get; init; } = null;
-    public double? AglFt { get; init; } = null;
-    public double? CurrentAltFt { get; init; } = null;
-    public IReadOnlyDictionary<string, string>? KnownUnits { get; init; } = null;
-    public IReadOnlySet<string>? TaxiElements { get; init; } = null;
+    public double? TrackMagDeg { get; set; } = null;
+    public double? AglFt { get; set; } = null;
+    public double? CurrentAltFt { get; set; } = null;
+    public IReadOnlyDictionary<string, string>? KnownUnits { get; set; } = null;
+    public IReadOnlySet<string>? TaxiElements { get; set; } = null;
     public bool? HoldShortDue { get; init; } = null;
     public IReadOnlyList<string>? ReadbackRight { get; init; } = null;
     public IReadOnlyList<AiContact>? UnclearedOnPath { get; init; } = null;
-    public IReadOnlySet<string>? ClearancePoints { get; init; } = null;
-    public IReadOnlySet<string>? Runways { get; init; } = null;
+    public IReadOnlySet<string>? ClearancePoints { get; set; } = null;
+    public IReadOnlySet<string>? Runways { get; set; } = null;
 }

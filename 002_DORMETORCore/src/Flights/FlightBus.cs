@@ -10,6 +10,12 @@ public sealed record Clearance(string Unit, string Kind, string Text,
     DateTime Utc, string? Via = null, double? AltFt = null, string? Report = null,
     IReadOnlyList<double[]>? Path = null);
 
+/// <summary>The kind a landing or route clearance is stored under (see <see cref="FlightManager.Clearance"/>).</summary>
+public static class ClearanceKinds
+{
+    public const string Landing = "CLEARED", Route = "CLEARED";
+}
+
 public sealed record Advisory(string Kind, string Text, DateTime Utc, DateTime Until);
 /// <summary>
 /// Omitting Utc leaves DateTime.MinValue, and equality compares Locals by reference.

@@ -2,11 +2,8 @@ using System.Collections.Concurrent;
 using DORMETOR.Core.Ai;
 using DORMETOR.Core.Airspaces;
 using DORMETOR.Core.Aerodromes;
-using DORMETOR.Core.Fpl;
 using DORMETOR.Core.Geo;
 using DORMETOR.Core.Model;
-using DORMETOR.Core.Procedures;
-using DORMETOR.Core.Routing;
 using DORMETOR.Core.Sources;
 using Microsoft.Extensions.Logging;
 using DORMETOR.Core.Settings;
@@ -43,9 +40,9 @@ public sealed partial class FlightManager : IAsyncDisposable
                 room.EndingWarned = true;
                 _log.LogInformation("room {Code} ends in 10 min (time limit)", room.CodeText);
             }
-            if (RoomEnd(room) is { } e && now >= e.at)
+            if (RoomEnd(room) is { } e && now >= e.At)
             {
-                var reason = e.reason == RoomLimitReasonShort ? RoomLimitReason : e.reason;
+                var reason = e.Reason == RoomLimitReasonShort ? RoomLimitReason : e.Reason;
                 CloseRoom(room, reason);
                 if (room.Permanent)
                 {
@@ -535,7 +532,7 @@ public sealed partial class FlightManager : IAsyncDisposable
             Untrack(ended);
     }
 
-    private Session Touch(string sessionId, string? role, string? name)
+    private Session Touch(string sessionId, string? role = null, string? name = null)
     {
         var session = Track(_sessions.GetOrAdd(sessionId, id => new Session { Id = id }));
         // Only "pilot" and "atc" set the role; null leaves it, and an observer keeps his role.
@@ -587,7 +584,7 @@ public sealed partial class FlightManager : IAsyncDisposable
             // The field's real wind: a manual start takes the ATIS runway, straight crosswind included.
             if (!string.IsNullOrWhiteSpace(req.From) && _aerodromes.Find(req.From) is { } windField)
             {
-                var w = Atis.RunwayInUse(wxRoom, windField.Icao, AiServices?.Procedures ?? Procedures, _aerodromes, Clock()).Wind;
+                var w = Atis.RunwayInUse(wxRoom, windField.Icao, AiServices?.Procedures ?? Procedures, _aerodromes, Clock()).Weather;
                 // The ATIS wind replaces any wind in the request.
                 req = req with { WindDirDeg = w.WindDirDeg, WindKt = w.WindKt };
             }
@@ -622,7 +619,7 @@ public sealed partial class FlightManager : IAsyncDisposable
         // Terrain around the start, or the route layer's first minutes find nothing yet.
         if (_terrain is not null) { try { await _terrain.PrefetchAsync(plan.DepartureLat, plan.DepartureLon, _ct); } catch { } }
         // The cruise altitude may be raised for terrain only when the pilot gave none.
-        await RaiseForTerrainAsync(plan, suggestedAcceptsClimb: !(req.CruiseAltFt is > 0), _ct);
+        await RaiseForTerrainAsync(plan, autoCruise: !(req.CruiseAltFt is > 0), _ct);
         // The exam pause takes precedence over the room pause. Both record the chosen factor in
         // their own slot and start the flight at 0 from its first second.
         if (ExamPaused)

@@ -261,6 +261,9 @@ public sealed partial class FlightManager : IAsyncDisposable
             var g = m.Ground;
             // On the ground but outside a ground phase means on the runway.
             if (g is not { OnGroundPhase: true }) { reason = "on the runway: nothing to continue"; return false; }
+            // CONTINUE on the ground releases the hold; a hold short stays until the crossing
+            // clearance, so the runway still held short of comes back. Null when nothing was released.
+            string? HeldRunway() => m.ContinueGround() ? g.HoldingShortOf ?? "" : null;
             Func<bool> release = () => HeldRunway() is not null;
             // When the flight has an AI, the runway check runs inside its lock.
             var lockedHold = AiOf(f) is { } ai ? ai.Locked(release) : release();
@@ -316,7 +319,7 @@ public sealed partial class FlightManager : IAsyncDisposable
                     { reason ??= jump; return false; }
                     lock (f.Trail) { if (f.Trail.Count > 0 && f.Trail[^1].Length > 0) f.Trail.Add([]); }  // the position changes by orders, not by sim time: it is not a line across the ground
                     var n = m.Ground;
-                    f.AddEvent("GROUND", $"moved on the ground to {(n?.NodeName is { } gn ? gn + " " : "")}{n?.Position.lat:0.0000}/{n?.Position.lon:0.0000} ({n?.State})");
+                    f.AddEvent("GROUND", $"moved on the ground to {(n?.NodeName is { } gn ? gn + " " : "")}{n?.Position.Lat:0.0000}/{n?.Position.Lon:0.0000} ({n?.State})");
                     _log.LogInformation("{Id} ({Callsign}): moved on the ground ({State})", f.Id, f.Callsign, n?.State);
                     return true;
                 }

@@ -2,16 +2,9 @@ using System.Collections.Concurrent;
 using System.Security.Cryptography;
 using DORMETOR.Core.Ai;
 using DORMETOR.Core.Airspaces;
-using DORMETOR.Core.Airspaces.Data;
-using DORMETOR.Core.Debrief;
 using DORMETOR.Core.Geo;
 using DORMETOR.Core.Model;
-using DORMETOR.Core.Routing;
-using DORMETOR.Core.Scenario;
 using DORMETOR.Core.Sources;
-using DORMETOR.Core.Sources.Msfs;
-using DORMETOR.Core.Sources.Simulated;
-using DORMETOR.Core.Weather;
 using Microsoft.Extensions.Logging;
 
 namespace DORMETOR.Core.Flights;
@@ -279,7 +272,7 @@ public sealed partial class FlightManager : IAsyncDisposable
                     // are refreshed in one pass.
                     _evalInactive = RoomOf(f).InactiveUnits;
                     var (horizonS, wholeS) = LookAheadArgs;
-                    sit = _monitor.Evaluate(state, horizonS: horizonS, wholeVolumeS: wholeS, path: f.PathAhead()); // units switched off by the operator are treated as air
+                    sit = _monitor.Evaluate(state, horizonS, wholeS, f.PathAhead()); // units switched off by the operator are treated as air
                 }
             var withFqs = WithFrequencies(sit);
             // On the ground (or at a standstill) the E -> G and E -> D transitions upwards are of no use to the pilot: only the controlled volumes above his head.

@@ -107,6 +107,18 @@ public sealed partial class FlightManager : IAsyncDisposable
         return cleaned.Length == 0 ? null : cleaned[..Math.Min(10, cleaned.Length)];
     }
 
+    /// <summary>Where a via point lies: the aerodrome its ICAO names, its own coordinates, or the reporting
+    /// point its name names (those of the destination first, then the departure's). Null when unknown.</summary>
+    private (string Name, double Lat, double Lon, Aerodrome? Aerodrome)? ResolveVia(SimViaPoint v, SimStartRequest req)
+    {
+        if (!string.IsNullOrWhiteSpace(v.Icao))
+            return _aerodromes.Find(v.Icao) is { HasPosition: true } ad ? (ad.Icao, ad.Lat, ad.Lon, ad) : null;
+        if (v.Lat is double lat && v.Lon is double lon)
+            return (string.IsNullOrWhiteSpace(v.Name) ? $"{lat:0.0000}/{lon:0.0000}" : v.Name, lat, lon, null);
+        return !string.IsNullOrWhiteSpace(v.Name) && _aerodromes.FindReportingPoint(v.Name, req.To, req.From) is { } rp
+            ? (rp.Name, rp.Lat, rp.Lon, null) : null;
+    }
+
     /// <summary>Builds a simulated flight plan from the configured simulation profile with an
     /// optional departure, via points and destination. Without a destination the aircraft flies a
     /// loop around the departure field; with one it descends into an arrival (auto-built where
@@ -156,8 +168,8 @@ public sealed partial class FlightManager : IAsyncDisposable
 
         // Intermediate via points; those that cannot be resolved to a position are dropped.
         var viaEnroute = (req.Via ?? new List<SimViaPoint>())
-            .Select(v => v.Resolve?.Invoke() is { } r
-                ? ((string Name, double Lat, double Lon, Aerodrome? Aerodrome)?)(v.Name, r.Lat, r.Lon, r.Aerodrome)
+            .Select(v => ResolveVia(v, req) is { } r
+                ? ((string Name, double Lat, double Lon, Aerodrome? Aerodrome)?)(r.Name, r.Lat, r.Lon, r.Aerodrome)
                 : null)
             .Where(x => x.HasValue).Select(x => x!.Value).ToList();
 

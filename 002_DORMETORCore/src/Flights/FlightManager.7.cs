@@ -4,8 +4,6 @@ using System.Linq;
 using DORMETOR.Core.Ai;
 using DORMETOR.Core.Aerodromes;
 using DORMETOR.Core.Geo;
-using DORMETOR.Core.Internal;
-using DORMETOR.Core.Map;
 using DORMETOR.Core.Model;
 using DORMETOR.Core.Sources;
 using Microsoft.Extensions.Logging;
@@ -169,7 +167,7 @@ public sealed partial class FlightManager : IAsyncDisposable
         var g = f.Model?.Ground;
         // Rolling still counts, so a take-off already under way stays allowed.
         return g is { Graph: true }
-               && g.State is GroundState.AwaitTakeOff or GroundState.LineUp or GroundState.Rolling
+               && g.State is GroundState.Holding or GroundState.LiningUp or GroundState.LinedUp or GroundState.TakeOffRoll
                && g.RunwayRefusal() == null
                && (g.TakeOffCleared || SelfCleared(f));
     }
@@ -303,7 +301,7 @@ public sealed partial class FlightManager : IAsyncDisposable
             return GroundResult.Fail(400, "not on the ground before departure");
         // At the runway with nothing refusing it, the normal TAKE OFF path is tried first.
         // Anywhere else the ground procedure is skipped entirely.
-        if (g.State is GroundState.AwaitTakeOff or GroundState.LineUp or GroundState.Rolling
+        if (g.State is GroundState.Holding or GroundState.LiningUp or GroundState.LinedUp or GroundState.TakeOffRoll
             && g.RunwayRefusal() == null)
         {
             var cleared = GroundTakeOff(sessionId, flightId);
@@ -477,7 +475,7 @@ public sealed partial class FlightManager : IAsyncDisposable
         // take-off state.
         if (kind != "CLEARED" || f.Model is not { } m || m.Ground is not { Graph: true } g
             || g.AfterLanding
-            || g.State is not (GroundState.AwaitTakeOff or GroundState.LineUp or GroundState.Rolling))
+            || g.State is not (GroundState.Holding or GroundState.LiningUp or GroundState.LinedUp or GroundState.TakeOffRoll))
             return;
         var airport = f.Departure?.Split(' ')[0];
         // The unit key must end with "|" and the departure aerodrome code, ignoring case. Other

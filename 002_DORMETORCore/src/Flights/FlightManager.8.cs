@@ -2,14 +2,9 @@ using System.Collections.Concurrent;
 using System.Runtime;
 using System.Security.Cryptography;
 using DORMETOR.Core.Ai;
-using DORMETOR.Core.Efb;
 using DORMETOR.Core.Geo;
-using DORMETOR.Core.Logging;
-using DORMETOR.Core.Reports;
 using DORMETOR.Core.Settings;
 using DORMETOR.Core.Sources;
-using DORMETOR.Core.Sources.Messages;
-using DORMETOR.Core.Streaming;
 using Microsoft.Extensions.Logging;
 
 namespace DORMETOR.Core.Flights;
@@ -49,7 +44,7 @@ public sealed partial class FlightManager : IAsyncDisposable
                 $"{Math.Round(p.LengthM / 10) * 10:0} m, published"), built.Count - 10));
         }
         var sk = chart.DeparturePath(from, dep.Runway);
-        var def = sk?.Hp.Name is { } d ? new[] { d } : Array.Empty<string>();
+        var def = sk?.Node.Name is { } d ? new[] { d } : Array.Empty<string>();
         // The default holding point, when there is one, stays first. Names are de-duplicated
         // without regard to case, and at most six are tried.
         var more = def.Concat(chart.HoldingPointsFor(dep.Runway, dep.RunwayLengthM * 0.4).Select(n => n.Name)).Distinct(StringComparer.OrdinalIgnoreCase).Take(6).ToList();
@@ -60,11 +55,11 @@ public sealed partial class FlightManager : IAsyncDisposable
             var sp = chart.DeparturePath(from, dep.Runway, name);
             // A path that ends at a different holding point than the one asked for is not offered
             // under this name.
-            if (sp is null || sp.Value.Hp.Name != name) continue;
-            var hps = chart.Crossings(sp.Value.Res);
-            built.Add((new TaxiRoute(dep.Parking.Id, dep.Runway, sp.Value.Res.ViaLetters, name,
+            if (sp is null || sp.Value.Node.Name != name) continue;
+            var hps = chart.Crossings(sp.Value.Path);
+            built.Add((new TaxiRoute(dep.Parking.Id, dep.Runway, sp.Value.Path.ViaLetters, name,
                 hps.Count > 0 ? GroundChartAerodrome.Designator(hps[0].Runway) : null, false,
-                $"{Math.Round(sp.Value.Res.LengthM / 10) * 10:0} m{(k == 0 && name == def.FirstOrDefault() ? ", the default" : "")}"), k));
+                $"{Math.Round(sp.Value.Path.LengthM / 10) * 10:0} m{(k == 0 && name == def.FirstOrDefault() ? ", the default" : "")}"), k));
         }
 
         // With two published routes (ranks -10, -9) and holding points at k = 0, 1, 2, the result

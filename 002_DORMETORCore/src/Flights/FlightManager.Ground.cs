@@ -204,6 +204,49 @@ namespace DORMETOR.Core.Flights
             }
         }
 
+        /// <summary>
+        /// Whether the route still holds the auto-route points from <paramref name="from"/> on, by
+        /// name (their levels may have been raised for terrain), so a splice replaces exactly them.
+        /// </summary>
+        private static bool RouteHolds(List<SimWaypoint> route, int from, IReadOnlyList<AutoRoutePoint> points)
+            => from >= 0 && from + points.Count <= route.Count
+               && points.Select((p, i) => route[from + i].Name.Equals(p.Name, StringComparison.OrdinalIgnoreCase)).All(x => x);
+
+        /// <summary>
+        /// The ground phase at an aerodrome with a procedure file: its chart, the stand (the one
+        /// named, by id or sector; an arrival without one takes the first published stand) and the
+        /// runway nearest to <paramref name="runwayHdg"/>. <c>null</c> without procedures, stand or runway.
+        /// </summary>
+        private GroundAerodrome? GroundFor(Aerodromes.Aerodrome ad, string? parking, double? runwayHdg, bool arrival)
+        {
+            var proc = (AiServices?.Procedures ?? Procedures)?.For(ad.Icao);
+            if (proc is null || runwayHdg is not double hdg) return null;
+            var stand = string.IsNullOrWhiteSpace(parking)
+                ? arrival ? proc.Parking?.FirstOrDefault() : null
+                : proc.ParkingById(parking.Trim())
+                  ?? proc.Parking?.FirstOrDefault(pk => string.Equals(pk.Sector, parking.Trim(), StringComparison.OrdinalIgnoreCase));
+            if (stand is null) return null;
+            // The charted runway nearest to the heading; else the procedures' designator whose
+            // number is nearest to it.
+            var rwy = (_aerodromes.ExtraFor(ad.Icao)?.Runways ?? new List<Aerodromes.Runway>())
+                .Where(r => proc.Runways is not { Count: > 0 } ids || ids.Contains(r.Id, StringComparer.OrdinalIgnoreCase))
+                .OrderBy(r => Math.Abs(GeoMath.DeltaDeg(r.TrueDeg, hdg))).FirstOrDefault();
+            var id = rwy?.Id ?? proc.Runways?
+                .Where(r => r.Length >= 2 && int.TryParse(r[..2], out _))
+                .OrderBy(r => Math.Abs(GeoMath.DeltaDeg(int.Parse(r[..2]) * 10, hdg))).FirstOrDefault();
+            if (id is null) return null;
+            var chart = GroundCharts?.For(ad.Icao);
+            var node = chart is null ? null
+                : chart.ByName(stand.Id) is { Kind: "stand" } named ? named
+                : chart.Nearest(stand.Lat, stand.Lon, 250, new[] { "stand" })?.Node;
+            return new GroundAerodrome
+            {
+                Icao = ad.Icao, Procedures = proc, Runway = id, RunwayHeadingDeg = rwy?.TrueDeg ?? hdg,
+                RunwayLengthM = rwy?.LengthM ?? 1000, ArpLat = ad.Lat, ArpLon = ad.Lon, Parking = stand,
+                ElevationFt = ad.ElevationFt, Chart = chart, StandNode = node?.Id,
+            };
+        }
+
         /// <summary>A COM frequency in MHz, or <c>null</c> where the text is none or not a valid one.</summary>
         private static double? ParseMhz(string? s)
         {

@@ -44,7 +44,7 @@ public sealed partial class FlightManager : IAsyncDisposable
     private DateTime? _weatherFrozenAt;
     private long _refreshes;
     private AutoRouteBuilder? _autoBuilder;
-    private (ProcedureStore, GroundChart) _autoBuilderKey;
+    private (ProcedureStore procedures, GroundChart charts) _autoBuilderKey;
     private readonly ConcurrentDictionary<string, Flight> _flights = new(StringComparer.OrdinalIgnoreCase);
     private readonly ConcurrentDictionary<string, Session> _sessions = new();
     /// <summary>Every session by the room id it sits in, a session in no room under
@@ -63,7 +63,7 @@ public sealed partial class FlightManager : IAsyncDisposable
     private ConcurrentDictionary<string, bool> _evalInactive = new(StringComparer.OrdinalIgnoreCase);
     private readonly ConcurrentDictionary<string, AiController> _ai = new();
     private DateTime _lastAiTickUtc = DateTime.MinValue;
-    private readonly ConcurrentDictionary<string, (string, IReadOnlyList<TaxiRoute>)> _chartRoutes = new();
+    private readonly ConcurrentDictionary<string, (string Key, IReadOnlyList<TaxiRoute> Routes)> _chartRoutes = new();
 
     public FlightManager(AppSettings settings, AerodromeIndex aerodromes, Func<string, IAircraftSource> xplaneFactory, AirspaceMonitor monitor, ILogger? log = null, TerrainService? terrain = null)
     {

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Text.Json;
 using System.Text.RegularExpressions;
+using DORMETOR.Core.Ai;
 
 namespace DORMETOR.Core.Flights;
 
@@ -103,5 +104,23 @@ public static partial class Phraseology
         {
             return null;
         }
+    }
+
+    /// <summary>
+    /// The spoken taxi clearance completed with what the clearance holds and the words leave out:
+    /// the taxiways, the holding point and the hold short, each added once at the end.
+    /// </summary>
+    public static string AppendToTaxi(string spoken, AiTaxi taxi)
+    {
+        static bool Says(string text, string word) =>
+            Regex.IsMatch(text, $@"(?<![\w-]){Regex.Escape(word)}(?![\w-])", RegexOptions.IgnoreCase);
+        var text = spoken.TrimEnd().TrimEnd('.');
+        if (taxi.Via is { Count: > 0 } via && !via.All(v => Says(text, v)))
+            text += ", via " + string.Join(" ", via);
+        if (!string.IsNullOrWhiteSpace(taxi.HoldingPoint) && !Says(text, taxi.HoldingPoint))
+            text += ", holding point " + taxi.HoldingPoint;
+        if (!string.IsNullOrWhiteSpace(taxi.HoldShort) && !Says(text, "hold short"))
+            text += ", hold short of runway " + taxi.HoldShort;
+        return text;
     }
 }

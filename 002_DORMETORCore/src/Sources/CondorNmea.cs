@@ -316,10 +316,9 @@ public sealed class CondorNmea
             VerticalSpeedFpm = vs,
             TransponderCode = 7000,
             ZuluTimeSec = TimeSec ?? -1,
+            // On the ground at very low speed and rate.
+            OnGround = speed < 30 && Math.Abs(vs) < 200 && (ground is null || agl < 150),
         };
-
-        // On the ground at very low speed and rate.
-        s.OnGround = speed < 30 && Math.Abs(vs) < 200 && (ground is null || agl < 150);
         return s;
     }
 

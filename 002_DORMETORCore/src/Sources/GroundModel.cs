@@ -1196,7 +1196,7 @@ public sealed class GroundModel : IGroundControl
 
     /// Set once a click on a runway has been accepted.
     public bool LandingClicked { get; private set; }
-    public void ClickRunway(string runway, bool accepted, string? note)
+    public void ClickRunway(string runway, bool accepted, string? note = null)
     { if (accepted) LandingClicked = true; Click("RWY " + runway, "RWY " + runway, accepted, note); }
 
     GroundState MovingState() =>
@@ -1368,6 +1368,17 @@ public sealed class GroundModel : IGroundControl
             or GroundState.Holding or GroundState.LiningUp or GroundState.LinedUp)) return false;
         TakeOffCleared = true;
         return true;
+    }
+
+    /// CLEAR FOR TAKEOFF without the tower's clearance: the crew goes on its own, so the
+    /// clearance is taken as given and the roll starts, lining up first where needed. False
+    /// where no take-off can start from here.
+    public bool DeclineClearance()
+    {
+        if (RunwayRefusal() != null || State is not (GroundState.Holding or GroundState.LiningUp or GroundState.LinedUp))
+            return false;
+        TakeOffCleared = true;
+        return Roll();
     }
 
     /// Starts the take-off once cleared: lines up first where needed.

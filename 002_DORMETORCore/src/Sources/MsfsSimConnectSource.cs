@@ -65,6 +65,56 @@ public sealed class MsfsSimConnectSource : AircraftSourceBase, IRadioControl
     }
 
     /// <summary>
+    /// Each pass is one session: find and load SimConnect.dll, open, register the variables, the
+    /// system events and the client events, then poll until the link ends; 3 s between sessions.
+    /// </summary>
+    protected override async Task RunAsync(CancellationToken ct)
+    {
+        while (!ct.IsCancellationRequested)
+        {
+            if (!OperatingSystem.IsWindows() || FindDll(_configuredDll) is not { } dll)
+            {
+                SetStatus(false, OperatingSystem.IsWindows()
+                    ? "SimConnect.dll not found: install the MSFS SDK or set its path (msfsSimConnectDll)"
+                    : "SimConnect.dll runs on Windows only");
+                await Task.Delay(TimeSpan.FromSeconds(10), ct).ConfigureAwait(false);
+                continue;
+            }
+            UseDll(dll);
+            nint handle = nint.Zero;
+            try
+            {
+                SetStatus(false, "waiting for Microsoft Flight Simulator (SimConnect.dll)");
+                int hr = Native.SimConnect_Open(out handle, "DORMETOR", nint.Zero, 0, nint.Zero, 0);
+                if (hr >= 0 && handle != nint.Zero)
+                {
+                    foreach (var (name, unit) in Variables)
+                        Native.SimConnect_AddToDataDefinition(handle, DefineId, name, unit, Native.DatatypeFloat64, 0, Native.Unused);
+                    Native.SimConnect_RequestDataOnSimObject(handle, RequestId, DefineId, Native.ObjectUser, Native.PeriodSimFrame, 0, 0, 0, 0);
+                    Native.SimConnect_SubscribeToSystemEvent(handle, EventSim, "Sim");
+                    Native.SimConnect_SubscribeToSystemEvent(handle, EventSecond, "1sec");
+                    foreach (var (id, name) in Events)
+                        Native.SimConnect_MapClientEventToSimEvent(handle, id, name);
+                    // Commands queued before this session are stale.
+                    _commands.Clear();
+                    await PollAsync(handle, ct).ConfigureAwait(false);
+                }
+            }
+            catch (OperationCanceledException) when (ct.IsCancellationRequested) { throw; }
+            catch (Exception ex)
+            {
+                SetStatus(false, $"waiting for Microsoft Flight Simulator ({Short(ex.Message)}; SimConnect.dll)");
+                _log.LogInformation("SimConnect session ended: {Why}", ex.Message);
+            }
+            finally
+            {
+                if (handle != nint.Zero) Native.SimConnect_Close(handle);
+            }
+            await Task.Delay(TimeSpan.FromSeconds(3), ct).ConfigureAwait(false);
+        }
+    }
+
+    /// <summary>
     /// Each pass drains every pending dispatch, then transmits the queued commands, then sleeps. It
     /// returns on QUIT and throws after 30 s without a message.
     /// </summary>

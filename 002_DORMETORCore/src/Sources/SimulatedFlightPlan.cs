@@ -1,4 +1,5 @@
 using System.Text.Json.Serialization;
+using DORMETOR.Core.Ai;
 
 namespace DORMETOR.Core.Sources;
 
@@ -36,9 +37,20 @@ public sealed class SimulatedFlightPlan
     /// <summary>Simulation speed; 0 = paused.</summary>
     public double TimeFactor { get; set; } = 1;
 
-    public List<SimWaypoint> Route { get; set; } = [];
-    public bool Loop { get; set; }
+    /// <summary>A triangle over the Aare valley around the home aerodrome, flown in a loop.</summary>
+    public List<SimWaypoint> Route { get; set; } =
+    [
+        new("SOLOTHURN", 47.2079, 7.5371, 4500, 105, false, false),
+        new("BUEREN", 47.1393, 7.3720, 4500, 105, false, false),
+        new("BIEL", 47.1404, 7.2467, 4500, 105, false, false),
+    ];
+    public bool Loop { get; set; } = true;
     public double MagneticVariationDeg { get; set; } = 3;
     public double WindDirDeg { get; set; }
     public double WindKt { get; set; }
+
+    /// <summary>Ground phases at departure and arrival and the auto-route they came from: live objects, not settings.</summary>
+    [JsonIgnore] public GroundAerodrome? GroundDeparture { get; set; }
+    [JsonIgnore] public GroundAerodrome? GroundArrival { get; set; }
+    [JsonIgnore] public AutoRoutePlan? Auto { get; set; }
 }

@@ -145,6 +145,8 @@ public sealed class SimulatedSource : AircraftSourceBase
     public bool Goto(string nodeId, bool free, out string reason)
     { lock (_p) { if (_ground == null) { reason = "no ground phase"; return false; }
                   return _ground.Goto(nodeId, free, out reason); } }
+    /// <summary>Taxi to a chart node (<paramref name="free"/>: off the cleared route); false with the reason when refused.</summary>
+    public bool GotoNode(string nodeId, out string? reason, bool free) { var ok = Goto(nodeId, free, out var r); reason = r; return ok; }
     public bool Cross(string runway) { lock (_p) return _ground?.Cross(runway) == true; }
     public bool ClearTakeOff() { lock (_p) return _ground?.ClearTakeOff(null) == true; }
     public bool ClearTakeOff(string? runway) { lock (_p) return _ground?.ClearTakeOff(runway) == true; }
@@ -197,7 +199,7 @@ public sealed class SimulatedSource : AircraftSourceBase
             var g = _ground;
             // A take-off roll in progress after the takeoff was given: jumps are allowed.
             if (g is { OnGroundPhase: true, AfterLanding: false, TakeOffGiven: true }
-                && g.State is DORMETOR.Core.Ai.GroundState.Rolling or DORMETOR.Core.Ai.GroundState.Rotating or DORMETOR.Core.Ai.GroundState.AfterTakeOff)
+                && g.State is DORMETOR.Core.Ai.GroundState.TakeOffRoll)
                 return null;
             // Any other ground phase refuses. The takeoff-roll case above must stay first, or this
             // would refuse jumps during the roll too.
