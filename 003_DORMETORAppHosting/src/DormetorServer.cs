@@ -6,9 +6,11 @@ using System.Reflection;
 using DORMETOR.Core.Aerodromes;
 using DORMETOR.Core.Airspaces;
 using DORMETOR.Core.Exams;
+using DORMETOR.Core.Flights;
 using DORMETOR.Core.Geo;
 using DORMETOR.Core.Security;
 using DORMETOR.Core.Settings;
+using DORMETOR.Core.Sources;
 using DORMETOR.Core.Tiles;
 using DORMETOR.Core.Updates;
 using Microsoft.AspNetCore.Builder;
@@ -67,6 +69,44 @@ public sealed class DormetorServer : IDisposable
             defaultFolder: () => ExamKit.RecordingsFolder);
         Recorder = new ExamRecorder(Exams, LoggerFactory.CreateLogger<ExamRecorder>());
         Audio = new AudioStore(Exams, LoggerFactory.CreateLogger<AudioStore>());
+        Registry = new AircraftRegistry(_http);
+
+        Flights = new FlightManager(settings, Aerodromes, SourceFor, new AirspaceMonitor(() => Airspaces.All),
+            LoggerFactory.CreateLogger<FlightManager>(), Terrain);
+        Renders = new RenderQueue(Exams, new AudioMixer(Tools, LoggerFactory.CreateLogger<AudioMixer>()),
+            new ExamRenderer(Tools, settings.ListenPort, Flights.OpenRenderSession, Flights.TouchSession, Flights.CloseRenderSession,
+                LoggerFactory.CreateLogger<ExamRenderer>()),
+            Tools.Status, () => new RenderQueue.RenderOptions(settings.VideoHeight, settings.SessionAudio),
+            LoggerFactory.CreateLogger<RenderQueue>());
+    }
+
+    /// <summary>The aircraft source of a simulator seat: xplane (web API or UDP by <see cref="AppSettings.Source"/>),
+    /// msfs (the built-in SimConnect client, or SimConnect.dll when <see cref="AppSettings.MsfsLink"/> is "dll"), condor.</summary>
+    IAircraftSource SourceFor(string simulator) => simulator switch
+    {
+        FlightManager.SimulatorXPlane when Settings.Source.Equals("xplane-udp", StringComparison.OrdinalIgnoreCase)
+            => new XPlaneUdpSource(Settings.XPlaneHost, Settings.XPlaneUdpPort, log: LoggerFactory.CreateLogger<XPlaneUdpSource>()),
+        FlightManager.SimulatorXPlane
+            => new XPlaneWebApiSource(Settings.XPlaneHost, Settings.XPlaneWebPort, LoggerFactory.CreateLogger<XPlaneWebApiSource>()),
+        FlightManager.SimulatorMsfs when Settings.MsfsLink.Equals("dll", StringComparison.OrdinalIgnoreCase)
+            => new MsfsSimConnectSource(Settings.MsfsSimConnectDll, LoggerFactory.CreateLogger<MsfsSimConnectSource>()),
+        FlightManager.SimulatorMsfs
+            => new MsfsWireSource(Settings.MsfsAddress.Length > 0 ? Settings.MsfsAddress : null, LoggerFactory.CreateLogger<MsfsWireSource>()),
+        FlightManager.SimulatorCondor
+            => new CondorNmeaSource(Settings.CondorPort, Settings.CondorBaud, Terrain.ElevationFt, LoggerFactory.CreateLogger<CondorNmeaSource>()),
+        _ => throw new ArgumentException($"unknown simulator {simulator}"),
+    };
+
+    /// <summary>Saves the Condor port; a Condor seat in use gets a source on the new port.</summary>
+    public async Task SetCondorPortAsync(string port)
+    {
+        Settings.CondorPort = port;
+        Settings.Save(SettingsPath);
+        if (Flights.Find(FlightManager.CondorFlightId) is { OwnerSession: { } owner } condor)
+        {
+            await Flights.EndFlightAsync(condor.Id, "condor port changed");
+            await Flights.AttachXPlaneAsync(owner, condor.Callsign, FlightManager.SimulatorCondor);
+        }
     }
 
     /// <summary>The informational version of an assembly, without the source revision suffix.</summary>
@@ -103,6 +143,9 @@ public sealed class DormetorServer : IDisposable
     public ExamManager Exams { get; }
     public ExamRecorder Recorder { get; }
     public AudioStore Audio { get; }
+    public AircraftRegistry Registry { get; }
+    public FlightManager Flights { get; }
+    public RenderQueue Renders { get; }
     /// <summary>Sends the map data requests to the server <see cref="AppSettings.MapDataUrl"/> names, at the same paths.</summary>
     sealed class MapDataRedirect(string baseUrl) : DelegatingHandler(new HttpClientHandler())
     {
@@ -115,7 +158,7 @@ public sealed class DormetorServer : IDisposable
     }
 
     /// <summary>The codes of the flights an exam can take in.</summary>
-    IEnumerable<string> FlightCodes() => [];
+    IEnumerable<string> FlightCodes() => Flights.Flights.Select(f => f.Code);
 
     /// <summary>The folder the Skybriefing download writes to when none is chosen.</summary>
     public string AerodromesDownloadFolder => Settings.ResolveAerodromesFolder(ExeFolder) ?? Path.Combine(DataFolder, "aerodromes");
@@ -173,6 +216,9 @@ public sealed class DormetorServer : IDisposable
         builder.Services.AddSingleton(Tools);
         builder.Services.AddSingleton(Exams);
         builder.Services.AddSingleton(Audio);
+        builder.Services.AddSingleton(Registry);
+        builder.Services.AddSingleton(Flights);
+        builder.Services.AddSingleton(Renders);
 
         var app = builder.Build();
         SecurityHeaders.Use(app, IsWeb);
@@ -202,6 +248,12 @@ public sealed class DormetorServer : IDisposable
 
         if (Settings.CheckUpdates) Updates.Start(_stop.Token);
         _ = Airspaces.LoadAsync(TimeSpan.FromDays(7), _stop.Token);
+        Flights.Start(_stop.Token);
+        _ = BackgroundLoop.RunAsync("flights", TimeSpan.FromSeconds(1.0 / Math.Max(1, Settings.PushRateHz)), _ =>
+        {
+            Flights.Refresh();
+            return Task.CompletedTask;
+        }, Log, _stop.Token);
         if (_options.OpenBrowser) OpenInBrowser();
     }
 
@@ -282,6 +334,7 @@ public sealed class DormetorServer : IDisposable
             app.StopAsync().GetAwaiter().GetResult();
             ((IDisposable)app).Dispose();
         }
+        Renders.Dispose();
         Updates.Dispose();
         LoggerFactory.Dispose();
         _stop.Dispose();
