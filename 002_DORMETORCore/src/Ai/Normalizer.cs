@@ -49,16 +49,19 @@ public sealed class Normalizer
     /// <param name="types">The aircraft types; the embedded default when null.</param>
     public Normalizer(HeardAs? heardAs = null, AircraftTypes? types = null)
     {
-        HeardAs = heardAs ?? HeardAs.Default;
+        _heardAs = heardAs ?? HeardAs.Default;
         Types = types ?? AircraftTypes.Default;
     }
 
-    public HeardAs HeardAs { get; }
+    private readonly HeardAs _heardAs;
+
+    /// <summary>The spoken type phrases as tokens, made once.</summary>
+    private List<(string Designator, IReadOnlyList<string> Words)>? _aliases;
 
     public AircraftTypes Types { get; }
 
     /// <summary>Whether a token is an ASR filler that carries no meaning.</summary>
-    public bool IsFiller(string token) => HeardAs.Fillers.Contains(token);
+    public bool IsFiller(string token) => _heardAs.Fillers.Contains(token);
 
     /// <summary>Lower-case letters and figures only: "HB-ABC" → "hbabc", "C-17A" → "c17a".</summary>
     public static string Plain(string? s)
@@ -122,11 +125,11 @@ public sealed class Normalizer
     private string StripNoise(string text)
     {
         var s = " " + Folded(text).ToLowerInvariant().Replace("'", "").Replace("-", " ") + " ";
-        foreach (var (word, replacement) in HeardAs.Replacements)
+        foreach (var (word, replacement) in _heardAs.Replacements)
             s = Regex.Replace(s, $@"(?<=\W){Regex.Escape(word)}(?=\W)", replacement);
-        foreach (var (_, phrase) in HeardAs.Telephony)
+        foreach (var (_, phrase) in _heardAs.Telephony)
             s = Regex.Replace(s, $@"(?<=\W){Regex.Escape(phrase)}(?=\W)", " ");
-        foreach (var noise in HeardAs.Noise)
+        foreach (var noise in _heardAs.Noise)
             s = Regex.Replace(s, $@"(?<=\W){Regex.Escape(noise)}(?=\W)", " ");
         return s;
     }
@@ -366,9 +369,9 @@ public sealed class Normalizer
     /// <summary>A spoken type ("cessna 172", "c 172") becomes its designator token.</summary>
     private void JoinTypes(List<string> tokens, ref int csIndex)
     {
-        foreach (var (designator, phrase) in Types.Aliases)
+        _aliases ??= Types.Aliases.Select(a => (a.Designator, Tokenize(a.Phrase))).ToList();
+        foreach (var (designator, words) in _aliases)
         {
-            var words = Tokenize(phrase);
             int at = IndexOfSequence(tokens, words);
             if (at < 0 || csIndex >= at && csIndex < at + words.Count) continue;
             tokens.RemoveRange(at, words.Count);
