@@ -31,7 +31,7 @@ public static partial class AiEndpoints
 
             // Admitted only within the server's utterance limits; released when done.
             var hold = s.UtteranceLimits.Admit(session!.Id, room!.Id);
-            if (hold is { } busy) return Results.Json(new { error = busy.Message, ears = ai?.Ears == true }, statusCode: busy.Status);
+            if (hold is { } busy) return Results.Json(new { error = busy.Why, ears = ai?.Ears == true }, statusCode: busy.Code);
             try
             {
                 // The null-forgiving operators hold because the gate passed. It rejects a null
@@ -97,7 +97,7 @@ public static partial class AiEndpoints
                     var keyterms = f is not null ? ai.KeytermsFor(f) : Keyterms.Build(
                         flights.FlightsIn(room!.Id).Select(o => o.Callsign),
                         flights.FlightsIn(room.Id).Select(o => o.AircraftType),
-                        ai.Units().Select(u => u.Name));
+                        ai.Units().Select(u => u.Name), []);
                     Transcript? t;
                     // The transcription runs inside the CostLedger scope opened for this room and
                     // callsign. The scope is disposed as soon as the transcript returns.
@@ -128,22 +128,22 @@ public static partial class AiEndpoints
                     // room. Otherwise spokenOutcome stays null.
                     var spokenOutcome = trainerKind == "say" && f is not null
                         ? ai.Trainer(trainerKind, f, unit, trainerText, session!.VoiceId,
-                            s.Corrections, source: c)
+                            s.Corrections, into: c)
                         : null;
                     // The note keeps the full transcript, not the command text that
                     // SpokenTrainerKind extracted. The note is written when no "say" was tried or
                     // when the "say" returned an error.
                     if (spokenOutcome is null || spokenOutcome.Error is not null)
                         ai.Trainer("note", f, unit, c.Text, session!.VoiceId,
-                            s.Corrections, source: c);
+                            s.Corrections, into: c);
                     ai.Log.Write(room.Code, "correction", f?.Id, f?.Callsign, c.Unit, c.State,
-                        text: c.Text, detail: c.Kind + " correction " + c.Id + " by the trainer");
+                        text: c.Text, note: c.Kind + " correction " + c.Id + " by the trainer");
                     return Results.Json(new { ok = true, id = c.Id, kind = c.Kind, acted = c.Acted, text = c.Text, confidence = c.Confidence, unit = c.Unit, callsign = c.Callsign, state = c.State, spoken = spokenOutcome?.Spoken, error = spokenOutcome?.Error });
                 }
             }
 
             ai.Log.Write(room.Code, "correction", f?.Id, f?.Callsign, c.Unit, c.State,
-                text: c.Text, detail: c.Kind + " correction " + c.Id + " by the trainer");
+                text: c.Text, note: c.Kind + " correction " + c.Id + " by the trainer");
             s.Log.LogInformation("ATC correction {Id} ({Kind}) in room {Code} by {Session}: {Text}",
                 c.Id, c.Kind, room.CodeText, session!.VoiceId, c.Text ?? "(no transcript)");
             return Results.Json(new { ok = true, id = c.Id, kind = c.Kind, text = c.Text, confidence = c.Confidence, unit = c.Unit, callsign = c.Callsign, state = c.State });

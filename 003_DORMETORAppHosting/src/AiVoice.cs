@@ -638,7 +638,7 @@ public sealed class AiVoice : IAiSpeaker
         int? rf = null, string? id = null, double? freqMhz = null, string? prepared = null)
     {
         var persona = VoiceCasting.Cast(room, unitKey);
-        var spoken = Spoken.Text(text, new SpokenOptions(Offsets: false, Speed: speed));
+        var spoken = Spoken.Text(text, new SpokenOptions(IcaoDigits: false, Speed: speed));
         var options = OptionsFor(room);
         var result = await _sidecar.SayAsync(room.Id, unitKey, spoken, persona, speed, options: options, ct: ct,
             rf: rf, id: id, freq: room.PartyLine ? null : freqMhz, prepared: prepared);

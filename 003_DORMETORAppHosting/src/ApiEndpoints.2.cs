@@ -144,40 +144,6 @@ public static partial class ApiEndpoints
         return rows.Take(want).ToList();
     }
 
-    /// <summary>KeypadRows resolved for one flight in one room: each row's
-    /// flag is re-evaluated, then the frequencies of the airspaces the
-    /// flight is inside, heading into or stacked above/below are appended
-    /// (when not already listed), labelled with their unit name.</summary>
-    public static List<KeypadRow> KeypadRowsResolved(List<KeypadRow> rows,
-        Flight flight, Room room, FlightManager flights, AiVoice voice)
-    {
-        bool Served(string freq) => flights.EffectiveAeroFreq(freq, flight, room.Id, voice.ActiveFor(freq));
-
-        // Rows are copied with `with`, so the caller's list and its Tuned flags stay unchanged.
-        var rows2 = rows.Select(r => r with
-        {
-            Tuned = Served(r.F)
-        }).ToList();
-        var sit = flight.Situation;
-        if (sit is not null)
-        {
-            // Inside comes before ahead, which comes before vertical. When airspaces share a
-            // frequency, the first one keeps its unit label.
-            foreach (var h in sit.Inside.Concat(sit.Ahead).Concat(sit.Vertical))
-            {
-                var freq = h.Frequency;
-                if (freq is null || !ProcedureStore.FrequencyPattern.IsMatch(freq)) continue;
-                // This also checks airspace rows added earlier in this loop, so each frequency
-                // appears once.
-                if (rows2.Any(r => r.F == freq)) continue;
-                var name = FlightManager.UnitLabel(h);
-                // Airspace rows have no ICAO code, the kind "ASP" and a distance of 0.
-                rows2.Add(new KeypadRow(freq, name, "", "ASP", 0, Served(freq)));
-            }
-        }
-        return rows2;
-    }
-
     /// <summary>Order of one aerodrome's frequency types: TWR, AFIS, INFO,
     /// AD, APP, GND, DEL, ATIS, then the rest.</summary>
     private static int FrequencyOrder(string type) => type.ToUpperInvariant() switch

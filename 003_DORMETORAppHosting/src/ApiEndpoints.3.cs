@@ -1,8 +1,6 @@
 using System.Text.Json;
 using System.Text.Json.Serialization;
-using DORMETOR.App.Player;
 using DORMETOR.Core.Flights;
-using DORMETOR.Core.Navigation;
 using Microsoft.AspNetCore.Routing;
 using Microsoft.AspNetCore.Routing.Patterns;
 
@@ -10,7 +8,6 @@ namespace DORMETOR.App.Hosting;
 
 public static partial class ApiEndpoints
 {
-  public sealed record DirectRequest(double? Lat, double? Lon, string? Name);
   public sealed record AltitudeRequest(double? AltFt, bool? Now = null);
   /// <summary>
   /// A missing code binds as 0, indistinguishable from an explicit 0, unlike the nullable fields
@@ -28,5 +25,4 @@ public static partial class ApiEndpoints
   public sealed record EmptyRequest();
 
   public sealed record CallsignRequest(string Callsign, string? Simulator = null);
-  public sealed record RouteRequest(List<RoutePoint> Route, int NextIndex);
 }

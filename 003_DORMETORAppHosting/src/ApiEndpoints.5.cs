@@ -2,8 +2,6 @@ namespace DORMETOR.App.Hosting;
 
 public static partial class ApiEndpoints
 {
-    public sealed partial record JumpRequest;
-
     public sealed record SuggestPoint(double Lat, double Lon);
     /// <summary>
     /// Altitude and speed are nullable, so a request may omit either.

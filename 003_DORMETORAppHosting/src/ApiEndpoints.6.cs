@@ -1,20 +1,20 @@
+using System.Globalization;
 using System.Text.Json;
 using DORMETOR.Core.Aerodromes;
 using DORMETOR.Core.Ai;
+using DORMETOR.Core.Airspaces;
+using DORMETOR.Core.Exams;
 using DORMETOR.Core.Flights;
 using DORMETOR.Core.Sources;
-using DORMETOR.Core.Terrain;
-using DORMETOR.Core.Version;
 using DORMETOR.Core.Tiles;
 using Microsoft.AspNetCore.Http;
+using QRCoder;
 
 namespace DORMETOR.App.Hosting;
 
 /// <summary>The JSON / tile / WebSocket HTTP surface.</summary>
 public static partial class ApiEndpoints
 {
-    private static string Trim(string s) => s.Length <= 64 ? s : s[..64];
-
     public static void Map(WebApplication app, DormetorServer s)
     {
         // ----- WebSocket state channel ------------------------------------
@@ -28,12 +28,12 @@ public static partial class ApiEndpoints
             }
 
             var address = s.AddressOf(ctx);
-            if (!s.Limits.Allow("ws|" + address, max: 60, within: TimeSpan.FromMinutes(1)))
+            if (!s.Limits.Allow("ws|" + address, max: 60, window: TimeSpan.FromMinutes(1)))
             { ctx.Response.StatusCode = StatusCodes.Status429TooManyRequests; return; }
 
             var known = string.IsNullOrWhiteSpace(session) ? null : Trim(session.Trim());
             var fresh = !flights.IsKnownSession(known);
-            if (fresh && !s.Limits.Allow("hello|" + address, max: 30, within: TimeSpan.FromMinutes(1)))
+            if (fresh && !s.Limits.Allow("hello|" + address, max: 30, window: TimeSpan.FromMinutes(1)))
             { ctx.Response.StatusCode = StatusCodes.Status429TooManyRequests; return; }
             if (!s.Limits.OpenSocket(address, 60))
             { ctx.Response.StatusCode = StatusCodes.Status429TooManyRequests; return; }
@@ -273,11 +273,164 @@ public static partial class ApiEndpoints
             ctx.Response.Headers.CacheControl = "public, max-age=86400";
             return Results.Bytes(png, "image/png");
         });
+
+        // A QR of the address a browser opens this server at.
+        app.MapGet("/api/QR", (DormetorServer s) =>
+        {
+            using var gen = new QRCodeGenerator();
+            // ECC level M. The address is the public URL in web mode and the first listening URL
+            // otherwise, matching the browser field of /api/server.
+            using var data = gen.CreateQrCode(s.IsWeb ? s.PublicUrl : s.Urls()[0], QRCodeGenerator.ECCLevel.M);
+            // 8 pixels per module, with the quiet zone drawn.
+            return Results.Bytes(new PngByteQRCode(data).GetGraphic(8, true), "image/png");
+        });
+        // A scenario card for one unit, set from a controller seat.
+        app.MapPost("/api/scenario/{unit}", async (string unit, HttpContext ctx, FlightManager flights) =>
+        {
+            if (!flights.IsController(SessionOf(ctx)))
+                return Results.Json(new { error = "controller seat required" }, statusCode: 403);
+            var (card, err) = await ReadAsync<ScenarioCard>(ctx);
+            if (err is not null) return err;
+            if (card is null) return Results.BadRequest(new { error = "card required" });
+            // QNH is optional; when given it must lie in 950..1060 hPa inclusive, so 949 is
+            // refused and 1060 accepted.
+            if (card.QnhHpa is { } q && (q is < 950 or > 1060)) return Results.BadRequest(new { error = "QNH 950..1060" });
+            // The unit is unescaped once more before use: "A%20B" becomes "A B".
+            flights.SetScenario(Uri.UnescapeDataString(unit), card, flights.RoomOf(SessionOf(ctx)).Id);
+            return Results.Json(new { ok = true });
+        });
+        // The vertical profile of a flight the session may read.
+        app.MapGet("/api/flights/{id}/profile", async (string id, FlightManager flights, DormetorServer s, HttpContext ctx) =>
+        {
+            var flight = flights.FindReadable(SessionOf(ctx), id);
+            // Both an unknown or unreadable flight and a flight with no state answer 404.
+            if (flight?.State is not { } state)
+                return Results.NotFound(new { error = "unknown flight or no position" });
+            return Results.Json(await ProfileBuilder.BuildAsync(flight, state, s.Airspaces, s.Terrain,
+                s.Flights.InactiveUnitsOf(flight.RoomId), ctx.RequestAborted));
+        });
+        app.MapGet("/api/places", async (string? q, PlaceSearch places, HttpContext ctx) =>
+        {
+            // Queries shorter than two characters after trimming return an empty list without
+            // searching.
+            if (string.IsNullOrWhiteSpace(q) || q.Trim().Length < 2) return Results.Json(Array.Empty<Place>());
+            try
+            {
+                return Results.Json(await places.SearchAsync(q, ctx.RequestAborted, 12));
+            }
+            catch (OperationCanceledException)
+            {
+                // A cancelled search answers with the non-standard 499 rather than an error body.
+                return Results.StatusCode(499);
+            }
+            catch (Exception ex)
+            {
+                // Any other failure of the search is reported as 502 with its message.
+                return Results.Json(new { error = "place search failed: " + ex.Message }, statusCode: 502);
+            }
+        });
+        // The frequencies around a position, marked where an AI unit of the session's room answers.
+        app.MapGet("/api/keypad", (double lat, double lon, AerodromeIndex idx, int? max, double? radiusNm,
+            HttpContext ctx, FlightManager flights, DormetorServer s) =>
+        {
+            var session = flights.GetSession(SessionOf(ctx));
+            var room = flights.FindRoom(session?.RoomId);
+            // With the room's AI off, the set is empty and no row is marked.
+            var aiFrequencies = room?.Ai is { Enabled: true }
+                ? s.AiVoice.UnitsOf(room).Select(u => u.Freq).ToHashSet()
+                : new HashSet<string>();
+            // max defaults to 10 and is clamped to 1..40; radius defaults to 80 NM and is clamped
+            // to 5..300, so 500 becomes 300.
+            var rows = KeypadRows(idx, lat, lon, Math.Clamp(max ?? 10, 1, 40), Math.Clamp(radiusNm ?? 80d, 5d, 300d),
+                aiFrequencies);
+            // The per-flight resolution runs only when the session has a flight the manager still
+            // knows.
+            if (room?.Ai is { Enabled: true } && session?.FlightId is { } flightId && flights.Find(flightId) is { } flight)
+                rows = KeypadRowsResolved(rows, flight, room, flights, s.AiVoice);
+            return Results.Json(rows);
+        });
+        app.MapGet("/api/airspaces", (AirspaceStore store, HttpContext ctx) =>
+        {
+            // no-cache makes clients revalidate each time, so they pick up the store's current
+            // GeoJson.
+            ctx.Response.Headers.CacheControl = "no-cache";
+            return Results.Text(store.GeoJson, "application/geo+json");
+        });
+        app.MapPost("/api/flights/{id}/jump", async (string id, HttpContext ctx, FlightManager flights) =>
+        {
+            var flight = flights.Find(id);
+            if (flight is null) return Results.NotFound(new { error = "unknown flight" });
+            var session = SessionOf(ctx);
+            // Either right is enough: commanding this flight or controlling it.
+            if (!flights.MayCommand(session, id) && !flights.MayControl(session, flight))
+                return Results.Json(new { error = "not your flight" }, statusCode: 403);
+            var (req, err) = await ReadAsync<JumpRequest>(ctx);
+            if (err is not null) return err;
+            if (req is null || flight.Route.Count == 0) return Results.BadRequest(new { error = "no route to jump along" });
+            // For a route of 5 points, valid indexes are 0..4.
+            if (req.Index < 0 || req.Index >= flight.Route.Count)
+                return Results.BadRequest(new { error = $"index 0..{flight.Route.Count - 1}" });
+            // Checked only when Lat is given; a missing Lon is tested as 0.
+            if (req.Lat is double rlat && !InChartArea(rlat, req.Lon.GetValueOrDefault()))
+                return Results.BadRequest(new { error = "lat/lon outside the chart area" });
+            string? refusal = null;
+            var frozen = false;
+            var ok = flights.JumpTo(id, req.Index, req.Lat, req.Lon, out refusal, out frozen);
+            // On success, frozen is reported as truncated. On failure, frozen turns the 400 into a
+            // 409.
+            return ok
+                ? Results.Json(new { ok = true, index = req.Index, truncated = frozen })
+                : frozen
+                    ? Results.Json(new { error = refusal, frozen = true }, statusCode: 409)
+                    : Results.BadRequest(new { error = refusal ?? "no route to jump along" });
+        });
+        app.MapPost("/api/exam", async (HttpContext ctx, FlightManager flights, ExamManager exams) =>
+        {
+            var session = SessionOf(ctx);
+            if (!flights.IsController(session)) return Results.Json(new { error = "controller seat required" }, statusCode: 403);
+            var (req, err) = await ReadAsync<ExamRequest>(ctx);
+            if (err is not null) return err;
+            // Only an explicit On=true starts an exam; anything else is sent to the end route.
+            if (req?.On != true)
+                return Results.BadRequest(new { error = "end the exam with /api/exams/end and the typed confirm" });
+            return ExamStart(flights, exams, session);
+        });
+
+        // ----- the pilot's own flight and the controller's list (ApiEndpoints.7) -----
+        app.MapPost("/api/session/sim", FlightStart);
+        app.MapPost("/api/session/xplane", AttachXPlane);
+        app.MapPost("/api/session/rejoin", FlightPush);
+        app.MapPost("/api/session/end", FlightHangup);
+        app.MapPost("/api/plan/suggest", SuggestCruise);
+        app.MapGet("/api/flights", TowerFlights);
+        app.MapGet("/api/flights/{id}/events", FlightEvents);
+        app.MapGet("/api/flights/{id}/trail", FlightTrail);
+        app.MapPost("/api/flights/{id}/plan", FlightPlan);
+        app.MapPost("/api/flights/{id}/route", FlightRoute);
+        app.MapPost("/api/flights/{id}/end", FlightEnd);
+        MapPilotCommand<DirectRequest>(app, "direct", FlightDirect);
+        MapPilotCommand<AltitudeRequest>(app, "altitude", FlightAltitude);
+        MapPilotCommand<SquawkRequest>(app, "squawk", FlightSquawk);
+        MapPilotCommand<Com1Request>(app, "com1", FlightCom1);
+        MapPilotCommand<HoldRequest>(app, "hold", FlightHold);
+        MapPilotCommand<HeadingRequest>(app, "heading", FlightHeading);
+        MapPilotCommand<EmptyRequest>(app, "continue", FlightContinue);
+        MapPilotCommand<TimeRequest>(app, "time", FlightTime);
+        MapPilotCommand<CallRequest>(app, "call", FlightCall);
+        MapPilotCommand<EmptyRequest>(app, "readback", FlightReadback);
+        MapPilotCommand<EmptyRequest>(app, "sayagain", FlightSayAgain);
     }
 
-    private static (Aerodrome? A, DORMETOR.Core.Aerodromes.AerodromeDocument? D) FindDoc(AerodromeIndex idx, string icao, string slug)
+    /// <summary>Marks each row whose frequency resolves, for this flight, to a unit the room's AI voice speaks for.</summary>
+    private static List<KeypadRow> KeypadRowsResolved(List<KeypadRow> rows, Flight flight, Room room,
+        FlightManager flights, AiVoice voice)
     {
-        var a = idx.Find(icao);
-        return (a, a?.Documents.FirstOrDefault(d => d.Id == slug));
+        // The invariant culture parses "118.5" the same on any server locale. A frequency that
+        // does not parse is never marked.
+        bool spoken(string frequency) =>
+            double.TryParse(frequency, NumberStyles.Float, CultureInfo.InvariantCulture, out var mhz)
+            && flights.ResolveOnFrequency(flight, mhz) is { } unit
+            && voice.IdentityOf(room, unit) != null;
+        return rows.Select(r => r with { Ai = spoken(r.F) }).ToList();
     }
 }

@@ -24,15 +24,17 @@ public static partial class ApiEndpoints
             ? GeoMath.BearingDeg(pts[0].Lat, pts[0].Lon, pts[^1].Lat, pts[^1].Lon)
             : 0d;
         var sugg = await flights.SuggestCruiseAsync(pts, track, req.FieldsFt ?? 0, ctx.RequestAborted);
-        double? alt = sugg.altFt.HasValue ? Math.Round(sugg.altFt.Value) : null;
+        double? alt = Math.Round(sugg.Suggested);
         // Teilstrecken: Distanz, rechtweisender Kurs und Minuten bei der Reisegeschwindigkeit (mind. 60 kt)
         var legs = new List<object>();
+        var nm = 0.0;
         // Each kept point is paired with the next, so a single point gives an empty leg list.
         // Minutes use the requested speed, default 100 kt, never below 60 kt. 50 nm at 100 kt
         // gives 30 min; a request of 40 kt is treated as 60 kt, giving 50 min.
         for (int i = 0; i + 1 < pts.Count; i++)
         {
             double leg = GeoMath.DistanceNm(pts[i].Lat, pts[i].Lon, pts[i + 1].Lat, pts[i + 1].Lon);
+            nm += leg;
             legs.Add(new
             {
                 distanceNm = Math.Round(leg, 1),
@@ -43,7 +45,11 @@ public static partial class ApiEndpoints
         }
         return Results.Json(new
         {
-            altFt = alt, reason = sugg.why, nm = Math.Round(sugg.nm),
+            altFt = alt,
+            // The minimum comes from the terrain (+1000 ft) or the fields (+2000 ft), whichever is higher.
+            reason = sugg.MaxTerrainFt is { } terrain && terrain + 1000 >= sugg.MinFt
+                ? $"terrain {terrain:0} ft + 1000 ft, semicircular level" : "fields + 2000 ft, semicircular level",
+            nm = Math.Round(nm),
             legs, trackDeg = Math.Round(track)
         });
     }
@@ -61,7 +67,7 @@ public static partial class ApiEndpoints
             if (RoomEndpoints.RoomCreationRefused(s, flights, ctx, session) is { } refused) return refused;
         var (req, err) = await ReadAsync<SimStartRequest>(ctx);
         if (err != null) return err;
-        req ??= new SimStartRequest(null, null, null); // leerer Body → Defaults
+        req ??= new SimStartRequest(null!, null!, null!, null, null); // leerer Body → Defaults
         if (!string.IsNullOrWhiteSpace(req.From) && idx.Find(req.From) == null)
             return Results.BadRequest(new { error = "unknown departure aerodrome " + req.From });
         if (!string.IsNullOrWhiteSpace(req.To) && idx.Find(req.To) == null)
@@ -296,7 +302,7 @@ public static partial class ApiEndpoints
         if (err != null) return err;
         // With an empty body, every field is null and the checks below pass, so SetPlanAsync
         // receives an all-null request.
-        req ??= new SimStartRequest(null, null, null); // sparse
+        req ??= new SimStartRequest(null!, null!, null!, null, null); // sparse
         if (!string.IsNullOrWhiteSpace(req.From) && idx.Find(req.From) == null)
             return Results.BadRequest(new { error = "unknown departure aerodrome " + req.From });
         if (!string.IsNullOrWhiteSpace(req.To) && idx.Find(req.To) == null)

@@ -41,7 +41,7 @@ public static partial class ApiEndpoints
             (flights.Taxi(id, req?.HoldingPoint, req?.Via, req?.HoldShort, out var error), error)))
             .WithName("Taxi");
 
-        app.MapPost("/api/flights/{id}/linedup", Command<EmptyRequest>((flights, id, _) =>
+        app.MapPost("/api/flights/{id}/lineup", Command<EmptyRequest>((flights, id, _) =>
             (flights.LineUp(id, out var error), error)))
             .WithName("LinedUp");
 
@@ -62,7 +62,7 @@ public static partial class ApiEndpoints
             (flights.GoAround(id, out var error, false), error)))
             .WithName("GoAround");
 
-        app.MapPost("/api/flights/{id}/taxitoparking", Command<ParkingRequest>((flights, id, req) =>
+        app.MapPost("/api/flights/{id}/taxi-to", Command<ParkingRequest>((flights, id, req) =>
             {
                 // Same rule as vacate: blank is refused and the value is trimmed.
                 if (string.IsNullOrWhiteSpace(req?.Parking))
@@ -117,7 +117,7 @@ public static partial class ApiEndpoints
             .WithName("Acknowledge");
 
         // Squawk assignment: 4 octal digits.
-        app.MapPost("/api/flights/{id}/squawk", async (string id, HttpContext ctx, FlightManager flights) =>
+        app.MapPost("/api/flights/{id}/assign-squawk", async (string id, HttpContext ctx, FlightManager flights) =>
             {
                 var flight = flights.Find(id);
                 if (flight is null)

@@ -4,6 +4,7 @@ using System.Net.NetworkInformation;
 using System.Net.Sockets;
 using System.Reflection;
 using DORMETOR.Core.Aerodromes;
+using DORMETOR.Core.Ai;
 using DORMETOR.Core.Airspaces;
 using DORMETOR.Core.Exams;
 using DORMETOR.Core.Flights;
@@ -33,6 +34,8 @@ public sealed class DormetorServer : IDisposable
     private WebApplication? _app;
     /// <summary>The client of the map data services (airspaces, tiles, terrain, aircraft register).</summary>
     private readonly HttpClient _http;
+    private readonly AdminAuth _adminAuth;
+    private readonly AdminLog _adminLog = new();
 
     public DormetorServer(AppSettings settings, StartOptions options)
     {
@@ -78,6 +81,73 @@ public sealed class DormetorServer : IDisposable
                 LoggerFactory.CreateLogger<ExamRenderer>()),
             Tools.Status, () => new RenderQueue.RenderOptions(settings.VideoHeight, settings.SessionAudio),
             LoggerFactory.CreateLogger<RenderQueue>());
+
+        // The AI: procedures and ground charts shipped and the user's, the rules, the voice, the ears and the brain.
+        var userData = Path.Combine(DataFolder, "procedures");
+        Procedures = new ProcedureStore(LoggerFactory.CreateLogger<ProcedureStore>());
+        Procedures.Load(ShippedDataFolder, userData);
+        GroundCharts = new GroundChart(LoggerFactory.CreateLogger<GroundChart>());
+        GroundCharts.Load(ShippedDataFolder, Directory.Exists(userData) ? userData : null, Procedures);
+        Flights.Procedures = Procedures;
+        Flights.GroundCharts = GroundCharts;
+        Costs = new CostLedger(Path.Combine(DataFolder, "ai-costs.jsonl"));
+        Corrections = new CorrectionStore(Path.Combine(DataFolder, "corrections"));
+        Sidecar = new VoiceSidecar(settings.VoiceSidecarUrl.Length > 0 ? settings.VoiceSidecarUrl : Environment.GetEnvironmentVariable("DORMETOR_VOICE_URL"),
+            LoggerFactory.CreateLogger<VoiceSidecar>());
+        AiVoice = new AiVoice(Flights, Procedures, Aerodromes, Sidecar, LoggerFactory.CreateLogger<AiVoice>()) { Costs = Costs };
+        var deepgramUrl = settings.DeepgramUrl.TrimEnd('/');
+        Transcriber = new DeepgramClient(settings.DeepgramKey, LoggerFactory.CreateLogger<DeepgramClient>(),
+            baseUrl: deepgramUrl.Length > 0 ? deepgramUrl + "/v1/listen" : null) { Costs = Costs };
+        Credits = new AiCredits(AiCredits.CreditFor(AiPrices.Default, "anthropic", ""), AiCredits.CreditFor(AiPrices.Default, "deepgram", ""),
+            new DeepgramBalance(settings.DeepgramKey, LoggerFactory.CreateLogger<DeepgramBalance>(),
+                baseUrl: deepgramUrl.Length > 0 ? deepgramUrl + "/v1/" : null, historyFile: Path.Combine(DataFolder, "deepgram-balance.json")));
+        Brain? brain = settings.AnthropicKey.Length == 0 ? null : new Brain(
+            new AnthropicClient(settings.AnthropicKey, LoggerFactory.CreateLogger<AnthropicClient>(),
+                baseUrl: settings.AnthropicUrl.Length > 0 ? settings.AnthropicUrl : null),
+            new PromptBuilder(Procedures, RtfTemplates.Default, Corrections), AiPrices.Default, settings.AiUsdPerMonth,
+            Path.Combine(DataFolder, "ai-usage.json"), Costs);
+        Voice = settings.VoiceEnabled ? new VoiceCoordinator { MaxTransmit = TimeSpan.FromSeconds(settings.PttMaxSeconds) } : null;
+        Flights.AiServices = new AiServices(Procedures, RtfTemplates.Default, AiVoice, () => Airspaces.All,
+            LogFolder: Path.Combine(DataFolder, "ai-logs"),
+            Ground: new AiGroundBridge(Flights),
+            PilotTransmitting: f => f.OwnerSession is { } owner && Voice?.IsTransmitting(owner) == true,
+            Transcriber: Transcriber,
+            Corrections: Corrections,
+            Normalizer: new Normalizer(HeardAs.Default, AircraftTypes.Default),
+            Rules: RtfRules.Default,
+            Brain: brain,
+            ChannelBusy: Voice is null ? null : (room, freq) => Voice.TransmissionsIn(room, freq).Count > 0,
+            LastCarrierEnd: Voice is null ? null : Voice.LastEndIn);
+
+        LiveKit = new LiveKitAdmin(settings, LoggerFactory.CreateLogger<LiveKitAdmin>());
+        Hub = new StateHub(Flights, Aerodromes, Airspaces, settings, LoggerFactory.CreateLogger<StateHub>())
+        {
+            JoinUrlBase = () => PublicUrl.Length > 0 ? PublicUrl : Urls()[0],
+            Exams = Exams,
+            Voice = Voice,
+            Subscriptions = Voice is null ? null : new VoiceSubscriptions(LiveKit, LoggerFactory.CreateLogger<VoiceSubscriptions>()),
+            Ai = AiVoice,
+            Kit = ExamKit,
+            Recorder = Recorder,
+            Audio = Audio,
+        };
+        Usage = new UsageStats(Flights, Hub, settings, DataFolder, LoggerFactory.CreateLogger<UsageStats>());
+        Flights.Tunables = new SettingsRegistry(DataFolder, log: LoggerFactory.CreateLogger<SettingsRegistry>());
+        Flights.ExamSource = () => Exams.Active;
+        Flights.ExamPausedSource = () => Exams.IsPaused;
+        Flights.RoomClosed += (room, sessions) =>
+        {
+            Hub.OnRoomClosed(room, sessions);
+            ClearRoom(room);
+        };
+        Flights.RoomExpired += ClearRoom;
+        if (Voice is not null)
+        {
+            Voice.Cut += Hub.OnVoiceCut;
+            Voice.Carrier += AiVoice.OnCarrier;
+        }
+        _adminAuth = new AdminAuth(settings.AdminPassword);
+        PhraseologyJson = Phraseology.LoadOrCreate(Path.Combine(DataFolder, "Phraseology.json"), Path.Combine(ShippedDataFolder, "Phraseology.json"));
     }
 
     /// <summary>The aircraft source of a simulator seat: xplane (web API or UDP by <see cref="AppSettings.Source"/>),
@@ -146,6 +216,28 @@ public sealed class DormetorServer : IDisposable
     public AircraftRegistry Registry { get; }
     public FlightManager Flights { get; }
     public RenderQueue Renders { get; }
+    public ProcedureStore Procedures { get; }
+    public GroundChart GroundCharts { get; }
+    public CostLedger Costs { get; }
+    public CorrectionStore Corrections { get; }
+    public VoiceSidecar Sidecar { get; }
+    public AiVoice AiVoice { get; }
+    public ITranscriber Transcriber { get; }
+    public AiCredits Credits { get; }
+    public UtteranceGuard UtteranceLimits { get; } = UtteranceGuard.FromEnvironment();
+    /// <summary>Push-to-talk on the room's frequencies; web edition with LiveKit only.</summary>
+    public VoiceCoordinator? Voice { get; }
+    public LiveKitAdmin LiveKit { get; }
+    public string VoiceUrl => LiveKitAdmin.ClientUrl(Settings, PublicUrl);
+    public StateHub Hub { get; }
+    public UsageStats Usage { get; }
+    public RateLimiter Limits { get; } = new();
+    public string AddressOf(HttpContext ctx) => RateLimiter.AddressOf(ctx, IsWeb);
+    public string Edition => IsWeb ? "web" : "desktop";
+    public string PublicUrl => Settings.PublicUrl;
+    public DateTime StartedAt { get; private set; }
+    /// <summary>The phrase cards, read at start: the user's file, else the shipped one.</summary>
+    public string PhraseologyJson { get; }
     /// <summary>Sends the map data requests to the server <see cref="AppSettings.MapDataUrl"/> names, at the same paths.</summary>
     sealed class MapDataRedirect(string baseUrl) : DelegatingHandler(new HttpClientHandler())
     {
@@ -207,18 +299,9 @@ public sealed class DormetorServer : IDisposable
                 k.ListenAnyIP(HttpsPort, o => o.UseHttps(certificates.ServerCertificate));
             }
         });
-        builder.Services.AddSingleton(this);
-        builder.Services.AddSingleton(Settings);
-        builder.Services.AddSingleton(Airspaces);
-        builder.Services.AddSingleton(Tiles);
-        builder.Services.AddSingleton(Charts);
-        builder.Services.AddSingleton(Aerodromes);
-        builder.Services.AddSingleton(Tools);
-        builder.Services.AddSingleton(Exams);
-        builder.Services.AddSingleton(Audio);
-        builder.Services.AddSingleton(Registry);
-        builder.Services.AddSingleton(Flights);
-        builder.Services.AddSingleton(Renders);
+        foreach (var service in new object[] { this, Settings, Airspaces, Tiles, Charts, Aerodromes, Tools, Exams, Audio, Registry,
+                     Flights, Renders, Procedures, GroundCharts, Hub, Usage, Credits, Costs, _adminAuth, _adminLog, new PlaceSearch(Aerodromes) })
+            builder.Services.AddSingleton(service.GetType(), service);
 
         var app = builder.Build();
         SecurityHeaders.Use(app, IsWeb);
@@ -234,9 +317,24 @@ public sealed class DormetorServer : IDisposable
             }
             await next();
         });
+        SessionEndpoints.UseGate(app, Flights);
+        ReviewEndpoints.Map(app);
+        AdminEndpoints.UseGate(app);
         app.UseDefaultFiles();
         app.UseStaticFiles();
+        ApiEndpoints.Map(app, this);
+        ApiEndpoints.Map(app);
+        SessionEndpoints.Map(app);
+        RoomEndpoints.Map(app);
+        PublicEndpoints.Map(app);
         UpdateEndpoints.Map(app);
+        AiEndpoints.Map(app);
+        VoiceEndpoints.Map(app);
+        GroundEndpoints.Map(app);
+        RenderEndpoints.Map(app);
+        ReplayEndpoints.Map(app);
+        AdminEndpoints.Map(app);
+        SettingsEndpoints.Map(app, Flights.Tunables, _adminLog.Add);
         // The local CA for the trust page: a device that installs it trusts the HTTPS address.
         app.MapGet("/ca.crt", () => File.Exists(Path.Combine(CertificatesFolder, "ca.crt"))
             ? Results.File(Path.Combine(CertificatesFolder, "ca.crt"), "application/x-x509-ca-cert", "DORMETOR-CA.crt")
@@ -246,14 +344,14 @@ public sealed class DormetorServer : IDisposable
         _app = app;
         Log.LogInformation("DORMETOR {Version} listening on {Urls}", Version, string.Join(", ", Urls()));
 
-        if (Settings.CheckUpdates) Updates.Start(_stop.Token);
-        _ = Airspaces.LoadAsync(TimeSpan.FromDays(7), _stop.Token);
-        Flights.Start(_stop.Token);
-        _ = BackgroundLoop.RunAsync("flights", TimeSpan.FromSeconds(1.0 / Math.Max(1, Settings.PushRateHz)), _ =>
-        {
-            Flights.Refresh();
-            return Task.CompletedTask;
-        }, Log, _stop.Token);
+        StartedAt = DateTime.UtcNow;
+        var ct = _stop.Token;
+        if (Settings.CheckUpdates) Updates.Start(ct);
+        _ = Airspaces.LoadAsync(TimeSpan.FromDays(7), ct);
+        Flights.Start(ct);
+        _ = Hub.RunAsync(ct);
+        _ = RunVoiceAsync(ct);
+        if (IsWeb) _ = Usage.RunAsync(ct);
         if (_options.OpenBrowser) OpenInBrowser();
     }
 
@@ -280,6 +378,29 @@ public sealed class DormetorServer : IDisposable
                 .Distinct().ToList();
         }
         catch (NetworkInformationException) { return []; }
+    }
+
+    /// <summary>The AI's voice and, in the web edition, the push-to-talk sweep (a burst past its limit is cut).</summary>
+    async Task RunVoiceAsync(CancellationToken ct)
+    {
+        await AiVoice.ResetSidecarAsync(ct);
+        _ = AiVoice.RunAsync(ct);
+        _ = AiVoice.RunCarriersAsync(ct);
+        if (Voice is { } voice)
+            await BackgroundLoop.RunAsync("voice sweep", TimeSpan.FromSeconds(1), _ =>
+            {
+                voice.Sweep(DateTime.UtcNow);
+                return Task.CompletedTask;
+            }, Log, ct);
+    }
+
+    /// <summary>A room that closed or expired: its tabs are closed and its voice and AI state dropped.</summary>
+    void ClearRoom(Room room)
+    {
+        AiVoice.ClearRoom(room.Id);
+        Voice?.ClearRoom(room.Id);
+        Hub.Subscriptions?.ClearRoom(room.Id);
+        if (Voice is not null) _ = LiveKit.DeleteRoomAsync(room.Id);
     }
 
     public object UpdateStatus() => new

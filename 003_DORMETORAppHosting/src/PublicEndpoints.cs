@@ -120,7 +120,7 @@ namespace DORMETOR.App.Hosting
                 {
                     // A room with no end yields null here, and RemainingMinutes stays null rather
                     // than 0.
-                    DateTime? end = fm.RoomEnd(r)?.Item1;
+                    DateTime? end = fm.RoomEndsUtc(r);
                     return new PublicSession(
                         Code: r.Code,
                         Label: r.Label,

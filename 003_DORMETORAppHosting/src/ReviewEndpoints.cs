@@ -1,6 +1,5 @@
 using System.Text;
 using System.Text.Json.Serialization;
-using DORMETOR.Site;
 using Microsoft.Extensions.Logging;
 
 namespace DORMETOR.App.Hosting;

@@ -33,9 +33,9 @@ public static class SecurityHeaders
         if (p.Equals("/api/ai/utterance", StringComparison.OrdinalIgnoreCase) ||
             p.Equals("/api/ai/correction", StringComparison.OrdinalIgnoreCase))
             return 1049600;
-        // This matches any path under /api/exam/ that ends in /audio, for example
-        // /api/exam/42/audio.
-        if (p.StartsWith("/api/exam/", StringComparison.OrdinalIgnoreCase) &&
+        // This matches any path under /api/exams/ that ends in /audio, for example
+        // /api/exams/42/audio.
+        if (p.StartsWith("/api/exams/", StringComparison.OrdinalIgnoreCase) &&
             p.EndsWith("/audio", StringComparison.OrdinalIgnoreCase))
             return 2098176;
         return MaxBodyBytes;

@@ -1,10 +1,8 @@
 using System.Diagnostics.CodeAnalysis;
 using System.Runtime.Versioning;
 using System.Text.Json;
-using DORMETOR.Core;
 using DORMETOR.Core.Airspaces;
 using DORMETOR.Core.Exams;
-using DORMETOR.Core.Exams.AudioStore;
 using DORMETOR.Core.Flights;
 using DORMETOR.Core.Model;
 
@@ -18,58 +16,6 @@ namespace DORMETOR.App.Hosting;
 /// </summary>
 public sealed partial class StateHub
 {
-    /// <summary>
-    /// Propriétés « métier » d'un appareil pour l'interface contrôleur. <see cref="State"/> est
-    /// la télémétrie complète — le client en extrait ce qui sert la fiche : altitude,
-    /// heading, transpondeur, régime vertical, vitesses. <see cref="Simulator"/> donne au
-    /// contrôleur l'identité du simulateur.
-    /// </summary>
-    public sealed record AtcFlightView(
-        string Id,
-        string? Callsign,
-        string Kind,
-        string Simulator,
-        string Type,
-        int Squawk,
-        int? AssignedSquawk,
-        double Com1Mhz,
-        string? OnFrequency,
-        AircraftState State,
-        bool Connected,
-        string Status,
-        string? Departure,
-        string? Destination,
-        IReadOnlyList<RoutePoint>? Route,
-        int NextIndex,
-        string? NextWaypoint,
-        double? AltitudeFt,
-        bool Landed,
-        bool PilotOnline,
-        double TimeFactor,
-        bool Paused,
-        string Mode,
-        string? HoldName,
-        double? HeadingSel,
-        AirspaceSituation Airspace,
-        IReadOnlyList<TrafficConflict> Conflicts,
-        IReadOnlyList<string> Acked,
-        IReadOnlyList<ClearanceView> Clearances,
-        IReadOnlyList<AdvisoryView> Advisories,
-        // Instructions assignées depuis le panneau → « Instructions en cours » côté poste pilote.
-        IReadOnlyDictionary<string, string> Calls,
-        // Journal horodaté des décisions de cet appareil.
-        IReadOnlyList<EventView> Events,
-        // Point du plan de vol le plus proche ; null hors route.
-        NearbyPoint? NextPoint,
-        string? Code,
-        MicView Mic,
-        // Trace VHF de l'appareil (débit + squelch).
-        VoiceFlightView Voice,
-        DORMETOR.Core.Ai.AiFlightView? Ai = null,
-        GroundView? Ground = null,
-        bool XpdrStandby = false,
-        AutoRouteView? Auto = null);
-
     /// <summary>Trace VHF d'un appareil dans l'état de l'avion (/atc UI).</summary>
     public sealed record VoiceFlightView(
         string Identity,
@@ -125,7 +71,7 @@ public sealed partial class StateHub
         // Horloge de la salle — null quand la salle tourne à l'unité.
         double? TimeFactor = null,
         // Micro de l'examinateur — null quand il n'a jamais émis.
-        MicView? ExaminerMic = null,
+        AudioStore.MicView? ExaminerMic = null,
         // Examen en salle géré depuis le panneau web.
         bool ExamKit = false,
         // Carte de salle rejouée au tick.

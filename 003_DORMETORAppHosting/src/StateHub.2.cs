@@ -3,15 +3,9 @@ using System.Net.WebSockets;
 using System.Text;
 using System.Text.Json;
 using System.Text.Json.Nodes;
-using DORMETOR.Core.Airspace;
-using DORMETOR.Core.Airports;
 using DORMETOR.Core.Ai;
-using DORMETOR.Core.Data;
 using DORMETOR.Core.Exams;
 using DORMETOR.Core.Flights;
-using DORMETOR.Core.Metrics;
-using DORMETOR.Core.Platform;
-using DORMETOR.Core.Replay;
 using DORMETOR.Core.Settings;
 using Flights = DORMETOR.Core.Flights;
 

@@ -5,8 +5,8 @@ using DORMETOR.Core.Flights;
 using DORMETOR.Core.Model;
 using DORMETOR.Core.Sources;
 using DORMETOR.Core.Exams;
+using DORMETOR.Core.Geo;
 using DORMETOR.Core.Ai;
-using DORMETOR.Core.Constants;
 using DORMETOR.Core.Settings;
 
 namespace DORMETOR.App.Hosting;
@@ -57,14 +57,14 @@ public sealed partial class StateHub
     {
         if (st is null) return null;
         // The nearest-points results are value items, so an empty result gives a default item with
-        // a null P rather than a null item. That is why P is checked below.
+        // a null Point rather than a null item. That is why Point is checked below.
         var pt = _aerodromes.NearestReportingPoints(st.Latitude, st.Longitude, 15, 1).FirstOrDefault();
-        if (pt.P is null) return null;
+        if (pt.Point is null) return null;
         // Seconds to the point are distance / ground speed * 3600, e.g. 6 NM at 120 kt gives 180
         // s. At 10 kt or less it reports 0, which keeps a parked aircraft from showing a huge or
         // infinite time.
-        return new NearbyPoint(pt.P.Icao, pt.P.Name, pt.P.FullName, pt.P.Lat, pt.P.Lon,
-            Math.Round(pt.DistanceNm, 1), Math.Round(pt.BearingDeg), pt.P.Kind, pt.P.AltitudeFt, pt.P.Compulsory,
+        return new NearbyPoint(pt.Point.Icao ?? "", pt.Point.Name, pt.Point.FullName ?? pt.Point.Name, pt.Point.Lat, pt.Point.Lon,
+            Math.Round(pt.DistanceNm, 1), Math.Round(pt.BearingDeg), pt.Point.Kind, pt.Point.AltitudeFt, pt.Point.Compulsory,
             st.GroundSpeedKt > 10 ? Math.Round(pt.DistanceNm / st.GroundSpeedKt * 3600) : 0);
     }
 
@@ -116,7 +116,7 @@ public sealed partial class StateHub
     /// within 0.6 NM of it.</summary>
     private List<(Aerodrome a, string role)> RouteAerodromes(Flight? f)
     {
-        var result = new List<(Aerodrome, string)>();
+        var result = new List<(Aerodrome a, string role)>();
         if (f is null) return result;
         if (arf(f.Departure) is { HasPosition: true } d) result.Add((d, "departure"));
         foreach (var wp in f.Route)
@@ -127,7 +127,7 @@ public sealed partial class StateHub
             {
                 // a touch-and-go waypoint names the aerodrome it represents — synthesized
                 // names would otherwise just miss this lookup, so the nearest aerodrome stands in.
-                Aerodrome? h = (wp.TouchGo ? arf(wp.Name) ?? _aerodromes.Nearest(wp.Lat, wp.Lon, 0.6, 1).Select(t => t.A).FirstOrDefault() : null);
+                Aerodrome? h = (wp.TouchGo ? arf(wp.Name) ?? _aerodromes.Nearest(wp.Lat, wp.Lon, 0.6, 1).Select(t => t.Aerodrome).FirstOrDefault() : null);
                 // Touch-and-go entries are de-duplicated by ICAO. Departure and destination are
                 // added regardless, so a circuit from one aerodrome lists it as both.
                 if (h is { HasPosition: true } && !result.Any(x => x.a.Icao == h.Icao && x.role == "touch-go"))
@@ -174,9 +174,9 @@ public sealed partial class StateHub
             Audio?.MicOf(session is null ? null : Exams?.ParticipantOf(ExamManager.ParticipantKey(session.Id), null)), ExamKitEnabled,
             // row 30 controller view: the room block, the build edition, and the observer flag that keeps
             // this console read-only
-            RoomBlock(session, includeCode: true),
+            RoomBlock(session, forController: true),
             Edition, session?.Observer ?? false,
-            VoiceBlockOf(session, includeOperators: true), AiRoomBlock(rid), _flights.RoomPaused(rid), RoomPausedSince(rid));
+            VoiceBlockOf(session, forController: true), AiRoomBlock(rid), _flights.RoomPaused(rid), RoomPausedSince(rid));
     }
 
     /// <summary>row 47: "2026-12-04T10:15:09.123Z" of the room's pause moment — the dashboard banner
@@ -203,17 +203,17 @@ public sealed partial class StateHub
         var near = st is null
             ? new List<NearbyAerodrome>()
             : route.Count > 0
-                ? route.Select(static t => new NearbyAerodrome(t.a.Icao, t.a.Name, t.a.FullName,
-                    t.a.Lat, t.a.Lon, 0, 0, t.a.Kind, null, true, t.role)).ToList()
+                ? route.Select(static t => new NearbyAerodrome(t.a.Icao, t.a.Name, t.a.Name,
+                    t.a.Lat, t.a.Lon, 0, 0, KindOf(t.a), null, true, t.role)).ToList()
                 : _aerodromes.Nearest(st.Latitude, st.Longitude, _settings.AerodromeRadiusNm, 5)
-                    .Select(static t => new NearbyAerodrome(t.A.Icao, t.A.Name, t.A.FullName,
-                        t.A.Lat, t.A.Lon, Math.Round(t.DistanceNm, 1), Math.Round(t.BearingDeg),
-                        t.A.Kind, t.A.Type, t.Published)).ToList();
+                    .Select(static t => new NearbyAerodrome(t.Aerodrome.Icao, t.Aerodrome.Name, t.Aerodrome.Name,
+                        t.Aerodrome.Lat, t.Aerodrome.Lon, Math.Round(t.DistanceNm, 1), Math.Round(t.BearingDeg),
+                        KindOf(t.Aerodrome), null, t.Aerodrome.FromManuals)).ToList();
         // Up to 4 reporting points within 25 NM.
         var points = st is null ? new List<NearbyPoint>()
             : _aerodromes.NearestReportingPoints(st.Latitude, st.Longitude, 25, 4)
-                .Select(static t => new NearbyPoint(t.P.Icao, t.P.Name, t.P.FullName, t.P.Lat, t.P.Lon,
-                    Math.Round(t.DistanceNm, 1), Math.Round(t.BearingDeg), t.P.Kind, t.P.AltitudeFt, t.P.Compulsory)).ToList();
+                .Select(static t => new NearbyPoint(t.Point.Icao ?? "", t.Point.Name, t.Point.FullName ?? t.Point.Name, t.Point.Lat, t.Point.Lon,
+                    Math.Round(t.DistanceNm, 1), Math.Round(t.BearingDeg), t.Point.Kind, t.Point.AltitudeFt, t.Point.Compulsory)).ToList();
 
         // The flight plan in lat/lon: the pilot's own map draws the route from these.
         IReadOnlyList<RoutePoint> route2 = f?.RouteView() ?? Array.Empty<RoutePoint>();
@@ -247,32 +247,32 @@ public sealed partial class StateHub
         // The pilot is offered only the airspace their flight is in or approaching within the look-ahead horizon.
         var s0 = f?.Situation ?? new AirspaceSituation([], [], [], []);
         var horizon = PilotLookAhead;
-        var ahead = s0.Ahead.Where(a => a.IsRelevant(horizon)).ToList();
+        var ahead = s0.Ahead.Where(a => horizon.Covers(a.EtaSec, a.DistanceNm)).ToList();
         var sit = s0;
         var rid = FlightManager.RoomIdOf(session);
         // Own flight and flights with no position are left out. When this pilot has no model, the
         // distance filter is skipped and the whole room's traffic is sent.
         var traffic = _flights.FlightsIn(rid)
             .Where(o => o.Id != f?.Id && o.State is not null
-                        && (sim is null || sim.DistanceNm(o.State.Latitude, o.State.Longitude) <= RuleConstants.TrafficVisibilityNm))
+                        && (sim is null || st is null
+                            || GeoMath.DistanceNm(st.Latitude, st.Longitude, o.State.Latitude, o.State.Longitude) <= TrafficVisibilityNm))
             .Select(o =>
             {
-                // Readable type: the simulator's ICAO code where the simulator reports one, else the
-                // type the simulator names, else the filed type.
-                string? ttype = FlightManager.AircraftTypeNameFor(o.Simulator == Flight.SimFor(AircraftState.SimMergeable)
-                                                                      ? o.State?.SimIcaoType : null) ?? o.SimAircraftType ?? o.AircraftType;
-                var otherSituation = FlightManager.SituationOf(o);
-                return new TrafficView(o.Callsign, o.Kind, o.Flight, ttype, otherSituation.BandLabel,
-                    o.State!.Latitude, o.State.Longitude, o.State.TrueHeadingDeg, o.State.SpeedKt,
-                    Math.Round(o.AltitudeFt), o.State.Heart, ClimbTrend(o), Frame(otherSituation), o.Simulator, o.Source.DisplayName, _aerodromes.PublishedTrafficAt(o), o.TimeFactor);
+                // Readable type: the filed type.
+                string? ttype = o.AircraftType;
+                var otherSituation = o.Situation;
+                // Band is the class of the airspace the other aircraft is in; Heart tells a live source.
+                return new TrafficView(o.Callsign, o.Kind, o.Id, ttype, otherSituation.Inside.FirstOrDefault()?.Class,
+                    o.State!.Latitude, o.State.Longitude, o.State.HeadingTrueDeg, o.State.GroundSpeedKt,
+                    Math.Round(o.State.AltitudeMslFt), o.Source.IsConnected, ClimbTrend(o), Frame(otherSituation), o.Simulator, o.Source.DisplayName, PublishedTrafficAt(o), o.TimeFactor);
             })
             .ToList();
         var src = f?.Source is { } src0 ? new StateHub.SourceInfo(src0.Id, src0.DisplayName, src0.IsConnected, src0.StatusText) : null;
-        // Scenarios whose centres control a unit the flight is in or approaching.
+        // Scenarios of the units the flight is in or approaching.
         var ctrlHits = sit.Inside.Concat(sit.Ahead).Select(static h => h.UnitKey).ToHashSet();
         // ctrlHits is built from the full Ahead list, not the horizon-filtered one sent to the
         // pilot. So scenarios can match units beyond the look-ahead horizon.
-        var scen = _flights.ScenariosOf(rid).Values.Where(c => c.Centres.Any(u => u.UnitKey is not null && ctrlHits.Contains(u.UnitKey))).ToList();
+        var scen = _flights.ScenariosOf(rid).Values.Where(c => ctrlHits.Contains(c.Unit)).ToList();
         // A pilot with a flight joins the running exam as a participant.
         var exam = Exams?.Current;
         if (exam is not null && f is not null && session is not null)
@@ -291,7 +291,7 @@ public sealed partial class StateHub
                                                       exam is not null && _flights.ExamMode && Exams!.IsPaused,
                                                       // row 22: the room's italic room line + colours ride the pilot console,
                                                       // so the school screen matches the ATC booth without a second fetch
-                                                      RoomBlock(session, includeCode: false), Edition, VoiceBlockOf(session, false),
+                                                      RoomBlock(session, forController: false), Edition, VoiceBlockOf(session, false),
                                                       AiPilotBlock(rid, f),
                                                       f is null && session?.LastEnded is { } last
                                                           ? new StateHub.EndedView(last.FlightId, last.Callsign, last.Reason,
@@ -299,6 +299,17 @@ public sealed partial class StateHub
                                                           : null,
                                                       _flights.RoomPaused(rid), RoomPausedSince(rid));
     }
+
+    /// <summary>Other traffic is sent within this range of the pilot, the reach of her nearby reporting points.</summary>
+    private const double TrafficVisibilityNm = 25;
+
+    /// <summary>Whether the aircraft is at an aerodrome published in the manuals, matched within 0.6 NM like
+    /// a touch-and-go point.</summary>
+    private bool PublishedTrafficAt(Flight o) => o.State is { } s
+        && _aerodromes.Nearest(s.Latitude, s.Longitude, 0.6, 1).Any(t => t.Aerodrome.FromManuals);
+
+    /// <summary>"heliport" or "aerodrome".</summary>
+    private static string KindOf(Aerodrome a) => a.IsHeliport ? "heliport" : "aerodrome";
 
     /// <summary>
     /// A null session yields an empty id with the requested role. Otherwise the session's own role

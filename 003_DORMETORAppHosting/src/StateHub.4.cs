@@ -4,9 +4,21 @@ namespace DORMETOR.App.Hosting;
 
 public sealed partial class StateHub
 {
-    public sealed partial record NearbyAerodrome
-    {
-    }
+    /// <summary>
+    /// Role is set only for an aerodrome of the flight's route (departure, touch-go, destination).
+    /// </summary>
+    public sealed partial record NearbyAerodrome(
+        string Icao,
+        string Name,
+        string FullName,
+        double Lat,
+        double Lon,
+        double DistanceNm,
+        double BearingDeg,
+        string Kind,
+        string? Type,
+        bool Published,
+        string? Role = null);
 
     public sealed record NearbyPoint(
         string Icao,
@@ -19,7 +31,7 @@ public sealed partial class StateHub
         string Kind,
         double? AltitudeFt,
         bool Compulsory,
-        double EtaSec);
+        double EtaSec = 0);
 
     public sealed record SourceInfo(string Id, string Name, bool Connected, string Status);
 

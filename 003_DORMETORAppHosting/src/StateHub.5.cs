@@ -1,19 +1,24 @@
 using System.Text.Json;
 
-using DORMETOR.App.Flights;
 using DORMETOR.Core.Flights;
-using DORMETOR.Core.FlightPlan;
 using DORMETOR.Core.Geo;
-using DORMETOR.Core.IPC;
-using DORMETOR.Core.Aircraft;
-using DORMETOR.Core.Ui;
-using DORMETOR.Core.VoiceControl;
 
 namespace DORMETOR.App.Hosting;
 
 public sealed partial class StateHub
 {
-    public sealed partial record FlightView;
+    /// <summary>The pilot's own flight, the fields of <see cref="AtcFlightView"/> that her panel
+    /// shows, plus the standby frequency and whether this tab owns the flight.</summary>
+    public sealed partial record FlightView(
+        string Id, string Callsign, string Kind, string? Simulator, string Type,
+        int Squawk, int? AssignedSquawk, double Com1Mhz, double Com1StandbyMhz, string? OnFrequency,
+        string? Departure, string? Destination, double TimeFactor, bool Paused, string Mode,
+        string? HoldName, double? HeadingSel,
+        IReadOnlyList<RoutePoint> Route, int NextIndex, string? NextWaypoint,
+        double? AltitudeFt, bool Landed, bool Owner, IReadOnlyList<string> Acked,
+        IReadOnlyList<ClearanceView> Clearances, IReadOnlyList<AdvisoryView> Advisories,
+        IReadOnlyDictionary<string, string> Calls, IReadOnlyList<EventView> Events,
+        string Code, GroundView? Ground, bool XpdrStandby, AutoRouteView? Auto);
 
     /// <summary>
     /// Record equality compares the array and list members by reference, so two views built from

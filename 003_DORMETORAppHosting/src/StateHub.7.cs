@@ -10,7 +10,6 @@ namespace DORMETOR.App.Hosting;
 /// </summary>
 public sealed partial class StateHub
 {
-    public sealed partial record GroundClickView;
     /// <summary>
     /// Every member is nullable, so a limit can arrive with only some of node, name, kind and
     /// runway known. Readers should check each one rather than assume any is set.
@@ -26,20 +25,9 @@ public sealed partial class StateHub
     public sealed record SimulationInfo(bool Running, string Departure, string Destination,
         double TimeFactor, string ConfiguredSource, IReadOnlyList<RoutePoint> Route, double? AltitudeFt);
 
-    /// <summary>Traffic aircraft as seen on the map (Core.Flights).</summary>
-    public sealed record TrafficView(string Id, double Lat, double Lon, double AltFt, double GsKt,
-        double TrackDeg, double VsFpm, bool OnGround, TrafficConflict Info);
-
-    /// <summary>
-    /// Message to the pilot through the bridge.
-    /// </summary>
-    public sealed partial record PilotMessage(string Id, SessionView? Session, FlightView? Route,
-        AircraftState? Aircraft, SourceInfo Source, SimulationInfo Simulation,
-        IReadOnlyList<NearbyAerodrome> NearbyAerodromes, IReadOnlyList<NearbyPoint> NearbyPoints,
-        AirspaceSituation AirspaceSituation, IReadOnlyList<TrafficView> Traffic,
-        IReadOnlyList<ScenarioCard> Cards, int TimeFactor,
-        string? LastGroundLimitRunway, bool LastGroundLimitClicked, double? LastGroundLimitDistNm,
-        string? LastGroundLimitExitUsed, bool LastGroundExitClicked,
-        RoomView Room, string Mode, VoiceBlock Voice,
-        AiOptions Ai, EndedView? EndedFlight, bool HasAlternate, string EndpointUrl);
+    /// <summary>Traffic aircraft as seen on the map (Core.Flights). Climb is "climb", "descend" or
+    /// "level"; Frame names the airspace unit the aircraft is in.</summary>
+    public sealed record TrafficView(string Callsign, string Kind, string? Flight, string? Type, string? Band,
+        double Lat, double Lon, double HeadingDeg, double SpeedKt, double AltFt, bool Heart,
+        string Climb, string? Frame, string Simulator, string Source, bool Published, double TimeFactor);
 }

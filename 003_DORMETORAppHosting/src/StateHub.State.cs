@@ -6,16 +6,6 @@ namespace DORMETOR.App.Hosting;
 /// <summary>The per-connection and per-room shapes of <see cref="StateHub"/>.</summary>
 public sealed partial class StateHub
 {
-    /// <summary>What the server-side AI is doing, and who is fitted. <c>Solo</c> is the practice room on
-    /// this machine; <c>Room</c> is the shared room the page belongs to.</summary>
-    public sealed record AiOptions(
-        bool Enabled, bool Solo, bool Room, string Level, bool Voice,
-        string Status, IReadOnlyList<AiUnitInfo> Units, string State, AiExpected Expected,
-        string Feedback, AiDecisionView? Last, bool Readback, bool SayAgain,
-        bool Human, string? UnitOnCom1, bool Paused, bool Ears, bool Training,
-        HeardCall? Heard, int? Signal, string Coverage, LightSignal Light, string? Special, bool OnFinal,
-        bool Debrief, bool Unreadable);
-
     /// <summary>A room's own view of its controller-fitting AI.</summary>
     public sealed record AiRoomView(bool Enabled, string Level, bool Voice,
         string Status, IReadOnlyList<AiUnitInfo> Units, bool Paused, bool Training = false,

@@ -89,13 +89,13 @@ public sealed partial class StateHub
             ? _flights.ParkingOptions(aerodrome.Icao).Select(p => p.Id).ToList()
             : [];
         // The points go out as [lon, lat] pairs, the GeoJSON order. Six decimals keep about 0.1 m.
-        var trail = ground.RemainingPath().Select(pt => new[] { Math.Round(pt.Lon, 6), Math.Round(pt.Lat, 6) }).ToList();
+        var trail = ground.RemainingPath().Select(pt => new[] { Math.Round(pt.Item2, 6), Math.Round(pt.Item1, 6) }).ToList();
         var view = new GroundView(
             ground.State.ToString(), ground.Text(), aerodrome.Icao, aerodrome.Runway,
             ground.AfterLanding ? ground.ParkingTarget : aerodrome.Parking.Id,
             ground.HoldingPointId, ground.Route?.Via ?? [], trail, options, _flights.VacateOptions(f),
             parking, points, ground.AfterLanding,
-            ground.State == GroundState.ShuttingDown ? Math.Round(ground.ShutdownSecondsLeft) : null,
+            ground.State == GroundState.Shutdown ? Math.Round(ground.ShutdownSecondsLeft) : null,
             false, null, null, null, null, null, null, null, null, null,
             false, false, null, null, false, false, false, false, false);
         return ChartPart(f, ground, view) with { CanDepart = _flights.CanDepart(f) };
@@ -183,7 +183,7 @@ public sealed partial class StateHub
         // or anywhere when there is no GND unit.
         var groundRole = g.AfterLanding
             ? procedures.Unit("GND") is not null ? "GND" : procedures.Unit("APRON") is not null ? "APRON" : "TWR"
-            : procedures.Unit("APRON") is not null && (procedures.Unit("GND") is null || g.State == GroundState.AtStand) ? "APRON"
+            : procedures.Unit("APRON") is not null && (procedures.Unit("GND") is null || g.State == GroundState.Parked) ? "APRON"
             : procedures.Unit("GND") is not null ? "GND" : "TWR";
         // AD is the fallback role when the aerodrome has neither a TWR nor an AFIS unit.
         var towerRole = procedures.Unit("TWR") is not null ? "TWR" : procedures.Unit("AFIS") is not null ? "AFIS" : "AD";
@@ -217,7 +217,7 @@ public sealed partial class StateHub
 
         string? hint;
         // Without a chart, only the runway gets a hint.
-        if (chart is null && place != GroundPlace.OnRunway)
+        if (chart is null && place != GroundPlace.Runway)
             hint = null;
         else
             hint = g.AtHoldShort(60) is { } crossing && !g.AfterLanding
@@ -236,10 +236,10 @@ public sealed partial class StateHub
 
         var self = _flights.SelfCleared(f);
         if (free && place is GroundPlace.Stand or GroundPlace.Taxiing or GroundPlace.HoldingPoint
-                or GroundPlace.Apron or GroundPlace.TaxiingIn
-            && g.State != GroundState.ShuttingDown)
+                or GroundPlace.Intermediate or GroundPlace.TaxiingIn
+            && g.State != GroundState.Shutdown)
         {
-            hint = g.State == GroundState.HoldingPosition
+            hint = g.State == GroundState.HoldPosition
                 ? "holding position: CONTINUE when released, or tap another point"
                 : place is GroundPlace.Taxiing or GroundPlace.TaxiingIn ? "taxiing: tap another point to re-target"
                 : self ? "tap a point on the chart to taxi"
@@ -247,7 +247,7 @@ public sealed partial class StateHub
         }
         else if (!free && !_flights.GroundGated(f) && g.ControllerCleared && g.HasClearance
             && limit is { } clearedTo
-            && place is GroundPlace.Stand or GroundPlace.HoldingPoint or GroundPlace.Apron
+            && place is GroundPlace.Stand or GroundPlace.HoldingPoint or GroundPlace.Intermediate
             && available.Count > 0)
         {
             hint = $"cleared to {clearedTo.Name}: tap the next point";
@@ -259,9 +259,9 @@ public sealed partial class StateHub
             hint = auto;
         if (g.State == GroundState.Vacating)
             hint = "vacating the runway: report runway vacated once off it";
-        if (place is GroundPlace.OnRunway or GroundPlace.LinedUp && !g.TakeOffCleared && _flights.SelfCleared(f))
+        if (place is GroundPlace.Runway or GroundPlace.LinedUp && !g.TakeOffCleared && _flights.SelfCleared(f))
             hint = "no controller on the frequency: TAKE OFF when ready";
-        if (place == GroundPlace.OnRunway && g.RunwayHint is { } runwayHint)
+        if (place == GroundPlace.Runway && g.RunwayHint is { } runwayHint)
             hint = runwayHint;
 
         if (chart is null)
@@ -271,7 +271,7 @@ public sealed partial class StateHub
                 Hint = hint,
                 Allowed = GroundRules.AllowedAt(place, rules).Select(GroundRules.Name).ToList(),
                 TakeOffCleared = g.TakeOffGiven,
-                CanTakeOff = place is GroundPlace.OnRunway or GroundPlace.LinedUp && g.RunwayRefusal() is null
+                CanTakeOff = place is GroundPlace.Runway or GroundPlace.LinedUp && g.RunwayRefusal() is null
                     && (g.TakeOffGiven || !_flights.GroundGated(f)),
                 Gated = _flights.GroundGated(f),
                 CanContinue = g.CanContinue,
@@ -332,11 +332,11 @@ public sealed partial class StateHub
                         && !target.Equals(next.Name, StringComparison.OrdinalIgnoreCase)
                     ? $"taxiing to {target}, then CONTINUE to {next.Name}{Why()}"
                     : "taxiing to " + (target ?? limit?.Name) + Why();
-            case GroundState.HoldingPosition or GroundState.Stopped:
+            case GroundState.HoldPosition or GroundState.Stopped:
                 if (g.AtHoldShort(60) is { } holdShort)
                     return "holding short of runway " + holdShort.Item1
                         + (holdShort.Item2.Length > 0 ? " at " + holdShort.Item2 : "") + ": report holding short";
-                if (state == GroundState.HoldingPosition)
+                if (state == GroundState.HoldPosition)
                     return "holding position" + (at == null ? "" : " at " + at) + ": CONTINUE to taxi on"
                         + (limit is { } holdLimit ? " to " + holdLimit.Name : "");
                 // A stop from which taxi cannot go on gets no hint.

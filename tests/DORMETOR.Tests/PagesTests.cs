@@ -1,0 +1,182 @@
+using System.Diagnostics;
+using System.Net.Http.Json;
+using System.Net.WebSockets;
+using System.Text;
+using System.Text.Json;
+using System.Text.Json.Nodes;
+using DORMETOR.Core.Exams;
+
+namespace DORMETOR.Tests;
+
+/// <summary>The pages in wwwroot, as the running server serves them and a browser uses them.</summary>
+public class PagesTests
+{
+    const string ChromiumPath = "/usr/bin/chromium";
+
+    [Fact]
+    public async Task Server_ServesEveryPage()
+    {
+        var kit = Directory.CreateTempSubdirectory("dormetor-kit-").FullName;
+        using var s = new TestServer(st => st.ExamKitFolder = kit);
+        foreach (var page in new[] { "", "replay.html", "review", "review.html", "settings.html", "condor.html", "trust.html" })
+        {
+            using var r = await s.Http.GetAsync(page);
+            Assert.True(r.IsSuccessStatusCode, page + ": " + r.StatusCode);
+            Assert.Equal("text/html", r.Content.Headers.ContentType?.MediaType);
+        }
+    }
+
+    [Fact]
+    public async Task IndexPage_PilotStartsASimulatedFlight_AndSeesItMove()
+    {
+        using var s = new TestServer();
+        await using var browser = await Browser.OpenAsync(s.Http.BaseAddress!.ToString());
+        await browser.WaitAsync("document.getElementById('conn').textContent.startsWith('live as pilot')");
+
+        await browser.EvalAsync("(f => { f.callsign.value = 'HBPAG'; f.requestSubmit(); return 1; })(document.getElementById('fStart'))");
+        await browser.WaitAsync("document.getElementById('own').textContent.includes('HBPAG') && document.getElementById('own').dataset.pos !== ''");
+        var first = await browser.EvalAsync("document.getElementById('own').dataset.pos");
+        await browser.WaitAsync($"document.getElementById('own').dataset.pos !== {first}");
+    }
+
+    [Fact]
+    public async Task RenderJob_TurnsAShortRecordedExamIntoAnMp4_ThroughTheReplayPage()
+    {
+        var kit = Directory.CreateTempSubdirectory("dormetor-kit-").FullName;
+        Link(Path.Combine(kit, "tools", "ffmpeg", "bin", "ffmpeg.exe"), "/usr/bin/ffmpeg");
+        Link(Path.Combine(kit, "tools", "chromium", "chrome-win64", "chrome.exe"), ChromiumPath);
+        using var s = new TestServer(st => { st.ExamKitFolder = kit; st.RecordingsFolder = Path.Combine(kit, "Recordings"); });
+
+        // A pilot flying a simulated aircraft, through the page's own calls.
+        var pilot = await SessionAsync(s);
+        var flight = await SendAsync(s, pilot, HttpMethod.Post, "api/session/sim", new { callsign = "HBREN" });
+        var exams = s.Server.Exams;
+        var exam = exams.Start(ExamManager.ParticipantKey("examiner-" + Guid.NewGuid().ToString("N")));
+        exams.Resume();
+        var student = exams.AddParticipant(ExamManager.ParticipantKey(pilot), "HBREN", flight["id"]!.GetValue<string>());
+
+        // A few seconds of the pilot's state, recorded as the exam recorder writes it.
+        using (var recorder = new ExamRecorder(exams, flushEvery: TimeSpan.Zero) { StateInterval = TimeSpan.Zero })
+        {
+            for (var i = 0; i < 8; i++)
+            {
+                using var get = new HttpRequestMessage(HttpMethod.Get, "api/snapshot?role=pilot");
+                get.Headers.Add("X-Session", pilot);
+                recorder.RecordState(student.Session, await (await s.Http.SendAsync(get)).Content.ReadAsStringAsync());
+                await Task.Delay(500);
+            }
+            recorder.Close();
+        }
+        exams.End("confirm");
+
+        // The controller's render call: ending the exam may have queued it already.
+        var controller = s.Server.Flights.OpenRenderSession();
+        using (var post = new HttpRequestMessage(HttpMethod.Post, $"api/exams/{exam.Id}/render"))
+        {
+            post.Headers.Add("X-Session", controller);
+            using var r = await s.Http.SendAsync(post);
+            Assert.True(r.IsSuccessStatusCode || (int)r.StatusCode == 409, await r.Content.ReadAsStringAsync());
+        }
+        JsonNode render = null!;
+        for (var wait = Stopwatch.StartNew(); wait.Elapsed < TimeSpan.FromMinutes(4); await Task.Delay(1000))
+        {
+            render = (await SendAsync(s, controller, HttpMethod.Get, $"api/exams/{exam.Id}/render", null))["render"]!;
+            if (render["state"]!.GetValue<string>() is "done" or "failed") break;
+        }
+        Assert.True(render["state"]!.GetValue<string>() == "done", render.ToJsonString());
+        var video = render["outputs"]!.AsArray().Single(o => o!["kind"]!.GetValue<string>() == "video")!;
+        Assert.True(new FileInfo(video["path"]!.GetValue<string>()).Length > 1000);
+    }
+
+    static void Link(string path, string target)
+    {
+        Directory.CreateDirectory(Path.GetDirectoryName(path)!);
+        File.CreateSymbolicLink(path, target);
+    }
+
+    static async Task<string> SessionAsync(TestServer s)
+    {
+        using var r = await s.Http.PostAsync("api/session/hello", null);
+        return (await r.Content.ReadFromJsonAsync<JsonObject>())!["session"]!.GetValue<string>();
+    }
+
+    static async Task<JsonNode> SendAsync(TestServer s, string session, HttpMethod method, string path, object? body)
+    {
+        using var m = new HttpRequestMessage(method, path) { Content = body is null ? null : JsonContent.Create(body) };
+        m.Headers.Add("X-Session", session);
+        using var r = await s.Http.SendAsync(m);
+        var text = await r.Content.ReadAsStringAsync();
+        Assert.True(r.IsSuccessStatusCode, path + ": " + text);
+        return JsonNode.Parse(text)!;
+    }
+
+    /// <summary>Headless Chromium on one page, driven over the DevTools protocol (Runtime.evaluate only).</summary>
+    sealed class Browser : IAsyncDisposable
+    {
+        readonly Process _process;
+        readonly string _profile;
+        readonly ClientWebSocket _socket = new();
+        int _id;
+
+        Browser(Process process, string profile) { _process = process; _profile = profile; }
+
+        public static async Task<Browser> OpenAsync(string url)
+        {
+            var profile = Directory.CreateTempSubdirectory("dormetor-chromium-").FullName;
+            var start = new ProcessStartInfo(ChromiumPath) { RedirectStandardError = true, RedirectStandardOutput = true };
+            foreach (var a in new[] { "--headless", "--no-sandbox", "--disable-gpu", "--disable-background-networking",
+                "--disable-component-update", "--disable-sync", "--no-first-run", "--remote-debugging-port=0",
+                "--user-data-dir=" + profile, "--window-size=1280,900", url })
+                start.ArgumentList.Add(a);
+            var b = new Browser(Process.Start(start)!, profile);
+            b._process.BeginErrorReadLine();
+            b._process.BeginOutputReadLine();
+            // Chromium writes the port it chose into the profile.
+            var portFile = Path.Combine(profile, "DevToolsActivePort");
+            for (var i = 0; i < 150 && !File.Exists(portFile); i++) await Task.Delay(100);
+            var port = File.ReadAllLines(portFile)[0];
+            using var http = new HttpClient();
+            string? ws = null;
+            for (var i = 0; i < 50 && ws is null; i++, await Task.Delay(100))
+                ws = JsonNode.Parse(await http.GetStringAsync($"http://127.0.0.1:{port}/json/list"))!.AsArray()
+                    .FirstOrDefault(t => t!["type"]!.GetValue<string>() == "page")?["webSocketDebuggerUrl"]?.GetValue<string>();
+            await b._socket.ConnectAsync(new Uri(ws!), CancellationToken.None);
+            return b;
+        }
+
+        /// <summary>The value of an expression, as JSON text.</summary>
+        public async Task<string> EvalAsync(string expression)
+        {
+            var id = ++_id;
+            var call = JsonSerializer.Serialize(new { id, method = "Runtime.evaluate", @params = new { expression, returnByValue = true } });
+            await _socket.SendAsync(Encoding.UTF8.GetBytes(call), WebSocketMessageType.Text, true, CancellationToken.None);
+            var buffer = new byte[1 << 16];
+            while (true)
+            {
+                using var message = new MemoryStream();
+                WebSocketReceiveResult r;
+                do { r = await _socket.ReceiveAsync(buffer, CancellationToken.None); message.Write(buffer, 0, r.Count); } while (!r.EndOfMessage);
+                var answer = JsonNode.Parse(message.ToArray())!;
+                if (answer["id"]?.GetValue<int>() != id) continue;
+                var value = answer["result"]?["result"]?["value"];
+                return value?.ToJsonString() ?? "null";
+            }
+        }
+
+        /// <summary>Polls an expression until it is true (30 s at most).</summary>
+        public async Task WaitAsync(string expression)
+        {
+            for (var wait = Stopwatch.StartNew(); wait.Elapsed < TimeSpan.FromSeconds(30); await Task.Delay(250))
+                if (await EvalAsync("!!(" + expression + ")") == "true") return;
+            Assert.Fail("the page never showed: " + expression + "\nmessage: " + await EvalAsync("document.getElementById('msg').textContent"));
+        }
+
+        public async ValueTask DisposeAsync()
+        {
+            _socket.Dispose();
+            try { _process.Kill(entireProcessTree: true); await _process.WaitForExitAsync(); } catch (InvalidOperationException) { }
+            _process.Dispose();
+            try { Directory.Delete(_profile, true); } catch (IOException) { }
+        }
+    }
+}
