@@ -257,10 +257,12 @@ public sealed class SkybriefingForm : Form
         // Any earlier session is disposed before a new client replaces it. A repeated LOGIN
         // therefore never leaves two hidden browsers running.
         CloseClient();
-        _client = new SkybriefingClient(browser, _server.LoggerFactory.CreateLogger<SkybriefingClient>(), LogsFolder);
+        var site = new Uri(_server.Settings.SkybriefingUrl);
+        _client = new SkybriefingClient(browser, _server.LoggerFactory.CreateLogger<SkybriefingClient>(), LogsFolder,
+            new Uri(site, SkybriefingClient.DefaultLoginUrl.AbsolutePath), new Uri(site, SkybriefingClient.DefaultListingUrl.AbsolutePath));
         var step = new Progress<string>(s => _step.Text = s);
         _step.Text = "opening the browser…";
-        Say($"opening a hidden {BrowserName(browser)} and logging in to {SkybriefingClient.DefaultBase.Host} as {user}…");
+        Say($"opening a hidden {BrowserName(browser)} and logging in to {site.Host} as {user}…");
         try
         {
             var login = await _client.LoginAsync(user, password, step, _cts.Token);

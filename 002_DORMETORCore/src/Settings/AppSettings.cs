@@ -27,6 +27,8 @@ public sealed class AppSettings
     public int XPlaneUdpPort { get; set; } = 49000;
 
     public string AerodromesFolder { get; set; } = "";
+    /// <summary>The site the tray's VFR manual download signs in to.</summary>
+    public string SkybriefingUrl { get; set; } = "https://www.skybriefing.com/";
     public double AerodromeRadiusNm { get; set; } = 10d;
     public int ChartRenderDpi { get; set; } = 150;
     public int PushRateHz { get; set; } = 5;
