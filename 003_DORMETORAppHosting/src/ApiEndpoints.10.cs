@@ -5,8 +5,8 @@ namespace DORMETOR.App.Hosting;
 
 public static partial class ApiEndpoints
 {
-    /// <summary>The handler of a ground button, <c>POST /api/flights/{id}/{verb}</c>: the rules of
-    /// <see cref="MapGroundCommand{T}"/> with the verb read from the path. 404 for an unknown flight,
+    /// <summary>The handler of a ground button, <c>POST /api/flights/{id}/{verb}</c>: the verb read
+    /// from the path. 404 for an unknown flight,
     /// 403 unless the caller commands or controls it, 400 with the seat's ground refusal or the
     /// handler's error; the answer carries the ground state afterwards.</summary>
     private static Delegate Command<T>(Func<FlightManager, string, T?, (bool ok, string? error)> handler) where T : class
@@ -15,6 +15,7 @@ public static partial class ApiEndpoints
             var flightRec = flights.Find(id);
             if (flightRec is null) return Results.NotFound(new { error = "unknown flight" });
             var session = SessionOf(ctx);
+            // A controller of this flight counts too.
             if (!flights.MayCommand(session, id) && !flights.MayControl(session, flightRec))
                 return Results.Json(new { error = "not your flight" }, statusCode: 403);
             T? req = null;
@@ -22,15 +23,18 @@ public static partial class ApiEndpoints
             {
                 var (value, reject) = await ReadAsync<T>(ctx);
                 if (reject is not null) return reject;
-                req = value;
+                req = value!;
             }
             var path = ctx.Request.Path.Value ?? "";
             var name = path[(path.LastIndexOf('/') + 1)..];
             // "taxi-to" is checked under the same verb as "park".
-            var refusal = flights.PilotGroundRefusal(session, flightRec, name == "taxi-to" ? "park" : name,
+            var verb = name == "taxi-to" ? "park" : name;
+            var groundRefusal = flights.PilotGroundRefusal(session, flightRec, verb,
                 (req as TaxiRequest)?.HoldingPoint);
-            if (refusal is not null) return Results.BadRequest(new { error = refusal });
-            var (ok, error) = handler(flights, id, req);
+            if (groundRefusal is not null) return Results.BadRequest(new { error = groundRefusal });
+            var (ok, error) = handler(flights, id, req!);
+            // GroundState is read after the handler has run, so the reply shows the state after
+            // the move.
             return ok
                 ? Results.Json(new { ok = true, state = flightRec.GroundState.ToString() })
                 : Results.BadRequest(new { error = error ?? "not possible now" });

@@ -45,35 +45,7 @@ public static partial class ApiEndpoints
     /// answer 400.  The response carries the flight's ground state
     /// afterwards so the panel can swap its buttons at once.</summary>
     private static void MapGroundCommand<T>(WebApplication app, string name, Func<FlightManager, string, T, (bool ok, string error)> handler) where T : class
-    {
-        app.MapPost("/api/flights/{id}/" + name, async (string id, HttpContext ctx, FlightManager flights) =>
-        {
-            var flightRec = flights.Find(id);
-            if (flightRec is null) return Results.NotFound(new { error = "unknown flight" });
-            var session = SessionOf(ctx);
-            // A controller of this flight counts too.
-            if (!flights.MayCommand(session, id) && !flights.MayControl(session, flightRec))
-                return Results.Json(new { error = "not your flight" }, statusCode: 403);
-            T? req = null;
-            if (ctx.Request.ContentLength > 0 || ctx.Request.HasJsonContentType())
-            {
-                var (value, reject) = await ReadAsync<T>(ctx);
-                if (reject is not null) return reject;
-                req = value!;
-            }
-            // "taxi-to" is checked under the same verb as "park".
-            var verb = name == "taxi-to" ? "park" : name;
-            var groundRefusal = flights.PilotGroundRefusal(session, flightRec, verb,
-                (req as TaxiRequest)?.HoldingPoint);
-            if (groundRefusal is not null) return Results.BadRequest(new { error = groundRefusal });
-            var (ok, error) = handler(flights, id, req!);
-            // GroundState is read after the handler has run, so the reply shows the state after
-            // the move.
-            return ok
-                ? Results.Json(new { ok = true, state = flightRec.GroundState.ToString() })
-                : Results.BadRequest(new { error = error ?? "not possible now" });
-        });
-    }
+        => app.MapPost("/api/flights/{id}/" + name, Command<T>((flights, id, req) => handler(flights, id, req!)));
 
     /// <summary>POST /api/room/pause {paused}: the room's timer hold
     /// (FlightManager.SetRoomPaused; refused without the controller seat).
