@@ -30,6 +30,7 @@ public class ServicesTests
 
         var answer = await Utter(s, session, flight, "Grenchen Ground HB-KLM request a photo flight over the Weissenstein");
         Assert.Equal(JsonValueKind.Object, answer.GetProperty("decision").ValueKind);
+        Assert.StartsWith("llm:", answer.GetProperty("decision").GetProperty("source").GetString());
 
         var anthropic = (await CreditsAsync(s)).GetProperty("anthropic");
         Assert.True(anthropic.GetProperty("remaining").GetDouble() < anthropic.GetProperty("total").GetDouble());

@@ -341,7 +341,7 @@ public sealed partial class AiController
         if (call.Unintelligible)
             return new(UtterancePath.Unintelligible, now, life, com1, ctx, normalized, call, bestTemplate, null, null);
 
-        return new(call.Pass ? UtterancePath.Pass : UtterancePath.FixTimed, now, life, com1, ctx, normalized,
+        return new(call.Pass ? UtterancePath.Pass : UtterancePath.Fail, now, life, com1, ctx, normalized,
             call, bestTemplate, null, null);
     }
 

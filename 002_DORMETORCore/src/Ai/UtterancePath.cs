@@ -9,5 +9,5 @@ public enum UtterancePath
 {
     Silence, Nobody, NoContact, Emergency, SayAgain, Restate, Ack, Establish, Readback, PositionReport,
     Unintelligible, Nothing,
-    Rules, Fail, Pass, FixTimed, Confirmation,
+    Rules, Fail, Pass, Confirmation,
 }
