@@ -1,5 +1,4 @@
 using System.Net;
-using System.Text;
 using DORMETOR.Core.Aerodromes;
 using DORMETOR.Core.Geo;
 using DORMETOR.Core.Tiles;
@@ -9,30 +8,6 @@ namespace DORMETOR.Tests;
 
 public class AerodromesTests
 {
-    /// <summary>A one-page PDF (200 × 100 pt) with a correct cross-reference table.</summary>
-    private static byte[] TinyPdf()
-    {
-        string[] objects =
-        [
-            "<</Type/Catalog/Pages 2 0 R>>",
-            "<</Type/Pages/Kids[3 0 R]/Count 1>>",
-            "<</Type/Page/Parent 2 0 R/MediaBox[0 0 200 100]/Contents 4 0 R>>",
-            "<</Length 35>>stream\n0 0 1 rg 20 20 160 60 re f\nendstream",
-        ];
-        var pdf = new StringBuilder("%PDF-1.4\n");
-        var offsets = new List<int>();
-        for (var i = 0; i < objects.Length; i++)
-        {
-            offsets.Add(pdf.Length);
-            pdf.Append($"{i + 1} 0 obj\n{objects[i]}\nendobj\n");
-        }
-        var xref = pdf.Length;
-        pdf.Append($"xref\n0 {objects.Length + 1}\n0000000000 65535 f \n");
-        foreach (var o in offsets) pdf.Append($"{o:D10} 00000 n \n");
-        pdf.Append($"trailer\n<</Size {objects.Length + 1}/Root 1 0 R>>\nstartxref\n{xref}\n%%EOF\n");
-        return Encoding.ASCII.GetBytes(pdf.ToString());
-    }
-
     [Fact]
     public async Task AerodromesFolder_IsIndexed_FoundByIcao_AndAPageRendered()
     {
@@ -42,7 +17,7 @@ public class AerodromesTests
         Assert.Equal(Path.Combine(root, "LSZH Zürich", "LSZH_VAC.pdf"), pdf);
         Assert.Null(EvfrFiles.Place("eVFRM_250821.pdf", root, icao => icao));
         Directory.CreateDirectory(Path.GetDirectoryName(pdf)!);
-        File.WriteAllBytes(pdf, TinyPdf());
+        File.WriteAllBytes(pdf, DORMETOR.Stubs.SkybriefingStub.Pdf("LSZH VAC", "Zurich"));
         File.WriteAllText(Path.Combine(root, "LSZH Zürich", AerodromeIndex.ExtraFileName), """
             { "elevationFt": 1416, "arp": [47.4647, 8.5492],
               "runways": [ { "id": "10", "trueDeg": 95 }, { "id": "28", "trueDeg": 275 } ],
@@ -69,7 +44,7 @@ public class AerodromesTests
 
         var png = await new PdfPageRenderer(Path.Combine(root, ".cache")).RenderAsync(Path.Combine(a.Folder, doc.FileName), 1, 72, CancellationToken.None);
         using var bitmap = SKBitmap.Decode(png);
-        Assert.Equal((200, 100), (bitmap.Width, bitmap.Height));
+        Assert.Equal((595, 842), (bitmap.Width, bitmap.Height));
     }
 
     [Fact]
