@@ -351,7 +351,7 @@ public sealed class DormetorServer : IDisposable
         Flights.Start(ct);
         _ = Hub.RunAsync(ct);
         _ = RunVoiceAsync(ct);
-        if (IsWeb) _ = Usage.RunAsync(ct);
+        _ = Usage.RunAsync(ct);
         if (_options.OpenBrowser) OpenInBrowser();
     }
 
