@@ -129,6 +129,9 @@ public sealed partial class StateHub
                 Ptt(c, m.TryGetProperty("on", out var on) && on.ValueKind == JsonValueKind.True,
                     m.TryGetProperty("freq", out var freq) && freq.TryGetDouble(out var mhz) ? mhz : null);
                 break;
+            case "ui" when ParticipantOfSession(c.SessionId) is { } participant:
+                Recorder?.RecordUi(participant, Encoding.UTF8.GetString(bytes));
+                break;
             case "listen" when c.Role == "atc" && _flights.MaySeeController(c.SessionId):
                 SetListen(c.SessionId, m.TryGetProperty("freqs", out var list) && list.ValueKind == JsonValueKind.Array
                     ? list.EnumerateArray().Where(x => x.ValueKind == JsonValueKind.Number).Select(x => x.GetDouble()).ToList()
@@ -150,6 +153,14 @@ public sealed partial class StateHub
         if (f is not null) _flights.OnPilotKeyed(f, freq ?? f.Com1Mhz);
     }
 
+    /// <summary>A running exam records what each participant's tab was sent, and the examiner's.</summary>
+    private void Record(Client c, string frame)
+    {
+        if (Recorder is null || Exams?.Current is not { } exam) return;
+        if (c.SessionId == exam.ExaminerSession) Recorder.RecordAtc(frame);
+        else if (ParticipantOfSession(c.SessionId) is { } participant) Recorder.RecordState(participant, frame);
+    }
+
     /// <summary>A tab's snapshot, with the message type its role reads.</summary>
     private string Frame(Client c) => SnapshotJson(c.SessionId, c.Role);
 
@@ -169,7 +180,9 @@ public sealed partial class StateHub
                 if (c.Socket.State != WebSocketState.Open) { DropClient(c); continue; }
                 EnforceHear(c);
                 var list = c.TakeEvents();
-                list.Add(Encoding.UTF8.GetBytes(Frame(c)));
+                var frame = Frame(c);
+                Record(c, frame);
+                list.Add(Encoding.UTF8.GetBytes(frame));
                 frames.Add((c, list));
             }
         }

@@ -55,19 +55,17 @@ public class PagesTests
         exams.Resume();
         var student = exams.AddParticipant(ExamManager.ParticipantKey(pilot), "HBREN", flight["id"]!.GetValue<string>());
 
-        // A few seconds of the pilot's state, recorded as the exam recorder writes it.
-        using (var recorder = new ExamRecorder(exams, flushEvery: TimeSpan.Zero) { StateInterval = TimeSpan.Zero })
+        // A few seconds of the pilot's tab on /ws, which the server's exam recorder writes.
+        using (var ws = new ClientWebSocket())
         {
-            for (var i = 0; i < 8; i++)
-            {
-                using var get = new HttpRequestMessage(HttpMethod.Get, "api/snapshot?role=pilot");
-                get.Headers.Add("X-Session", pilot);
-                recorder.RecordState(student.Session, await (await s.Http.SendAsync(get)).Content.ReadAsStringAsync());
-                await Task.Delay(500);
-            }
-            recorder.Close();
+            await ws.ConnectAsync(new Uri($"ws://127.0.0.1:{s.Settings.ListenPort}/ws?session={pilot}&role=pilot"), CancellationToken.None);
+            var buffer = new byte[1 << 16];
+            for (var until = DateTime.UtcNow.AddSeconds(4); DateTime.UtcNow < until;)
+                await ws.ReceiveAsync(buffer, CancellationToken.None);
+            await ws.CloseAsync(WebSocketCloseStatus.NormalClosure, "done", CancellationToken.None);
         }
         exams.End("confirm");
+        Assert.True(ExamRecorder.CountsIn(exams.ExamFolder(exam.Id))[student.Session].StateBytes > 0);
 
         // The controller's render call: ending the exam may have queued it already.
         var controller = s.Server.Flights.OpenRenderSession();
