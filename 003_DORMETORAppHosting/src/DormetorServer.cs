@@ -141,6 +141,19 @@ public sealed class DormetorServer : IDisposable
             ClearRoom(room);
         };
         Flights.RoomExpired += ClearRoom;
+        // An exam opens with the controllers authorised and the weather frozen; its pauses stop the simulated aircraft.
+        Exams.Started += _ =>
+        {
+            Flights.AuthoriseConnectedControllers();
+            Flights.FreezeWeather(DateTime.UtcNow);
+        };
+        Exams.Paused += _ => Flights.PauseAllSimulated();
+        Exams.Resumed += _ => Flights.ResumeAllSimulated();
+        Exams.Ended += _ =>
+        {
+            Flights.ResumeAllSimulated();
+            Flights.FreezeWeather(null);
+        };
         if (Voice is not null)
         {
             Voice.Cut += Hub.OnVoiceCut;

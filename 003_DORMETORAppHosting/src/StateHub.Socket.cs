@@ -6,6 +6,7 @@ using System.Text.Json.Serialization;
 using DORMETOR.Core.Aerodromes;
 using DORMETOR.Core.Ai;
 using DORMETOR.Core.Airspaces;
+using DORMETOR.Core.Exams;
 using DORMETOR.Core.Flights;
 using DORMETOR.Core.Sources;
 using Microsoft.Extensions.Logging;
@@ -157,7 +158,7 @@ public sealed partial class StateHub
     private void Record(Client c, string frame)
     {
         if (Recorder is null || Exams?.Current is not { } exam) return;
-        if (c.SessionId == exam.ExaminerSession) Recorder.RecordAtc(frame);
+        if (ExamManager.ParticipantKey(c.SessionId) == exam.ExaminerSession) Recorder.RecordAtc(frame);
         else if (ParticipantOfSession(c.SessionId) is { } participant) Recorder.RecordState(participant, frame);
     }
 

@@ -158,11 +158,15 @@ public class HostingTests
     {
         var kit = Directory.CreateTempSubdirectory("dormetor-kit-").FullName;
         using var s = new TestServer(st => { st.ExamKitFolder = kit; st.RecordingsFolder = Path.Combine(kit, "Recordings"); });
+        var pilot = await HelloAsync(s);
+        var flight = s.Server.Flights.Find((await OkAsync(s, pilot, HttpMethod.Post, "api/session/sim", new { callsign = "HBEXA" }))["id"]!.GetValue<string>())!;
         var atc = await HelloAsync(s);
         using var aws = await SocketAsync(s, atc, "atc");
         await NextAsync(aws, "atc");
         var exam = (await OkAsync(s, atc, HttpMethod.Post, "api/exam", new { on = true }))["exam"]!["id"]!.GetValue<string>();
+        Assert.Equal(0, flight.TimeFactor);     // the exam opens paused: the simulated aircraft stand
         await OkAsync(s, atc, HttpMethod.Post, "api/exams/resume");
+        Assert.Equal(1, flight.TimeFactor);
         var segment = (await OkAsync(s, atc, HttpMethod.Post, $"api/exams/{exam}/audio/segment"))["segment"]!.GetValue<int>();
         using var chunk = new ByteArrayContent(new byte[100_000]);
         chunk.Headers.ContentType = new("audio/webm");
