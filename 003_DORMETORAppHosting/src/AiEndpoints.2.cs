@@ -29,6 +29,10 @@ public static partial class AiEndpoints
             return Results.Json(new { error = "speech recognition failed: use CALL MADE", ears = true }, statusCode: 502);
 
         var r = await ai.OnUtteranceAsync(f, t, ctx.RequestAborted);
+        // The learning record: the audio and what was made of it.
+        var (_, path) = s.Utterances.Save(room.Code, f.Id, audio!, ctx.Request.ContentType);
+        s.Utterances.SaveMeta(path, new UtteranceMeta(DateTime.UtcNow, room.Code, f.Id, f.Callsign, session.Id, freq,
+            r.Decision?.Unit ?? "", seconds * 1000, t.Text, t.Confidence, r.Verdict ?? "", r.Feedback, t.Engine));
         s.Log.LogInformation("AI utterance {Callsign} on {Freq:0.000} in room {Code} ({Template}): {Text}",
             f.Callsign, freq, room.CodeText, UtteranceTemplate(r), t.Text);
         return Results.Json(new

@@ -92,6 +92,7 @@ public sealed class DormetorServer : IDisposable
         Flights.GroundCharts = GroundCharts;
         Costs = new CostLedger(Path.Combine(DataFolder, "ai-costs.jsonl"));
         Corrections = new CorrectionStore(Path.Combine(DataFolder, "corrections"));
+        Utterances = new UtteranceStore(Path.Combine(DataFolder, "utterances"));
         Sidecar = new VoiceSidecar(settings.VoiceSidecarUrl.Length > 0 ? settings.VoiceSidecarUrl : Environment.GetEnvironmentVariable("DORMETOR_VOICE_URL"),
             LoggerFactory.CreateLogger<VoiceSidecar>());
         AiVoice = new AiVoice(Flights, Procedures, Aerodromes, Sidecar, LoggerFactory.CreateLogger<AiVoice>()) { Costs = Costs };
@@ -233,6 +234,8 @@ public sealed class DormetorServer : IDisposable
     public GroundChart GroundCharts { get; }
     public CostLedger Costs { get; }
     public CorrectionStore Corrections { get; }
+    /// <summary>The learning record: every spoken call's audio and what was made of it.</summary>
+    public UtteranceStore Utterances { get; }
     public VoiceSidecar Sidecar { get; }
     public AiVoice AiVoice { get; }
     public ITranscriber Transcriber { get; }
@@ -365,6 +368,7 @@ public sealed class DormetorServer : IDisposable
         _ = Hub.RunAsync(ct);
         _ = RunVoiceAsync(ct);
         _ = Usage.RunAsync(ct);
+        _ = Utterances.RunSweeperAsync(ct);
         if (_options.OpenBrowser) OpenInBrowser();
     }
 

@@ -46,6 +46,7 @@ public class ServicesTests
 
         var answer = await Utter(s, session, flight, "Grenchen Ground HB-KLM DR40 at stand 1 request taxi");
         Assert.Contains("taxi", answer.GetProperty("text").GetString());
+        Assert.Equal(2, Directory.GetFiles(Path.Combine(s.Folder, "utterances"), "*", SearchOption.AllDirectories).Length);   // the audio and its record
         var deepgram = (await CreditsAsync(s)).GetProperty("deepgram");
         Assert.Equal("api", deepgram.GetProperty("source").GetString());
         Assert.InRange(deepgram.GetProperty("remaining").GetDouble(), 119.9, 120);
