@@ -25,6 +25,8 @@ public static partial class AiEndpoints
         Transcript? t;
         using (CostLedger.For(room.Code, f.Callsign, room.Label))
             t = await s.Transcriber.TranscribeAsync(audio!, UtteranceContentType(ctx.Request.ContentType), ai.KeytermsFor(f), ctx.RequestAborted);
+        // Failures in a row put the AI's ears off (CALL MADE is shown); one answer brings them back.
+        ai.OnTranscription(t is not null);
         if (t is null)
             return Results.Json(new { error = "speech recognition failed: use CALL MADE", ears = true }, statusCode: 502);
 
