@@ -202,12 +202,9 @@ public sealed partial class AiController
         return life.ReportPoint is { } rp && PlaceNamed(f, rp, near) is (var la, var lo) && GeoMath.DistanceNm(st.Latitude, st.Longitude, la, lo) <= 1.5;
     }
 
-    /// <summary>
-    /// Hands the flight from the FIS to its arrival aerodrome. An arrival that is not the
-    /// destination is flown as a touch and go. An aerodrome without a unit gets a blind
-    /// arrival. Otherwise the FIS hands over to the AFIS or the tower.
-    /// </summary>
-    private void HandToArrival(Flight f, RadioLife life, string fisKey, string arr, string dest, DateTime now, string why)
+    /// <summary>The arrival aerodrome takes the flight: it counts as announced, and one that is not the
+    /// destination is flown as a touch and go.</summary>
+    private static void TakeArrival(RadioLife life, string arr, string? dest)
     {
         // The destination and the arrival CTR and TMA are marked warned, so no entry warning
         // follows for them after the handover.
@@ -225,6 +222,16 @@ public sealed partial class AiController
             life.InboundPoints.Clear();
             life.InboundIndex = 0;
         }
+    }
+
+    /// <summary>
+    /// Hands the flight from the FIS to its arrival aerodrome. An arrival that is not the
+    /// destination is flown as a touch and go. An aerodrome without a unit gets a blind
+    /// arrival. Otherwise the FIS hands over to the AFIS or the tower.
+    /// </summary>
+    private void HandToArrival(Flight f, RadioLife life, string fisKey, string arr, string dest, DateTime now, string why)
+    {
+        TakeArrival(life, arr, dest);
         var role = RoleAt(arr);
         Log.Write(Room.Code, "handover", f.Id, f.Callsign, fisKey, RadioLife.Name(life.State), note: $"to {arr}: {why}");
         // An aerodrome without a unit gets no handover call. The flight goes straight to blind

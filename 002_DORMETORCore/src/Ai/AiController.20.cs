@@ -482,18 +482,7 @@ public sealed partial class AiController
         // than the destination is flown as a touch and go, and its first call falls due.
         Decision HandoverToNextStation(string ad)
         {
-            life.Warned.Add("DEST|" + ad);
-            foreach (var key in new[] { "CTR|" + ad, "TMA|" + ad }) life.Warned.Add(key);
-            if (ad != IcaoOf(f.Destination))
-            {
-                life.TouchGoIcao = ad;
-                life.TouchGoDone = false;
-                life.ArrivalRunway = null;
-                life.ArrivalRoute = null;
-                life.Intention = "touch and go";
-                life.InboundPoints.Clear();
-                life.InboundIndex = 0;
-            }
+            TakeArrival(life, ad, IcaoOf(f.Destination));
             var afis = RoleAt(ad) == "AFIS";
             FirstCallDue(f, life, now, AudioOf(PilotCall));
             return Handoff(ContactOf((afis ? "AFIS|" : "TWR|") + ad), afis ? RadioState.AfisArrival : RadioState.ArrivalCall, false, false);
