@@ -75,7 +75,7 @@ public sealed class DormetorServer : IDisposable
         Registry = new AircraftRegistry(_http);
 
         Flights = new FlightManager(settings, Aerodromes, SourceFor, new AirspaceMonitor(() => Airspaces.All),
-            LoggerFactory.CreateLogger<FlightManager>(), Terrain);
+            LoggerFactory.CreateLogger<FlightManager>(), Terrain) { AiEnabled = settings.AiEnabled, AiSoloAllowed = settings.AiSoloAllowed };
         Renders = new RenderQueue(Exams, new AudioMixer(Tools, LoggerFactory.CreateLogger<AudioMixer>()),
             new ExamRenderer(Tools, settings.ListenPort, Flights.OpenRenderSession, Flights.TouchSession, Flights.CloseRenderSession,
                 LoggerFactory.CreateLogger<ExamRenderer>()),
@@ -91,18 +91,22 @@ public sealed class DormetorServer : IDisposable
         Flights.Procedures = Procedures;
         Flights.GroundCharts = GroundCharts;
         Costs = new CostLedger(Path.Combine(DataFolder, "ai-costs.jsonl"));
+        Costs.WriteFailed += error => _adminLog.Add("server", "costs", "ai-costs.jsonl", error);
         Corrections = new CorrectionStore(Path.Combine(DataFolder, "corrections"));
         Utterances = new UtteranceStore(Path.Combine(DataFolder, "utterances"));
         Sidecar = new VoiceSidecar(settings.VoiceSidecarUrl.Length > 0 ? settings.VoiceSidecarUrl : Environment.GetEnvironmentVariable("DORMETOR_VOICE_URL"),
             LoggerFactory.CreateLogger<VoiceSidecar>());
         AiVoice = new AiVoice(Flights, Procedures, Aerodromes, Sidecar, LoggerFactory.CreateLogger<AiVoice>()) { Costs = Costs };
+        // Without keys in the settings, the secrets files beside the install (the desktop's) give them.
+        if (settings.AnthropicKey.Length == 0) settings.AnthropicKey = AnthropicClient.KeyFromSecrets(ExeFolder, DataFolder) ?? "";
+        if (settings.DeepgramKey.Length == 0) settings.DeepgramKey = DeepgramClient.KeyFromSecrets(ExeFolder, DataFolder) ?? "";
         var deepgramUrl = settings.DeepgramUrl.TrimEnd('/');
         Transcriber = new DeepgramClient(settings.DeepgramKey, LoggerFactory.CreateLogger<DeepgramClient>(),
             baseUrl: deepgramUrl.Length > 0 ? deepgramUrl + "/v1/listen" : null) { Costs = Costs };
         Credits = new AiCredits(AiCredits.CreditFor(AiPrices.Default, "anthropic", ""), AiCredits.CreditFor(AiPrices.Default, "deepgram", ""),
             new DeepgramBalance(settings.DeepgramKey, LoggerFactory.CreateLogger<DeepgramBalance>(),
                 baseUrl: deepgramUrl.Length > 0 ? deepgramUrl + "/v1/" : null, historyFile: Path.Combine(DataFolder, "deepgram-balance.json")));
-        Brain? brain = settings.AnthropicKey.Length == 0 ? null : new Brain(
+        Brain = settings.AnthropicKey.Length == 0 ? null : new Brain(
             new AnthropicClient(settings.AnthropicKey, LoggerFactory.CreateLogger<AnthropicClient>(),
                 baseUrl: settings.AnthropicUrl.Length > 0 ? settings.AnthropicUrl : null),
             new PromptBuilder(Procedures, RtfTemplates.Default, Corrections), AiPrices.Default, settings.AiUsdPerMonth,
@@ -116,7 +120,7 @@ public sealed class DormetorServer : IDisposable
             Corrections: Corrections,
             Normalizer: new Normalizer(HeardAs.Default, AircraftTypes.Default),
             Rules: RtfRules.Default,
-            Brain: brain,
+            Brain: Brain,
             ChannelBusy: Voice is null ? null : (room, freq) => Voice.TransmissionsIn(room, freq).Count > 0,
             LastCarrierEnd: Voice is null ? null : Voice.LastEndIn);
 
@@ -132,7 +136,8 @@ public sealed class DormetorServer : IDisposable
             Recorder = Recorder,
             Audio = Audio,
         };
-        Usage = new UsageStats(Flights, Hub, settings, DataFolder, LoggerFactory.CreateLogger<UsageStats>());
+        Usage = new UsageStats(Flights, Hub, settings, DataFolder, LoggerFactory.CreateLogger<UsageStats>(),
+            voice: Voice is null ? null : () => Flights.Sessions.Count(x => x.Connected && x.RoomId is not null && !x.Observer));
         Flights.Tunables = new SettingsRegistry(DataFolder, log: LoggerFactory.CreateLogger<SettingsRegistry>());
         Flights.ExamSource = () => Exams.Active;
         Flights.ExamPausedSource = () => Exams.IsPaused;
@@ -155,6 +160,15 @@ public sealed class DormetorServer : IDisposable
             Flights.ResumeAllSimulated();
             Flights.FreezeWeather(null);
         };
+        // A stop at a budget cap goes to the admin's log and, for one room, to the tabs of that room.
+        if (Brain is not null)
+            Brain.BudgetStopped += (scope, detail) =>
+            {
+                _adminLog.Add("server", "budget", scope, detail);
+                if (Flights.Rooms.FirstOrDefault(r => r.CodeText == scope) is { } room)
+                    foreach (var x in Flights.SessionsIn(room.Id))
+                        Hub.SendToSession(x.Id, System.Text.Json.JsonSerializer.Serialize(new { type = "notice", text = detail }));
+            };
         if (Voice is not null)
         {
             Voice.Cut += Hub.OnVoiceCut;
@@ -233,6 +247,8 @@ public sealed class DormetorServer : IDisposable
     public ProcedureStore Procedures { get; }
     public GroundChart GroundCharts { get; }
     public CostLedger Costs { get; }
+    /// <summary>The LLM brain; null without a model key.</summary>
+    public Brain? Brain { get; }
     public CorrectionStore Corrections { get; }
     /// <summary>The learning record: every spoken call's audio and what was made of it.</summary>
     public UtteranceStore Utterances { get; }

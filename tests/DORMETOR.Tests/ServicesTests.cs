@@ -34,6 +34,10 @@ public class ServicesTests
 
         var anthropic = (await CreditsAsync(s)).GetProperty("anthropic");
         Assert.True(anthropic.GetProperty("remaining").GetDouble() < anthropic.GetProperty("total").GetDouble());
+        // The admin's costs view and its CSV carry the call.
+        using var costs = JsonDocument.Parse(await s.Http.GetStringAsync("api/admin/costs"));
+        Assert.Equal(1, costs.RootElement.GetProperty("providers")[0].GetProperty("calls").GetProperty("today").GetInt64());
+        Assert.Contains(",anthropic,text,", await s.Http.GetStringAsync("api/admin/costs.csv"));
     }
 
     [Fact]
@@ -166,8 +170,6 @@ public class ServicesTests
     /// <summary>A pilot with his simulated aircraft at LSZG in his own room with the AI controller.</summary>
     static async Task<(string Session, string Flight)> AiFlightAsync(TestServer s)
     {
-        s.Server.Flights.AiEnabled = true;
-        s.Server.Flights.AiSoloAllowed = true;
         var session = await HelloAsync(s);
         var flight = (await Send(s, session, HttpMethod.Post, "api/session/sim", new { callsign = "HB-KLM", from = "LSZG", to = "LSZB", parking = "1", ai = true })).GetProperty("id").GetString()!;
         await Send(s, session, HttpMethod.Post, $"api/flights/{flight}/com1", new { activeMhz = 121.825 });

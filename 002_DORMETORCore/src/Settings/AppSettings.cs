@@ -77,6 +77,9 @@ public sealed class AppSettings
     [JsonIgnore] public string AnthropicKey { get; set; } = "";
     /// <summary>Refuse new Atlas use once the month's spend reaches this, USD. The ceiling, not an estimate.</summary>
     [JsonIgnore] public double AiUsdPerMonth { get; set; } = 80d;
+    /// <summary>Whether the AI controller is available, and whether a pilot may fly alone with it (web edition).</summary>
+    [JsonIgnore] public bool AiEnabled { get; set; } = true;
+    [JsonIgnore] public bool AiSoloAllowed { get; set; } = true;
     [JsonIgnore] public bool VoiceEnabled => IsWeb && !string.Equals(Voice, "off", StringComparison.OrdinalIgnoreCase)
         && LiveKitApiKey.Length > 0 && LiveKitApiSecret.Length > 0;
 
