@@ -1,4 +1,6 @@
+using System.Text;
 using DORMETOR.Core.Ai;
+using DORMETOR.Core.Flights;
 using DORMETOR.Core.Settings;
 using Microsoft.AspNetCore.Mvc;
 using Microsoft.Extensions.Logging;
@@ -127,5 +129,109 @@ public static class AdminEndpoints
                 deepgram = await credits.DeepgramAsync(ledger, now, ctx.RequestAborted),
             });
         });
+
+        // The costs view over `days`, and the ledger's lines of [from, to] as CSV (this month by default).
+        app.MapGet("/api/admin/costs", async (int? days, DormetorServer s, HttpContext ctx) =>
+        {
+            var now = DateTime.UtcNow;
+            var budget = new CostBudget(s.Settings.AiUsdPerMonth, s.Brain?.UsdThisMonth ?? s.Costs.MonthUsd("anthropic", now),
+                s.Brain?.PermanentShare ?? 0.5, new AiBudget().UsdPerDay);
+            return Results.Json(CostReport.Build(s.Costs, days ?? 30, now, budget,
+                s.Credits.Anthropic(s.Costs.MonthUsd("anthropic", now), now), await s.Credits.DeepgramAsync(s.Costs, now, ctx.RequestAborted)));
+        });
+
+        app.MapGet("/api/admin/costs.csv", (DateOnly? from, DateOnly? to, DormetorServer s) =>
+        {
+            var (first, last) = CostLedger.MonthOf(DateTime.UtcNow);
+            var (f, t) = (from ?? first, to ?? last);
+            return Results.File(Encoding.UTF8.GetBytes(s.Costs.Csv(f, t)), "text/csv", $"dormetor-costs-{f:yyyy-MM-dd}-{t:yyyy-MM-dd}.csv");
+        });
+
+        // The trainer's corrections, and the admin's review of one: applied ones reach the brain's prompt.
+        app.MapGet("/api/admin/corrections", (string? status, DormetorServer s) =>
+            Results.Json(new { corrections = s.Corrections.List(status) }));
+
+        app.MapPost("/api/admin/corrections/{id}", async (string id, HttpContext ctx, DormetorServer s, AdminLog audit) =>
+        {
+            var (body, bad) = await ReviewEndpoints.ReadJsonAsync<MarkRequest>(ctx);
+            if (bad is not null) return bad;
+            if (!s.Corrections.Mark(id, body?.Status ?? "", body?.Note))
+                return Results.Json(new { error = "unknown correction, or a status other than open, applied, rejected" }, statusCode: StatusCodes.Status400BadRequest);
+            audit.Add(AddressOf(ctx), "correction " + body!.Status, id, body.Note ?? "");
+            return Results.Json(new { ok = true });
+        });
+
+        // The rooms with when each ends and why, and who is in them; the permanent rooms the admin keeps.
+        app.MapGet("/api/admin/rooms", (FlightManager flights, StateHub hub) => Results.Json(new
+        {
+            rooms = flights.Rooms.Select(r => new
+            {
+                room = hub.RoomViewOf(r, true),
+                ai = r.Ai,
+                end = flights.RoomEnd(r) is { } e ? new { at = e.At, reason = e.Reason } : null,
+                sessions = flights.SessionsIn(r.Id).Select(x => new { id = x.Id, role = x.Role, name = x.Name, connected = x.Connected, callsign = flights.FlightOf(x.Id)?.Callsign }),
+            }),
+        }));
+
+        app.MapPost("/api/admin/rooms", async (HttpContext ctx, FlightManager flights, StateHub hub, AdminLog audit) =>
+        {
+            var (body, bad) = await ReviewEndpoints.ReadJsonAsync<PermanentRoomRequest>(ctx);
+            if (bad is not null) return bad;
+            body ??= new PermanentRoomRequest(null, null, null, null, null, null, null);
+            if (flights.ValidatePermanentCodes(body.Code, body.ControllerCode) is { } why)
+                return Results.Json(new { error = why }, statusCode: StatusCodes.Status400BadRequest);
+            var room = flights.CreatePermanentRoom(body.Label ?? "", code: body.Code, controllerCode: body.ControllerCode, options: body.Options);
+            if (room is null) return Results.Json(new { error = "rooms exist in the web edition only" }, statusCode: StatusCodes.Status409Conflict);
+            audit.Add(AddressOf(ctx), "room create", room.CodeText, room.Label ?? "");
+            return Results.Json(new { ok = true, room = hub.RoomViewOf(room, true) });
+        });
+
+        app.MapPut("/api/admin/rooms/{id}", async (string id, HttpContext ctx, FlightManager flights, StateHub hub, AdminLog audit) =>
+        {
+            var (body, bad) = await ReviewEndpoints.ReadJsonAsync<PermanentRoomRequest>(ctx);
+            if (bad is not null) return bad;
+            body ??= new PermanentRoomRequest(null, null, null, null, null, null, null);
+            if (flights.ValidatePermanentCodes(body.Code, body.ControllerCode, id) is { } why)
+                return Results.Json(new { error = why }, statusCode: StatusCodes.Status400BadRequest);
+            var room = flights.UpdatePermanentRoom(id, body.Label ?? "", body.Code ?? "", body.ControllerCode ?? "", body.Options);
+            if (room is null) return Results.Json(new { error = "only a permanent room with nobody in it can be edited" }, statusCode: StatusCodes.Status409Conflict);
+            audit.Add(AddressOf(ctx), "room edit", room.CodeText, room.Label ?? "");
+            return Results.Json(new { ok = true, room = hub.RoomViewOf(room, true) });
+        });
+
+        app.MapDelete("/api/admin/rooms/{id}", (string id, HttpContext ctx, FlightManager flights, AdminLog audit) =>
+        {
+            if (flights.FindRoom(id) is not { IsDefault: false } room) return Results.NotFound(new { error = "unknown room" });
+            flights.CloseRoom(room, "closed by the administrator");
+            audit.Add(AddressOf(ctx), "room close", room.CodeText, room.Label ?? "");
+            return Results.Json(new { ok = true });
+        });
+
+        // Watching a room without a seat: a short-lived token the admin's tab redeems (/api/rooms/observe).
+        app.MapPost("/api/admin/rooms/{id}/observe", (string id, HttpContext ctx, FlightManager flights, AdminAuth auth, AdminLog audit) =>
+        {
+            if (flights.FindRoom(id) is not { IsDefault: false } room) return Results.NotFound(new { error = "unknown room" });
+            audit.Add(AddressOf(ctx), "observe", room.CodeText);
+            return Results.Json(new { token = auth.IssueObserverToken(room.Id) });
+        });
+
+        app.MapDelete("/api/admin/sessions/{id}", async (string id, HttpContext ctx, FlightManager flights, AdminLog audit) =>
+        {
+            if (flights.GetSession(id) is null) return Results.NotFound(new { error = "unknown session" });
+            await flights.DetachSessionAsync(id);
+            audit.Add(AddressOf(ctx), "session remove", id);
+            return Results.Json(new { ok = true });
+        });
+    }
+
+    public sealed record MarkRequest(string? Status, string? Note);
+
+    /// <summary>A permanent room as the admin sets it: blank codes are drawn (or kept, on an edit).</summary>
+    public sealed record PermanentRoomRequest(string? Label, string? Code, string? ControllerCode,
+        double? TimeLimitHours, double? CloseWhenEmptyMinutes, AiSettings? Ai, bool? PartyLine)
+    {
+        public FlightManager.PermanentOptions Options => new(
+            TimeLimitHours is > 0 and var h ? TimeSpan.FromHours(h) : null,
+            CloseWhenEmptyMinutes is > 0 and var m ? TimeSpan.FromMinutes(m) : null, Ai, PartyLine);
     }
 }

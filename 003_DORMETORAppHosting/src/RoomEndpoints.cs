@@ -89,6 +89,20 @@ public static class RoomEndpoints
             return Results.Json(new { ok = true });
         });
 
+        // The admin's observer token (AdminEndpoints): the tab watches the room without a seat.
+        app.MapPost("/api/rooms/observe", async (HttpContext ctx, FlightManager flights, DormetorServer s, StateHub hub, AdminAuth auth) =>
+        {
+            if (RoomEndpoints.WebOnly(s) is { } c0) return c0;
+            var session = SessionOf(ctx);
+            if (session is null) return Results.BadRequest(new { error = "X-Session header required" });
+            var (body, bad) = await ReviewEndpoints.ReadJsonAsync<ObserveRequest>(ctx);
+            if (bad is not null) return bad;
+            if (flights.FindRoom(auth.RedeemObserverToken(body?.Token)) is not { } room)
+                return Results.Json(new { error = "the observer link is used or expired" }, statusCode: StatusCodes.Status403Forbidden);
+            flights.AttachObserver(session, room);
+            return Results.Json(new { ok = true, role = FlightManager.RoleObserver, room = hub.RoomViewOf(room, false) });
+        });
+
         // The room's join address: a 9-digit code on the web edition leads to the join page,
         // anything else to the start page.
         app.MapGet("/j/{code}", (string code, DormetorServer s) =>
@@ -140,4 +154,6 @@ public static class RoomEndpoints
     internal static IResult RoomError(RoomException ex) => Results.Json(new { error = ex.Message }, statusCode: ex.Status);
 
     public sealed record JoinRequest(string? Code, string? ControllerCode);
+
+    public sealed record ObserveRequest(string? Token);
 }

@@ -7,7 +7,7 @@ using System.Text.Json.Nodes;
 namespace DORMETOR.Tests;
 
 /// <summary>The server's jobs over HTTP and /ws, against the real server on a loopback port.</summary>
-public class HostingTests
+public partial class HostingTests
 {
     static async Task<string> HelloAsync(TestServer s)
     {
