@@ -9,9 +9,11 @@ const DM = {
   async api(method, path, body, again) {
     const h = { 'X-Requested-With': 'dormetor' };
     if (DM.session) h['X-Session'] = DM.session;
-    if (body !== undefined) h['Content-Type'] = 'application/json';
+    // A Blob (recorded audio) goes as it is, anything else as JSON.
+    const raw = body instanceof Blob;
+    if (body !== undefined) h['Content-Type'] = raw ? body.type || 'application/octet-stream' : 'application/json';
     const r = await fetch(path, { method, headers: h, credentials: 'same-origin',
-      body: body === undefined ? undefined : JSON.stringify(body) });
+      body: body === undefined || raw ? body : JSON.stringify(body) });
     const json = (r.headers.get('Content-Type') || '').includes('json');
     const data = json ? await r.json().catch(() => null) : await r.text();
     // The gate answers an unknown session with a fresh one: repeat the call once with it.
@@ -33,5 +35,8 @@ const DM = {
   /** An element with text content (never HTML). */
   el(tag, text, cls) { const e = document.createElement(tag); if (text != null) e.textContent = text; if (cls) e.className = cls; return e; },
   fmt(v, d) { return typeof v === 'number' ? v.toFixed(d || 0) : (v == null ? '' : String(v)); },
-  time(utc) { return utc ? String(utc).substr(11, 8) : ''; },
+  /** The time of day of a server time: HH:mm:ss as the state feed sends it, or an ISO time. */
+  time(utc) { return !utc ? '' : /^\d\d:\d\d:\d\d$/.test(utc) ? utc : String(utc).substr(11, 8); },
+  /** An object's plain values as one line of text: "key value · key value". */
+  line(o) { return Object.entries(o || {}).filter(e => e[1] != null && typeof e[1] !== 'object').map(e => e[0] + ' ' + e[1]).join(' · '); },
 };

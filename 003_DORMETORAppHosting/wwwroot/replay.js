@@ -10,6 +10,8 @@
   if (render) root.dataset.render = '1';
 
   const toMs = s => s ? Date.parse(/Z$|[+-]\d\d:\d\d$/.test(s) ? s : s + 'Z') : NaN;
+  /** A time of day (HH:mm:ss, as the feed sends events and clearances) on the day of the frame at epoch ms t. */
+  const dayMs = (s, t) => { const ms = Date.parse('1970-01-01T' + s + 'Z') + Math.floor(t / 864e5) * 864e5; return ms > t + 6e4 ? ms - 864e5 : ms; };
   let startMs = 0, pauses = [], frames = [], tx = [], track = [], bounds = null, audio = null;
   let pos = 0, base = 0, playing = false;
 
@@ -42,10 +44,10 @@
       gs: m.state.groundSpeedKt, hdg: m.state.headingTrueDeg, own: true, sqk: m.flight.squawk, com: m.flight.com1Mhz, unit: m.flight.onFrequency });
     return list;
   }
-  /** Transmissions and events a message carries, each with its own time. */
-  function collect(m, seen) {
+  /** Transmissions and events a message carries, each with its own time; t: the frame's time. */
+  function collect(m, seen, t) {
     const add = (utc, who, text) => {
-      const at = examMs(toMs(utc)), key = utc + '|' + text;
+      const at = examMs(/^\d\d:\d\d:\d\d$/.test(utc) ? dayMs(utc, t) : toMs(utc)), key = utc + '|' + text;
       if (!isNaN(at) && text && !seen.has(key)) { seen.add(key); tx.push({ at, who, text }); }
     };
     const flights = m.type === 'atc' ? m.flights || [] : m.flight ? [m.flight] : [];
@@ -80,7 +82,7 @@
       let e; try { e = JSON.parse(line); } catch (x) { continue; }
       const f = { at: examMs(e.t), m: e.m, ac: aircraftOf(e.m) };
       frames.push(f);
-      collect(e.m, seen);
+      collect(e.m, seen, e.t);
       for (const a of f.ac) {
         if (a.own) track.push({ at: f.at, lat: a.lat, lon: a.lon });
         if (!bounds) bounds = { n: a.lat, s: a.lat, e: a.lon, w: a.lon };

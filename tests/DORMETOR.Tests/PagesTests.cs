@@ -69,6 +69,9 @@ public class PagesTests
 
         // The controller's render call: ending the exam may have queued it already.
         var controller = s.Server.Flights.OpenRenderSession();
+        // The replay, which the render films, shows the recorded transmissions.
+        await using (var replay = await Browser.OpenAsync($"{s.Http.BaseAddress}replay.html?audio=0&exam={exam.Id}&p={student.Session}&session={controller}"))
+            await replay.WaitAsync("document.documentElement.dataset.replay === 'ready' && (replay.seek(replay.durationMs), document.getElementById('tx').children.length > 0)");
         using (var post = new HttpRequestMessage(HttpMethod.Post, $"api/exams/{exam.Id}/render"))
         {
             post.Headers.Add("X-Session", controller);
