@@ -2,7 +2,7 @@
 // The pilot and controller page: a session, the /ws state feed, and the REST commands.
 const $ = DM.$;
 const q = new URLSearchParams(location.search);
-let ws, retry, role = q.get('role') === 'atc' ? 'atc' : 'pilot', flightId = null, selId = null, layer = null, last = null;
+let ws, retry, role = q.get('role') === 'atc' ? 'atc' : 'pilot', flightId = null, selId = null, layer = null, last = null, air = null, chart = '';
 
 function say(text, ok) { const m = $('msg'); m.textContent = text || ''; m.className = ok ? 'ok' : 'err'; }
 async function call(method, path, body) {
@@ -76,16 +76,24 @@ function showRadio(f, ai, voice) {
   for (const e of (f.events || []).slice(-15).reverse()) ev.append(DM.el('li', DM.time(e.utc) + ' ' + e.kind + ' ' + e.text));
 }
 
+const merc = (lat, lon, n) => { const r = lat * Math.PI / 180; return [(lon + 180) / 360 * n, (1 - Math.log(Math.tan(r) + 1 / Math.cos(r)) / Math.PI) / 2 * n]; };
 function showMap(st, traffic) {
-  const img = $('tile'), dot = $('dot');
+  const img = $('tile'), dot = $('dot'), c = $('air').getContext('2d');
+  c.clearRect(0, 0, 256, 256);
   if (!st || !layer) { img.hidden = dot.hidden = true; }
   else {
-    const z = 11, n = 1 << z, lat = st.latitude * Math.PI / 180;
-    const x = (st.longitude + 180) / 360 * n, y = (1 - Math.log(Math.tan(lat) + 1 / Math.cos(lat)) / Math.PI) / 2 * n;
-    const src = '/api/tiles/' + layer + '/' + z + '/' + Math.floor(x) + '/' + Math.floor(y) + '.png';
+    const z = 11, n = 1 << z, [x, y] = merc(st.latitude, st.longitude, n), x0 = Math.floor(x), y0 = Math.floor(y);
+    const src = '/api/tiles/' + layer + '/' + z + '/' + x0 + '/' + y0 + '.png';
     if (img.getAttribute('src') !== src) img.src = src;
     img.hidden = dot.hidden = false;
     dot.style.left = ((x % 1) * 256 - 4) + 'px'; dot.style.top = ((y % 1) * 256 - 4) + 'px';
+    // The airspaces' outlines over the tile.
+    c.strokeStyle = '#c0392b';
+    for (const f of (air && air.features) || []) for (const poly of f.geometry.type === 'Polygon' ? [f.geometry.coordinates] : f.geometry.coordinates) {
+      c.beginPath();
+      for (const [lon, lat] of poly[0]) { const p = merc(lat, lon, n); c.lineTo((p[0] - x0) * 256, (p[1] - y0) * 256); }
+      c.stroke();
+    }
   }
   $('traffic').textContent = (traffic || []).map(t => t.callsign + ' ' + DM.fmt(t.altFt) + ' ft ' + (t.frame || '')).join(' · ');
 }
@@ -148,7 +156,8 @@ function showAtc(m) {
 onForm($('fStart'), async v => {
   const via = v.via ? v.via.split(',').map(s => s.trim()).filter(Boolean)
     .map(s => /^[A-Za-z]{4}$/.test(s) ? { icao: s.toUpperCase() } : { name: s }) : [];
-  const r = await call('POST', '/api/session/sim', { from: v.from || null, to: v.to || null, via, cruiseAltFt: DM.num(v.cruise), callsign: v.callsign || null });
+  const r = await call('POST', '/api/session/sim', { from: v.from || null, to: v.to || null, via, cruiseAltFt: DM.num(v.cruise), callsign: v.callsign || null,
+    parking: v.parking || null });
   if (r) say('flight ' + r.callsign + ' started' + (r.room ? ' in session ' + r.room : ''), true);
 });
 onForm($('fSeat'), v => call('POST', '/api/session/xplane', { callsign: v.callsign || null, simulator: v.simulator }));
@@ -167,6 +176,37 @@ bind('bReadback', own('readback'));
 bind('bSayAgain', own('sayagain'));
 onForm($('fCall'), v => flightId ? call('POST', flightPath(flightId, 'call'), { unit: v.unit, text: v.text }) : say('no flight'));
 bind('bEnd', () => call('POST', '/api/session/end'));
+bind('bSuggest', async () => {
+  const f = $('fStart'), pts = [];
+  for (const icao of [f.from.value, ...f.via.value.split(','), f.to.value].map(x => x.trim()).filter(x => /^[A-Za-z]{4}$/.test(x))) {
+    const a = await call('GET', '/api/aerodromes/' + icao);
+    if (a) pts.push({ lat: a.lat, lon: a.lon });
+  }
+  const r = await call('POST', '/api/plan/suggest', { points: pts });
+  if (r) { f.cruise.value = r.altFt; $('plan').textContent = r.altFt + ' ft: ' + r.reason + ' · ' + r.nm + ' NM, track ' + r.trackDeg + '°'; }
+});
+bind('bReg', async () => {
+  const r = await call('GET', '/api/oman/registrations/' + encodeURIComponent($('fStart').callsign.value.trim() || (last && last.flight && last.flight.callsign) || '-'));
+  if (r) $('plan').textContent = r.registration + ': ' + (r.found ? [r.type, r.manufacturer, r.model].join(' ') : r.reason);
+});
+onForm($('fPlace'), async v => {
+  const list = await call('GET', '/api/places?q=' + encodeURIComponent(v.q)), p = $('places'); p.textContent = '';
+  for (const x of list || []) {
+    const b = DM.el('button', x.name + (x.icao ? ' ' + x.icao : '') + ' (' + x.kind + ')'), d = document.querySelector('[data-cmd=direct]').elements;
+    b.type = 'button'; b.onclick = () => { d.name.value = x.icao || x.name; d.lat.value = x.lat; d.lon.value = x.lon; };
+    p.append(b, ' ');
+  }
+});
+bind('bKeypad', async () => {
+  const st = last && last.state;
+  if (!st) return say('no position');
+  const rows = await call('GET', '/api/keypad?lat=' + st.latitude + '&lon=' + st.longitude), k = $('keypad'); k.textContent = rows && !rows.length ? 'no frequencies around' : '';
+  for (const r of rows || []) {
+    const b = DM.el('button', r.f + ' ' + r.unit + ' ' + r.icao + ' ' + DM.fmt(r.distanceNm) + ' NM' + (r.ai ? ' · AI' : ''));
+    b.onclick = () => flightId ? call('POST', flightPath(flightId, 'com1'), { activeMhz: DM.num(r.f) }) : say('no flight');
+    k.append(b, ' ');
+  }
+});
 
 // ---- controller commands ------------------------------------------------------------------
 const mine = (verb, body) => selId ? call('POST', flightPath(selId, verb), body) : say('select a flight');
@@ -212,6 +252,24 @@ onForm($('fChart'), async v => {
     ul.append(li);
   }
 });
+onForm($('fGround'), async v => {
+  const g = await call('GET', '/api/ground/' + encodeURIComponent(v.icao)), d = $('nodes'); d.textContent = '';
+  chart = g ? g.icao : '';
+  // A tap on a point moves the own aircraft there on the ground.
+  for (const n of (g && g.nodes) || []) if (n.kind !== 'junction') {
+    const b = DM.el('button', n.name); b.title = n.kind;
+    b.onclick = () => flightId ? call('POST', flightPath(flightId, 'ground/goto'), { node: n.id }) : say('no flight');
+    d.append(b, ' ');
+  }
+});
+onForm($('fPath'), async v => {
+  const r = await call('GET', '/api/ground/' + encodeURIComponent(chart || '-') + '/path?' + new URLSearchParams(v));
+  $('gPath').textContent = r ? r.names.join(' → ') + ' · taxiways ' + r.taxiways.join(' ') + ' · ' + r.length + ' m' : '';
+});
+onForm($('fRef'), async v => {
+  const d = await call('GET', '/api/' + v.what + (v.what.endsWith('/') ? encodeURIComponent(v.icao || 'LSZG') : ''));
+  $('ref').textContent = d ? JSON.stringify(d, null, 1) : '';
+});
 for (const r of document.querySelectorAll('[name=role]')) {
   r.checked = r.value === role;
   r.addEventListener('change', () => { role = r.value; connect(); });
@@ -224,6 +282,7 @@ $('name').addEventListener('change', connect);
     const s = await DM.api('GET', '/api/state');
     const layers = s.tiles || s.layers || [];
     layer = layers.length ? layers[0].id : null;
+    air = await DM.api('GET', '/api/airspaces');
     if (s.edition === 'web') {
       $('room').hidden = false;
       if (q.get('join')) $('fJoin').code.value = q.get('join');

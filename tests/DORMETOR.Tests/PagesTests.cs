@@ -33,9 +33,16 @@ public class PagesTests
         await using var browser = await Browser.OpenAsync(s.Http.BaseAddress!.ToString());
         await browser.WaitAsync("document.getElementById('conn').textContent.startsWith('live as pilot')");
 
-        await browser.EvalAsync("(f => { f.callsign.value = 'HBPAG'; f.requestSubmit(); return 1; })(document.getElementById('fStart'))");
+        // The cruise the plan suggests, then a flight from stand 1 at Grenchen.
+        await browser.EvalAsync("(f => { f.from.value = 'LSZG'; f.to.value = 'LSZB'; f.parking.value = '1'; f.callsign.value = 'HBPAG'; document.getElementById('bSuggest').click(); return 1; })(document.getElementById('fStart'))");
+        await browser.WaitAsync("document.getElementById('fStart').cruise.value !== ''");
+        await browser.EvalAsync("document.getElementById('fStart').requestSubmit()");
         await browser.WaitAsync("document.getElementById('own').textContent.includes('HBPAG') && document.getElementById('own').dataset.pos !== ''");
         var first = await browser.EvalAsync("document.getElementById('own').dataset.pos");
+        // A tap on the ground chart's holding point taxis it there; the event shows with its time.
+        await browser.EvalAsync("(f => { f.icao.value = 'LSZG'; f.requestSubmit(); return 1; })(document.getElementById('fGround'))");
+        await browser.WaitAsync("[...document.getElementById('nodes').children].some(b => b.textContent === 'B1' && (b.click(), true))");
+        await browser.WaitAsync("/\\d\\d:\\d\\d:\\d\\d GNDCLICK pilot selected B1/.test(document.getElementById('events').textContent)");
         await browser.WaitAsync($"document.getElementById('own').dataset.pos !== {first}");
     }
 
