@@ -66,10 +66,33 @@ async function load() {
   const ol = $('audit'); ol.textContent = '';
   for (const x of a.entries) ol.append(DM.el('li', x.utc + ' ' + x.by + ' ' + x.action + ' ' + x.key + (x.target ? ' [' + x.target + ']' : '') +
     ': ' + JSON.stringify(x.old) + ' → ' + JSON.stringify(x.new)));
+  // Usage, credits and the admin's log; usage and credits exist where the server keeps them.
+  $('bLogout').hidden = $('admin').hidden = false;
+  const text = async (path, f) => { try { return f(await DM.api('GET', path)); } catch (e) { return e.message; } };
+  $('usage').textContent = await text('/api/admin/usage?hours=24', u => ['now: ' + DM.line(u.now), 'free: ' + DM.line(u.free), 'capacity: ' + DM.line(u.capacity),
+    'peaks: ' + Object.entries(u.peaks).map(([k, p]) => k + ' ' + p.value).join(' · ')].join('\n'));
+  $('credits').textContent = await text('/api/admin/credits', c => 'Anthropic: ' + DM.line(c.anthropic) + '\nDeepgram: ' + DM.line(c.deepgram));
+  const log = $('log'); log.textContent = '';
+  for (const x of (await DM.api('GET', '/api/admin/log')).entries) log.append(DM.el('li', x.utc + ' ' + x.address + ' ' + x.action + ' ' + x.target + ' ' + x.detail));
 }
 
 $('fLogin').onsubmit = e => {
   e.preventDefault();
   guarded(async () => { await DM.api('POST', '/api/admin/login', { password: e.target.password.value }); say('logged in', true); await load(); });
 };
+$('bLogout').onclick = () => guarded(async () => {
+  await DM.api('POST', '/api/admin/logout');
+  $('login').hidden = false; $('page').hidden = $('admin').hidden = $('bLogout').hidden = true; say('logged out', true);
+});
+// Updates: the state, a check and the apply (the two commands from this PC only).
+async function updates(method, path) {
+  try {
+    const r = await DM.api(method, path), u = r.update || r;
+    $('update').textContent = DM.line(u) + (u.progress ? '\n' + DM.line(u.progress) : '');
+    if (method === 'POST') say(r.version ? 'updated to ' + r.version + ': restarting' : 'checked', true);
+  } catch (e) { say(e.message); }
+}
+$('bCheck').onclick = () => updates('POST', '/api/update/check');
+$('bApply').onclick = () => updates('POST', '/api/update/apply');
+updates('GET', '/api/update');
 guarded(load);
