@@ -3,6 +3,7 @@
 const $ = DM.$;
 const q = new URLSearchParams(location.search);
 let ws, retry, role = q.get('role') === 'atc' ? 'atc' : 'pilot', flightId = null, selId = null, layer = null, last = null, air = null, chart = '';
+let lk = null, rec = null, held = false;
 
 function say(text, ok) { const m = $('msg'); m.textContent = text || ''; m.className = ok ? 'ok' : 'err'; }
 async function call(method, path, body) {
@@ -101,7 +102,11 @@ function showMap(st, traffic) {
 function showRoom(room) {
   if (!room) return;
   $('roomInfo').textContent = 'session ' + room.codeText + (room.controllerCodeText ? ' · controller id ' + room.controllerCodeText : '') +
-    ' · ' + room.flights + '/' + room.maxFlights + ' aircraft · ' + room.pilots + ' pilots · ' + room.controllers + ' controllers · ' + room.joinUrl;
+    ' · ' + room.flights + '/' + room.maxFlights + ' aircraft · ' + room.pilots + ' pilots · ' + room.controllers + ' controllers' +
+    (room.label ? ' · ' + room.label : '') + (room.public ? ' · public' : '') + (room.ai ? ' · AI' : '');
+  const a = $('joinLink'), qr = $('qr'), src = '/api/rooms/qr.png?session=' + encodeURIComponent(DM.session) + '&code=' + room.code;
+  a.href = a.textContent = room.joinUrl;
+  if (qr.getAttribute('src') !== src) { qr.src = src; qr.hidden = false; }
 }
 
 function showPilot(m) {
@@ -113,6 +118,7 @@ function showPilot(m) {
   $('own').className = 'box';
   $('own').dataset.pos = st ? DM.fmt(st.latitude, 5) + ' ' + DM.fmt(st.longitude, 5) : '';
   unitOptions($('fCall').unit, hitsOf(m.airspace), m.ai && m.ai.units);
+  unitOptions($('fSay').unit, [], m.ai && m.ai.units);
   showRadio(f, m.ai, m.voice);
   showMap(st, m.traffic);
   showRoom(m.room);
@@ -145,6 +151,17 @@ function showAtc(m) {
     l.append(c, ' ' + x.name + ' ' + (x.frequency || ''));
     u.append(l);
   }
+  unitOptions($('fScen').unit, [], m.units);
+  unitOptions($('fSay').unit, [], m.ai && m.ai.units);
+  $('scens').textContent = (m.scenarios || []).map(DM.line).join(' | ');
+  const au = $('aiUnits'); au.textContent = '';
+  for (const x of (m.ai && m.ai.units) || []) {
+    const l = DM.el('label', null, 'unit'), c = document.createElement('input');
+    c.type = 'checkbox'; c.checked = x.human;
+    c.addEventListener('change', () => call('POST', '/api/rooms/ai/units', { key: x.key, human: c.checked }));
+    l.append(c, ' ' + x.name); au.append(l);
+  }
+  if (m.room) { $('cov').value = m.room.coverage || 'off'; $('gmode').value = m.room.groundMode; $('rf').value = m.room.rf; $('party').checked = m.room.partyLine; }
   $('roomState').textContent = (m.roomPaused ? 'PAUSED' : 'running') + (m.timeFactor ? ' · ×' + m.timeFactor : '') +
     ' · ' + m.pilots + ' pilots' + (m.exam && m.exam.id ? ' · exam ' + m.exam.id : '') + (m.observer ? ' · observer' : '');
   showRadio(sel, sel && sel.ai, m.voice);
@@ -157,7 +174,7 @@ onForm($('fStart'), async v => {
   const via = v.via ? v.via.split(',').map(s => s.trim()).filter(Boolean)
     .map(s => /^[A-Za-z]{4}$/.test(s) ? { icao: s.toUpperCase() } : { name: s }) : [];
   const r = await call('POST', '/api/session/sim', { from: v.from || null, to: v.to || null, via, cruiseAltFt: DM.num(v.cruise), callsign: v.callsign || null,
-    parking: v.parking || null });
+    parking: v.parking || null, ai: v.ai });
   if (r) say('flight ' + r.callsign + ' started' + (r.room ? ' in session ' + r.room : ''), true);
 });
 onForm($('fSeat'), v => call('POST', '/api/session/xplane', { callsign: v.callsign || null, simulator: v.simulator }));
@@ -230,17 +247,108 @@ bind('bExams', async () => {
       a.href = 'replay.html?exam=' + encodeURIComponent(x.id) + '&p=' + encodeURIComponent(p.session) + '&session=' + encodeURIComponent(DM.session);
       li.append(a);
     }
-    const b = DM.el('button', 'Render MP4');
-    b.onclick = () => call('POST', '/api/exams/' + encodeURIComponent(x.id) + '/render', {});
-    li.append(b); ul.append(li);
+    const b = DM.el('button', 'Render MP4'), st = DM.el('button', 'Render state'), dir = DM.el('button', 'Open folder'), base = '/api/exams/' + encodeURIComponent(x.id);
+    b.onclick = () => call('POST', base + '/render', {});
+    st.onclick = async () => { const r = await call('GET', base + '/render'); if (r) $('examState').textContent = 'render ' + DM.line(r.render) + (r.busy ? ' · rendering' : ''); };
+    dir.onclick = () => call('POST', base + '/open-folder');
+    li.append(b, ' ', st, ' ', dir); ul.append(li);
   }
 });
+const examLine = r => {
+  if (r) $('examState').textContent = r.exam ? 'exam ' + r.exam.id + ' · code ' + r.code + ' · controller id ' + r.controllerCode + ' · ' +
+    (r.exam.endUtc ? 'ended' : r.paused ? 'paused' : 'running') + ' · ' + r.active + ' s' : 'no exam' + (r.open ? ' · open: ' + r.open : '');
+};
+bind('bExamOn', async () => examLine(await call('POST', '/api/exam', { on: true })));
+for (const [id, verb] of [['bExamPause', 'pause'], ['bExamResume', 'resume'], ['bExamClose', 'close']]) bind(id, async () => examLine(await call('POST', '/api/exams/' + verb)));
+bind('bExamEnd', async () => examLine(await call('POST', '/api/exams/end', { confirm: $('confirm').value })));
+bind('bExamNow', async () => examLine(await call('GET', '/api/exams/current')));
+const toolsLine = r => { if (r) $('tools').textContent = (r.started != null ? (r.started ? 'install started · ' : 'install not started · ') : '') + DM.line(r.tools) + ' · install ' + DM.line(r.tools.install); };
+bind('bTools', async () => toolsLine(await call('GET', '/api/tools')));
+bind('bInstall', async () => toolsLine(await call('POST', '/api/tools/install', {})));
 bind('bTf', () => call('PUT', '/api/room/time-factor', { factor: DM.num($('tf').value) }));
+onForm($('fScen'), v => call('POST', '/api/scenario/' + encodeURIComponent(v.unit), { unit: v.unit, runway: v.runway || null, atis: v.atis || null,
+  qnhHpa: DM.num(v.qnhHpa), wind: v.wind || null, transitionAltFt: DM.num(v.transitionAltFt), notes: v.notes || null }));
+$('cov').onchange = () => call('POST', '/api/rooms/ai/coverage', { coverage: $('cov').value });
+$('gmode').onchange = () => call('POST', '/api/rooms/groundmode', { mode: $('gmode').value });
+onForm($('fTrain'), v => call('POST', '/api/ai/trainer', { flight: selId, unit: v.unit || null, kind: v.kind, text: v.text || null }));
+bind('bCorr', () => { const v = DM.form($('fTrain')); call('POST', '/api/ai/correction?' + new URLSearchParams({ flight: selId || '', unit: v.unit }), { text: v.text }); });
+const cut = hold => selId ? call('POST', '/api/voice/mute', { flight: selId, hold }) : say('select a flight');
+bind('bCut', () => cut()); bind('bHold', () => cut(true)); bind('bRelease', () => cut(false));
+$('rf').onchange = () => call('POST', '/api/rooms/voice', { rf: +$('rf').value });
+$('party').onchange = () => call('POST', '/api/rooms/voice', { partyLine: $('party').checked });
+bind('bDebriefs', async () => {
+  const d = await call('GET', '/api/debriefs'), ul = $('debriefs'); ul.textContent = '';
+  for (const x of d || []) ul.append(DM.el('li', DM.line(x)));
+});
+
+// ---- the AI controller: its transmissions, ATIS, voice and log ----------------------------
+const aiShow = t => { $('aiOut').textContent = t; };
+onForm($('fSay'), async v => { const r = await call('POST', '/api/ai/say', { unit: v.unit, text: v.text }); if (r) aiShow(r.callsign + ' said (' + r.durationMs + ' ms): ' + r.text); });
+onForm($('fAtis'), async v => {
+  const r = await call('GET', '/api/ai/atis/' + encodeURIComponent(v.icao || 'LSZG'));
+  if (r) aiShow('ATIS ' + r.icao + ' information ' + r.letter + (r.playing ? ' (on air)' : '') + ': ' + r.text);
+});
+bind('bAiVoice', async () => { const r = await call('GET', '/api/ai/voice'); if (r) aiShow([DM.line(r)].concat(r.rooms.map(x => x.code + ' ' + x.engine + ' ' + DM.line(x.usage)), r.atis.map(DM.line)).join('\n')); });
+bind('bAiLog', async () => { const r = await call('GET', '/api/ai/log'); if (r) aiShow([DM.line(r) + ' · ' + DM.line(r.budget)].concat(r.recent.map(DM.line)).join('\n')); });
+
+// ---- push-to-talk: the voice room's microphone, the exam's recording of this tab, the AI's ears ----
+async function talk(on) {
+  held = on;
+  if (ws && ws.readyState === 1) ws.send(JSON.stringify({ type: 'ptt', on }));
+  if (lk) lk.localParticipant.setMicrophoneEnabled(on).catch(e => say('voice: ' + e.message));
+  if (!on) return rec && rec.stop();
+  const exam = last && (last.examId || (last.exam && last.exam.id)), f = role === 'pilot' && last && last.ai && last.ai.enabled && last.flight;
+  if (rec || (!exam && !f)) return;
+  const stream = await navigator.mediaDevices.getUserMedia({ audio: true }).catch(e => say('microphone: ' + e.message));
+  if (!stream) return;
+  // An exam takes the recording as segments of chunks (AudioStore); the AI one clip after release.
+  const base = '/api/exams/' + encodeURIComponent(exam) + '/audio', seg = exam && ((await call('POST', base + '/segment')) || {}).segment;
+  if (exam && !seg) return stream.getTracks().forEach(t => t.stop());
+  const r = rec = new MediaRecorder(stream), parts = [], t0 = Date.now();
+  let seq = 0, sent = Promise.resolve();
+  r.ondataavailable = e => {
+    if (!e.data.size) return;
+    if (!exam) return parts.push(e.data);
+    const n = seq++; sent = sent.then(() => call('POST', base + '?segment=' + seg + '&seq=' + n + '&t0=' + t0, e.data));
+  };
+  r.onstop = async () => {
+    stream.getTracks().forEach(t => t.stop()); rec = null;
+    if (exam) return sent.then(() => call('POST', base + '/stop', {}));
+    const a = await call('POST', '/api/ai/utterance?flight=' + encodeURIComponent(f.id) + '&freq=' + f.com1Mhz + '&ms=' + (Date.now() - t0), new Blob(parts, { type: r.mimeType }));
+    if (a) say('heard: ' + (a.text || '(nothing)') + (a.feedback ? ' · ' + a.feedback : ''), true);
+  };
+  r.start(exam ? 5000 : undefined);
+  if (!held) r.stop();
+}
+$('bTalk').onpointerdown = () => talk(true);
+$('bTalk').onpointerup = $('bTalk').onpointerleave = () => held && talk(false);
+bind('bVoice', async () => {
+  const t = await call('POST', '/api/voice/token');
+  if (!t) return;
+  $('voiceState').textContent = 'voice: ' + t.label + (t.observer ? ' (listening)' : '') + ', joining';
+  try {
+    const r = new LivekitClient.Room();
+    r.on(LivekitClient.RoomEvent.TrackSubscribed, track => { if (track.kind === 'audio') document.body.append(track.attach()); });
+    r.on(LivekitClient.RoomEvent.Disconnected, () => { lk = null; $('voiceState').textContent = 'voice: left'; });
+    await r.connect(t.serverUrl, t.token);
+    lk = r; $('voiceState').textContent = 'voice: joined as ' + t.label;
+  } catch (e) { $('voiceState').textContent = 'voice: ' + t.label + ', not joined: ' + e.message; }
+});
 
 // ---- rooms, charts and the start ----------------------------------------------------------
-onForm($('fJoin'), async v => {
-  const r = await call('POST', '/api/rooms/join', { code: v.code, controllerCode: v.controllerCode || null });
-  if (r) { role = r.role; document.querySelector('[name=role][value=' + role + ']').checked = true; showRoom(r.room); connect(); }
+const enter = r => { if (r) { role = r.role || 'atc'; document.querySelector('[name=role][value=' + role + ']').checked = true; showRoom(r.room); connect(); } };
+onForm($('fJoin'), async v => enter(await call('POST', '/api/rooms/join', { code: v.code, controllerCode: v.controllerCode || null })));
+onForm($('fRoom'), async v => enter(await call('POST', '/api/rooms', { public: v.public, label: v.label || null })));
+bind('bSetPub', () => { const v = DM.form($('fRoom')); call('POST', '/api/rooms/public', { public: v.public, label: v.label || null }); });
+bind('bMine', async () => { const r = await call('GET', '/api/rooms/mine'); if (r && !r.room) $('roomInfo').textContent = 'in no session'; showRoom(r && r.room); });
+bind('bLeave', async () => { if (await call('POST', '/api/rooms/leave', {})) { $('roomInfo').textContent = 'left the session'; $('qr').hidden = true; connect(); } });
+bind('bPublic', async () => {
+  const d = await call('GET', '/api/public/sessions'), ul = $('pubList'); ul.textContent = d && !d.count ? 'no public session now' : '';
+  for (const x of (d && d.sessions) || []) {
+    const li = DM.el('li', (x.label || x.code) + ' · ' + x.pilots + '/' + x.maxPilots + ' pilots' + (x.controllerOnline ? ' · controller online' : '') + (x.ai ? ' · AI' : '') + ' ');
+    const b = DM.el('button', 'Join'); b.onclick = () => { $('fJoin').code.value = x.code; $('fJoin').requestSubmit(); };
+    li.append(b); ul.append(li);
+  }
 });
 onForm($('fChart'), async v => {
   const a = await call('GET', '/api/aerodromes/' + encodeURIComponent(v.icao));
@@ -285,6 +393,7 @@ $('name').addEventListener('change', connect);
     air = await DM.api('GET', '/api/airspaces');
     if (s.edition === 'web') {
       $('room').hidden = false;
+      for (const e of document.querySelectorAll('.web')) e.hidden = false;
       if (q.get('join')) $('fJoin').code.value = q.get('join');
     }
   } catch (e) { say(e.message); }

@@ -5,6 +5,7 @@ using System.Text;
 using System.Text.Json;
 using System.Text.Json.Nodes;
 using DORMETOR.Core.Exams;
+using DORMETOR.Stubs;
 
 namespace DORMETOR.Tests;
 
@@ -27,9 +28,10 @@ public class PagesTests
     }
 
     [Fact]
-    public async Task IndexPage_PilotStartsASimulatedFlight_AndSeesItMove()
+    public async Task IndexPage_PilotFliesFromTheGroundChart_ThenTheExaminerRecordsAnExam()
     {
-        using var s = new TestServer();
+        var kit = Directory.CreateTempSubdirectory("dormetor-kit-").FullName;
+        using var s = new TestServer(st => { st.ExamKitFolder = kit; st.RecordingsFolder = Path.Combine(kit, "Recordings"); });
         await using var browser = await Browser.OpenAsync(s.Http.BaseAddress!.ToString());
         await browser.WaitAsync("document.getElementById('conn').textContent.startsWith('live as pilot')");
 
@@ -44,6 +46,72 @@ public class PagesTests
         await browser.WaitAsync("[...document.getElementById('nodes').children].some(b => b.textContent === 'B1' && (b.click(), true))");
         await browser.WaitAsync("/\\d\\d:\\d\\d:\\d\\d GNDCLICK pilot selected B1/.test(document.getElementById('events').textContent)");
         await browser.WaitAsync($"document.getElementById('own').dataset.pos !== {first}");
+
+        // Exams: the examiner starts and runs an exam; his push-to-talk is recorded as the exam's audio, then he ends it.
+        await browser.EvalAsync("document.querySelector('[name=role][value=atc]').click()");
+        await browser.WaitAsync("document.getElementById('conn').textContent.startsWith('live as controller')");
+        await browser.EvalAsync("document.getElementById('bExamOn').click()");
+        await browser.WaitAsync("document.getElementById('examState').textContent.includes('paused') && (document.getElementById('bExamResume').click(), true)");
+        await browser.WaitAsync("last.exam && last.exam.id && !last.exam.paused && document.getElementById('bTalk').dispatchEvent(new PointerEvent('pointerdown'))");
+        await Task.Delay(1500);
+        await browser.EvalAsync("document.getElementById('bTalk').dispatchEvent(new PointerEvent('pointerup'))");
+        await browser.WaitAsync("last.exam.participants.some(p => p.mic && p.mic.state === 'stopped' && p.mic.chunks > 0)");
+        await browser.EvalAsync("document.getElementById('confirm').value = 'confirm'; document.getElementById('bExamEnd').click()");
+        await browser.WaitAsync("document.getElementById('examState').textContent.includes('ended')");
+    }
+
+    [Fact]
+    public async Task IndexPage_WebEdition_SessionVoiceControllerAndAi_ThenTheAdminPage()
+    {
+        int livekitPort = TestServer.FreePort(), sttPort = TestServer.FreePort(), updatePort = TestServer.FreePort(), mapsPort = TestServer.FreePort();
+        await using var maps = await MapDataStub.StartAsync(mapsPort);
+        await using var livekit = await LiveKitStub.StartAsync(livekitPort, "devkey", "devsecret");
+        await using var stt = await DeepgramStub.StartAsync(sttPort);
+        await using var updates = await UpdateServerStub.StartAsync(updatePort);
+        using var s = new TestServer(st =>
+        {
+            (st.Edition, st.AdminPassword, st.UpdateUrl, st.MapDataUrl) = ("web", "admin-pw", $"http://127.0.0.1:{updatePort}/manifest.xml", $"http://127.0.0.1:{mapsPort}");
+            (st.LiveKitApiUrl, st.LiveKitApiKey, st.LiveKitApiSecret) = ($"http://127.0.0.1:{livekitPort}", "devkey", "devsecret");
+            (st.DeepgramUrl, st.DeepgramKey) = ($"http://127.0.0.1:{sttPort}", "stand-in");
+        });
+        s.Server.Flights.AiEnabled = s.Server.Flights.AiSoloAllowed = true;
+        await using var browser = await Browser.OpenAsync(s.Http.BaseAddress!.ToString());
+        await browser.WaitAsync("document.getElementById('conn').textContent.startsWith('live as pilot') && !document.getElementById('room').hidden");
+
+        // Web edition: a public session made on the page, its QR and link, in the public list; the voice token and the LiveKit client's join.
+        await browser.EvalAsync("(f => { f.label.value = 'Evening circuit'; f.public.checked = true; f.requestSubmit(); return 1; })(document.getElementById('fRoom'))");
+        await browser.WaitAsync("document.getElementById('conn').textContent.startsWith('live as controller') && document.getElementById('qr').naturalWidth > 0 && document.getElementById('joinLink').href.includes('/j/')");
+        await browser.EvalAsync("document.getElementById('bPublic').click(); document.getElementById('bVoice').click()");
+        await browser.WaitAsync("document.getElementById('pubList').textContent.includes('Evening circuit') && document.getElementById('voiceState').textContent.includes('CONTROLLER, not joined')");
+
+        // Controller: in a room with the AI in training (as a permanent room has it), a scenario card, the coverage and a trainer's note.
+        var room = s.Server.Flights.Rooms.Single(r => !r.IsDefault);
+        room.Ai.Enabled = room.Ai.Training = true;
+        await browser.WaitAsync("document.getElementById('fScen').unit.value && (f => (f.runway.value = '25', f.requestSubmit(), true))(document.getElementById('fScen'))");
+        await browser.EvalAsync("(c => { c.value = 'harsh'; c.onchange(); return 1; })(document.getElementById('cov'))");
+        await browser.WaitAsync("document.getElementById('scens').textContent.includes('runway 25') && last.room.coverage === 'harsh'");
+        await browser.EvalAsync("say(''); (f => { f.text.value = 'watch the QNH'; f.requestSubmit(); return 1; })(document.getElementById('fTrain'))");
+        await browser.WaitAsync("document.getElementById('msg').textContent === 'ok'");
+        await browser.EvalAsync("document.getElementById('bLeave').click()");
+        await browser.WaitAsync("document.getElementById('roomInfo').textContent === 'left the session'");
+
+        // The AI: a solo flight with the AI controller; the spoken call over push-to-talk is transcribed and answered; the AI log.
+        await browser.EvalAsync("document.querySelector('[name=role][value=pilot]').click()");
+        await browser.EvalAsync("(f => { f.from.value = 'LSZG'; f.to.value = 'LSZB'; f.parking.value = '1'; f.callsign.value = 'HB-KLM'; f.ai.checked = true; f.requestSubmit(); return 1; })(document.getElementById('fStart'))");
+        await browser.WaitAsync("last.flight && last.ai && last.ai.enabled && (f => (f.activeMhz.value = '121.825', f.requestSubmit(), true))(document.querySelector('[data-cmd=com1]'))");
+        await browser.WaitAsync("last.flight.com1Mhz === 121.825 && document.getElementById('bTalk').dispatchEvent(new PointerEvent('pointerdown'))");
+        await Task.Delay(1500);
+        await browser.EvalAsync("document.getElementById('bTalk').dispatchEvent(new PointerEvent('pointerup')); document.getElementById('bAiLog').click()");
+        await browser.WaitAsync("document.getElementById('msg').textContent.startsWith('heard:') && document.getElementById('aiOut').textContent.includes('enabled true')");
+
+        // The admin page: login, usage, credits and the admin's log; an update found; logout.
+        await browser.EvalAsync("location.href = '/settings.html'");
+        await browser.WaitAsync("location.pathname === '/settings.html' && !document.getElementById('login').hidden && (f => (f.password.value = 'admin-pw', f.requestSubmit(), true))(document.getElementById('fLogin'))");
+        await browser.WaitAsync("document.getElementById('log').textContent.includes('login') && document.getElementById('credits').textContent.includes('Deepgram') && document.getElementById('usage').textContent.includes('free')");
+        await browser.EvalAsync("document.getElementById('bCheck').click()");
+        await browser.WaitAsync("document.getElementById('update').textContent.includes('available 99.0.0')");
+        await browser.EvalAsync("document.getElementById('bLogout').click()");
+        await browser.WaitAsync("!document.getElementById('login').hidden && document.getElementById('msg').textContent === 'logged out'");
     }
 
     [Fact]
@@ -134,6 +202,7 @@ public class PagesTests
             var start = new ProcessStartInfo(ChromiumPath) { RedirectStandardError = true, RedirectStandardOutput = true };
             foreach (var a in new[] { "--headless", "--no-sandbox", "--disable-gpu", "--disable-background-networking",
                 "--disable-component-update", "--disable-sync", "--no-first-run", "--remote-debugging-port=0",
+                "--use-fake-device-for-media-stream", "--use-fake-ui-for-media-stream",
                 "--user-data-dir=" + profile, "--window-size=1280,900", url })
                 start.ArgumentList.Add(a);
             var b = new Browser(Process.Start(start)!, profile);
