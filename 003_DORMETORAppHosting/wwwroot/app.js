@@ -390,7 +390,7 @@ $('name').addEventListener('change', connect);
     const s = await DM.api('GET', '/api/state');
     const layers = s.tiles || s.layers || [];
     layer = layers.length ? layers[0].id : null;
-    air = await DM.api('GET', '/api/airspaces');
+    air = await DM.api('GET', '/api/airspaces').catch(() => null);
     if (s.edition === 'web') {
       $('room').hidden = false;
       for (const e of document.querySelectorAll('.web')) e.hidden = false;
