@@ -74,7 +74,6 @@ public class PagesTests
             (st.LiveKitApiUrl, st.LiveKitApiKey, st.LiveKitApiSecret) = ($"http://127.0.0.1:{livekitPort}", "devkey", "devsecret");
             (st.DeepgramUrl, st.DeepgramKey) = ($"http://127.0.0.1:{sttPort}", "stand-in");
         });
-        s.Server.Flights.AiEnabled = s.Server.Flights.AiSoloAllowed = true;
         await using var browser = await Browser.OpenAsync(s.Http.BaseAddress!.ToString());
         await browser.WaitAsync("document.getElementById('conn').textContent.startsWith('live as pilot') && !document.getElementById('room').hidden");
 
