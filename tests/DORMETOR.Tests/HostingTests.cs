@@ -115,9 +115,9 @@ public class HostingTests
         var id = (await OkAsync(s, pilot, HttpMethod.Post, "api/session/sim", new { callsign = "HBGND", from = "LSZG", to = "LSZG", parking = "1" }))["id"]!.GetValue<string>();
         Assert.NotNull((await OkAsync(s, atc, HttpMethod.Post, $"api/flights/{id}/taxi", new { }))["state"]);
         var chart = await OkAsync(s, null, HttpMethod.Get, "api/ground/LSZG");
-        var node = chart["nodes"]!.AsArray().First(n => n!["kind"]!.GetValue<string>().StartsWith("holding"))!["id"]!.GetValue<string>();
+        var node = chart["nodes"]!.AsArray().First(n => n!["kind"]!.GetValue<string>().StartsWith("holding"))!["name"]!.GetValue<string>();
         var (status, tap) = await CallAsync(s, pilot, HttpMethod.Post, $"api/flights/{id}/ground/goto", new { node });
-        Assert.True(status == HttpStatusCode.OK || tap?["error"] is not null, $"{status} {tap}");
+        Assert.True(status == HttpStatusCode.OK, $"{status} {tap}");     // tapped by the name the chart shows
     }
 
     /// <summary>An aerodromes folder with Grenchen; its procedures and ground chart are the shipped data.</summary>

@@ -208,7 +208,7 @@ public sealed partial class FlightManager : IAsyncDisposable
         var n = ch.Node(node.Trim()) ?? ch.ByName(node.Trim());
         string? reason = null;
         var free = GroundFree(f);
-        Func<bool> go = () => m!.GotoNode(node.Trim(), out reason, free);
+        Func<bool> go = () => m!.GotoNode(n?.Id ?? node.Trim(), out reason, free);
         // When an AI controller handles the flight, the move runs under its lock, the same way the
         // other model changes here do.
         var done = AiOf(f) is { } ai ? ai.Locked(go) : go();
