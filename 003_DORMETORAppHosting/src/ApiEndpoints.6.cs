@@ -63,7 +63,7 @@ public static partial class ApiEndpoints
 
         app.MapGet("/api/state", async (DormetorServer s) =>
         {
-            var (cacheBytes, cacheFiles) = s.Tiles.CacheStats();
+            var (cacheFiles, cacheBytes) = s.Tiles.CacheStats();
             if (s.IsWeb)
             {
                 // The deployment card. It names the exam kit as never loaded.

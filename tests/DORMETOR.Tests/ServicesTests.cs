@@ -108,6 +108,7 @@ public class ServicesTests
 
         var tile = await s.Http.GetByteArrayAsync("api/tiles/topo/10/533/359.jpeg");
         Assert.Equal(0x89, tile[0]);
+        Assert.True((await Send(s, session, HttpMethod.Get, "api/state")).GetProperty("cache").GetProperty("bytes").GetInt64() >= tile.Length);
         Assert.Equal("DR40", (await Send(s, session, HttpMethod.Get, "api/oman/registrations/HB-KLM")).GetProperty("type").GetString());
         for (var i = 0; !(await s.Http.GetStringAsync("api/airspaces")).Contains("GRENCHEN CTR"); i++)
         {
