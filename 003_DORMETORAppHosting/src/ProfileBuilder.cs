@@ -153,7 +153,7 @@ public static class ProfileBuilder
                         var hi = ToFt(a.UpperValue, a.UpperRef, trFt ?? 1500, st.QnhHpa);
                         if (bandPieces.TryGetValue(a.Key, out var prev) && acrossNm - prev.To <= step * 1.5)
                             bandPieces[a.Key] = (a, prev.From, acrossNm, Math.Min(prev.Lo, lo), Math.Max(prev.Hi, hi));
-                        else bandPieces[$"{a.Key}@{acrossNm:F1}"] = (a, acrossNm, acrossNm, lo, hi);
+                        else { if (prev.A is not null) bandPieces[$"{a.Key}@{prev.From:F1}"] = prev; bandPieces[a.Key] = (a, acrossNm, acrossNm, lo, hi); }
                     }
 
                 // Unknown terrain never counts as a clearance conflict.

@@ -116,8 +116,12 @@ public class ServicesTests
             await Task.Delay(100);
         }
         var flight = (await Send(s, session, HttpMethod.Post, "api/session/sim", new { callsign = "HB-KLM" })).GetProperty("id").GetString();
-        var samples = (await Send(s, session, HttpMethod.Get, $"api/flights/{flight}/profile")).GetProperty("samples").EnumerateArray();
-        Assert.Contains(samples, x => x.GetProperty("terrainFt").ValueKind == JsonValueKind.Number);
+        var profile = await Send(s, session, HttpMethod.Get, $"api/flights/{flight}/profile");
+        Assert.Contains(profile.GetProperty("samples").EnumerateArray(), x => x.GetProperty("terrainFt").ValueKind == JsonValueKind.Number);
+        // One band per airspace crossed once, not one per sample.
+        var bands = profile.GetProperty("bands").EnumerateArray().Select(b => b.GetProperty("name").GetString()).ToList();
+        Assert.Equal(bands.Distinct().Count(), bands.Count);
+        Assert.NotEmpty(bands);
     }
 
     [Fact]
