@@ -1,4 +1,5 @@
 using System.Collections.Concurrent;
+using System.Globalization;
 using System.Net.WebSockets;
 using DORMETOR.Core.Ai;
 using DORMETOR.Core.Aerodromes;
@@ -114,6 +115,44 @@ public static partial class ApiEndpoints
             if (rows.Count >= want) break;
         }
         return rows.Take(want).ToList();
+    }
+
+    /// <summary>KeypadRows resolved for one flight in one room: each row's
+    /// flag is re-evaluated, then the frequencies of the airspaces the
+    /// flight is inside, heading into or stacked above/below are appended
+    /// (when not already listed), labelled with their unit name.</summary>
+    public static List<KeypadRow> KeypadRowsResolved(List<KeypadRow> rows,
+        Flight flight, Room room, FlightManager flights, AiVoice voice)
+    {
+        // A frequency is served when it resolves, for this flight, to a unit the room's AI voice
+        // speaks for; the invariant culture parses "118.5" the same on any server locale.
+        bool Served(string freq) =>
+            double.TryParse(freq, NumberStyles.Float, CultureInfo.InvariantCulture, out var mhz)
+            && flights.ResolveOnFrequency(flight, mhz) is { } unit && voice.IdentityOf(room, unit) != null;
+
+        // Rows are copied with `with`, so the caller's list and its Ai flags stay unchanged.
+        var rows2 = rows.Select(r => r with
+        {
+            Ai = Served(r.F)
+        }).ToList();
+        var sit = flight.Situation;
+        if (sit is not null)
+        {
+            // Inside comes before ahead, which comes before vertical. When airspaces share a
+            // frequency, the first one keeps its unit label.
+            foreach (var h in sit.Inside.Concat(sit.Ahead).Concat(sit.Vertical))
+            {
+                var freq = h.Frequency;
+                if (freq is null || !ProcedureStore.FrequencyPattern.IsMatch(freq)) continue;
+                // This also checks airspace rows added earlier in this loop, so each frequency
+                // appears once.
+                if (rows2.Any(r => r.F == freq)) continue;
+                var name = FlightManager.UnitLabel(h);
+                // Airspace rows have no ICAO code, the kind "ASP" and a distance of 0.
+                rows2.Add(new KeypadRow(freq, name, "", "ASP", 0, Served(freq)));
+            }
+        }
+        return rows2;
     }
 
     /// <summary>Order of one aerodrome's frequency types: TWR, AFIS, INFO,

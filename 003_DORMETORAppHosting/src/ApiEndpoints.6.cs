@@ -420,17 +420,4 @@ public static partial class ApiEndpoints
         MapPilotCommand<EmptyRequest>(app, "readback", FlightReadback);
         MapPilotCommand<EmptyRequest>(app, "sayagain", FlightSayAgain);
     }
-
-    /// <summary>Marks each row whose frequency resolves, for this flight, to a unit the room's AI voice speaks for.</summary>
-    private static List<KeypadRow> KeypadRowsResolved(List<KeypadRow> rows, Flight flight, Room room,
-        FlightManager flights, AiVoice voice)
-    {
-        // The invariant culture parses "118.5" the same on any server locale. A frequency that
-        // does not parse is never marked.
-        bool spoken(string frequency) =>
-            double.TryParse(frequency, NumberStyles.Float, CultureInfo.InvariantCulture, out var mhz)
-            && flights.ResolveOnFrequency(flight, mhz) is { } unit
-            && voice.IdentityOf(room, unit) != null;
-        return rows.Select(r => r with { Ai = spoken(r.F) }).ToList();
-    }
 }

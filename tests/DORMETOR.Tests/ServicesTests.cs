@@ -125,6 +125,20 @@ public class ServicesTests
     }
 
     [Fact]
+    public async Task Keypad_OfAFlightWithTheAi_AddsTheAirspacesItIsIn()
+    {
+        var port = TestServer.FreePort();
+        await using var maps = await MapDataStub.StartAsync(port);
+        using var s = new TestServer(st => { Web(st); st.MapDataUrl = $"http://127.0.0.1:{port}"; });
+        var (session, _) = await AiFlightAsync(s);
+        for (var i = 0; !(await Send(s, session, HttpMethod.Get, "api/keypad?lat=47.18&lon=7.42")).EnumerateArray().Any(r => r.GetProperty("type").GetString() == "ASP" && r.GetProperty("ai").GetBoolean()); i++)
+        {
+            Assert.True(i < 100, "no airspace row the AI answers on the keypad");
+            await Task.Delay(100);
+        }
+    }
+
+    [Fact]
     public async Task Skybriefing_SignsIn_ListsAndDownloadsASet_ThatTheAerodromeIndexReads()
     {
         var port = TestServer.FreePort();
