@@ -10,7 +10,7 @@ public class AiControllerTests
 {
     /// <summary>The manager with the AI's services on the shipped Grenchen procedures, AI on in the main room,
     /// and an aerodromes folder that knows Grenchen's position, tower and reporting points.</summary>
-    static FlightManager Manager(ITranscriber? ears = null)
+    static FlightManager Manager(ITranscriber? ears = null, IBrainClient? brain = null)
     {
         var procedures = new ProcedureStore();
         procedures.Load(Path.Combine(AppContext.BaseDirectory, "data"));
@@ -24,16 +24,17 @@ public class AiControllerTests
             """);
         var fm = new FlightManager(new AppSettings(), new AerodromeIndex(root), _ => throw new NotSupportedException(),
             new AirspaceMonitor(() => []));
-        fm.AiServices = new AiServices(procedures, RtfTemplates.Default, null!, null, Transcriber: ears);
+        fm.AiServices = new AiServices(procedures, RtfTemplates.Default, null!, null, Transcriber: ears,
+            Brain: brain is null ? null : new Brain(brain, new PromptBuilder(procedures, RtfTemplates.Default)));
         fm.DefaultRoom.Ai.Enabled = true;
         return fm;
     }
 
     /// <summary>The settings' simulated aircraft, parked at Grenchen on the tower frequency; each AI tick of
     /// <see cref="FlightManager.Refresh"/> is ten seconds on.</summary>
-    static async Task<(FlightManager, Flight, AiController)> AtGrenchen(ITranscriber? ears = null)
+    static async Task<(FlightManager, Flight, AiController)> AtGrenchen(ITranscriber? ears = null, IBrainClient? brain = null)
     {
-        var fm = Manager(ears);
+        var fm = Manager(ears, brain);
         var f = await fm.StartSimFlightAsync(fm.IssueSession(null, out _).Id, new SimStartRequest("", "", [], null, null));
         for (var i = 0; i < 100 && f.State is null; i++) await Task.Delay(20);
         var t = DateTime.UtcNow;
@@ -129,6 +130,24 @@ public class AiControllerTests
         var struck = fm.Debriefs.ViewOf(f.Id)!;
         Assert.Equal(1, struck.Struck);
         Assert.Equal(0, struck.Major + struck.Minor + struck.Critical);
+    }
+
+    [Fact]
+    public async Task BrainsTaxiClearance_IsSpokenWithItsTaxiwaysAndHoldingPoint()
+    {
+        var (fm, f, ai) = await AtGrenchen(brain: new TaxiBrain());
+        await using var _ = fm;
+        var r = await ai.OnUtteranceAsync(f, new Transcript($"Grenchen Tower, {f.Callsign}, at stand 1, request a photo flight over the Weissenstein", 0.9, []));
+        Assert.EndsWith("taxi to holding point C1, via A C", r.Decision!.Spoken);
+    }
+
+    sealed class TaxiBrain : IBrainClient
+    {
+        public bool Available => true;
+        public Task<BrainResponse> DecideAsync(BrainRequest request, CancellationToken ct = default) =>
+            Task.FromResult(new BrainResponse(BrainOutcome.Answer,
+                """{"intent":"request","grade":null,"action":{"kind":"TAXI","via":null,"altFt":null,"altLimit":null,"qnh":null,"squawk":null,"report":[],"expectMin":null,"contact":null,"runway":"25","taxi":{"via":["A","C"],"holdingPoint":"C1","holdShort":null},"parking":null},"spoken":"taxi to holding point C1","feedback":null,"confidence":0.9}""",
+                new BrainUsage(2_000, 50), "end_turn", 200, 12));
     }
 
     sealed class Ears : ITranscriber

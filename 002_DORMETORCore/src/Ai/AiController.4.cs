@@ -329,10 +329,19 @@ public sealed partial class AiController
                     || Regex.IsMatch(d.Spoken, @",\s*(read ?back )?correct\.?\s*$", RegexOptions.IgnoreCase)))
                 AcceptReadback(f, life, due, now, "brain");
             d = GuardSayAgain(f, life, com1, d);
+            // The spoken TAXI clearance is completed with what it holds before it is said; the
+            // ground move runs when it is.
             if (d.Action.Kind == "TAXI" && d.Action.TaxiClearance is { } ownTx)
+            {
+                d = d with { Spoken = Phraseology.AppendToTaxi(d.Spoken, ownTx) };
                 Effect(d, () => _s.Ground?.Taxi(f, ownTx.Via ?? [], ownTx.HoldingPoint ?? "", ownTx.HoldShort));
+            }
             else if (d.Action.Kind == "TAXI" && d.Action.Parking is { } pk)
+            {
+                if (_s.Ground?.ArrivalPlan(f, pk) is { } inPlan)
+                    d = d with { Spoken = Phraseology.AppendToTaxi(d.Spoken, new AiTaxi(inPlan.Via, null, inPlan.CrossRunway)) };
                 Effect(d, () => _s.Ground?.TaxiTo(f, pk));
+            }
             if (d.Action.Kind == "CLEARED" && life.State == RadioState.HoldingPoint
                 && Regex.IsMatch(d.Spoken, @"\bcleared for take-?off\b", RegexOptions.IgnoreCase)
                 && (d.Action.Runway ?? life.DepartureRunway) is { } toRwy)
