@@ -28,6 +28,8 @@ public class AiTests
         Assert.True(f.CallsignFragment);
         Assert.Equal(["E-L10", "E-L5"], f.Flags);
         Assert.Equal(75, n.Normalize("climbing flight level seven five, HB-KFA", Ctx).FlightLevel);
+        // Glued taxiways are split against the chart's ids.
+        Assert.Equal(["A1", "B2"], n.Normalize("taxi via A1B2, HB-KFA", Ctx with { ChartIds = ["A1", "B2"] }).Taxiways);
     }
 
     [Fact]

@@ -186,7 +186,11 @@ public sealed class Normalizer
     /// <summary>Parses one call against the facility's vocabulary.</summary>
     public NormalizedCall Normalize(string text, NormalizerContext? ctx)
     {
-        var tokens = Tokenize(text).ToList();
+        // Glued chart ids ("b1b5") are split against the chart's ids, after "via" or "taxiway" also by shape.
+        var known = (ctx?.ChartIds ?? []).Select(c => c.ToLowerInvariant()).ToHashSet();
+        var tokens = new List<string>();
+        foreach (var t in Tokenize(text))
+            tokens.AddRange(ChartTokens.Pieces(t, known, tokens.Count > 0 && tokens[^1] is "via" or "taxiway" or "taxiways"));
         var (callsign, csIndex, fragment) = FindCallsign(tokens, ctx?.Callsigns ?? []);
         JoinTypes(tokens, ref csIndex);
         // a chart id spelled after the word that introduces it ("holding point bravo one") becomes one token
