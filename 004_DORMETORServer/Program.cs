@@ -16,6 +16,8 @@ internal static class Program
 {
     private static int Main(string[] args)
     {
+        // A fresh account has no ~/.local/share: made first, so the default data folder is not relative.
+        Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData, Environment.SpecialFolderOption.Create);
         var options = StartOptions.Parse(args);
         options.Headless = true;
         if (options.ShowHelp)

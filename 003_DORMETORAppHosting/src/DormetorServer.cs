@@ -353,7 +353,7 @@ public sealed class DormetorServer : IDisposable
         SettingsEndpoints.Map(app, Flights.Tunables, _adminLog.Add);
         // The local CA for the trust page: a device that installs it trusts the HTTPS address.
         app.MapGet("/ca.crt", () => File.Exists(Path.Combine(CertificatesFolder, "ca.crt"))
-            ? Results.File(Path.Combine(CertificatesFolder, "ca.crt"), "application/x-x509-ca-cert", "DORMETOR-CA.crt")
+            ? Results.File(Path.GetFullPath(Path.Combine(CertificatesFolder, "ca.crt")), "application/x-x509-ca-cert", "DORMETOR-CA.crt")
             : Results.NotFound());
 
         app.Start();

@@ -44,6 +44,33 @@ public class StartTests
     }
 
     [Fact]
+    public async Task Start_OnAFreshAccount_KeepsItsDataInTheHomeFolder_AndServesTheCa()
+    {
+        var home = Directory.CreateTempSubdirectory("dormetor-home-").FullName;
+        var cwd = Directory.CreateTempSubdirectory("dormetor-cwd-").FullName;
+        var settings = Path.Combine(cwd, "settings.json");
+        var port = TestServer.FreePort();
+        File.WriteAllText(settings, $$"""{ "listenPort": {{port}}, "httpsPort": {{TestServer.FreePort()}}, "checkUpdates": false }""");
+        var start = new ProcessStartInfo("dotnet") { WorkingDirectory = cwd, Environment = { ["HOME"] = home, ["DORMETOR_MAPDATAURL"] = "http://127.0.0.1:1" } };
+        start.ArgumentList.Add(Path.Combine(AppContext.BaseDirectory, "dormetor-server.dll"));
+        start.ArgumentList.Add("--settings");
+        start.ArgumentList.Add(settings);
+        using var p = Process.Start(start)!;
+        try
+        {
+            using var http = new HttpClient { BaseAddress = new Uri($"http://127.0.0.1:{port}/") };
+            for (var i = 0; !(await http.GetAsync("ca.crt").ContinueWith(t => t.IsCompletedSuccessfully && t.Result.IsSuccessStatusCode)); i++)
+            {
+                Assert.True(i < 300, "no /ca.crt");
+                await Task.Delay(100);
+            }
+            Assert.True(File.Exists(Path.Combine(home, ".local", "share", "DORMETOR", "certificates", "ca.crt")));
+            Assert.False(Directory.Exists(Path.Combine(cwd, "DORMETOR")));
+        }
+        finally { p.Kill(true); }
+    }
+
+    [Fact]
     public void Start_OnATakenPort_Throws()
     {
         using var s = new TestServer();
