@@ -21,6 +21,7 @@ public class FlightsTests
         var m = f.Model!;
         Assert.Equal("sim", f.Kind);
         Assert.Equal(f.Id, fm.GetSession(session)!.FlightId);
+        Assert.False(fm.Heading(f.Id, 90));     // on the take-off roll, started without a stand
 
         Assert.True(fm.DirectTo(f.Id, "GRENCHEN", 47.1816, 7.4172));
         Assert.Equal("GRENCHEN", m.Route[m.WaypointIndex].Name);

@@ -42,6 +42,20 @@ public class SourcesTests
     }
 
     [Fact]
+    public void SimulatedFlight_GivenAHeadingRightAfterLiftOff_ClimbsClearOfTheGround()
+    {
+        var m = SimulatedSource.CreateModel(new SimulatedFlightPlan
+        {
+            DepartureLat = 47.0, DepartureLon = 7.0, DepartureElevationFt = 1000, RunwayHeadingDeg = 90,
+            Route = [new("EAST", 47.0, 7.15, 3000, 100, false, false)],
+        });
+        while (!m.Airborne) m.Step(0.1);
+        m.Heading(180);
+        for (int i = 0; i < 1200; i++) m.Step(0.1);
+        Assert.InRange(m.State().AltitudeMslFt, 1500, 2000);
+    }
+
+    [Fact]
     public void GroundModel_TaxiHoldsShortUntilCrossing_ThenLinesUpAndRolls()
     {
         var procedures = new AerodromeProcedures("LSXX", Runways: ["09"],

@@ -246,9 +246,10 @@ public sealed partial class FlightManager : IAsyncDisposable
     /// <summary>Ripristina il piano: riprende la rotta pianificata.</summary>
     public bool Continue(string flightId) => Continue(flightId, out _);
     /// <summary>
-    /// A default GroundState counts as airborne.
+    /// Without a ground model (a default GroundState) the aircraft's own airborne flag decides, so
+    /// the take-off roll of a flight started without a stand is on the ground.
     /// </summary>
-    static bool OnGround(FlightModel m) => m.GroundState != default && m.GroundState != GroundState.Airborne;
+    static bool OnGround(FlightModel m) => m.GroundState == default ? !m.Airborne : m.GroundState != GroundState.Airborne;
     /// <summary>CONTINUE the flight plan:
     /// resumes the planned route in flight; on the ground it applies only where the ground phase allows it.</summary>
     public bool Continue(string flightId, out string? reason)

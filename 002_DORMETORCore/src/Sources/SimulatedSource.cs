@@ -678,7 +678,8 @@ public sealed class SimulatedSource : AircraftSourceBase
             {
                 var turn = _p.TurnRateDegPerSec * dt;
                 _hdg = GeoMath.NormalizeDeg(_hdg + Math.Clamp(GeoMath.DeltaDeg(_hdg, _headingSel), -turn, turn));
-                FlyLevel(dt, _altOverride ?? _altFt, _speedOverride ?? _p.CruiseSpeedKt);
+                // Without a commanded level, as a direct-to: never below 1000 ft above the departure field.
+                FlyLevel(dt, _altOverride ?? Math.Max(_altFt, _p.DepartureElevationFt + 1000), _speedOverride ?? _p.CruiseSpeedKt);
             }
             else if (wp != null)
             {
