@@ -148,7 +148,9 @@ public class HostingTests
         await OkAsync(s, null, HttpMethod.Get, "api/aerodromes");
         await OkAsync(s, null, HttpMethod.Get, "api/procedures/LSZG");
         Assert.Equal(HttpStatusCode.OK, (await CallAsync(s, null, HttpMethod.Get, "api/phraseology")).Status);
-        await OkAsync(s, null, HttpMethod.Get, "api/keypad?lat=47.18&lon=7.42");
+        // The shipped aerodromes hold the frequencies and the points the shipped procedures name.
+        Assert.Contains("120.100", (await OkAsync(s, null, HttpMethod.Get, "api/keypad?lat=47.18&lon=7.42")).ToJsonString());
+        Assert.Empty((await OkAsync(s, null, HttpMethod.Get, "api/procedures"))["invalidFixes"]!.AsArray());
         await OkAsync(s, null, HttpMethod.Get, "api/places?q=gr");
         Assert.Equal(HttpStatusCode.OK, (await CallAsync(s, null, HttpMethod.Get, "api/airspaces")).Status);
     }
