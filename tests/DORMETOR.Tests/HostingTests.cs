@@ -213,13 +213,12 @@ public class HostingTests
         Environment.SetEnvironmentVariable("DORMETOR_REVIEW_PASSWORD", "review-secret");
         using var s = new TestServer();
         var origin = s.Http.BaseAddress!.GetLeftPart(UriPartial.Authority);
-        Directory.CreateDirectory(Path.Combine(s.Folder, "data", "review"));
-        File.WriteAllText(Path.Combine(s.Folder, "data", "review", "b1.json"),
-            """{ "id": "b1", "title": "Readbacks", "date": "2026-12-01", "questions": [{ "id": "q1", "title": "QNH", "proposal": "read back the QNH" }] }""");
         Assert.Equal(HttpStatusCode.OK, (await CallAsync(s, null, HttpMethod.Post, "api/review/login", new { password = "review-secret" }, origin)).Status);
-        Assert.Equal(HttpStatusCode.OK, (await CallAsync(s, null, HttpMethod.Put, "api/review/batches/b1/answers/q1",
+        // The shipped batch.
+        var batch = (await OkAsync(s, null, HttpMethod.Get, "api/review/batches"))["batches"]![0]!["id"]!.GetValue<string>();
+        Assert.Equal(HttpStatusCode.OK, (await CallAsync(s, null, HttpMethod.Put, $"api/review/batches/{batch}/answers/q1",
             new { decision = "other", text = "say the QNH with its unit", reviewer = "tester" }, origin)).Status);
-        Assert.Contains("say the QNH with its unit", await s.Http.GetStringAsync("api/review/batches/b1/export"));
+        Assert.Contains("say the QNH with its unit", await s.Http.GetStringAsync($"api/review/batches/{batch}/export"));
     }
 
     [Fact]
