@@ -72,7 +72,7 @@ public static class VoiceSidecarStub
                 File.Move(file + ".part", file, true);
             }
             var clip = new Clip(b["id"]?.GetValue<string>() is { Length: > 0 } id ? id : Guid.NewGuid().ToString("N")[..12], file,
-                DurationMs(File.ReadAllBytes(file)), (int)sw.ElapsedMilliseconds, cached ? 0 : text.Length, cached);
+                DurationMs(File.ReadAllBytes(file)), (int)sw.ElapsedMilliseconds, 0, cached);   // chars: what the engine billed; Piper bills none
             clips[clip.Id] = clip;
             return clip;
         }

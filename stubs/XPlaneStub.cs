@@ -53,7 +53,7 @@ public sealed class XPlaneStub : IAsyncDisposable
         int port = SimTrack.Option(args, "--port", 8086), udpPort = SimTrack.Option(args, "--udp-port", 49000);
         await using var stub = await StartAsync(port, udpPort, ct);
         Console.WriteLine($"X-Plane stand-in: web API http://127.0.0.1:{port}/api/v1, UDP RREF on 127.0.0.1:{udpPort}");
-        await SimTrack.UntilCancelledAsync(ct);
+        await stub._web.WaitForShutdownAsync(ct);   // Ctrl+C or SIGTERM, as the other stand-ins
     }
 
     public static async Task<XPlaneStub> StartAsync(int port, int udpPort, CancellationToken ct = default)

@@ -63,6 +63,8 @@ public class ServicesTests
         var said = await Send(s, session, HttpMethod.Post, "api/ai/say", new { unit = "TWR|LSZG", text = "HB-KLM, Grenchen Tower, runway 25, wind calm" });
         Assert.InRange(said.GetProperty("durationMs").GetInt32(), 1000, 15000);
         Assert.True((await Send(s, session, HttpMethod.Get, "api/ai/voice")).GetProperty("enabled").GetBoolean());
+        var usage = s.Server.Flights.FindRoom(s.Server.Flights.GetSession(session)!.RoomId)!.VoiceUsage.View(DateTime.UtcNow);
+        Assert.Equal((1, 0d), (usage.Piper, usage.UsdToday));   // a Piper clip is free
     }
 
     [Fact]
