@@ -1,4 +1,3 @@
-using System.Globalization;
 using System.Text.Json;
 using DORMETOR.Core.Aerodromes;
 using DORMETOR.Core.Ai;
