@@ -1,4 +1,3 @@
-using System.Globalization;
 using System.Text.Json;
 using DORMETOR.Core.Aerodromes;
 using DORMETOR.Core.Ai;
@@ -63,7 +62,7 @@ public static partial class ApiEndpoints
 
         app.MapGet("/api/state", async (DormetorServer s) =>
         {
-            var (cacheBytes, cacheFiles) = s.Tiles.CacheStats();
+            var (cacheFiles, cacheBytes) = s.Tiles.CacheStats();
             if (s.IsWeb)
             {
                 // The deployment card. It names the exam kit as never loaded.
@@ -419,18 +418,5 @@ public static partial class ApiEndpoints
         MapPilotCommand<CallRequest>(app, "call", FlightCall);
         MapPilotCommand<EmptyRequest>(app, "readback", FlightReadback);
         MapPilotCommand<EmptyRequest>(app, "sayagain", FlightSayAgain);
-    }
-
-    /// <summary>Marks each row whose frequency resolves, for this flight, to a unit the room's AI voice speaks for.</summary>
-    private static List<KeypadRow> KeypadRowsResolved(List<KeypadRow> rows, Flight flight, Room room,
-        FlightManager flights, AiVoice voice)
-    {
-        // The invariant culture parses "118.5" the same on any server locale. A frequency that
-        // does not parse is never marked.
-        bool spoken(string frequency) =>
-            double.TryParse(frequency, NumberStyles.Float, CultureInfo.InvariantCulture, out var mhz)
-            && flights.ResolveOnFrequency(flight, mhz) is { } unit
-            && voice.IdentityOf(room, unit) != null;
-        return rows.Select(r => r with { Ai = spoken(r.F) }).ToList();
     }
 }

@@ -115,9 +115,9 @@ public partial class HostingTests
         var id = (await OkAsync(s, pilot, HttpMethod.Post, "api/session/sim", new { callsign = "HBGND", from = "LSZG", to = "LSZG", parking = "1" }))["id"]!.GetValue<string>();
         Assert.NotNull((await OkAsync(s, atc, HttpMethod.Post, $"api/flights/{id}/taxi", new { }))["state"]);
         var chart = await OkAsync(s, null, HttpMethod.Get, "api/ground/LSZG");
-        var node = chart["nodes"]!.AsArray().First(n => n!["kind"]!.GetValue<string>().StartsWith("holding"))!["id"]!.GetValue<string>();
+        var node = chart["nodes"]!.AsArray().First(n => n!["kind"]!.GetValue<string>().StartsWith("holding"))!["name"]!.GetValue<string>();
         var (status, tap) = await CallAsync(s, pilot, HttpMethod.Post, $"api/flights/{id}/ground/goto", new { node });
-        Assert.True(status == HttpStatusCode.OK || tap?["error"] is not null, $"{status} {tap}");
+        Assert.True(status == HttpStatusCode.OK, $"{status} {tap}");     // tapped by the name the chart shows
     }
 
     /// <summary>An aerodromes folder with Grenchen; its procedures and ground chart are the shipped data.</summary>
@@ -148,7 +148,9 @@ public partial class HostingTests
         await OkAsync(s, null, HttpMethod.Get, "api/aerodromes");
         await OkAsync(s, null, HttpMethod.Get, "api/procedures/LSZG");
         Assert.Equal(HttpStatusCode.OK, (await CallAsync(s, null, HttpMethod.Get, "api/phraseology")).Status);
-        await OkAsync(s, null, HttpMethod.Get, "api/keypad?lat=47.18&lon=7.42");
+        // The shipped aerodromes hold the frequencies and the points the shipped procedures name.
+        Assert.Contains("120.100", (await OkAsync(s, null, HttpMethod.Get, "api/keypad?lat=47.18&lon=7.42")).ToJsonString());
+        Assert.Empty((await OkAsync(s, null, HttpMethod.Get, "api/procedures"))["invalidFixes"]!.AsArray());
         await OkAsync(s, null, HttpMethod.Get, "api/places?q=gr");
         Assert.Equal(HttpStatusCode.OK, (await CallAsync(s, null, HttpMethod.Get, "api/airspaces")).Status);
     }
@@ -211,13 +213,12 @@ public partial class HostingTests
         Environment.SetEnvironmentVariable("DORMETOR_REVIEW_PASSWORD", "review-secret");
         using var s = new TestServer();
         var origin = s.Http.BaseAddress!.GetLeftPart(UriPartial.Authority);
-        Directory.CreateDirectory(Path.Combine(s.Folder, "data", "review"));
-        File.WriteAllText(Path.Combine(s.Folder, "data", "review", "b1.json"),
-            """{ "id": "b1", "title": "Readbacks", "date": "2026-12-01", "questions": [{ "id": "q1", "title": "QNH", "proposal": "read back the QNH" }] }""");
         Assert.Equal(HttpStatusCode.OK, (await CallAsync(s, null, HttpMethod.Post, "api/review/login", new { password = "review-secret" }, origin)).Status);
-        Assert.Equal(HttpStatusCode.OK, (await CallAsync(s, null, HttpMethod.Put, "api/review/batches/b1/answers/q1",
+        // The shipped batch.
+        var batch = (await OkAsync(s, null, HttpMethod.Get, "api/review/batches"))["batches"]![0]!["id"]!.GetValue<string>();
+        Assert.Equal(HttpStatusCode.OK, (await CallAsync(s, null, HttpMethod.Put, $"api/review/batches/{batch}/answers/q1",
             new { decision = "other", text = "say the QNH with its unit", reviewer = "tester" }, origin)).Status);
-        Assert.Contains("say the QNH with its unit", await s.Http.GetStringAsync("api/review/batches/b1/export"));
+        Assert.Contains("say the QNH with its unit", await s.Http.GetStringAsync($"api/review/batches/{batch}/export"));
     }
 
     [Fact]

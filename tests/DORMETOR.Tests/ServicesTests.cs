@@ -67,6 +67,8 @@ public class ServicesTests
         var said = await Send(s, session, HttpMethod.Post, "api/ai/say", new { unit = "TWR|LSZG", text = "HB-KLM, Grenchen Tower, runway 25, wind calm" });
         Assert.InRange(said.GetProperty("durationMs").GetInt32(), 1000, 15000);
         Assert.True((await Send(s, session, HttpMethod.Get, "api/ai/voice")).GetProperty("enabled").GetBoolean());
+        var usage = s.Server.Flights.FindRoom(s.Server.Flights.GetSession(session)!.RoomId)!.VoiceUsage.View(DateTime.UtcNow);
+        Assert.Equal((1, 0d), (usage.Piper, usage.UsdToday));   // a Piper clip is free
     }
 
     [Fact]
@@ -112,6 +114,7 @@ public class ServicesTests
 
         var tile = await s.Http.GetByteArrayAsync("api/tiles/topo/10/533/359.jpeg");
         Assert.Equal(0x89, tile[0]);
+        Assert.True((await Send(s, session, HttpMethod.Get, "api/state")).GetProperty("cache").GetProperty("bytes").GetInt64() >= tile.Length);
         Assert.Equal("DR40", (await Send(s, session, HttpMethod.Get, "api/oman/registrations/HB-KLM")).GetProperty("type").GetString());
         for (var i = 0; !(await s.Http.GetStringAsync("api/airspaces")).Contains("GRENCHEN CTR"); i++)
         {
@@ -119,8 +122,26 @@ public class ServicesTests
             await Task.Delay(100);
         }
         var flight = (await Send(s, session, HttpMethod.Post, "api/session/sim", new { callsign = "HB-KLM" })).GetProperty("id").GetString();
-        var samples = (await Send(s, session, HttpMethod.Get, $"api/flights/{flight}/profile")).GetProperty("samples").EnumerateArray();
-        Assert.Contains(samples, x => x.GetProperty("terrainFt").ValueKind == JsonValueKind.Number);
+        var profile = await Send(s, session, HttpMethod.Get, $"api/flights/{flight}/profile");
+        Assert.Contains(profile.GetProperty("samples").EnumerateArray(), x => x.GetProperty("terrainFt").ValueKind == JsonValueKind.Number);
+        // One band per airspace crossed once, not one per sample.
+        var bands = profile.GetProperty("bands").EnumerateArray().Select(b => b.GetProperty("name").GetString()).ToList();
+        Assert.Equal(bands.Distinct().Count(), bands.Count);
+        Assert.NotEmpty(bands);
+    }
+
+    [Fact]
+    public async Task Keypad_OfAFlightWithTheAi_AddsTheAirspacesItIsIn()
+    {
+        var port = TestServer.FreePort();
+        await using var maps = await MapDataStub.StartAsync(port);
+        using var s = new TestServer(st => { Web(st); st.MapDataUrl = $"http://127.0.0.1:{port}"; });
+        var (session, _) = await AiFlightAsync(s);
+        for (var i = 0; !(await Send(s, session, HttpMethod.Get, "api/keypad?lat=47.18&lon=7.42")).EnumerateArray().Any(r => r.GetProperty("type").GetString() == "ASP" && r.GetProperty("ai").GetBoolean()); i++)
+        {
+            Assert.True(i < 100, "no airspace row the AI answers on the keypad");
+            await Task.Delay(100);
+        }
     }
 
     [Fact]
