@@ -31,6 +31,7 @@ function connect() {
     else if (m.type === 'state') showPilot(m);
     else if (m.type === 'atc') showAtc(m);
     else if (m.type === 'voice') say('voice: ' + (m.text || m.reason));
+    else if (m.type === 'notice') say(m.text);
   };
   ws.onclose = e => {
     $('conn').textContent = 'offline';
@@ -395,6 +396,8 @@ $('name').addEventListener('change', connect);
       $('room').hidden = false;
       for (const e of document.querySelectorAll('.web')) e.hidden = false;
       if (q.get('join')) $('fJoin').code.value = q.get('join');
+      // The admin's observer link: this tab watches the room as a controller tab without a seat.
+      if (q.get('observe') && await call('POST', '/api/rooms/observe', { token: q.get('observe') })) { role = 'atc'; document.querySelector('[name=role][value=atc]').checked = true; }
     }
   } catch (e) { say(e.message); }
   connect();

@@ -74,7 +74,68 @@ async function load() {
   $('credits').textContent = await text('/api/admin/credits', c => 'Anthropic: ' + DM.line(c.anthropic) + '\nDeepgram: ' + DM.line(c.deepgram));
   const log = $('log'); log.textContent = '';
   for (const x of (await DM.api('GET', '/api/admin/log')).entries) log.append(DM.el('li', x.utc + ' ' + x.address + ' ' + x.action + ' ' + x.target + ' ' + x.detail));
+  $('costs').textContent = await text('/api/admin/costs?days=30', c => c.providers.map(p => p.name + ': today ' + p.today + ' · month ' + p.month + ' ' + c.currency +
+    ' · calls ' + p.calls.today + '/' + p.calls.month + ' · ' + p.quantity.month).concat('month end about ' + c.projection.monthEnd + ' · ' + DM.line(c.budget),
+    'days: ' + c.daily.filter(d => d.total).map(d => d.date + ' ' + d.total).join(' · '), 'rooms: ' + c.byRoom.map(r => (r.label || r.room) + ' ' + r.month).join(' · ')).join('\n'));
+  await rooms(); await corrections();
 }
+
+// Rooms with their end and sessions: close, observe in a new tab, remove a session; the form creates a
+// permanent room or saves the edit of the one picked with Edit (nobody in it), keeping its other AI settings.
+let editing = null;
+const day = t => t.slice(0, 16).replace('T', ' ');
+const perm = (v, x) => ({ label: v.label, code: v.code, controllerCode: v.controllerCode, timeLimitHours: DM.num(v.timeLimitHours), partyLine: x ? x.room.partyLine : null,
+  ai: Object.assign({}, x && x.ai, { enabled: v.enabled, training: v.training, coverage: v.coverage, aerodromes: v.aerodromes.split(',').map(a => a.trim()).filter(Boolean) }) });
+async function rooms() {
+  const ul = $('rooms'); ul.textContent = '';
+  const act = (p, t, fn) => { const b = DM.el('button', t); b.onclick = () => guarded(fn); p.append(b, ' '); };
+  for (const x of (await DM.api('GET', '/api/admin/rooms')).rooms) {
+    const r = x.room, a = x.ai, base = '/api/admin/rooms/' + encodeURIComponent(r.id);
+    const li = DM.el('li', [r.label, r.codeText, 'controller id ' + r.controllerCodeText, r.permanent ? 'permanent' : '', a.enabled ? 'AI ' + a.coverage + (a.training ? ' training ' : ' ') + a.aerodromes.join(',') : 'no AI',
+      x.end ? 'ends ' + day(x.end.at) + ' (' + x.end.reason + ')' : ''].filter(Boolean).join(' · ') + ' ');
+    act(li, 'Edit', () => {
+      const f = $('fPerm'); editing = x;
+      [f.label.value, f.code.value, f.controllerCode.value, f.coverage.value, f.aerodromes.value] = [r.label || '', r.codeText, r.controllerCodeText, a.coverage, a.aerodromes.join(', ')];
+      [f.enabled.checked, f.training.checked, f.timeLimitHours.value] = [a.enabled, a.training, r.endsUtc ? (Date.parse(r.endsUtc) - Date.parse(r.createdUtc)) / 36e5 : ''];
+    });
+    act(li, 'Observe', async () => window.open('/?observe=' + encodeURIComponent((await DM.api('POST', base + '/observe')).token), '_blank'));
+    act(li, 'Close', async () => { await DM.api('DELETE', base); say(r.codeText + ' closed', true); await rooms(); });
+    for (const s of x.sessions) {
+      const d = DM.el('div', s.role + ' ' + (s.name || s.id) + (s.callsign ? ' ' + s.callsign : '') + (s.connected ? ' · online ' : ' · offline '), 'muted');
+      act(d, 'Remove', async () => { await DM.api('DELETE', '/api/admin/sessions/' + encodeURIComponent(s.id)); say('session removed', true); await rooms(); });
+      li.append(d);
+    }
+    ul.append(li);
+  }
+}
+$('fPerm').onsubmit = e => {
+  e.preventDefault();
+  guarded(async () => { const r = await DM.api('POST', '/api/admin/rooms', perm(DM.form(e.target), null)); say('room ' + r.room.codeText + ' created', true); await rooms(); });
+};
+$('bEdit').onclick = () => guarded(async () => {
+  if (!editing) return say('pick a room with Edit first');
+  const r = await DM.api('PUT', '/api/admin/rooms/' + encodeURIComponent(editing.room.id), perm(DM.form($('fPerm')), editing));
+  editing = null; say('room ' + r.room.codeText + ' saved', true); await rooms();
+});
+
+// The trainer's corrections by status, each applied or rejected with a note (applied ones reach the brain's prompt).
+async function corrections() {
+  const st = $('cStatus').value, ul = $('corrections'), d = await DM.api('GET', '/api/admin/corrections' + (st ? '?status=' + st : ''));
+  ul.textContent = '';
+  for (const c of d.corrections) {
+    const li = DM.el('li', [day(c.utc), c.label || c.room, c.callsign, c.kind + ':', c.text, '· ' + c.status, c.note && '(' + c.note + ')'].filter(Boolean).join(' ') + ' ');
+    const note = DM.el('input'); note.size = 10; note.placeholder = 'note'; li.append(note, ' ');
+    for (const [t, status] of [['Apply', 'applied'], ['Reject', 'rejected']]) {
+      const b = DM.el('button', t); li.append(b, ' ');
+      b.onclick = () => guarded(async () => {
+        await DM.api('POST', '/api/admin/corrections/' + encodeURIComponent(c.id), { status, note: note.value.trim() || null });
+        say('correction ' + status, true); await corrections();
+      });
+    }
+    ul.append(li);
+  }
+}
+$('cStatus').onchange = () => guarded(corrections);
 
 $('fLogin').onsubmit = e => {
   e.preventDefault();

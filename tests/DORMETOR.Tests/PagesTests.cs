@@ -83,10 +83,16 @@ public class PagesTests
         await browser.EvalAsync("document.getElementById('bPublic').click(); document.getElementById('bVoice').click()");
         await browser.WaitAsync("document.getElementById('pubList').textContent.includes('Evening circuit') && document.getElementById('voiceState').textContent.includes('CONTROLLER, not joined')");
 
-        // Controller: in a room with the AI in training (as a permanent room has it), a scenario card, the coverage and a trainer's note.
-        var room = s.Server.Flights.Rooms.Single(r => !r.IsDefault);
-        room.Ai.Enabled = room.Ai.Training = true;
-        await browser.WaitAsync("document.getElementById('fScen').unit.value && (f => (f.runway.value = '25', f.requestSubmit(), true))(document.getElementById('fScen'))");
+        // The admin page makes a permanent room with the AI controller in training.
+        await browser.EvalAsync("location.href = '/settings.html'");
+        await browser.WaitAsync("location.pathname === '/settings.html' && !document.getElementById('login').hidden && (f => (f.password.value = 'admin-pw', f.requestSubmit(), true))(document.getElementById('fLogin'))");
+        await browser.WaitAsync("document.getElementById('costs').textContent && (f => (f.label.value = 'Training', f.code.value = '234 567 891', f.controllerCode.value = '418-205', f.enabled.checked = f.training.checked = true, f.requestSubmit(), true))(document.getElementById('fPerm'))");
+        await browser.WaitAsync("document.getElementById('msg').textContent === 'room 234 567 891 created'");
+
+        // Controller: joined with the room's codes, a scenario card, the coverage and a trainer's note.
+        await browser.EvalAsync("location.href = '/'");
+        await browser.WaitAsync("location.pathname === '/' && !document.getElementById('room').hidden && (f => (f.code.value = '234 567 891', f.controllerCode.value = '418-205', f.requestSubmit(), true))(document.getElementById('fJoin'))");
+        await browser.WaitAsync("document.getElementById('conn').textContent.startsWith('live as controller') && last.room && last.room.code === '234567891' && document.getElementById('fScen').unit.value && (f => (f.runway.value = '25', f.requestSubmit(), true))(document.getElementById('fScen'))");
         await browser.EvalAsync("(c => { c.value = 'harsh'; c.onchange(); return 1; })(document.getElementById('cov'))");
         await browser.WaitAsync("document.getElementById('scens').textContent.includes('runway 25') && last.room.coverage === 'harsh'");
         await browser.EvalAsync("say(''); (f => { f.text.value = 'watch the QNH'; f.requestSubmit(); return 1; })(document.getElementById('fTrain'))");
@@ -103,10 +109,17 @@ public class PagesTests
         await browser.EvalAsync("document.getElementById('bTalk').dispatchEvent(new PointerEvent('pointerup')); document.getElementById('bAiLog').click()");
         await browser.WaitAsync("document.getElementById('msg').textContent.startsWith('heard:') && document.getElementById('aiOut').textContent.includes('enabled true')");
 
-        // The admin page: login, usage, credits and the admin's log; an update found; logout.
+        // The admin page: usage, credits and the admin's log; the room listed, the costs of the spoken call, the trainer's note applied; an observer tab; an update found; logout.
         await browser.EvalAsync("location.href = '/settings.html'");
-        await browser.WaitAsync("location.pathname === '/settings.html' && !document.getElementById('login').hidden && (f => (f.password.value = 'admin-pw', f.requestSubmit(), true))(document.getElementById('fLogin'))");
-        await browser.WaitAsync("document.getElementById('log').textContent.includes('login') && document.getElementById('credits').textContent.includes('Deepgram') && document.getElementById('usage').textContent.includes('free')");
+        await browser.WaitAsync("location.pathname === '/settings.html' && document.getElementById('log').textContent.includes('login') && document.getElementById('credits').textContent.includes('Deepgram') && document.getElementById('usage').textContent.includes('free')");
+        await browser.WaitAsync("document.getElementById('rooms').textContent.includes('Training · 234 567 891 · controller id 418-205 · permanent · AI harsh training') && /Deepgram \\(ears\\).* calls 1\\/1/.test(document.getElementById('costs').textContent)");
+        await browser.EvalAsync("(li => { li.querySelector('input').value = 'agreed'; li.querySelector('button').click(); })([...document.querySelectorAll('#corrections li')].find(l => l.textContent.includes('watch the QNH')))");
+        await browser.WaitAsync("document.getElementById('msg').textContent === 'correction applied' && (c => (c.value = 'applied', c.onchange(), true))(document.getElementById('cStatus'))");
+        await browser.WaitAsync("document.getElementById('corrections').textContent.includes('watch the QNH · applied (agreed)')");
+        await browser.EvalAsync("window.open = u => { window.opened = u; }; [...document.querySelectorAll('#rooms li')].find(l => l.textContent.includes('Training')).querySelectorAll('button')[1].click()");
+        await browser.WaitAsync("window.opened");
+        await using (var tab = await Browser.OpenAsync(s.Http.BaseAddress + JsonSerializer.Deserialize<string>(await browser.EvalAsync("window.opened"))![1..]))
+            await tab.WaitAsync("document.getElementById('conn').textContent.startsWith('live as controller') && document.getElementById('roomState').textContent.includes('observer')");
         await browser.EvalAsync("document.getElementById('bCheck').click()");
         await browser.WaitAsync("document.getElementById('update').textContent.includes('available 99.0.0')");
         await browser.EvalAsync("document.getElementById('bLogout').click()");
