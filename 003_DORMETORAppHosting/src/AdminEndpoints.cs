@@ -134,7 +134,7 @@ public static class AdminEndpoints
         app.MapGet("/api/admin/costs", async (int? days, DormetorServer s, HttpContext ctx) =>
         {
             var now = DateTime.UtcNow;
-            var budget = new CostBudget(s.Settings.AiUsdPerMonth, s.Brain?.UsdThisMonth ?? s.Costs.MonthUsd("anthropic", now),
+            var budget = new CostBudget(s.Settings.AiUsdPerMonth, Math.Round(s.Brain?.UsdThisMonth ?? s.Costs.MonthUsd("anthropic", now), 4),
                 s.Brain?.PermanentShare ?? 0.5, new AiBudget().UsdPerDay);
             return Results.Json(CostReport.Build(s.Costs, days ?? 30, now, budget,
                 s.Credits.Anthropic(s.Costs.MonthUsd("anthropic", now), now), await s.Credits.DeepgramAsync(s.Costs, now, ctx.RequestAborted)));
