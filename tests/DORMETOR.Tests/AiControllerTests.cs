@@ -9,7 +9,8 @@ namespace DORMETOR.Tests;
 public class AiControllerTests
 {
     /// <summary>The manager with the AI's services on the shipped Grenchen procedures, AI on in the main room,
-    /// and an aerodromes folder that knows Grenchen's position, tower and reporting points.</summary>
+    /// an aerodromes folder that knows Grenchen's position, tower and reporting points, and the weather
+    /// held at a westerly wind (258/10), so runway 25 is in use whenever the tests run.</summary>
     static FlightManager Manager(ITranscriber? ears = null, IBrainClient? brain = null)
     {
         var procedures = new ProcedureStore();
@@ -27,6 +28,7 @@ public class AiControllerTests
         fm.AiServices = new AiServices(procedures, RtfTemplates.Default, null!, null, Transcriber: ears,
             Brain: brain is null ? null : new Brain(brain, new PromptBuilder(procedures, RtfTemplates.Default)));
         fm.DefaultRoom.Ai.Enabled = true;
+        fm.FreezeWeather(new DateTime(2026, 1, 1, 8, 0, 0, DateTimeKind.Utc));
         return fm;
     }
 
