@@ -101,7 +101,12 @@ function showMap(st, traffic) {
 }
 
 function showRoom(room) {
-  if (!room) return;
+  // A tab whose session is gone (the admin removed it) is in none: its code, link and QR go.
+  if (!room) {
+    if ($('qr').hidden) return;
+    $('roomInfo').textContent = 'in no session'; $('joinLink').textContent = ''; $('joinLink').removeAttribute('href');
+    $('qr').removeAttribute('src'); $('qr').hidden = true; return;
+  }
   $('roomInfo').textContent = 'session ' + room.codeText + (room.controllerCodeText ? ' · controller id ' + room.controllerCodeText : '') +
     ' · ' + room.flights + '/' + room.maxFlights + ' aircraft · ' + room.pilots + ' pilots · ' + room.controllers + ' controllers' +
     (room.label ? ' · ' + room.label : '') + (room.public ? ' · public' : '') + (room.ai ? ' · AI' : '');
@@ -298,7 +303,7 @@ async function talk(on) {
   if (ws && ws.readyState === 1) ws.send(JSON.stringify({ type: 'ptt', on }));
   if (lk) lk.localParticipant.setMicrophoneEnabled(on).catch(e => say('voice: ' + e.message));
   if (!on) return rec && rec.stop();
-  const exam = last && (last.examId || (last.exam && last.exam.id)), f = role === 'pilot' && last && last.ai && last.ai.enabled && last.flight;
+  const exam = last && (last.examId || (last.exam && last.exam.id)), f = role === 'pilot' && last && last.ai && last.ai.room && last.flight;
   if (rec || (!exam && !f)) return;
   const stream = await navigator.mediaDevices.getUserMedia({ audio: true }).catch(e => say('microphone: ' + e.message));
   if (!stream) return;

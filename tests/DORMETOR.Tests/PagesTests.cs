@@ -100,10 +100,16 @@ public class PagesTests
         await browser.EvalAsync("document.getElementById('bLeave').click()");
         await browser.WaitAsync("document.getElementById('roomInfo').textContent === 'left the session'");
 
-        // The AI: a solo flight with the AI controller; the spoken call over push-to-talk is transcribed and answered; the AI log.
+        // The AI: a solo flight without the AI controller, where push-to-talk posts no call to the AI and shows no error;
+        // then with it, where the spoken call is transcribed and answered; the AI log.
         await browser.EvalAsync("document.querySelector('[name=role][value=pilot]').click()");
-        await browser.EvalAsync("(f => { f.from.value = 'LSZG'; f.to.value = 'LSZB'; f.parking.value = '1'; f.callsign.value = 'HB-KLM'; f.ai.checked = true; f.requestSubmit(); return 1; })(document.getElementById('fStart'))");
-        await browser.WaitAsync("last.flight && last.ai && last.ai.enabled && (f => (f.activeMhz.value = '121.825', f.requestSubmit(), true))(document.querySelector('[data-cmd=com1]'))");
+        await browser.EvalAsync("(f => { f.from.value = 'LSZG'; f.to.value = 'LSZB'; f.parking.value = '1'; f.callsign.value = 'HB-KLA'; f.requestSubmit(); return 1; })(document.getElementById('fStart'))");
+        await browser.WaitAsync("last.flight && last.room && !last.ai.room && (window.posts = [], window.fetch = (f => (u, o) => (posts.push(u), f(u, o)))(window.fetch), document.getElementById('bTalk').dispatchEvent(new PointerEvent('pointerdown')))");
+        await Task.Delay(1500);
+        await browser.EvalAsync("document.getElementById('bTalk').dispatchEvent(new PointerEvent('pointerup'))");
+        await browser.WaitAsync("!rec && !posts.some(u => u.startsWith('/api/ai/utterance')) && document.getElementById('msg').className === 'ok'");
+        await browser.EvalAsync("(f => { f.callsign.value = 'HB-KLM'; f.ai.checked = true; f.requestSubmit(); return 1; })(document.getElementById('fStart'))");
+        await browser.WaitAsync("last.flight.callsign === 'HB-KLM' && last.ai.room && (f => (f.activeMhz.value = '121.825', f.requestSubmit(), true))(document.querySelector('[data-cmd=com1]'))");
         await browser.WaitAsync("last.flight.com1Mhz === 121.825 && document.getElementById('bTalk').dispatchEvent(new PointerEvent('pointerdown'))");
         await Task.Delay(1500);
         await browser.EvalAsync("document.getElementById('bTalk').dispatchEvent(new PointerEvent('pointerup')); document.getElementById('bAiLog').click()");
