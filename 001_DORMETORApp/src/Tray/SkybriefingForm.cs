@@ -196,8 +196,9 @@ public sealed class SkybriefingForm : Form
 
     private void Say(string line)
     {
-        // Empty lines, such as progress reports without text, add nothing to the log.
-        if (line.Length == 0)
+        // Empty lines, such as progress reports without text, add nothing to the log. Nothing is
+        // written once the form is disposed, since a cancelled run may still report afterwards.
+        if (line.Length == 0 || IsDisposed || _log.IsDisposed)
             return;
         _log.AppendText($"{DateTime.Now:HH:mm:ss}  {line}{Environment.NewLine}");
     }
@@ -341,6 +342,8 @@ public sealed class SkybriefingForm : Form
         Say(set.IsPackage ? "downloading " + set.Label + ": the edition package is crawled for its aerodrome PDFs, into " + folder : $"downloading {set.Label} ({set.Files.Count} item(s)) into {folder}");
         var progress = new Progress<EvfrProgress>(p =>
         {
+            if (IsDisposed)
+                return;
             Say(p.Line);
             // Each item gets an equal share of the 1000 steps of the bar, and the bytes of the
             // current item fill its share. With Count 4, Index 2 and half the bytes, the bar shows
