@@ -22,7 +22,7 @@ public class AerodromesTests
             { "elevationFt": 1416, "arp": [47.4647, 8.5492],
               "runways": [ { "id": "10", "trueDeg": 95 }, { "id": "28", "trueDeg": 275 } ],
               "circuit": [ { "altitudeFt": 2500 } ],
-              "frequencies": { "TWR": ["118.100", "118.105"], "source": "ZURICH APPROACH (APP) 120.750" } }
+              "frequencies": { "TWR": ["118.100", "118.105"], "source": "ZURICH APPROACH (APP) 120.750, 124.700 MHz (Zurich INFO)" } }
             """);
         File.WriteAllText(Path.Combine(root, "LSZH Zürich", AerodromeIndex.PointsFileName), """
             { "points": [ { "name": "E", "fullName": "ECHO", "lat": 47.43, "lon": 8.70 } ], "routes": [], "notes": [] }
@@ -37,6 +37,7 @@ public class AerodromesTests
         Assert.Equal(("vac", 1), (doc.Id, doc.Pages));
         Assert.Equal(("118.100", "120.750"), (index.FrequencyTable("LSZH")["TWR"], index.FrequencyTable("LSZH")["APP"]));
         Assert.Equal(["118.105"], index.AlternateFrequencies("LSZH", "TWR"));
+        Assert.False(index.FrequencyTable("LSZH").ContainsKey("INFO"));    // a neighbouring unit's INFO
         Assert.Equal("LSZH", index.FindReportingPoint("echo", "LSZH")!.Icao);
         Assert.Same(a, index.Nearest(47.5, 8.5).First().Aerodrome);
         Assert.Equal(275, index.RunwayHeadingFor("LSZH", 100, 280, 10));    // into the wind

@@ -29,7 +29,7 @@ public static partial class FrequencyParser
     [GeneratedRegex(@"(?<![A-Z])(?<pre>[A-ZÄÖÜ]{3,12}[ \t]+)?(?<role>TWR|APP|AFIS|ATIS|INFO|GND|DEL|TOWER|AD)(?![A-Z])[^\d\n]{0,20}?(?<f>1[123]\d[.,]\d{3})(?!\d)", RegexOptions.IgnoreCase)]
     private static partial Regex RoleThenFreq();
 
-    [GeneratedRegex(@"(?<f>1[123]\d[.,]\d{3})\s*MHz\s*\((?:[A-Za-zÀ-ÿ\-]+\s+)?(?<role>TWR|APP|AFIS|ATIS|INFO|GND|DEL|TOWER)\)", RegexOptions.IgnoreCase)]
+    [GeneratedRegex(@"(?<f>1[123]\d[.,]\d{3})\s*MHz\s*\((?<pre>[A-Za-zÀ-ÿ\-]+\s+)?(?<role>TWR|APP|AFIS|ATIS|INFO|GND|DEL|TOWER)\)", RegexOptions.IgnoreCase)]
     private static partial Regex FreqThenRole();
 
     public static Dictionary<string, string> Parse(string text, Dictionary<string, string>? into = null)
@@ -47,7 +47,12 @@ public static partial class FrequencyParser
         // value-first ("126.400 MHz (Roma TWR)") only fills the roles the service-first
         // pass did not find.
         foreach (Match m in FreqThenRole().Matches(text))
-            Add(result, Normalize(m.Groups["role"].Value), m.Groups["f"].Value);
+        {
+            var role = Normalize(m.Groups["role"].Value);
+            var pre = m.Groups["pre"].Success ? m.Groups["pre"].Value.Trim() : "";
+            if (role == "INFO" && ForeignUnits.Contains(pre)) continue;
+            Add(result, role, m.Groups["f"].Value);
+        }
         return result;
     }
 
