@@ -1057,6 +1057,7 @@ public sealed class SkybriefingClient : IAsyncDisposable
                         var sw = System.Diagnostics.Stopwatch.StartNew();
                         while (await Task.WhenAny(item.Done.Task, Task.Delay(500, ct)) != item.Done.Task)
                         {
+                            ct.ThrowIfCancellationRequested();
                             if (sw.Elapsed > DownloadTimeout)
                                 throw new InvalidOperationException($"the download did not complete in {DownloadTimeout.TotalMinutes:F0} min");
                             ReportFile(index + 1, name, item.Received, item.Total > 0 ? item.Total : null, "");
@@ -1410,7 +1411,13 @@ public sealed class SkybriefingClient : IAsyncDisposable
                 // to 0, not -1. Either way the file is downloaded again, because only a positive
                 // size can keep a present file.
                 try { long.TryParse(await chrome.EvaluateStringAsync(HeadSizeScript(item.Url), abort.Token), out expected); }
-                catch (RenderException ex) when (IsConnectionLost(ex)) { throw; }
+                catch (RenderException ex) when (IsConnectionLost(ex))
+                {
+                    if (abortReason is null)
+                        abortReason = label + ": " + ex.Message;
+                    abort.Cancel();
+                    throw;
+                }
                 catch (RenderException) { expected = -1; }
                 // For example, a HEAD length of 812345 plus a file of exactly 812345 bytes that
                 // starts with %PDF counts as placed and kept, with nothing downloaded.
@@ -1446,6 +1453,7 @@ public sealed class SkybriefingClient : IAsyncDisposable
                         var sw = System.Diagnostics.Stopwatch.StartNew();
                         while (await Task.WhenAny(d.Done.Task, Task.Delay(500, abort.Token)) != d.Done.Task)
                         {
+                            abort.Token.ThrowIfCancellationRequested();
                             if (sw.Elapsed > DownloadTimeout)
                                 throw new InvalidOperationException($"the download did not complete in {DownloadTimeout.TotalMinutes:F0} min");
                             // The index shown while bytes arrive is the count of finished files
