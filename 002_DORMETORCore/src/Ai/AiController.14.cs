@@ -30,6 +30,7 @@ public sealed partial class AiController
             // already flown and must not be rescanned here, or the "exit" lands behind the aircraft
             // and the pilot is cleared out the way he came.
             var prev = f.State is { } st ? new PathPoint(st.Latitude, st.Longitude, st.AltitudeMslFt) : path[0];
+            inside = chain.Any(v => v.ContainsPoint(prev.Lat, prev.Lon));
             foreach (var pt in path)
             {
                 // Dense samples: a long oceanic leg with the airspace ending mid-leg is otherwise
