@@ -32,7 +32,9 @@ public sealed partial class AiController
         // "Any radio call audible on the aircraft's audio device":
         // ours too, not only another station's.
         var channel = Mhz(agent.Freq);
-        if (_s.ChannelBusy is { } busy && channel is not null && busy(Room.Id, channel)) return "carrier";
+        if (_s.ChannelBusy is { } busy
+            && ((channel is not null && busy(Room.Id, channel)) || (f.Com1Mhz > 0 && busy(Room.Id, f.Com1Mhz))))
+            return "carrier";
         if (_s.LastCarrierEnd is not { } lastEnd) return null;
         // Only a carrier that ended after the transmission was queued, and not after now, counts.
         // The unit's own frequency and the aircraft's COM1 are both looked at, once when they are the same.
