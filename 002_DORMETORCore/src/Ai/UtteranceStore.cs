@@ -272,6 +272,7 @@ public static class Regions
     {
         // Split at the first pipe: "twr|lszh" gives ("TWR", "LSZH"), and "lszh" alone gives ("",
         // "LSZH").
+        if (unitKey is null) return ("", "");
         var i = unitKey.IndexOf('|');
         return i < 0 ? ("", unitKey.ToUpperInvariant()) : (unitKey[..i].ToUpperInvariant(), unitKey[(i + 1)..].ToUpperInvariant());
     }
