@@ -71,4 +71,25 @@ public class AirspacesTests
         Assert.Equal((130.0, LimitRef.Fl, 195.0), (radar.LowerValue, radar.LowerRef, radar.UpperValue));
         Assert.True(AlpineSplit.IsSouth(radar.MinLat, 8.7));
     }
+
+    [Fact]
+    public async Task ADownloadThatTimesOut_LoadsTheCachedFile()
+    {
+        var cache = Path.Combine(Directory.CreateTempSubdirectory("dormetor-").FullName, "airspaces.json");
+        File.WriteAllText(cache, Collection(Box("GRENCHEN CTR", "LSZG", "CTR", 8.5, 47.50, 8.6, 47.60, 0, "AGL", 4000, "AMSL")));
+        var store = new AirspaceStore(cache, new HttpClient(new NoAnswer()) { Timeout = TimeSpan.FromMilliseconds(200) });
+
+        await store.LoadAsync(TimeSpan.Zero, CancellationToken.None);
+
+        Assert.Contains(store.All, a => a.Designator == "LSZG");
+    }
+
+    private sealed class NoAnswer : HttpMessageHandler
+    {
+        protected override async Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken ct)
+        {
+            await Task.Delay(Timeout.Infinite, ct);
+            throw new OperationCanceledException(ct);
+        }
+    }
 }

@@ -108,15 +108,15 @@ public sealed class AirspaceStore
         bool stale = !File.Exists(_file) || DateTime.UtcNow - File.GetLastWriteTimeUtc(_file) >= maxAge;
         if (stale)
         {
-            // A failed download keeps whatever cache exists. Only cancellation propagates.
+            // A failed download keeps whatever cache exists. Only the caller's cancellation propagates.
             try
             {
                 string json = await DownloadAsync(ct).ConfigureAwait(false);
-                Directory.CreateDirectory(Path.GetDirectoryName(_file)!);
+                Directory.CreateDirectory(Path.GetDirectoryName(Path.GetFullPath(_file))!);
                 await File.WriteAllTextAsync(_file, json, ct).ConfigureAwait(false);
                 _log.LogInformation("airspaces downloaded from geo.admin.ch");
             }
-            catch (Exception e) when (e is not OperationCanceledException)
+            catch (Exception e) when (e is not OperationCanceledException || !ct.IsCancellationRequested)
             {
                 _log.LogWarning(e, "airspace download failed, using the cached file if any");
             }
