@@ -40,6 +40,20 @@ public class ExamsTests
     }
 
     [Fact]
+    public void AnExamLeftOpenByARestart_HoldsAFolderChange_UntilItIsDeleted()
+    {
+        var (exams, _) = Manager();
+        var open = exams.Start("examiner");
+        var restarted = new ExamManager(exams.Folder, () => [], clock: () => T0);
+        Assert.Equal(open.Id, restarted.OpenExam!.Id);
+
+        var moved = Directory.CreateTempSubdirectory("dormetor-").FullName;
+        Assert.False(restarted.SetFolder(moved));
+        Assert.True(restarted.Delete(open.Id, "confirm"));
+        Assert.Equal(moved, restarted.Folder);
+    }
+
+    [Fact]
     public void AudioChunks_AreAppendedToTheirSegment_AndReadBack()
     {
         var (exams, _) = Manager();

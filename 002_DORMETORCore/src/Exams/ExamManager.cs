@@ -597,6 +597,7 @@ public sealed partial class ExamManager
             // open.
             if (_open?.Id == id)
                 _open = null; // an open exam waiting for the examiner is deleted like any other
+            ApplyPendingFolder(); // a folder preference deferred while it was open applies now
             _log.LogInformation("exam {Id} deleted", id);
             return true;
         }
