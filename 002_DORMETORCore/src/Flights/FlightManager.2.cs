@@ -238,9 +238,10 @@ public sealed partial class FlightManager : IAsyncDisposable
     public DateTime? WeatherFrozenAtUtc => _weatherFrozenAt;
 
     /// <summary>True while an exam is open: ATC is gated against it - nobody may take ATC for
-    /// himself without authorisation. Follows the examiner launch (<see cref="ExamSource"/>).
+    /// himself without authorisation. Follows <see cref="ExamMode"/>: the examiner launch
+    /// (<see cref="ExamSource"/>) under the web edition, the mirror on a standalone server.
     /// Outside an exam ATC stays free for everyone.</summary>
-    public bool AtcGated => ExamSource?.Invoke() ?? false;
+    public bool AtcGated => ExamMode;
 
     /// <summary>True when the session may take ATC now: under the native server every session while
     /// no exam gates it, otherwise only authorised ones; under the web edition an authorised or
