@@ -51,8 +51,8 @@ public static partial class Phraseology
     /// <summary>Loads the user's JSON (validated; the shipped default is the fallback).</summary>
     public static string LoadOrCreate(string userPath, string? shippedPath = null)
     {
-        // A user file that exists and parses wins outright. A malformed one falls through and is
-        // overwritten below with the shipped text, losing its edits.
+        // A user file that exists and parses wins outright. A malformed one falls through to the
+        // shipped text and is left on disk as written, keeping its edits.
         string? user = ValidJson(userPath);
         if (user != null)
         {
@@ -72,7 +72,10 @@ public static partial class Phraseology
             }
             // Writing the same text that is returned lets the next start read it back as the user
             // file.
-            File.WriteAllText(userPath, shipped);
+            if (!File.Exists(userPath))
+            {
+                File.WriteAllText(userPath, shipped);
+            }
         }
         catch { /* read-only install: the defaults are still returned */ }
         return shipped;
