@@ -1,4 +1,5 @@
 using System.Text.Json;
+using DORMETOR.Core.Flights;
 using DORMETOR.Core.Settings;
 
 namespace DORMETOR.Tests;
@@ -41,5 +42,21 @@ public class SettingsTests
         Assert.True(reloaded.Reset(SettingsCatalog.MapLookAhead, null, "admin").Ok);
         Assert.True(new SettingsRegistry(folder).IsDefault(SettingsCatalog.MapLookAhead));
         Assert.Equal(3, File.ReadAllLines(Path.Combine(folder, SettingsRegistry.AuditFileName)).Length);
+    }
+
+    [Fact]
+    public void UnreadableUserFiles_AreKept_WhileTheDefaultsApply()
+    {
+        var folder = Directory.CreateTempSubdirectory("dormetor-").FullName;
+        var phrases = Path.Combine(folder, "Phraseology.json");
+        File.WriteAllText(phrases, """{ "cards": { "radio_check": """);
+        Assert.Equal(Phraseology.Defaults, Phraseology.LoadOrCreate(phrases));
+        Assert.Equal("""{ "cards": { "radio_check": """, File.ReadAllText(phrases));
+
+        File.WriteAllText(Path.Combine(folder, SettingsRegistry.FileName), """{ "map.lookAhead": { "value": """);
+        var r = new SettingsRegistry(folder);
+        Assert.True(r.IsDefault(SettingsCatalog.MapLookAhead));
+        Assert.True(r.Set(SettingsCatalog.ArrivalWindow, Json("""{"value":6,"unit":"min"}"""), null, "admin").Ok);
+        Assert.Equal("""{ "map.lookAhead": { "value": """, File.ReadAllText(Path.Combine(folder, SettingsRegistry.FileName + ".bad")));
     }
 }

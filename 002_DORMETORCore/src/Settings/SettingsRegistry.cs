@@ -293,7 +293,14 @@ public sealed class SettingsRegistry : ISettingsView
                 }
             }
         }
-        catch (Exception ex) { _log.LogWarning(ex, "settings registry {Path} not read: defaults", path); }
+        catch (Exception ex)
+        {
+            _log.LogWarning(ex, "settings registry {Path} not read: defaults", path);
+            // The next save rewrites the registry with only the entries read, so a copy of the
+            // unreadable file is kept beside it.
+            try { if (File.Exists(path)) File.Copy(path!, path + ".bad", overwrite: true); }
+            catch (Exception copyEx) { _log.LogWarning(copyEx, "settings registry {Path} not copied", path); }
+        }
         // Entries parsed before a failure still apply; everything else falls back to defaults.
         _values = loaded;
 
