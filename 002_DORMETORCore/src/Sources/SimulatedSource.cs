@@ -292,6 +292,7 @@ public sealed class SimulatedSource : AircraftSourceBase
         lock (_p)
         {
             if (!OnFinalCore()) return false;
+            _wpIndex = Math.Min(_wpIndex, _p.Route.Count - 1);
             var wp = _p.Route[_wpIndex];
             // The circuit is flown 1000 ft above the landing point, and the base point is at 700
             // ft above it.
@@ -910,9 +911,14 @@ public sealed class SimulatedSource : AircraftSourceBase
             // second of flight.
             var elapsed = (now - last).TotalSeconds * _plan.TimeFactor;   // sim-time seconds this tick
             last = now;
-            if (elapsed > 0)
-                sim.Step(Math.Min(elapsed, 5));
-            Publish(sim.State());
+            AircraftState state;
+            lock (_plan)
+            {
+                if (elapsed > 0)
+                    sim.Step(Math.Min(elapsed, 5));
+                state = sim.State();
+            }
+            Publish(state);
         }
     }
 
