@@ -168,7 +168,7 @@ public sealed class Updater
                 }
                 File.Move(part, zip, overwrite: true);
             }
-            catch (Exception ex) when (ex is not OperationCanceledException)
+            catch (Exception ex) when (ex is not OperationCanceledException || !ct.IsCancellationRequested)
             {
                 try { File.Delete(part); } catch { }
                 throw new InvalidOperationException("download failed: " + ex.GetBaseException().Message, ex);
@@ -358,17 +358,48 @@ public sealed class Updater
                 throw;
             }
             Note(hadExe ? $"{ExeName} renamed to {OldExeName}, new {ExeName} in place" : $"new {ExeName} in place (there was none)");
-            foreach (var folder in ReplacedFolders)
+            var touched = new List<string>();
+            try
             {
-                var source = Path.Combine(temp, folder);
-                var dest = Path.Combine(InstallFolder, folder);
-                if (!Directory.Exists(source)) continue;
-                Report("applying", "replacing " + folder, 100);
-                // Directory.Move fails when the destination exists, so the old tree is removed
-                // first.
-                if (Directory.Exists(dest)) DeleteDirectoryWithRetry(dest);
-                Directory.Move(source, dest);
-                Note(folder + " replaced");
+                foreach (var folder in ReplacedFolders)
+                {
+                    var source = Path.Combine(temp, folder);
+                    var dest = Path.Combine(InstallFolder, folder);
+                    if (!Directory.Exists(source)) continue;
+                    Report("applying", "replacing " + folder, 100);
+                    touched.Add(folder);
+                    // Directory.Move fails when the destination exists, so the old tree is first
+                    // renamed aside into the temp folder; a locked file fails that rename with
+                    // nothing deleted.
+                    if (Directory.Exists(dest)) Directory.Move(dest, Path.Combine(temp, "old-" + folder));
+                    Directory.Move(source, dest);
+                    Note(folder + " replaced");
+                }
+            }
+            catch
+            {
+                // Puts the old trees and the old exe back so the install still starts as before.
+                foreach (var folder in touched)
+                {
+                    var source = Path.Combine(temp, folder);
+                    var dest = Path.Combine(InstallFolder, folder);
+                    var backup = Path.Combine(temp, "old-" + folder);
+                    try
+                    {
+                        if (!Directory.Exists(source) && Directory.Exists(dest)) Directory.Move(dest, source);
+                        if (Directory.Exists(backup)) Directory.Move(backup, dest);
+                    }
+                    catch { }
+                }
+                if (hadExe) { try { File.Move(exe, tempExe); File.Move(oldExe, exe); } catch { } }
+                throw;
+            }
+            foreach (var folder in touched)
+            {
+                var backup = Path.Combine(temp, "old-" + folder);
+                if (!Directory.Exists(backup)) continue;
+                try { DeleteDirectoryWithRetry(backup); }
+                catch (Exception ex) { Note("old " + folder + " not removed: " + ex.Message); }
             }
             // A leftover temp folder does not fail an update that is already in place; the next
             // Apply clears it.
@@ -390,7 +421,7 @@ public sealed class Updater
         return new ApplyResult(toVersion, exe, log);
     }
 
-    /// <summary>Removes a folder that is about to be replaced with the new version, retrying while
+    /// <summary>Removes an old folder that has been replaced with the new version, retrying while
     /// file handles are released.</summary>
     private static void DeleteDirectoryWithRetry(string dir)
     {
