@@ -57,7 +57,7 @@ public static partial class ApiEndpoints
 
         app.MapGet("/api/session", async (HttpContext ctx) =>
         {
-            var (proof, err) = await ReadAsync<SessionProof>(ctx);
+            var (proof, err) = ctx.Request.HasJsonContentType() ? await ReadAsync<SessionProof>(ctx) : (null, null);
             if (err is not null) return err;
             var session = flights.EnsureSession(nullIf(proof?.Session));
             // With rooms on, the normalized code finds or creates the room; with rooms off, every
@@ -110,7 +110,7 @@ public static partial class ApiEndpoints
             var (req, err) = await ReadAsync<BanRequest>(ctx);
             if (err is not null) return err;
             // A missing value is refused along with anything outside 1024..65535.
-            if (req is null || req.Value < 1024 || req.Value > 65535) return Results.BadRequest("value required (port 1024..65535)");
+            if (req?.Value is null || req.Value < 1024 || req.Value > 65535) return Results.BadRequest("value required (port 1024..65535)");
             // A missing seat is 0, and any seat is clamped to 0..2. Ban defaults to true.
             var seat = Math.Clamp(req.Seat ?? 0, 0, 2);
             var (ok, code) = flights.BanPort(session.Id, req.Value, req.Ban ?? true, seat);
@@ -128,7 +128,7 @@ public static partial class ApiEndpoints
             if (err is not null) return err;
             // A named station moves the seat there; otherwise it goes to its profile's station, or
             // to the default room.
-            var target = req?.Station.Length > 0 ? flights.RoomOf(req.Station)
+            var target = req?.Station?.Length > 0 ? flights.RoomOf(req.Station)
                 : flights.Station(session.Profile) ?? flights.DefaultRoom;
             var (ok, error) = flights.Reroom(session.Id, target.Id);
             return ok ? Results.Json(new { ok = true }) : Results.Json(new { ok = false, error }, statusCode: 409);
@@ -278,7 +278,7 @@ public static partial class ApiEndpoints
                 ? Room.OnlyValues(flights.Exams.Drain(room.Id)) : null;
             // The drained attempts are returned only when the latest has no Id or is no longer
             // found, and then the last of them supplies JoinedTo.
-            var joinedTo = live is null ? attempt.JoinedTo : live.Last().JoinedTo;
+            var joinedTo = live is null || !live.Any() ? attempt.JoinedTo : live.Last().JoinedTo;
             // Peers are the pilot names of seats counted as learners against that JoinedTo.
             var peers = room.Seats.Where(k => flights.IsLearner(k.Seat.Active, room.Id, joinedTo))
                 .Select(k => k.Seat.Profile.PilotName).ToArray();
@@ -316,10 +316,10 @@ public static partial class ApiEndpoints
                     // started, by another participant, is skipped.
                     if (file.Any(a => a.At >= f.ExamStarted && a.Crs == item.Crs && a.Typ == item.Typ &&
                         a.Participant != ExamManager.ParticipantKey(seat.Id))) continue;
-                    // Record runs before the admin check. A seat with an admin code therefore
-                    // neither adds to the local file nor marks the pass as filled.
-                    if (!room.Exams.Record(room.Id, seat.Id, seat.Seat.Profile, item.Typ, item.Question, item.Answer,
-                        item.Correct, item.Crs) || seat.Seat.Profile.AdminCode is not null) continue;
+                    // The admin check runs before Record. A seat with an admin code therefore
+                    // is not recorded, adds nothing to the local file and does not mark the pass as filled.
+                    if (seat.Seat.Profile.AdminCode is not null || !room.Exams.Record(room.Id, seat.Id, seat.Seat.Profile,
+                        item.Typ, item.Question, item.Answer, item.Correct, item.Crs)) continue;
                     filled = true;
                     file.Add(new(0, ExamManager.ParticipantKey(seat.Id), seat.Seat.Profile.PilotName, System.DateTime.UtcNow,
                         item.Crs, item.Typ, item.Question, item.Answer, item.Correct, 0, 0));
