@@ -351,7 +351,7 @@ public static partial class ApiEndpoints
         {
             var q = ctx.Request.Query;
             var req = int.TryParse(q["n"], out var n) ? n : 0;
-            var cid = req > 0 ? (StCid.TryParse(q["cid"].ToString()) ?? StCid.None) : StCid.None;
+            var cid = StCid.TryParse(q["cid"].ToString()) ?? StCid.None;
 
             var showBarred = string.Equals(q["showBarred"].ToString(), "1", StringComparison.Ordinal);
             var cut = q["cut"].ToString();
