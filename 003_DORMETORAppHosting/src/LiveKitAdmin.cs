@@ -203,7 +203,7 @@ public sealed class LiveKitAdmin
             _log.LogWarning("LiveKit RemoveParticipant {Identity} in {Room}: HTTP {Status}", identity, room, (int)res.StatusCode);
             return false;
         }
-        catch (Exception ex) when (ex is not OperationCanceledException)
+        catch (Exception ex) when (!ct.IsCancellationRequested)
         {
             _log.LogWarning("LiveKit RemoveParticipant {Identity} in {Room} failed: {Error}", identity, room, ex.Message);
             return false;
@@ -223,7 +223,7 @@ public sealed class LiveKitAdmin
             _log.LogWarning("LiveKit DeleteRoom {Room}: HTTP {Status}", room, (int)res.StatusCode);
             return false;
         }
-        catch (Exception ex) when (ex is not OperationCanceledException)
+        catch (Exception ex) when (!ct.IsCancellationRequested)
         {
             _log.LogWarning("LiveKit DeleteRoom {Room} failed: {Error}", room, ex.Message);
             return false;
