@@ -203,12 +203,12 @@ public sealed class RateLimiter
     /// <summary>The client's address — raw remote address, or the proxy's <c>X-Forwarded-For</c> when trusted.</summary>
     public static string AddressOf(HttpContext ctx, bool trustForwarded)
     {
-        // The leftmost X-Forwarded-For entry is taken as the client, and only when trustForwarded
-        // is set.
+        // The rightmost X-Forwarded-For entry, the one appended by the trusted proxy, is taken as
+        // the client, and only when trustForwarded is set.
         if (trustForwarded &&
-            ctx.Request.Headers["X-Forwarded-For"].FirstOrDefault() is { } xff &&
+            ctx.Request.Headers["X-Forwarded-For"].ToString() is { } xff &&
             !string.IsNullOrWhiteSpace(xff))
-            return xff.Split(',')[0].Trim();
+            return xff.Split(',')[^1].Trim();
 
         // Requests with no remote address all share the "?" key and its limits.
         return ctx.Connection.RemoteIpAddress?.ToString() ?? "?";
