@@ -56,7 +56,7 @@ public sealed partial class StateHub
     /// l'état des appareils, <see cref="Units"/> l'état radio des unités, <see cref="Scenarios"/>
     /// les cartes de scénario.
     /// </summary>
-    public sealed record AtcMessage(
+    public sealed partial record AtcMessage(
         string Type,
         SessionView Session,
         IReadOnlyList<AtcFlightView> Flights,
