@@ -23,28 +23,28 @@ public sealed partial class StateHub
     /// <summary>The <c>/ws/atc</c> message.</summary>
     public sealed partial record AtcMessage
     {
-        public IReadOnlyList<AtcFlightView> Flights { get; init; }
-        public IReadOnlyList<UnitView> Units { get; init; }
-        public IReadOnlyList<ScenarioCard> Scenarios { get; init; }
+        public IReadOnlyList<AtcFlightView> Flights { get; init; } = Flights;
+        public IReadOnlyList<UnitView> Units { get; init; } = Units;
+        public IReadOnlyList<ScenarioCard> Scenarios { get; init; } = Scenarios;
         /// <summary>
         /// Clients, Pilots and Controllers share one type, so their relative order in Deconstruct
         /// must match every caller's tuple.
         /// </summary>
-        public int Clients { get; init; }
-        public int Pilots { get; init; }
-        public int Controllers { get; init; }
-        public string ServerTime { get; init; }
-        public ExamView? Exam { get; init; }
-        public double? TimeFactor { get; init; }
-        public MicView ExaminerMic { get; init; }
-        public bool ExamKit { get; init; }
-        public RoomView? Room { get; init; }
-        public string? Edition { get; init; }
-        public bool Observer { get; init; }
-        public VoiceBlock? Voice { get; init; }
-        public AiRoomView? Ai { get; init; }
-        public bool RoomPaused { get; init; }
-        public string? RoomPausedSince { get; init; }
+        public int Clients { get; init; } = Clients;
+        public int Pilots { get; init; } = Pilots;
+        public int Controllers { get; init; } = Controllers;
+        public string ServerTime { get; init; } = ServerTime;
+        public ExamView? Exam { get; init; } = Exam;
+        public double? TimeFactor { get; init; } = TimeFactor;
+        public MicView ExaminerMic { get; init; } = ExaminerMic;
+        public bool ExamKit { get; init; } = ExamKit;
+        public RoomView? Room { get; init; } = Room;
+        public string? Edition { get; init; } = Edition;
+        public bool Observer { get; init; } = Observer;
+        public VoiceBlock? Voice { get; init; } = Voice;
+        public AiRoomView? Ai { get; init; } = Ai;
+        public bool RoomPaused { get; init; } = RoomPaused;
+        public string? RoomPausedSince { get; init; } = RoomPausedSince;
 
         /// <summary>
         /// Callers unpack this record by position, so the out-parameter order is a contract. Type
