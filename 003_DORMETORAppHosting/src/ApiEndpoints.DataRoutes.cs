@@ -395,7 +395,7 @@ public static partial class ApiEndpoints
             return ExamStart(flights, exams, session);
         });
 
-        // ----- the pilot's own flight and the controller's list (ApiEndpoints.7) -----
+        // ----- the pilot's own flight and the controller's list (ApiEndpoints.FlightHandlers) -----
         app.MapPost("/api/session/sim", FlightStart);
         app.MapPost("/api/session/xplane", AttachXPlane);
         app.MapPost("/api/session/rejoin", FlightPush);
