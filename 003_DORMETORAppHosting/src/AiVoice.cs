@@ -678,11 +678,11 @@ public sealed class AiVoice : IAiSpeaker
         }
         // Aura bills only what it actually renders: a fully cached message, and the
         // cached part of one, cost nothing.
-        var charVerage = r.Engine != "aura" ? 0L
+        var cachedChars = r.Engine != "aura" ? 0L
             : r.Cached ? spokenText.Length
             : r.SegmentsCached > 0 ? Math.Max(0, spokenText.Length - r.Chars) : 0L;
         room.VoiceUsage.Record(r.Engine, r.Chars, r.SegmentsRendered, r.SegmentsCached, fallback, Clock(),
-            charVerage, r.DurationMs / 1000d, r.Cached);
+            cachedChars, r.DurationMs / 1000d, r.Cached);
         if (fallback is not null)
         {
             _log.LogInformation("AI voice in room {Code}: Piper instead of Aura-2 ({Reason})",

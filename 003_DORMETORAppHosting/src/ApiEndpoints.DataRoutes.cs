@@ -398,7 +398,7 @@ public static partial class ApiEndpoints
         // ----- the pilot's own flight and the controller's list (ApiEndpoints.FlightHandlers) -----
         app.MapPost("/api/session/sim", FlightStart);
         app.MapPost("/api/session/xplane", AttachXPlane);
-        app.MapPost("/api/session/rejoin", FlightPush);
+        app.MapPost("/api/session/rejoin", FlightRejoin);
         app.MapPost("/api/session/end", FlightHangup);
         app.MapPost("/api/plan/suggest", SuggestCruise);
         app.MapGet("/api/flights", TowerFlights);

@@ -130,7 +130,7 @@ public static partial class ApiEndpoints
     }
 
     // Wiedereinstieg in einen Flug per Code (Fehlversuche werden über die Limits gebremst)
-    public async static Task<IResult> FlightPush(HttpContext ctx, FlightManager flights, DormetorServer s)
+    public async static Task<IResult> FlightRejoin(HttpContext ctx, FlightManager flights, DormetorServer s)
     {
         var session = SessionOf(ctx);
         if (session == null) return Results.BadRequest(new { error = "X-Session header required" });

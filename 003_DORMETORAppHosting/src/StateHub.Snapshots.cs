@@ -118,7 +118,7 @@ public sealed partial class StateHub
     {
         var result = new List<(Aerodrome a, string role)>();
         if (f is null) return result;
-        if (arf(f.Departure) is { HasPosition: true } d) result.Add((d, "departure"));
+        if (AerodromeOf(f.Departure) is { HasPosition: true } d) result.Add((d, "departure"));
         foreach (var wp in f.Route)
         {
             // Landing waypoints add nothing, and non-touch-and-go waypoints leave h null. Only
@@ -127,14 +127,14 @@ public sealed partial class StateHub
             {
                 // a touch-and-go waypoint names the aerodrome it represents — synthesized
                 // names would otherwise just miss this lookup, so the nearest aerodrome stands in.
-                Aerodrome? h = (wp.TouchGo ? arf(wp.Name) ?? _aerodromes.Nearest(wp.Lat, wp.Lon, 0.6, 1).Select(t => t.Aerodrome).FirstOrDefault() : null);
+                Aerodrome? h = (wp.TouchGo ? AerodromeOf(wp.Name) ?? _aerodromes.Nearest(wp.Lat, wp.Lon, 0.6, 1).Select(t => t.Aerodrome).FirstOrDefault() : null);
                 // Touch-and-go entries are de-duplicated by ICAO. Departure and destination are
                 // added regardless, so a circuit from one aerodrome lists it as both.
                 if (h is { HasPosition: true } && !result.Any(x => x.a.Icao == h.Icao && x.role == "touch-go"))
                     result.Add((h, "touch-go"));
             }
         }
-        if (arf(f.Destination) is { HasPosition: true } dest) result.Add((dest, "destination"));
+        if (AerodromeOf(f.Destination) is { HasPosition: true } dest) result.Add((dest, "destination"));
         return result;
     }
 

@@ -234,5 +234,5 @@ public sealed partial class StateHub
         s.Inside.FirstOrDefault() is { } hit ? FlightManager.UnitLabel(hit) : null;
 
     /// <summary>The aerodrome of an ICAO code, or null for none or an unknown one.</summary>
-    private Aerodrome? arf(string? icao) => string.IsNullOrWhiteSpace(icao) ? null : _aerodromes.Find(icao.Trim());
+    private Aerodrome? AerodromeOf(string? icao) => string.IsNullOrWhiteSpace(icao) ? null : _aerodromes.Find(icao.Trim());
 }

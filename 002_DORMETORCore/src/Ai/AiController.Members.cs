@@ -10,11 +10,11 @@ public sealed partial class AiController
 {
     /// <summary>One item the decision carries, placed where the spoken text says it (see
     /// <see cref="AddSpokenItem"/>).</summary>
-    private static void Ave(string? item, string? find, ref List<(int Order, string Text)> items, ref string spoken) =>
+    private static void PlaceItem(string? item, string? find, ref List<(int Order, string Text)> items, ref string spoken) =>
         AddSpokenItem(items!, spoken, item!, find);
 
     /// <summary>One name of the area the model may use, trimmed; blanks are skipped.</summary>
-    private static void Ave(string? name, ref HashSet<string> set) => AddTrimmed(set, name!);
+    private static void AddAreaName(string? name, ref HashSet<string> set) => AddTrimmed(set, name!);
 
     /// <summary>The runway the aircraft on the ground holds short of next: the ground model's next
     /// hold-short line, else the crossing its taxi clearance named. Null when there is none.</summary>

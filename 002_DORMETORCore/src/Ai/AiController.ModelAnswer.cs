@@ -46,28 +46,28 @@ public sealed partial class AiController
             string.IsNullOrWhiteSpace(act.Parking) ? null : act.Parking.Trim()
         );
         var (spoken, items) = (m.Spoken, new List<(int Order, string Text)>());
-        if (instruction.Via is { } q) Ave(q, null, ref items, ref spoken);
+        if (instruction.Via is { } q) PlaceItem(q, null, ref items, ref spoken);
         if (taxi is not null)
         {
-            foreach (var vi in taxi.Via) Ave("taxiway " + vi, vi, ref items, ref spoken);
-            Ave(taxi.HoldingPoint is null ? null : "holding point " + taxi.HoldingPoint, taxi.HoldingPoint, ref items, ref spoken);
+            foreach (var vi in taxi.Via) PlaceItem("taxiway " + vi, vi, ref items, ref spoken);
+            PlaceItem(taxi.HoldingPoint is null ? null : "holding point " + taxi.HoldingPoint, taxi.HoldingPoint, ref items, ref spoken);
         }
-        if (instruction.Runway is { } rwy) Ave("runway " + rwy, null, ref items, ref spoken);
+        if (instruction.Runway is { } rwy) PlaceItem("runway " + rwy, null, ref items, ref spoken);
         // Flight level wording is used only at 7500 ft or more and only when the spoken text
         // already says "flight level". 9500 becomes "flight level 95", and 3000 becomes "3000
         // feet".
         if (instruction.AltFt is double ad)
-            Ave(ad >= 7500 && spoken.Contains("flight level", StringComparison.OrdinalIgnoreCase) ? $"flight level {(int)Math.Round(ad / 100)}" : $"{ad:0} feet",
+            PlaceItem(ad >= 7500 && spoken.Contains("flight level", StringComparison.OrdinalIgnoreCase) ? $"flight level {(int)Math.Round(ad / 100)}" : $"{ad:0} feet",
                 ad >= 7500 ? "flight level" : $"{ad:0}", ref items, ref spoken);
-        if (instruction.Qnh is int qh) Ave($"QNH {qh}", null, ref items, ref spoken);
+        if (instruction.Qnh is int qh) PlaceItem($"QNH {qh}", null, ref items, ref spoken);
         // D4 pads short codes, so 123 is spoken as "squawk 0123".
-        if (instruction.Squawk is int sq) Ave($"squawk {sq:D4}", null, ref items, ref spoken);
-        if (contact?.Freq is { Length: > 0 } fr) Ave(fr, null, ref items, ref spoken);
+        if (instruction.Squawk is int sq) PlaceItem($"squawk {sq:D4}", null, ref items, ref spoken);
+        if (contact?.Freq is { Length: > 0 } fr) PlaceItem(fr, null, ref items, ref spoken);
         // No action field records take-off or landing clearances, so they are picked up from the
         // spoken text. Both "take-off" and "takeoff" match.
-        if (Regex.IsMatch(spoken, @"\bcleared for take-?off\b", RegexOptions.IgnoreCase)) Ave("cleared for take-off", null, ref items, ref spoken);
-        if (Regex.IsMatch(spoken, @"\bcleared to land\b", RegexOptions.IgnoreCase)) Ave("cleared to land", null, ref items, ref spoken);
-        // Items are sorted by their Order, not by the order of the Ave calls above. Repeated
+        if (Regex.IsMatch(spoken, @"\bcleared for take-?off\b", RegexOptions.IgnoreCase)) PlaceItem("cleared for take-off", null, ref items, ref spoken);
+        if (Regex.IsMatch(spoken, @"\bcleared to land\b", RegexOptions.IgnoreCase)) PlaceItem("cleared to land", null, ref items, ref spoken);
+        // Items are sorted by their Order, not by the order of the PlaceItem calls above. Repeated
         // texts, such as a taxiway named twice, are kept once.
         var said = items.OrderBy(x => x.Order).Select(x => x.Text).Distinct().ToList();
         // At least one said item is required. The six kinds listed never count, even when they
@@ -170,61 +170,61 @@ public sealed partial class AiController
         {
             foreach (var (w, _, _) in _aerodromes.NearestReportingPoints(st.Latitude, st.Longitude, FisSearchNm, TrainerSayMax))
             {
-                Ave(PointName(w), ref set);
-                Ave(w.Name, ref set); Ave(w.FullName, ref set);
+                AddAreaName(PointName(w), ref set);
+                AddAreaName(w.Name, ref set); AddAreaName(w.FullName, ref set);
             }
 
             foreach (var (a, _, _) in _aerodromes.Nearest(st.Latitude, st.Longitude, FisSearchNm, 60))
             {
-                Ave(SpokenAerodrome(a.Icao), ref set);
-                Ave(a.Name, ref set); Ave(a.Icao, ref set);
+                AddAreaName(SpokenAerodrome(a.Icao), ref set);
+                AddAreaName(a.Name, ref set); AddAreaName(a.Icao, ref set);
             }
         }
 
         foreach (var icao in new[] { agent.Icao, IcaoOf(f.Departure), IcaoOf(f.Destination) }.Where(i => i is not null).Distinct())
         {
-            Ave(SpokenAerodrome(icao!), ref set);
+            AddAreaName(SpokenAerodrome(icao!), ref set);
             foreach (var w in _aerodromes.ReportingPointsOf(icao!))
             {
-                Ave(PointName(w), ref set);
-                Ave(w.Name, ref set); Ave(w.FullName, ref set);
+                AddAreaName(PointName(w), ref set);
+                AddAreaName(w.Name, ref set); AddAreaName(w.FullName, ref set);
             }
             if (_s.Procedures.For(icao!) is { } pr)
             {
                 foreach (var r in (pr.Departures?.Values.SelectMany(x => x) ?? Enumerable.Empty<PublishedRoute>())
                               .Concat(pr.Arrivals?.Values.SelectMany(x => x) ?? Enumerable.Empty<PublishedRoute>()))
                 {
-                    Ave(r.Name, ref set);
-                    foreach (var id in r.Points ?? []) Ave(id, ref set);
+                    AddAreaName(r.Name, ref set);
+                    foreach (var id in r.Points ?? []) AddAreaName(id, ref set);
                 }
                 foreach (var (name, lst) in pr.Crossing?.Transits ?? [])
                 {
-                    Ave(name, ref set); Ave("TRANSIT " + name, ref set);
-                    foreach (var x in lst) Ave(x, ref set);
+                    AddAreaName(name, ref set); AddAreaName("TRANSIT " + name, ref set);
+                    foreach (var x in lst) AddAreaName(x, ref set);
                 }
                 // Each published transit route and every point along it.
                 foreach (var tr in pr.TransitRoutes ?? [])
                 {
-                    Ave(tr.Id, ref set); Ave(tr.Name, ref set);
-                    Ave("TRANSIT " + tr.Id, ref set); Ave("transit route", ref set);
-                    foreach (var p in tr.Points ?? []) { Ave(p.Name, ref set); Ave(p.FullName, ref set); Ave(TransitName(p), ref set); }
+                    AddAreaName(tr.Id, ref set); AddAreaName(tr.Name, ref set);
+                    AddAreaName("TRANSIT " + tr.Id, ref set); AddAreaName("transit route", ref set);
+                    foreach (var p in tr.Points ?? []) { AddAreaName(p.Name, ref set); AddAreaName(p.FullName, ref set); AddAreaName(TransitName(p), ref set); }
                 }
                 // First-call wordings and the aerodrome's AFIS sectors.
-                foreach (var v in pr.FirstCall?.Values ?? Enumerable.Empty<string>()) Ave(v, ref set);
-                foreach (var sc in pr.AfisSectors ?? []) { Ave(sc.Name, ref set); Ave(sc.Spoken, ref set); }
+                foreach (var v in pr.FirstCall?.Values ?? Enumerable.Empty<string>()) AddAreaName(v, ref set);
+                foreach (var sc in pr.AfisSectors ?? []) { AddAreaName(sc.Name, ref set); AddAreaName(sc.Spoken, ref set); }
             }
         }
 
         foreach (var w in f.Route)
         {
-            Ave(w.Name, ref set);
+            AddAreaName(w.Name, ref set);
             // A multi-word route point name also adds its last word alone.
-            Ave(w.Name.Split(' ').Last(), ref set);
+            AddAreaName(w.Name.Split(' ').Last(), ref set);
         }
 
-        foreach (var n in life.InboundPoints) Ave(n, ref set);
-        Ave(life.ReportPoint, ref set); Ave(life.ExitPoint, ref set);
-        Ave(life.DepartureRoute, ref set); Ave(life.ArrivalRoute, ref set);
+        foreach (var n in life.InboundPoints) AddAreaName(n, ref set);
+        AddAreaName(life.ReportPoint, ref set); AddAreaName(life.ExitPoint, ref set);
+        AddAreaName(life.DepartureRoute, ref set); AddAreaName(life.ArrivalRoute, ref set);
         return set;
     }
 
@@ -239,18 +239,18 @@ public sealed partial class AiController
         // Null here means no procedures, which is different from an empty set.
         if (pr is null) return null;
         var set = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
-        foreach (var k in pr.Taxiways?.Keys ?? Enumerable.Empty<string>()) Ave(k, ref set);
-        foreach (var hp in pr.HoldingPoints ?? []) Ave(hp.Id, ref set);
-        foreach (var rw in pr.Runways ?? []) { Ave(rw, ref set); Ave("runway " + rw, ref set); }
-        foreach (var pp in pr.Parking ?? []) { Ave(pp.Id, ref set); Ave(pp.Spoken, ref set); }
+        foreach (var k in pr.Taxiways?.Keys ?? Enumerable.Empty<string>()) AddAreaName(k, ref set);
+        foreach (var hp in pr.HoldingPoints ?? []) AddAreaName(hp.Id, ref set);
+        foreach (var rw in pr.Runways ?? []) { AddAreaName(rw, ref set); AddAreaName("runway " + rw, ref set); }
+        foreach (var pp in pr.Parking ?? []) { AddAreaName(pp.Id, ref set); AddAreaName(pp.Spoken, ref set); }
         foreach (var tr in pr.TaxiRoutes ?? [])
         {
-            foreach (var t in tr.Via ?? []) Ave(t, ref set);
-            Ave(tr.HoldingPoint, ref set); Ave(tr.HoldShort, ref set);
+            foreach (var t in tr.Via ?? []) AddAreaName(t, ref set);
+            AddAreaName(tr.HoldingPoint, ref set); AddAreaName(tr.HoldShort, ref set);
         }
-        foreach (var v in pr.Vacate?.Values ?? Enumerable.Empty<string>()) Ave(v, ref set);
-        foreach (var lst in pr.VacateCandidates?.Values ?? Enumerable.Empty<List<string>>()) foreach (var v in lst) Ave(v, ref set);
-        Ave("the GA apron", ref set);
+        foreach (var v in pr.Vacate?.Values ?? Enumerable.Empty<string>()) AddAreaName(v, ref set);
+        foreach (var lst in pr.VacateCandidates?.Values ?? Enumerable.Empty<List<string>>()) foreach (var v in lst) AddAreaName(v, ref set);
+        AddAreaName("the GA apron", ref set);
         return set;
     }
 

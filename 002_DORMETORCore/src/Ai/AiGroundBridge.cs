@@ -26,16 +26,14 @@ public sealed class AiGroundBridge : IAiGroundControl
     public void Taxi(Flight flight, IReadOnlyList<string> via, string holdingPoint, string holdShortRunway)
     {
         _fm.ApplyGroundMode(flight);
-        string card;
-        _fm.Taxi(flight.Id, holdingPoint, via, holdShortRunway, out card);
+        _fm.Taxi(flight.Id, holdingPoint, via, holdShortRunway, out _);
     }
 
     public void Hold(Flight flight) => flight.Model?.HoldPosition();
 
     public void LineUp(Flight flight, string runway)
     {
-        string card;
-        _fm.LineUp(flight.Id, out card);
+        _fm.LineUp(flight.Id, out _);
     }
 
     public void Vacate(Flight flight, string taxiway)
@@ -47,28 +45,24 @@ public sealed class AiGroundBridge : IAiGroundControl
             _fm.ApplyGroundMode(flight);
             if (!flight.Model.Ground.AutoTaxi) return;
         }
-        string card;
-        _fm.Vacate(flight.Id, taxiway, out card);
+        _fm.Vacate(flight.Id, taxiway, out _);
     }
 
     public void TaxiTo(Flight flight, string parking)
     {
         _fm.ApplyGroundMode(flight);
-        string card;
-        _fm.TaxiToParking(flight.Id, parking, out card);
+        _fm.TaxiToParking(flight.Id, parking, out _);
     }
 
     public void Cross(Flight flight, string runway)
     {
         _fm.ApplyGroundMode(flight);
-        string card;
-        _fm.CrossRunway(flight.Id, runway, out card);
+        _fm.CrossRunway(flight.Id, runway, out _);
     }
 
     public void ClearTakeOff(Flight flight, string runway)
     {
-        string card;
-        _fm.ClearTakeOff(flight.Id, runway, out card);
+        _fm.ClearTakeOff(flight.Id, runway, out _);
     }
 
     public bool UseRunway(Flight flight, string runway) => _fm.UseRunway(flight.Id, runway);

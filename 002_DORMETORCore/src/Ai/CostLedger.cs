@@ -351,12 +351,12 @@ public sealed class CostLedger
         {
             sb.Append(l.Utc.ToString("yyyy-MM-ddTHH:mm:ss.fffZ", CultureInfo.InvariantCulture)).Append(',')
               .Append(l.Utc.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture)).Append(',')
-              .Append(Csvh(l.Room)).Append(',').Append(Csvh(l.Label)).Append(',')
-              .Append(Csvh(l.Flight)).Append(',').Append(Csvh(l.Provider)).Append(',')
-              .Append(Csvh(l.Kind)).Append(',').Append(Csvh(l.Model)).Append(',')
-              .Append(N(l.Quantity)).Append(',').Append(Csvh(l.Unit)).Append(',').Append(N(l.Price)).Append(',')
+              .Append(CsvCell(l.Room)).Append(',').Append(CsvCell(l.Label)).Append(',')
+              .Append(CsvCell(l.Flight)).Append(',').Append(CsvCell(l.Provider)).Append(',')
+              .Append(CsvCell(l.Kind)).Append(',').Append(CsvCell(l.Model)).Append(',')
+              .Append(N(l.Quantity)).Append(',').Append(CsvCell(l.Unit)).Append(',').Append(N(l.Price)).Append(',')
               .Append(N(l.Usd)).Append(',').Append(l.Cached ? "true" : "false").Append(',')
-              .Append(Csvh(l.Call)).Append("\r\n");
+              .Append(CsvCell(l.Call)).Append("\r\n");
         }
         return sb.ToString();
     }
@@ -433,7 +433,7 @@ public sealed class CostLedger
     /// print it; such a cell is prefixed with an apostrophe in the CSV.</summary>
     private static readonly char[] CsvInjection = { '=', '+', '-', '@' };
 
-    internal static string Csvh(string? s)
+    internal static string CsvCell(string? s)
     {
         if (string.IsNullOrEmpty(s)) return "";
         // The apostrophe is added before quoting, so "-5" becomes '-5 and "=a,b" becomes "'=a,b"

@@ -879,10 +879,10 @@ public sealed class GroundModel : IGroundControl
         double cum = 0;
         // The path starts at the aircraft itself, so every entry of cumAt includes the leg from
         // the aircraft to the first route node.
-        Ala((_x, _y));
+        AddPoint((_x, _y));
         for (int i = 0; i < path.Nodes.Count; i++)
         {
-            if (i == 0) Ala(Xy(g.Node(path.Nodes[0])!));
+            if (i == 0) AddPoint(Xy(g.Node(path.Nodes[0])!));
             else
             {
                 var e = path.Edges[i - 1];
@@ -893,8 +893,8 @@ public sealed class GroundModel : IGroundControl
                 // Chart edge coordinates are read as [lon, lat], the reverse of the taxiway
                 // polylines in Polyline. Skip(1) drops the edge's first point, since it coincides
                 // with the node just added.
-                foreach (var c in coords.Skip(1)) Ala(_frame.ToXy(c[1], c[0]));
-                Ala(Xy(g.Node(path.Nodes[i])!));
+                foreach (var c in coords.Skip(1)) AddPoint(_frame.ToXy(c[1], c[0]));
+                AddPoint(Xy(g.Node(path.Nodes[i])!));
             }
             // cumAt[i] is the distance along the new path to route node i. CurIdx, LimitIdx and
             // the stop logic index into it in step with _gNodes.
@@ -913,7 +913,7 @@ public sealed class GroundModel : IGroundControl
         HoldingShortOf = null; HoldShortAt = null;
         // The cleared route replaces the planned one on the map.
         PlannedPath = null;
-        void Ala((double X, double Y) p)
+        void AddPoint((double X, double Y) p)
         {
             if (pts.Count == 0) { pts.Add(p); return; }
             double d = GroundPath.Dist(pts[^1], p);
