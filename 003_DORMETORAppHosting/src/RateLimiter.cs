@@ -115,7 +115,7 @@ public sealed class RateLimiter
     /// Record a wrong code against <paramref name="key"/>. True when that failure tipped it into
     /// lockout (<paramref name="maxFailures"/> wrong codes within <paramref name="lockout"/>).
     /// </summary>
-    public bool RecordFailure(string key, int maxFailures = 5, TimeSpan? lockout = null)
+    public bool RecordFailure(string key, int maxFailures = MaxFailures, TimeSpan? lockout = null)
     {
         var now = Clock();
         // This span does two jobs: it is the largest gap between failures that keeps the count

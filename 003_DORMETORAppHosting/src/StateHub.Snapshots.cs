@@ -211,7 +211,7 @@ public sealed partial class StateHub
                         KindOf(t.Aerodrome), null, t.Aerodrome.FromManuals)).ToList();
         // Up to 4 reporting points within 25 NM.
         var points = st is null ? new List<NearbyPoint>()
-            : _aerodromes.NearestReportingPoints(st.Latitude, st.Longitude, 25, 4)
+            : _aerodromes.NearestReportingPoints(st.Latitude, st.Longitude, TrafficVisibilityNm, 4)
                 .Select(static t => new NearbyPoint(t.Point.Icao ?? "", t.Point.Name, t.Point.FullName ?? t.Point.Name, t.Point.Lat, t.Point.Lon,
                     Math.Round(t.DistanceNm, 1), Math.Round(t.BearingDeg), t.Point.Kind, t.Point.AltitudeFt, t.Point.Compulsory)).ToList();
 

@@ -4,11 +4,7 @@ using DORMETOR.Core;
 
 using System.Collections.Generic;
 using System.Text.Json.Serialization;
-using SWRectF = global::SkiaSharp.SKRect;
 using SKSizeI = global::SkiaSharp.SKSizeI;
-using SWRect = global::SkiaSharp.SKRect;
-using SWColor = global::SkiaSharp.SKColor;
-using SWPoint = global::SkiaSharp.SKPoint;
 
 
 /// <summary>A named point shown on an aerodrome chart.</summary>

@@ -406,7 +406,7 @@ public sealed partial class AiController
         }
         // Counts 0 and 1 pass through: the first and second say-agains go out, and the third,
         // seeing 2, is replaced.
-        if (run.Count < 2)
+        if (run.Count < SayAgainsBeforePrompt)
         {
             run.Count++;
             return d;

@@ -168,7 +168,7 @@ public sealed partial class AiController
 
         if (f.State is { } st)
         {
-            foreach (var (w, _, _) in _aerodromes.NearestReportingPoints(st.Latitude, st.Longitude, FisSearchNm, TrainerSayMax))
+            foreach (var (w, _, _) in _aerodromes.NearestReportingPoints(st.Latitude, st.Longitude, FisSearchNm, 400))
             {
                 AddAreaName(PointName(w), ref set);
                 AddAreaName(w.Name, ref set); AddAreaName(w.FullName, ref set);

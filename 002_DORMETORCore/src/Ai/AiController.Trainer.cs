@@ -36,21 +36,21 @@ public sealed partial class AiController
     {
         kind = (kind ?? "").Trim().ToLowerInvariant();
         if (!Correction.TrainerKinds.Contains(kind))
-            return new TrainerOutcome(TrainerSayMax, "kind: accept, say, repeat or note", null, null, null, null, 0);
+            return new TrainerOutcome(400, "kind: accept, say, repeat or note", null, null, null, null, 0);
         // Whitespace-only text counts as none, so a note of spaces is refused.
         text = string.IsNullOrWhiteSpace(text) ? null : text.Trim();
         if (kind == "note")
         {
-            if (text is null) return new TrainerOutcome(TrainerSayMax, "text required", null, null, null, null, 0);
+            if (text is null) return new TrainerOutcome(400, "text required", null, null, null, null, 0);
             if (text.Length > TrainerNoteMax)
-                return new TrainerOutcome(TrainerSayMax, $"text longer than {TrainerNoteMax} characters", null, null, null, null, 0);
+                return new TrainerOutcome(400, $"text longer than {TrainerNoteMax} characters", null, null, null, null, 0);
         }
         // A say is validated before the flight is looked at, so a refused text is never filed.
         string? sayText = null;
         if (kind == "say")
         {
             var (said, sayError) = TrainerSayText(text);
-            if (sayError is not null) return new TrainerOutcome(TrainerSayMax, sayError, null, null, null, null, 0);
+            if (sayError is not null) return new TrainerOutcome(400, sayError, null, null, null, null, 0);
             sayText = said;
         }
         // Only a note may be filed without a flight.
@@ -129,7 +129,7 @@ public sealed partial class AiController
                     // Case is ignored, and both the session's units and the agents already running
                     // count.
                     if (!Units().Select(u => u.Key).Concat(_agents.Keys).Contains(unitKey, StringComparer.OrdinalIgnoreCase))
-                        return new TrainerOutcome(TrainerSayMax, $"{unitKey} is no unit of this session's AI", null, null, null, null, 0);
+                        return new TrainerOutcome(400, $"{unitKey} is no unit of this session's AI", null, null, null, null, 0);
                     // An existing agent is taken first, else the one under the key AgentKeyOf
                     // gives.
                     unit = AgentOf(unitKey) ?? Agent(AgentKeyOf(unitKey));
@@ -337,12 +337,12 @@ public sealed partial class AiController
                 var detour = Math.Min(DistanceToLineNm(xLat, xLon, ordered),
                     DistanceToLineNm(exit.Lat, exit.Lon,
                         [new TransitPoint("P", null, state.Latitude, state.Longitude, null),
-                         new TransitPoint("X", null, xLat, xLon, null)]) * 8 / 5);
-                if (detour > 8) continue;
+                         new TransitPoint("X", null, xLat, xLon, null)]) * TransitExitMaxNm / TransitFarEndMaxNm);
+                if (detour > TransitExitMaxNm) continue;
                 // Each term is 1 at its own limit, so a score runs from 0 to 3. For example, an
                 // angle at half the limit, a detour of 4 and an entry at a quarter of the reach
                 // give 0.5 + 0.5 + 0.25 = 1.25.
-                var score = angle / TransitMaxAngleDeg + detour / 8 + dEntry / TransitEntryMaxNm;
+                var score = angle / TransitMaxAngleDeg + detour / TransitExitMaxNm + dEntry / TransitEntryMaxNm;
                 // A tie keeps the route found first. The score is checked before the entry test,
                 // so a route that cannot win costs no more work.
                 if (score >= bestScore) continue;

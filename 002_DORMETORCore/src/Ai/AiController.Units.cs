@@ -300,7 +300,7 @@ public sealed partial class AiController
     /// <summary>The field's aerodrome record.</summary>
     private Aerodrome Field(string icao) => icao is null ? null : _aerodromes.Find(icao);
 
-    private static bool Airborne(Flight f) => f.Model is { } m ? m.Airborne : f.State is { OnGround: false, GroundSpeedKt: > FisSearchNm };
+    private static bool Airborne(Flight f) => f.Model is { } m ? m.Airborne : f.State is { OnGround: false, GroundSpeedKt: > 40 };
 
     /// <summary>The flight's replay speed, never below real time.</summary>
     private double Scale(Flight f) => Math.Max(1, f.TimeFactor <= 0 ? 1 : f.TimeFactor);

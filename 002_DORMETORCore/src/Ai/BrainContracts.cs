@@ -22,7 +22,7 @@ public sealed record BrainUsage(int InputTokens, int OutputTokens,
 /// tope de tokens de salida, esfuerzo y retención de la caché del prompt.</summary>
 public sealed record BrainRequest(
     string Model, IReadOnlyList<string> System, string User,
-    int MaxTokens = 400, string Effort = "low", string CacheTtl = "1h")
+    int MaxTokens = 400, string Effort = "low", string CacheTtl = BrainRequest.Ttl1h)
 {
     /// <summary>Retención extendida de la caché (1 h).</summary>
     public const string Ttl1h = "1h";

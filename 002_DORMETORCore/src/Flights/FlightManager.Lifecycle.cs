@@ -656,7 +656,7 @@ public sealed partial class FlightManager : IAsyncDisposable
     /// simulator field names the seat: X-Plane, MSFS or Condor (anything else flies X-Plane). The
     /// seat's flight gets a configurable default callsign.
     /// </summary>
-    public async Task<Flight> AttachXPlaneAsync(string sessionId, string? callsign, string simulator = "xplane")
+    public async Task<Flight> AttachXPlaneAsync(string sessionId, string? callsign, string simulator = SimulatorXPlane)
     {
         // A null or unknown simulator falls to X-Plane. Each seat has a fixed flight id, so there
         // is one flight per seat.

@@ -10,7 +10,7 @@ public static class WebMercator
     public static (int x, int y) LatLonToTile(double lat, double lon, int zoom)
     {
         // Clamping keeps y finite, since Tan and 1/Cos diverge at the poles.
-        lat = Math.Clamp(lat, -85.05112878, MaxLatitude);
+        lat = Math.Clamp(lat, -MaxLatitude, MaxLatitude);
         var n = 1 << zoom;
         var x = (int)Math.Floor((lon + 180.0) / 360.0 * n);
         var lr = GeoMath.ToRadians(lat);
