@@ -372,9 +372,7 @@ public static partial class ApiEndpoints
             // Checked only when Lat is given; a missing Lon is tested as 0.
             if (req.Lat is double rlat && !InChartArea(rlat, req.Lon.GetValueOrDefault()))
                 return Results.BadRequest(new { error = "lat/lon outside the chart area" });
-            string? refusal = null;
-            var frozen = false;
-            var ok = flights.JumpTo(id, req.Index, req.Lat, req.Lon, out refusal, out frozen);
+            var ok = flights.JumpTo(id, req.Index, req.Lat, req.Lon, out var refusal, out var frozen);
             // On success, frozen is reported as truncated. On failure, frozen turns the 400 into a
             // 409.
             return ok

@@ -222,7 +222,7 @@ public static partial class ApiEndpoints
         // passed on as null.
         var mode = req.Mode?.Trim().ToLowerInvariant() switch
         {
-            "stby" or "standby" => (bool?)true, "alt" or "on" => false, _ => (bool?)null
+            "stby" or "standby" => (bool?)true, "alt" or "on" => false, _ => null
         };
         return flights.SetSquawk(id, req.Code, mode) ? null : "unknown flight";
     }

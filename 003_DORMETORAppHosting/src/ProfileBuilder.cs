@@ -175,7 +175,7 @@ public static class ProfileBuilder
                 var m = waypoints[i];
                 waypoints[i] = m with
                 {
-                    TerrainFt = end is null ? null : (double?)Math.Round(end.Value * 3.28084),
+                    TerrainFt = end is null ? null : Math.Round(end.Value * 3.28084),
                     Issue = steep ?? (worst < MinClearanceFt
                         ? worst < 0
                             ? $"planned altitude {Math.Round(-worst)} ft below the terrain"

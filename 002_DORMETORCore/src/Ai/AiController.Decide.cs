@@ -327,9 +327,8 @@ public sealed partial class AiController
                 string? parking = _s.Ground?.Arrival(f).Parking
                     ?? _s.Procedures.For(exitIcao ?? "")?.Parking?.FirstOrDefault(p => p.Kind is null or "GA")?.Spoken;
                 parking ??= "the GA apron";
-                var dec = Build(f, life, agent, "GND.taxi.parking",
+                return Build(f, life, agent, "GND.taxi.parking",
                     new Dictionary<string, string> { ["parking"] = parking }, "request", clearanceUnit: "~");
-                return dec;
             }
 
             case RadioState.Landed:

@@ -223,9 +223,8 @@ public sealed partial class AiController
     {
         // A null or empty Points list, or a null last point, falls back to the last leg. The
         // result is null when both are empty.
-        var leg = (r.Points is { Count: > 0 } ? r.Points[^1] : null)
+        return (r.Points is { Count: > 0 } ? r.Points[^1] : null)
             ?? (r.Legs is { Count: > 0 } ? r.Legs[^1] : null);
-        return leg;
     }
 
     private AiExpected PilotExpected(

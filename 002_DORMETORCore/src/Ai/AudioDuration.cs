@@ -218,7 +218,7 @@ public static class AudioDuration
                 {
                     if (type == "trex")
                     {
-                        if (body.Length >= 16) defaultDuration = (long)BinaryPrimitives.ReadUInt32BigEndian(body.Slice(12, 4));
+                        if (body.Length >= 16) defaultDuration = BinaryPrimitives.ReadUInt32BigEndian(body.Slice(12, 4));
                     }
                     else
                     {
@@ -230,7 +230,7 @@ public static class AudioDuration
                         if ((flags & 0x01) != 0) q += 8;
                         if ((flags & 0x02) != 0) q += 4;
                         if ((flags & 0x08) != 0 && q + 4 <= body.Length)
-                            defaultDuration = (long)BinaryPrimitives.ReadUInt32BigEndian(body.Slice(q, 4));
+                            defaultDuration = BinaryPrimitives.ReadUInt32BigEndian(body.Slice(q, 4));
                     }
                 }
             }
@@ -253,7 +253,7 @@ public static class AudioDuration
                     // The loop also stops at the body's end where count claims more samples than
                     // fit.
                     for (long k = 0; k < count && q + 4 <= body.Length; k++, q += step)
-                        fragments += (long)BinaryPrimitives.ReadUInt32BigEndian(body.Slice(q, 4));
+                        fragments += BinaryPrimitives.ReadUInt32BigEndian(body.Slice(q, 4));
                 }
             }
             p += (int)size;

@@ -173,7 +173,7 @@ public sealed class WeatherSet
         // keeps its direction unjittered.
         int dir = WindKt > 0 ? (((WindDirDeg + rnd.Next(-15, 16)) % 360) + 360) % 360 : WindDirDeg;
         int kt = Math.Max(0, WindKt + rnd.Next(-2, 3));
-        int? gust = GustKt is int g ? g + rnd.Next(-2, 3) : (int?)null;
+        int? gust = GustKt is int g ? g + rnd.Next(-2, 3) : null;
 
         var w = ParseWind(windOverride);
         if (w is not null) { dir = w.Value.dir; kt = w.Value.kt; gust = w.Value.gust; }

@@ -7,7 +7,7 @@ public sealed record TransitChoice(string Icao, TransitRoute Route, bool Forward
 {
     /// <summary>Points in flight order, entry first.</summary>
     public IReadOnlyList<TransitPoint> Ordered => Forward
-        ? (IReadOnlyList<TransitPoint>)(Route.Points ?? new List<TransitPoint>())
+        ? Route.Points ?? new List<TransitPoint>()
         : (Route.Points ?? new List<TransitPoint>()).AsEnumerable().Reverse().ToList();
 
     /// <summary>The fixed vertices as [lon,lat], entry first, 5 dp.</summary>

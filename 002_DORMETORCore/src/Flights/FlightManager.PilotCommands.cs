@@ -208,7 +208,7 @@ public sealed partial class FlightManager : IAsyncDisposable
             if (swap && f.State is { Com1StandbyMhz: > 0 } s3) newActive = s3.Com1StandbyMhz;
             if (newActive is { } ov) f.Com1Override = ov;
             if (f.Source is IRadioControl r)
-                WriteThrough(f, r.SetCom1Async(activeMhz is { } a && IsValidCom(a) ? Math.Round(a, 3) : (double?)null,
+                WriteThrough(f, r.SetCom1Async(activeMhz is { } a && IsValidCom(a) ? Math.Round(a, 3) : null,
                     newStandby, swap, _ct), swap ? "COM1 swap" : $"COM1 {(newActive ?? newStandby):F3}");
         }
         var unit = UnitOnFrequency(f);

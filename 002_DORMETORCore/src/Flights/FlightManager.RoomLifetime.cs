@@ -235,7 +235,7 @@ public sealed partial class FlightManager : IAsyncDisposable
 
         // Nobody connected: a room set to close when empty, or a private one, ends after its grace.
         TimeSpan? emptyGrace = room.CloseWhenEmptyAfter is { } e && e > TimeSpan.Zero ? e
-            : room.Private && !room.Permanent ? (TimeSpan?)EffectivePrivateGrace : null;
+            : room.Private && !room.Permanent ? EffectivePrivateGrace : null;
         // No grace runs until EmptySinceUtc has been recorded, even in an empty room.
         if (emptyGrace is { } g && !anyoneHere && room.EmptySinceUtc is { } empty)
             best = (empty + g, $"no pilot for {g.TotalMinutes:0} min");

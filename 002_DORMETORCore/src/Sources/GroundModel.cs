@@ -368,7 +368,7 @@ public sealed class GroundModel : IGroundControl
         if (hp == null && vias.Count == 0) return false;
         // The route ends at the holding point, or at the end of the last named taxiway.
         (double x, double y) end = hp != null ? _frame.ToXy(hp.Lat, hp.Lon) : vias[^1][^1];
-        _path = GroundPath.Resolve(((double X, double Y))(_x, _y), vias, end);
+        _path = GroundPath.Resolve((_x, _y), vias, end);
         _along = 0; _stopAt = null; _holdShortDone = false; HoldingShortOf = null;
         if (!string.IsNullOrWhiteSpace(route.HoldShort))
         {
@@ -525,7 +525,7 @@ public sealed class GroundModel : IGroundControl
         }
         var join = exit[nearest];
         double alongJoin = Dot(join, origin, dir);
-        double alongNow = Dot(((double)_x, (double)_y), origin, dir);
+        double alongNow = Dot((_x, _y), origin, dir);
         var pts = new List<(double, double)> { (_x, _y) };
         // When the join is more than 5 m ahead, the aircraft first rolls down the centreline to
         // abeam it and then turns off.
@@ -596,7 +596,7 @@ public sealed class GroundModel : IGroundControl
                     .Where(v => !v.Equals(VacateTaxiway ?? "", StringComparison.OrdinalIgnoreCase))
                     .Select(v => Polyline(p, v))
                     .Where(l => l != null).Select(l => l!).ToList();
-                _path = GroundPath.Resolve(((double X, double Y))(_x, _y), polylines,
+                _path = GroundPath.Resolve((_x, _y), polylines,
                     _frame.ToXy(stand.Lat, stand.Lon));
                 _along = 0; _stopAt = null; _pendingParking = null;
                 ParkingTarget = stand.Id;
@@ -790,7 +790,7 @@ public sealed class GroundModel : IGroundControl
         var g = Current;
         if (g == null) return double.NaN;
         var (origin, dir) = Centreline(g);
-        return Math.Abs(Cross(((double)_x, (double)_y), origin, dir));
+        return Math.Abs(Cross((_x, _y), origin, dir));
     }
 
     public double AlongRunwayM()
@@ -798,7 +798,7 @@ public sealed class GroundModel : IGroundControl
         var g = Current;
         if (g == null) return double.NaN;
         var (origin, dir) = Centreline(g);
-        return Dot(((double)_x, (double)_y), origin, dir);
+        return Dot((_x, _y), origin, dir);
     }
 
     // ---- text -------------------------------------------------------------------------
