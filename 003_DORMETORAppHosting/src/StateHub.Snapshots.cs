@@ -25,7 +25,7 @@ public sealed partial class StateHub
     }
 
     /// <summary>Calls made but not yet answered. "bust|…" keys are operational anomalies (a
-    /// crossing with no clearance), never calls made, so they never reach the pilot console. row 34: "landed" is a
+    /// crossing with no clearance), never calls made, so they never reach the pilot console. "landed" is a
     /// taxi-in call's own ledger entry; no controller acknowledges it, so it never joins the pending list either.</summary>
     private static IReadOnlyDictionary<string, string> Calls(Flight f)
     {
@@ -81,7 +81,7 @@ public sealed partial class StateHub
             Events(f, 40), NextPoint(f, f.State), f.Code, Audio?.MicOf(ParticipantOfFlight(f)), VoiceOf(f), AiIn(FlightManager.RoomIdOf(f))?.ViewOf(f), GroundOf(f), f.TransponderStandby, AutoOf(f, false));
     }
 
-    /// <summary>row 45: the self-driving plan — runways, routes, holding point, join, exit, stand and first call.
+    /// <summary>The self-driving plan — runways, routes, holding point, join, exit, stand and first call.
     /// With lines, the taxi line still to be walked before departure, or the vacate line after landing,
     /// rides along too.</summary>
     public AutoRouteView? AutoOf(Flight f, bool lines)
@@ -170,16 +170,16 @@ public sealed partial class StateHub
             _flights.ScenariosOf(rid).Values.ToList(), ClientsIn(rid),
             _flights.PilotsOnlineIn(rid), _flights.ControllersOnlineIn(rid), Now(),
             ExamBlock(), _flights.TimeFactorOverrideOf(rid),
-            // row 28: the station's exam participant mic, and whether the exam kit is offered
+            // the station's exam participant mic, and whether the exam kit is offered
             Audio?.MicOf(session is null ? null : Exams?.ParticipantOf(ExamManager.ParticipantKey(session.Id), null)), ExamKitEnabled,
-            // row 30 controller view: the room block, the build edition, and the observer flag that keeps
+            // controller view: the room block, the build edition, and the observer flag that keeps
             // this console read-only
             RoomBlock(session, forController: true),
             Edition, session?.Observer ?? false,
             VoiceBlockOf(session, forController: true), AiRoomBlock(rid), _flights.RoomPaused(rid), RoomPausedSince(rid));
     }
 
-    /// <summary>row 47: "2026-12-04T10:15:09.123Z" of the room's pause moment — the dashboard banner
+    /// <summary>"2026-12-04T10:15:09.123Z" of the room's pause moment — the dashboard banner
     /// runs the pause branch's count-UP off it. Null if the room is not paused at read time.</summary>
     private string? RoomPausedSince(string? roomId)
     {
@@ -289,7 +289,7 @@ public sealed partial class StateHub
                                                       _flights.TimeFactorOverrideOf(rid),
                                                       exam?.Id,
                                                       exam is not null && _flights.ExamMode && Exams!.IsPaused,
-                                                      // row 22: the room's italic room line + colours ride the pilot console,
+                                                      // the room's italic room line + colours ride the pilot console,
                                                       // so the school screen matches the ATC booth without a second fetch
                                                       RoomBlock(session, forController: false), Edition, VoiceBlockOf(session, false),
                                                       AiPilotBlock(rid, f),

@@ -40,7 +40,7 @@ public sealed partial class AiController
     /// Its own unit when the set still sits on it: a human's shift is its own unit with no frequency
     /// of its own, and a cover call floats on the node's COM1. A pilot left on the default open COM1
     /// that nobody instructed is advance briefing, not a complaint. Left on someone else's COM1, the
-    /// frequency answers instead: a tower that knows it sent the flight there is not suspicious (UI-14)
+    /// frequency answers instead: a tower that knows it sent the flight there is not suspicious
     /// and before the pilot tunes in nothing has been delivered (v0.8.8).
     /// </para>
     /// </summary>
@@ -119,7 +119,7 @@ public sealed partial class AiController
     }
 
     /// <summary>
-    /// A departure whose TMA opens over its own aerodrome gets the CTR as well (UI-17): the volume the pilot
+    /// A departure whose TMA opens over its own aerodrome gets the CTR as well: the volume the pilot
     /// first touched belongs to exactly one Information, and Frankfurt's own Information — not Arrival Approach
     /// — is the unit that hands a CTR clearance. One request, one instruction, one readback.
     /// </summary>
@@ -144,7 +144,7 @@ public sealed partial class AiController
             note: $"{ahead.UnitKey} ahead, the path meets {control} too: one request to {Agent(controlAgent).Name} (the Information is the TMA's unit)");
     }
 
-    /// <summary>True when the Information already asked for this crossing volume itself (UI-17): its
+    /// <summary>True when the Information already asked for this crossing volume itself: its
     /// Decision told the pilot to stand by, and the clearance is on its way whether the player speaks or not.</summary>
     private bool InformationClearsHere(RadioLife life, UnitAgent agent) =>
         life.State is RadioState.Warning
@@ -153,7 +153,7 @@ public sealed partial class AiController
     /// <summary>
     /// A clearance out of the Information names the aerodrome, and naming it stops the aerodrome
     /// call: the Information already told the pilot which volume belongs here, so the unit might
-    /// call (UI-16). Marks the Information volume and every same-aerodrome volume the way a call
+    /// call. Marks the Information volume and every same-aerodrome volume the way a call
     /// marks its own, and so lets the unit call again once the moment passes.
     /// </summary>
     private static void WarnAerodrome(RadioLife life, string unit)
@@ -165,7 +165,7 @@ public sealed partial class AiController
 
     /// <summary>
     /// The CTR and TMA are one aerodrome's volumes, so either owns its clearance, but a Decision may only speak for the
-    /// volume is actually flying in (UI-17): sequence, recognition and the relay marker all gate on the fighter's
+    /// volume is actually flying in: sequence, recognition and the relay marker all gate on the fighter's
     /// current volume, never on a sibling. When the flight lands the Information's Decision after moving on, it is
     /// about the unit it talked to, not the next unit's crossing (v0.8.8, a TWR sequence answered as the Centre).
     /// </summary>
@@ -246,8 +246,8 @@ public sealed partial class AiController
     }
 
     /// <summary>
-    /// The fighter's first-choice arrival route, as the pilot's request line carries it
-    /// (UI-16.b): requesting a route is the declaration. Establishes with NO route: it files the
+    /// The fighter's first-choice arrival route, as the pilot's request line carries it:
+    /// requesting a route is the declaration. Establishes with NO route: it files the
     /// destination in an AFIS leg without naming a STAR, so the answer ("enter via SKL") is a real
     /// choice a monitoring controller cannot contradict, and FirstCallPoint picks that entry up
     /// instead of the pinned route's first point.
@@ -287,7 +287,7 @@ public sealed partial class AiController
                     if (!string.Equals(life.ArrivalRoute, route.Name, StringComparison.OrdinalIgnoreCase))
                         Log.Write(Room.Code, "arrival", f.Id, f.Callsign, null, RadioLife.Name(life.State), note:
                             $"the pilot asks for {route.Name} (was {life.ArrivalRoute ?? "none"})");
-                    // UI-16.b: whatever the pilot declared, the arrival flies it.
+                    // Whatever the pilot declared, the arrival flies it.
                     life.ArrivalRoute = route.Name;
                     // The first match in the text wins; later mentions are ignored.
                     return;
@@ -297,7 +297,7 @@ public sealed partial class AiController
     }
 
     /// <summary>
-    /// "Cleared to enter ... via X" changes the charted arrival (UI-17): the answer to a descent request is the
+    /// "Cleared to enter ... via X" changes the charted arrival: the answer to a descent request is the
     /// route decision itself, and the arrival follows the named route from there. The spoken part must be the
     /// entry clearance — a level band can still name "an approach route", which is not a route change. An
     /// inbound whose requested route the answer did not grant keeps the route the pilot declared.
@@ -311,7 +311,7 @@ public sealed partial class AiController
         // The fallback capture takes letters only, so "via ABC1A" yields "ABC". The structured Via
         // always takes precedence.
         var via = System.Text.RegularExpressions.Regex.Match(d.Spoken, @"\bvia\s+([A-Za-z]+)", System.Text.RegularExpressions.RegexOptions.IgnoreCase);
-        // The structured descriptor names the route exactly (UI-17): the free-text regex fails the moment a
+        // The structured descriptor names the route exactly: the free-text regex fails the moment a
         // station phrases the entry any other way, and every answer below relayed an entry nobody cleared.
         var name = d.Action.Via ?? (via.Success ? via.Groups[1].Value : null);
         if (dest is null || name is null) return;
@@ -336,7 +336,7 @@ public sealed partial class AiController
     }
 
     /// <summary>
-    /// The arrival this flight declared (UI-16.e: reporting the STAR is a charted-route request like
+    /// The arrival this flight declared (reporting the STAR is a charted-route request like
     /// any other, the answer is the routing a monitor can hear back and act on), matched against the
     /// routes the arrival is currently being asked about. Null when the pilot named no route at this aerodrome.
     /// </summary>
@@ -359,9 +359,9 @@ public sealed partial class AiController
 
     /// <summary>
     /// The minutes-out the arrival's clock starts at two notches out. One setting for the fallback here, the
-    /// sim timeline and the Options screen, so they cannot disagree (UI-17). Resolution order: the aerodrome file,
+    /// sim timeline and the Options screen, so they cannot disagree. Resolution order: the aerodrome file,
     /// then this aerodrome's runway (timeline and catalogue), then the generic setting. The value is the notch-0
-    /// window plus the configured lead (UI-17.q), so whatever window an aerodrome carries the descent already
+    /// window plus the configured lead, so whatever window an aerodrome carries the descent already
     /// begun still gets its slot earlier, and the clock still reaches the setting itself at the first line.
     /// </summary>
     public Quantity ArrivalWindowFor(string icao) => TunableSettings.ArrivalWindow(_fm.Tunables, icao);
@@ -399,7 +399,7 @@ public sealed partial class AiController
     public double? ArrivalEtaSec(Flight f, string icao) => ArrivalAhead(f, icao)?.EtaSec;
 
     /// <summary>True from two notches before the controlled volume ahead: inside it, or in its area. The
-    /// arrival from the controlled volume and the arrival from its own area are the same start (UI-17.q).</summary>
+    /// arrival from the controlled volume and the arrival from its own area are the same start.</summary>
     public bool InArrivalWindow(Flight f, string icao) =>
         ArrivalAhead(f, icao) is (var s, var d) ? ArrivalWindowFor(icao).Covers(s, d)
             : NearField(icao, (_s.Procedures.For(icao)?.FirstCallNm ?? 8) + 2, f);
