@@ -1382,7 +1382,7 @@ public sealed class SkybriefingClient : IAsyncDisposable
         // exception.
         string? abortReason = null;
         const int Parallel = TreeParallel;
-        // All items are started at once (see 1325) and each waits here, so at most TreeParallel
+        // All items are started at once (below, before WhenAll) and each waits here, so at most TreeParallel
         // downloads share the browser at a time.
         var limiter = new SemaphoreSlim(Parallel, Parallel);
         async Task Item(EvfrTreeItem item)
@@ -1493,7 +1493,7 @@ public sealed class SkybriefingClient : IAsyncDisposable
                             abortReason = label + ": " + ex.Message;
                         // Cancelling the linked token stops the queued items and the retry delays
                         // of the others, while the caller's ct stays uncancelled. That difference
-                        // is what lets the first catch at 1327 swallow the resulting
+                        // is what lets the first catch around WhenAll swallow the resulting
                         // cancellations.
                         abort.Cancel();
                         throw;
@@ -1517,7 +1517,7 @@ public sealed class SkybriefingClient : IAsyncDisposable
                         try { if (tempFile is not null && File.Exists(tempFile)) File.Delete(tempFile); } catch { }
                     }
                 }
-                // An aborted item adds no error of its own; the single abort line at 1331 covers
+                // An aborted item adds no error of its own; the single abort line after WhenAll covers
                 // every file that was left.
                 if (!abort.IsCancellationRequested)
                 {
