@@ -1,7 +1,7 @@
 // Stand-in for Condor 2's NMEA output (through a COM-to-TCP bridge), not Condor: connects to the port
 // DORMETOR listens on for Condor (setting CondorPort, tcp:4353) and writes checksummed $GPGGA, $GPRMC
 // and $LXWP0 lines once a second of a glider it flies itself on a circle around Grenchen (SimTrack).
-// Written from the caller: CondorNmea and CondorNmeaSource in 002_DORMETORCore/src/Sources.
+// Written from the caller: CondorNmea and CondorNmeaSource in DORMETOR.Core/src/Sources.
 // Start: dotnet run --project stubs -- condor [--port 4353]
 using System.Globalization;
 using System.Net;

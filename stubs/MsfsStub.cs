@@ -3,7 +3,7 @@
 // events "Sim" and "1sec", and applies the client events XPNDR_SET, COM_RADIO_SET_HZ,
 // COM_STBY_RADIO_SET_HZ and COM_STBY_RADIO_SWAP, whose values then come back in the data. The aircraft
 // flies itself on a circle around Grenchen (SimTrack). Written from the caller: SimConnectWireClient and
-// MsfsWireSource in 002_DORMETORCore/src/Sources (requests: 16-byte header of size, version,
+// MsfsWireSource in DORMETOR.Core/src/Sources (requests: 16-byte header of size, version,
 // 0xF0000000|id, send id; answers: 12-byte header of size, version, receive id).
 // Start: dotnet run --project stubs -- msfs [--port 2048]
 using System.Buffers.Binary;

@@ -2,7 +2,7 @@
 // dataref_subscribe_values -> dataref_update_values, PATCH of a dataref value) and the UDP RREF
 // subscriptions, serving the datarefs DORMETOR's X-Plane sources read for one aircraft it flies
 // itself on a circle around Grenchen (SimTrack). Written from the callers: XPlaneWebApiSource,
-// XPlaneUdpSource and XPlaneDatarefs in 002_DORMETORCore/src/Sources.
+// XPlaneUdpSource and XPlaneDatarefs in DORMETOR.Core/src/Sources.
 // Start: dotnet run --project stubs -- xplane [--port 8086] [--udp-port 49000]
 using System.Buffers.Binary;
 using System.Collections.Concurrent;
