@@ -12,7 +12,7 @@ using DORMETOR.Core.Sources;
 namespace DORMETOR.Core.Ai;
 
 public sealed partial class AiController {
-    private sealed partial class rk {
+    private sealed partial class OtherFlightScope {
         internal bool IsOther(Flight o) {
             return o.Id != f.Id;
         }
