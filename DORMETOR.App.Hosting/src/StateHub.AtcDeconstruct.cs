@@ -9,7 +9,7 @@ using DORMETOR.Core.Aerodromes;
 using DORMETOR.Core.Ai;
 using DORMETOR.Core.Airspaces;
 using DORMETOR.Core.Exams;
-using DORMETOR.Core.Exams.AudioStore;
+using static DORMETOR.Core.Exams.AudioStore;
 using DORMETOR.Core.Flights;
 using DORMETOR.Core.Geo;
 using DORMETOR.Core.Model;
