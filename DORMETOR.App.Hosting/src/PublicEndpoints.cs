@@ -30,10 +30,10 @@ namespace DORMETOR.App.Hosting
                 if (origin is not null && AllowedOrigins.Contains(origin, StringComparer.OrdinalIgnoreCase))
                 {
                     ctx.Response.Headers.AccessControlAllowOrigin = origin;
-                    // The allow-origin header depends on the request origin, so caches must key on
-                    // it.
-                    ctx.Response.Headers.Vary = "Origin";
                 }
+                // The allow-origin header depends on the request origin, so caches must key on it
+                // whatever the origin.
+                ctx.Response.Headers.Vary = "Origin";
                 // Lets caches serve the listing for up to five seconds, on both branches.
                 ctx.Response.Headers.CacheControl = "public, max-age=5";
                 if (!s.IsWeb)

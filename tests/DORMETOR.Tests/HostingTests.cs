@@ -195,6 +195,8 @@ public partial class HostingTests
         Assert.NotNull((await OkAsync(s, host, HttpMethod.Get, "api/ai/log"))["recent"]);
         Assert.Equal(HttpStatusCode.Forbidden, (await CallAsync(s, guest, HttpMethod.Get, "api/ai/log")).Status);
         await OkAsync(s, guest, HttpMethod.Post, "api/rooms/leave", new { });
+        // The public listing varies by origin even when asked without one, so a shared cache keys on it.
+        using (var listing = await s.Http.GetAsync("api/public/sessions")) Assert.Contains("Origin", listing.Headers.Vary);
 
         Assert.Equal(HttpStatusCode.Unauthorized, (await CallAsync(s, null, HttpMethod.Get, "api/admin/settings")).Status);
         Assert.Equal(HttpStatusCode.Forbidden, (await CallAsync(s, null, HttpMethod.Post, "api/admin/login", new { password = "admin-secret" })).Status);
